@@ -2114,7 +2114,7 @@ namespace SIPPBXGUI
 
                 dataGridView1.Rows[i].Cells[0].Value = pbx.sip_dialplan[j].planName;
                 // Every direction other than inbound shows as Outbound.
-                if(pbx.sip_dialplan[j].CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.DIALPLAN_CALL_IN)
+                if(pbx.sip_dialplan[j].CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_INBOUND)
                     dataGridView1.Rows[i].Cells[1].Value = "Inbound";
                 else 
                     dataGridView1.Rows[i].Cells[1].Value = "Outbound";

@@ -13,7 +13,6 @@ using System.Security.Principal;
 
 using System.Net.Sockets;
 
-using GT;
 
 namespace SIPPBXv3
 {

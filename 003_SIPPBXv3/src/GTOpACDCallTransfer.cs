@@ -415,7 +415,7 @@ namespace SIPPBXv3
                             SIPPBXWinUtil.SetChanAudioCodec(new_exten, _env, _env.pbx,
                                 _env.pbx.chan_list[transfering_chan_index], transfering_wait_chan);
 
-                            getEnv().pbx.SetExtenCallingState(new_exten, getEnv(), PBXEXTEN_CALLING_STATE.PBXEXTEN_CALLING_STATE_RINGING);
+                            getEnv().pbx.SetExtenCallingState(new_exten, getEnv(), SIPPBXState.Ringing);
                             getEnv().pbx.MakeExtensionCall(getEnv(), transfering_chan_index, sCallee, sCaller, new_exten);
 
                             // The caller is bridged to the ringing leg at once, so that ringback
@@ -647,7 +647,7 @@ namespace SIPPBXv3
                 setHwCode(1);
 
                 //timeout, check and make disconnect of dialing party
-                if (_env.GetChannel(ch).ch_status == GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_RINGING)
+                if (_env.GetChannel(ch).ch_status == GTAPI_CHANNEL_STATE.CH_S_DIALING)
                 {
                     _env.DisconnectCall(ch, 0, "", "PBX: ringing timeout in OpACDCallTransfer");
                 }
@@ -797,7 +797,7 @@ namespace SIPPBXv3
                                 // Only an outbound consult dial plan keeps the agent on the line.
                                 // Any other dial plan match hangs up the agent and sends the
                                 // caller through that dial plan.
-                                if (dp_info.trans_type == SIPPBXDialPlan.DIALPLAN_TRANS_TYPE.TRANS_TYPE_CONSULT
+                                if (dp_info.trans_type == 2
                                     && dp_info.dp.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
                                 {
                                     trans_chan.async_op_compound = null;
@@ -961,7 +961,7 @@ namespace SIPPBXv3
                             {
                                 LogoutText(LOG_LEVEL_APP_DEBUG, "GTOpACDCallTransfer 2: Transfer call to dialplan " + dp_info.dp.planName);
 
-                                if (dp_info.trans_type == SIPPBXDialPlan.DIALPLAN_TRANS_TYPE.TRANS_TYPE_CONSULT
+                                if (dp_info.trans_type == 2
                                     && dp_info.dp.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
                                 {
                                     getPBXChan().async_op_compound = null;
@@ -1142,7 +1142,7 @@ namespace SIPPBXv3
 
                             // Idle channels are skipped so that a stale call-id on a free channel
                             // is never picked as the call being replaced.
-                            if (ch_repl.ch_status != GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_IDLE
+                            if (ch_repl.ch_status != GTAPI_CHANNEL_STATE.CH_S_IDLE
                                 && sReplaceCallID.IndexOf(sCallID1) == 0)
                             {
                                 // The channel that carries the matching call-id is the far leg of

@@ -380,7 +380,7 @@ namespace SIPPBXv3
 
                             //set ext to BUSY in case other call goes into
                             //almost kin to direct-inward-dial, but the latter will reject!!!
-                            getEnv().pbx.SetExtenCallingState(exten, getEnv(), SIPPBXWinUtil.EXTEN_CALLING_STATE.PHONE_BUSY);
+                            getEnv().pbx.SetExtenCallingState(exten, getEnv(), 30);
 
                             getEnv().pbx.MakeExtensionCall(getEnv(), transfering_chan_index, callee_id, caller_id, exten);
                         }
@@ -878,19 +878,19 @@ namespace SIPPBXv3
             GTAPIChan pda = _env.GetChannel(getPBXChan().index);
             GTAPIChan pdb = _env.GetChannel(trans_chan.index);
 
-            if (ch == trans_chan.index && hold_on == 1 && (pdb.ch_status == GTAPI_CHANNEL_STATE.GTAPIS_CONNECTED))
+            if (ch == trans_chan.index && hold_on == 1 && (pdb.ch_status == GTAPI_CHANNEL_STATE.CH_S_CONNECTED))
             {
                 _env.Send_Hold(getPBXChan().index);
             }
-            else if (ch == trans_chan.index && hold_on == 0 && (pda.ch_status == GTAPI_CHANNEL_STATE.GTAPIS_HOLD))
+            else if (ch == trans_chan.index && hold_on == 0 && (pda.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL))
             {
                 _env.Send_Hold(getPBXChan().index);
             }
-            else if (ch == getPBXChan().index && hold_on == 1 && (pda.ch_status == GTAPI_CHANNEL_STATE.GTAPIS_CONNECTED))
+            else if (ch == getPBXChan().index && hold_on == 1 && (pda.ch_status == GTAPI_CHANNEL_STATE.CH_S_CONNECTED))
             {
                 _env.Send_Hold(trans_chan.index);
             }
-            else if (ch == getPBXChan().index && hold_on == 0 && (pdb.ch_status == GTAPI_CHANNEL_STATE.GTAPIS_HOLD))
+            else if (ch == getPBXChan().index && hold_on == 0 && (pdb.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL))
             {
                 _env.Send_Hold(trans_chan.index);
             }
@@ -944,7 +944,7 @@ namespace SIPPBXv3
                                 sCallId = callid;
                             }
                             this._env.LOG_Trace(4, "Channel-" + iPos + " CallID1: " + sCallId);
-                            if (ch_pda.ch_status != GTAPI_CHANNEL_STATE.GTAPIS_IDLE
+                            if (ch_pda.ch_status != GTAPI_CHANNEL_STATE.CH_S_IDLE
                                 && sReplaceCallID.IndexOf(sCallId) == 0)
                             {
                                 // The matched channel's linked peer is the party that will join
@@ -1039,7 +1039,7 @@ namespace SIPPBXv3
                                 sCallId = callid;
                             }
                             this._env.LOG_Trace(4, "Channel-" + iPos + " CallID1: " + sCallId);
-                            if (ch_pda.ch_status != GTAPI_CHANNEL_STATE.GTAPIS_IDLE
+                            if (ch_pda.ch_status != GTAPI_CHANNEL_STATE.CH_S_IDLE
                                 && sReplaceCallID.IndexOf(sCallId) == 0)
                             {
                                 transfering_replaces_chan = this._env.pbx.chan_list[iPos].link_chan;

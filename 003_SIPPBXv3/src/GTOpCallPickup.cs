@@ -96,7 +96,7 @@ namespace SIPPBXv3
             _chan1.link_chan = null;
             _env.DisconnectCall(_chan1.index, 0, "", "PBX: disconnect the ringing channel in CallPickup");
             //如果PickUpChannel是拍發線路，那麼需要接通，振鈴由upstream端提供
-            if(_env.GetChannel(pbxChanOrg.index).ch_status==GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_HOLD_REQUEST)
+            if(_env.GetChannel(pbxChanOrg.index).ch_status==GTAPI_CHANNEL_STATE.CH_S_OFFERING)
             {
                 _op_answercall = new GTOpAnswerCall(this, _env, pbxChanOrg);
                 _op_answercall.perform();

@@ -1107,19 +1107,19 @@ namespace SIPPBXv3
             // Hold is passed across: one side holding holds the other, and resuming releases a
             // peer that is held. The second Send_Hold, used while held, is taken to toggle the
             // state back.
-            if (ch == trans_chan.index && hold_on == 1 && info_2.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CHS_HOLDING)
+            if (ch == trans_chan.index && hold_on == 1 && info_2.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE)
             {
                 _env.Send_Hold(getPBXChan().index);
             }
-            else if (ch == trans_chan.index && hold_on == 0 && info_1.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CHS_HELD)
+            else if (ch == trans_chan.index && hold_on == 0 && info_1.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL)
             {
                 _env.Send_Hold(getPBXChan().index);
             }
-            else if (ch == getPBXChan().index && hold_on == 1 && info_1.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CHS_HOLDING)
+            else if (ch == getPBXChan().index && hold_on == 1 && info_1.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE)
             {
                 _env.Send_Hold(trans_chan.index);
             }
-            else if (ch == getPBXChan().index && hold_on == 0 && info_2.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CHS_HELD)
+            else if (ch == getPBXChan().index && hold_on == 0 && info_2.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL)
             {
                 _env.Send_Hold(trans_chan.index);
             }
@@ -1168,7 +1168,7 @@ namespace SIPPBXv3
                         // A channel matches when the Replaces call-id starts with its own call-id
                         // after the part from '@' on is cut off. Only the first busy match is
                         // used, because of the break below.
-                        if (ch_info.ch_status != GTAPIASM.GTAPI_CHANNEL_STATE.CHS_IDLE
+                        if (ch_info.ch_status != GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_IDLE
                             && sReplaceCallID.IndexOf(sCallID) == 0)
                         {
                             // The matched channel is the consult leg, and its linked channel is
@@ -1249,7 +1249,7 @@ namespace SIPPBXv3
                             sCallID = chan_call_id;
                         _env.LOG_Trace(4, "Channel-" + i.ToString() + " CallID1: " + sCallID);
 
-                        if (ch_info.ch_status != GTAPIASM.GTAPI_CHANNEL_STATE.CHS_IDLE
+                        if (ch_info.ch_status != GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_IDLE
                             && sReplaceCallID.IndexOf(sCallID) == 0)
                         {
                             // The matched channel is the consult leg, and its linked channel is

@@ -211,7 +211,7 @@ namespace SIPPBXv3
     public void toVMB(SIPPBXExten extn)
     {
       if (_env.GetChannel(_chan.index).ch_status ==
-        GTAPI_CHANNEL_STATE.TSCH_RINGING)
+        GTAPI_CHANNEL_STATE.CH_S_OFFERING)
       {
         _op_answer_call = new GTOpAnswerCall(this, _env, _chan);
         _op_answer_call.perform();

@@ -589,7 +589,7 @@ namespace SIPPBXv3
                 // A transfer result counts only while the caller's channel is still connected.
                 if (_env.IsChanConnected(_chan.index))
                 {
-                    if (_op_call_transfer.getResult() == GTOpAsync.ResultCode.kSucceed)
+                    if (_op_call_transfer.getResult() == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                     {
                         // When the caller's channel sits in a parking slot, nothing more is done
                         // here.

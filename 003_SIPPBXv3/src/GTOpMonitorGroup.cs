@@ -144,7 +144,7 @@ namespace SIPPBXv3
 
             if (opAsync == _call_wait)
             {
-                if (result == GTOpAsync.ResultCode.kSucceed)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     // _Tag carries which prompt to replay after the one-second pause: 0 for the
                     // password and 1 for the extension.
@@ -160,7 +160,7 @@ namespace SIPPBXv3
             }
             else if (opAsync == _audio_password)
             {
-                if (result == GTOpAsync.ResultCode.kSucceed)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     _error_cnt = 0;
                     // Once the password is right, the next step after the pause is the extension
@@ -186,7 +186,7 @@ namespace SIPPBXv3
             }
             else if (opAsync == _audio_extensions)
             {
-                if (result == GTOpAsync.ResultCode.kSucceed)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     _error_cnt = 0;
                     // The trailing "#" is removed so that only the extension name is passed to the
@@ -211,7 +211,7 @@ namespace SIPPBXv3
             }
             else if (opAsync == _call_monitor)
             {
-                if (result == GTOpAsync.ResultCode.kSucceed)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     // hwStatus 0 sends the caller back to the extension prompt. hwStatus 1 leaves
                     // the session where it is.

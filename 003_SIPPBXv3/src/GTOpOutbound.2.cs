@@ -475,7 +475,7 @@ namespace SIPPBXv3
                     if (_exten != null)
                     {
                         if (_env.IsChanConnected(_chan.index) == true
-                            || ch.ch_status == GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_RINGING)
+                            || ch.ch_status == GTAPI_CHANNEL_STATE.CH_S_OFFERING)
                         {
                             toVMB(_exten);
                         }
@@ -483,7 +483,7 @@ namespace SIPPBXv3
                         {
                             // An idle inbound leg has already cleared, so it is not disconnected
                             // again.
-                            if (ch.ch_status != GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_IDLE)
+                            if (ch.ch_status != GTAPI_CHANNEL_STATE.CH_S_IDLE)
                             {
                                 _env.DisconnectCall(_chan.index,
                                     _op_call_transfer.disc_code, _op_call_transfer.disc_desc, "PBX: transfer failed in Outbound");
@@ -553,12 +553,12 @@ namespace SIPPBXv3
         {
             GTAPIChan ch = _env.GetChannel(_chan.index);
 
-            if (ch.ch_status == GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_RINGING)
+            if (ch.ch_status == GTAPI_CHANNEL_STATE.CH_S_OFFERING)
             {
                 _op_answer_call = new GTOpAnswerCall(this, _env, _chan);
                 _op_answer_call.perform();
             }
-            else if (ch.ch_status == GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_DIALING)
+            else if (ch.ch_status == GTAPI_CHANNEL_STATE.CH_S_DIALING)
             {
                 SIPPBXWinUtil.DoCallForwardingForExtension(_pbx, _env, _chan, extn);
             }

@@ -121,7 +121,7 @@ namespace SIPPBXv3
 
                 if (idx >= 0)
                 {
-                    if (dest.DestType == (int)SIPPBXDest.SIPPBXAgentDestType.DEST_TYPE_INTERNAL_EXTEN)
+                    if (dest.DestType == (int)SIPPBXDestType.SIPPBX_DEST_INTERNAL)
                     {
                         SIPPBXExten tmpExten = getEnv().pbx.getExtensionByName(dest.DestAddr);
                         if (tmpExten != null)

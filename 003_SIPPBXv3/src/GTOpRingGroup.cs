@@ -86,7 +86,7 @@ namespace SIPPBXv3
 				{
 					// A caller still ringing has to be answered before the bridge. The bridge
 					// starts in the op_answercall branch once the answer succeeds.
-					if (_env.GetChannel(_chan.index).ch_status ==  GTAPI_CHANNEL_STATE.GTAPI_CHAN_STATE_RINGING)
+					if (_env.GetChannel(_chan.index).ch_status ==  GTAPI_CHANNEL_STATE.CH_S_OFFERING)
 					{
 						op_answercall = new GTOpAnswerCall(this, _env, _chan);
 						op_answercall.perform();

@@ -209,7 +209,7 @@ namespace SIPPBXv3
             }
             else if (opAsync == _audio_topmenu)
             {
-                if (result == GTOpAsync.ResultCode.OP_SUCCESS)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     if (_audio_topmenu.getDTMFStr() == "1")
                     {
@@ -249,14 +249,14 @@ namespace SIPPBXv3
             else if (opAsync == _audio_record_prompt)
             {
                 // If the record prompt does not succeed, nothing further is started.
-                if (result == GTOpAsync.ResultCode.OP_SUCCESS)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     StartRecordGreeting();
                 }
             }
             else if (opAsync == _audio_record)
             {
-                if (result == GTOpAsync.ResultCode.OP_SUCCESS)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     StartPlayMenu();
                 } else
@@ -272,7 +272,7 @@ namespace SIPPBXv3
             }
             else if( opAsync == _audio_menu )
             {
-                if (result == GTOpAsync.ResultCode.OP_SUCCESS)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     // Playback uses the temp file _audio_fn, because the move to _audio_fn1 only
                     // happens on save.
@@ -344,7 +344,7 @@ namespace SIPPBXv3
                 }
             } else if (opAsync == _audio_play_greeting)
             {
-                if (result == GTOpAsync.ResultCode.OP_SUCCESS)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     StartPlayMenu();
                 }
@@ -359,7 +359,7 @@ namespace SIPPBXv3
             }
             else if( opAsync == _audio_saved_done )
             {
-                if (result == GTOpAsync.ResultCode.OP_SUCCESS)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     // Hangs up only after the confirmation finished playing. If playback fails, no
                     // disconnect is issued here.
@@ -368,14 +368,14 @@ namespace SIPPBXv3
             }
             else if( opAsync == _audio_db_error )
             {
-                if (result == GTOpAsync.ResultCode.OP_SUCCESS)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     _env.DisconnectCall(_chan.index, 0, "Save greeting failed because of db error");
                 }
             }
             else if (opAsync == _call_wait)
             {
-                if (result == GTOpAsync.ResultCode.OP_SUCCESS)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     // _Tag carries the choice made when the wait was created: 0 replays the play
                     // menu, 1 plays the too-many-errors prompt.
@@ -390,7 +390,7 @@ namespace SIPPBXv3
                 }
             } else if( opAsync == _audio_error )
             {
-                if (result == GTOpAsync.ResultCode.OP_SUCCESS)
+                if (result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
                 {
                     _env.DisconnectCall(_chan.index, 0, "Too many errors in greeting change");
                 }

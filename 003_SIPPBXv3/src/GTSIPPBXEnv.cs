@@ -400,7 +400,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                     // Plans that need a connected call are answered here. Their routing runs in
                     // DoDialPlan once On_RecvConnected fires, because the channel has no async
                     // operation yet at that point.
-                    if(dp.CallPlan== SIPPBXDialPlan.DIALPLAN_CALL_PLAN.UNKNOWN)
+                    if(dp.CallPlan== SIPPBXDialPlan.DIALPLAN_CALL_PLAN.AUTO_ATTENDANT)
                     {
                         SIPPBXWinUtil.SetChanAudioCodec(caller_exten, this, pbx, pbx_chan, null);
                         base.Send_Answer(ch);
@@ -652,8 +652,8 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
     {
         if (pbx_chan.dp.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_INBOUND)
         {
-            // An UNKNOWN plan means DestAddress names an IVR menu.
-            if (pbx_chan.dp.CallPlan == SIPPBXDialPlan.DIALPLAN_CALL_PLAN.UNKNOWN)
+            // An AUTO_ATTENDANT plan means DestAddress names an IVR menu.
+            if (pbx_chan.dp.CallPlan == SIPPBXDialPlan.DIALPLAN_CALL_PLAN.AUTO_ATTENDANT)
             {
                 SIPPBXIVR? ivr = pbx.getIVRMenuByName(pbx_chan.dp.DestAddress);
                 if (ivr != null)
@@ -2249,10 +2249,10 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
     public Boolean IsChanConnected(Int32 ch)
     {
         GTAPIChan channel = GetChannel((Int32)ch);
-        // Only the CALL, CONN and IN_CALL states count as connected.
-        if (channel.ch_status == GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_CALL
-            || channel.ch_status == GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_CONN
-            || channel.ch_status == GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_IN_CALL)
+        // Only the connected and held states count as connected.
+        if (channel.ch_status == GTAPI_CHANNEL_STATE.CH_S_CONNECTED
+            || channel.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL
+            || channel.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE)
             return true;
         return false;
     }

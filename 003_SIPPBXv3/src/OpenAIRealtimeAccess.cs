@@ -11,8 +11,6 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using Yeti.MMedia.Codec;
-using Yeti.MMedia.Codec.G711;
 
 namespace SIPPBXv3
 {

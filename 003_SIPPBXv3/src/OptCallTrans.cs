@@ -126,7 +126,7 @@ namespace SIPPBXv3
                 {
                     // A first caller sitting in a parking slot is left alone; no forwarding or
                     // hang-up is done here.
-                    SIPPBXChan pchan = _pbx.IsPBXChanInParkingSlot(_chan);
+                    SIPPBXParkingSlot pchan = _pbx.IsPBXChanInParkingSlot(_chan);
                     if (pchan == null)
                     {
                         if( !_op_call_transfer.trans_succeed )
@@ -207,7 +207,7 @@ namespace SIPPBXv3
             // The extension is marked as being called only when its ring timeout is zero or more.
             if (extn != null && extn.RingTimeoutSec >= 0)
             {
-                _pbx.SetExtenCallingState(extn, _env, (int)SIPPBX.CallingState.Outbound_calling);
+                _pbx.SetExtenCallingState(extn, _env, SIPPBXState.OfferingCall);
             }
             _op_call_transfer = new GTOpCallTransfer(this, _env, _chan, _chan.DTMFBuf,
                 chan2, callee, caller, extn != null ? extn.RingTimeoutSec : 0, acct);
@@ -384,7 +384,7 @@ namespace SIPPBXv3
                 {
                     if (!_op_call_transfer.trans_succeed)
                     {
-                        if (_env.GetChannel(_chan2.index).ch_status != GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_DISCONNECTED)
+                        if (_env.GetChannel(_chan2.index).ch_status != GTAPI_CHANNEL_STATE.CH_S_IDLE)
                         {
                             _env.Send_StopAudioEx(_chan.index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                             _op_call_connect = new GTOpCallConnect(this, _env, _chan, _chan2, null);
@@ -493,7 +493,7 @@ namespace SIPPBXv3
             _chan2.link_exten = extn;
             if (extn != null && extn.RingTimeoutSec >= 0)
             {
-                _pbx.SetExtenCallingState(extn, _env, (int)SIPPBX.CallingState.Outbound_calling);
+                _pbx.SetExtenCallingState(extn, _env, SIPPBXState.OfferingCall);
             }
             // The consult call is driven from the transferring party's channel, not the first
             // caller's, so its progress and any failure prompt reach the person who asked for the
@@ -763,7 +763,7 @@ namespace SIPPBXv3
                         // The transferring party has gone and the transfer did not succeed, but
                         // the outbound leg is still alive, so the first caller is bridged to it
                         // anyway instead of being dropped.
-                        if (_env.GetChannel(_chan2.index).ch_status != GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_DISCONNECTED)
+                        if (_env.GetChannel(_chan2.index).ch_status != GTAPI_CHANNEL_STATE.CH_S_IDLE)
                         {
                             _env.Send_StopAudioEx(_chan.index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                             _op_call_connect = new GTOpCallConnect(this, _env, _chan, _chan2, null);
@@ -890,7 +890,7 @@ namespace SIPPBXv3
             _chan2.link_exten = extn;
             if (extn != null && extn.RingTimeoutSec >= 0)
             {
-                _pbx.SetExtenCallingState(extn, _env, (int)SIPPBX.CallingState.Outbound_calling);
+                _pbx.SetExtenCallingState(extn, _env, SIPPBXState.OfferingCall);
             }
             _op_call_transfer = new GTOpCallTransfer(this, _env, _trans_chan, _trans_chan.DTMFBuf, 
                 _chan2, callee, caller, extn != null ? extn.RingTimeoutSec : 0, acct);

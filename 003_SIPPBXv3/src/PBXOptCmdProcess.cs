@@ -448,9 +448,9 @@ namespace SIPPBXv3
                         // their call is already ending. Every other state gets a disconnect.
                         switch (pbx_chan.ch_status)
                         {
-                            case GTAPIASM.GTAPI_CHANNEL_STATE.CH_STATE_IDLE:
+                            case GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_IDLE:
                                 break;
-                            case GTAPIASM.GTAPI_CHANNEL_STATE.CH_STATE_FINISHING:
+                            case GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_DISCONNECTING:
                                 pbx_chan.Free();
                                 break;
                             default:
@@ -465,9 +465,9 @@ namespace SIPPBXv3
                     GTAPIASM.GTAPIChan pbx_chan = env.GetChannel(chan);
                     switch (pbx_chan.ch_status)
                     {
-                        case GTAPIASM.GTAPI_CHANNEL_STATE.CH_STATE_IDLE:
+                        case GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_IDLE:
                             break;
-                        case GTAPIASM.GTAPI_CHANNEL_STATE.CH_STATE_FINISHING:
+                        case GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_DISCONNECTING:
                             pbx_chan.Free();
                             break;
                         default:
@@ -495,7 +495,7 @@ namespace SIPPBXv3
                     {
                         pbx.manager.SendEvent("CommandResult", result_tag + "|0");
                     }
-                    else if (env.GetChannel(chan).ch_status != GTAPIASM.GTAPI_CHANNEL_STATE.CH_STATE_IDLE)
+                    else if (env.GetChannel(chan).ch_status != GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_IDLE)
                     {
                         pbx.manager.SendEvent("CommandResult", result_tag + "|0");
                     }
@@ -617,7 +617,7 @@ namespace SIPPBXv3
                 {
                     pbx.manager.SendEvent("CommandResult", result_tag + "|0");
                 }
-                else if (env.GetChannel(chan).ch_status != GTAPIASM.GTAPI_CHANNEL_STATE.CH_STATE_IDLE)
+                else if (env.GetChannel(chan).ch_status != GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_IDLE)
                 {
                     pbx.manager.SendEvent("CommandResult", result_tag + "|0");
                 }

@@ -2091,7 +2091,7 @@ namespace SIPPBXv3
                 acdr.start_time = api_chan.call_start_time.ToString("yyyy-MM-dd HH:mm:ss");
                 acdr.end_time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 acdr.unique_call_id = pbx_chan.unique_call_id;
-                acdr.inbound = pbx_chan.call_dir == (int)SIPPBXChan.CALL_DIR.CALL_DIR_IN ? true : false;
+                acdr.inbound = pbx_chan.call_dir == (int)SIPCALLDIR.CALL_DIR_INBOUND ? true : false;
                 acdr.transferred = pbx_chan.transferred;
                 acdr.discReason = pbx_chan.discReason;
                 acdr.hangupParty = pbx_chan.hangupParty;
@@ -2358,7 +2358,7 @@ namespace SIPPBXv3
                 }
 
                 ecdr.unique_call_id = pbx_chan.unique_call_id;
-                ecdr.inbound = pbx_chan.call_dir == (int)SIPPBXChan.CALL_DIR.CALL_DIR_IN ? true : false;
+                ecdr.inbound = pbx_chan.call_dir == (int)SIPCALLDIR.CALL_DIR_INBOUND ? true : false;
                 ecdr.transferred = pbx_chan.transferred;
 
                 exten_cdr_queue.Enqueue(ecdr);
@@ -2388,7 +2388,7 @@ namespace SIPPBXv3
 
 
             pcdr.unique_call_id = pbx_chan.unique_call_id;
-            pcdr.inbound = pbx_chan.call_dir == (int)SIPPBXChan.CALL_DIR.CALL_DIR_IN ? true : false;
+            pcdr.inbound = pbx_chan.call_dir == (int)SIPCALLDIR.CALL_DIR_INBOUND ? true : false;
             pcdr.transferred = pbx_chan.transferred;
             pcdr.ivrKeys = pbx_chan.ivrKeys;
 

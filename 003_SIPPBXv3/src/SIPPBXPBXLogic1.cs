@@ -148,7 +148,7 @@ namespace SIPPBXv3
             base.done(opAsync, result, hwStatus);
             if (opAsync == this._audio_play)
             {
-                if (result == ResultCode.RC_OK)
+                if (result == ResultCode.OP_RESULT_SUCCESS)
                 {
                     _record_start_time = System.DateTime.Now;
                     // The temporary file name combines the record start time with the channel
@@ -184,7 +184,7 @@ namespace SIPPBXv3
             }
             else if (opAsync == this._audio_record)
             {
-                if (result == ResultCode.RC_OK)
+                if (result == ResultCode.OP_RESULT_SUCCESS)
                 {
                     // The caller and callee numbers for the archive and the e-mail are read from
                     // the API channel object, which this local name hides from the PBX channel
@@ -444,7 +444,7 @@ namespace SIPPBXv3
             base.done(opAsync, result, hwStatus);
             if (opAsync == this._audio_extensions)
             {
-                if (result == ResultCode.RC_OK)
+                if (result == ResultCode.OP_RESULT_SUCCESS)
                 {
                     string _s = this._audio_extensions.getDTMFStr();
                     // The terminator is stripped, so "101#" is looked up as "101". Empty input
@@ -507,7 +507,7 @@ namespace SIPPBXv3
             }
             else if (opAsync == this._audio_password)
             {
-                if (result == ResultCode.RC_OK)
+                if (result == ResultCode.OP_RESULT_SUCCESS)
                 {
                     // The counter resets on success. Control then passes to the mailbox menu,
                     // which replaces this operation on the channel.
@@ -534,7 +534,7 @@ namespace SIPPBXv3
             else if (opAsync == this._call_wait)
             {
                 // A failed wait starts nothing, so the flow stops there.
-                if (result == ResultCode.RC_OK)
+                if (result == ResultCode.OP_RESULT_SUCCESS)
                 {
                     if (this._call_wait._Tag == 0)
                     {
@@ -766,7 +766,7 @@ namespace SIPPBXv3
             if (opAsync == this._audio_main_menu)
             {
                 // dtmf1 = new vms, 2 = old vms, 9 = vmbox record
-                if (result == ResultCode.RC_OK)
+                if (result == ResultCode.OP_RESULT_SUCCESS)
                 {
                     if (this._audio_main_menu.getDTMFStr() == "1")
                     {
@@ -851,7 +851,7 @@ namespace SIPPBXv3
             else if (opAsync == this._audio_vm)
             {
                 //1=play again, 2=next, 7=discard.
-                if (result == ResultCode.RC_OK)
+                if (result == ResultCode.OP_RESULT_SUCCESS)
                 {
                     if (this._audio_vm.getDTMFStr() == "1")
                     {
@@ -935,7 +935,7 @@ namespace SIPPBXv3
             }
             else if (opAsync == this._call_wait)
             {
-                if (result == ResultCode.RC_OK)
+                if (result == ResultCode.OP_RESULT_SUCCESS)
                 {
                     if (this._call_wait._Tag == 0)
                     {
@@ -980,7 +980,7 @@ namespace SIPPBXv3
                 // only for new vm.
                 if (this._b_new)
                 {
-                    if (result == ResultCode.RC_OK)
+                    if (result == ResultCode.OP_RESULT_SUCCESS)
                     {
                         // The saved message has left the new list, so playback restarts at the
                         // first remaining new message.
@@ -1009,7 +1009,7 @@ namespace SIPPBXv3
             }
             else if (opAsync == this._audio_op7)
             {
-                if (result == ResultCode.RC_OK)
+                if (result == ResultCode.OP_RESULT_SUCCESS)
                 {
                     if (this._b_new)
                     {

@@ -656,7 +656,7 @@ namespace SIPPBXv3
                     // For a two-way dial plan of type extension, the job's caller names the
                     // extension to ring. If that is not an extension, the plan's DestAddress is
                     // used instead.
-                    if (plan.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIR.DIR_BOTH &&
+                    if (plan.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_BOTH &&
                         plan.CallPlan == SIPPBXDialPlan.DIALPLAN_CALL_PLAN.DIAL_EXTENSION)
                     {
                         //dest_ext is calling extension and this part is for extension to extension auto dialer"

@@ -696,7 +696,7 @@ namespace SIPPBXv3
 
                 for (int inii = 0; inii < pbx.sip_dialplan.Count; inii++)
                 {
-                    if (pbx.sip_dialplan[inii].CallDirection == eSDPDirection.OUTBOUND)
+                    if (pbx.sip_dialplan[inii].CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
                     {
                         cb.Items.Add(pbx.sip_dialplan[inii].planName);
 
@@ -846,7 +846,7 @@ namespace SIPPBXv3
 
             for (int inii = 0; inii < pbx.sip_dialplan.Count; inii++)
             {
-                if (pbx.sip_dialplan[inii].CallDirection == eSDPDirection.OUTBOUND)
+                if (pbx.sip_dialplan[inii].CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
                 {
                     cb.Items.Add(pbx.sip_dialplan[inii].planName);
                 }

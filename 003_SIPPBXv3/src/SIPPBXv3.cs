@@ -604,6 +604,7 @@ namespace SIPPBXv3
 		{
 			CALL_DIR_INBOUND = 0,
 			CALL_DIR_OUTBOUND = 1,
+			CALL_DIR_BOTH = 2,
 		};
 		public enum DIALPLAN_CALL_PLAN
 		{

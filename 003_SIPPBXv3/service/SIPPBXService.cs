@@ -1,0 +1,36 @@
+using System;
+using System.ServiceProcess;
+
+namespace SIPPBXv3
+{
+    /// <summary>
+    /// The Windows service "SIP PBX v3" that runs the exchange; mono-service runs it on Linux.
+    /// </summary>
+    public class SIPPBXService : ServiceBase
+    {
+        private SIPPBXMain pbxMain;
+
+        public SIPPBXService()
+        {
+            ServiceName = "SIP PBX v3";
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            pbxMain = new SIPPBXMain();
+            pbxMain.StartPBX();
+        }
+
+        protected override void OnStop()
+        {
+            if (pbxMain != null)
+                pbxMain.StopPBX();
+            pbxMain = null;
+        }
+
+        public static void Main()
+        {
+            ServiceBase.Run(new SIPPBXService());
+        }
+    }
+}
