@@ -2,7 +2,7 @@
 using System;
 namespace SIPPBXv3
 {
-    public static class SIPPBXCFGDB
+    public static partial class SIPPBXCFGDB
     {
         public static bool LoadAllCfgFromDB(SIPPBXMain pbxMain, SIPPBX pbx, GTSIPPBXEnv env, SIPPBXLog log) { return false; }
         public static bool LoadCallLimitConfigFromDB(SIPPBXMain pbxMain, SIPPBX pbx, GTSIPPBXEnv env, DBServerSetting db_set, SIPPBXLog log) { return false; }
