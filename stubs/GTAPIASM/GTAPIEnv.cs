@@ -35,6 +35,9 @@ namespace GTAPIASM
     public class GTAPIEnv
     {
         public static GTAPIEnv g_Env;
+        public int SIPPort;
+        public bool Initialize(int channelCount, int sipPort, string traceFile, int traceLevel) { throw new NotImplementedException(); }
+        public void Release() { throw new NotImplementedException(); }
         public static string GetSIPAddressInfo(int type, string addr) { throw new NotImplementedException(); }
         public static string MakeSIPAddrByContactInfo(string contact) { throw new NotImplementedException(); }
         public static bool IsInPrivateIPAddressRange(string ip) { throw new NotImplementedException(); }
