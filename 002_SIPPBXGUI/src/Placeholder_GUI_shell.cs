@@ -9,8 +9,6 @@ namespace SIPPBXv3
         public SIPPBXGUI.PBXMainForm mMainForm;
         public override void LogoutText(string s) { }
     }
-    // shell of the engine's SIPPBXCFG until it lands (remove then)
-    public static class SIPPBXCFG { public static int LoadConfigFromXML(string path, SIPPBX pbx, SIPPBXLog log) { return 0; } }
 }
 namespace SIPPBXGUI
 {

@@ -358,8 +358,8 @@ namespace SIPPBXv3
         /// <summary>
         /// Opens the long-lived connection kept in myConn (SQL Server) or sqliteConn (SQLite);
         /// later queries in this class reuse it. For SQL Server an open failure leaves myConn null
-        /// and returns false. The SQLite branch catches nothing, so a file or open error reaches
-        /// the caller as an exception instead of false.
+        /// and returns false; so does a SQLite file that cannot be made, opened or given its
+        /// tables, which leaves sqliteConn null.
         /// </summary>
         public bool ConnectDB()
         {
@@ -384,21 +384,29 @@ namespace SIPPBXv3
                 // The SQLite file always lives next to the executable and is named after sDBName.
                 // For example, "sippbxv3" gives "<startup dir>\sippbxv3.db". An empty sDBName
                 // gives a file called just ".db".
-                string dllFileName = Application.StartupPath + "\\" + sDBName + ".db";
-                if (!System.IO.File.Exists(dllFileName)) {
-                    // CreateFile makes an empty database file. The tables are added right after
-                    // the open, below.
-                    System.Data.SQLite.SQLiteConnection.CreateFile(dllFileName);
+                try
+                {
+                    string dllFileName = Application.StartupPath + "\\" + sDBName + ".db";
+                    if (!System.IO.File.Exists(dllFileName)) {
+                        // CreateFile makes an empty database file. The tables are added right after
+                        // the open, below.
+                        System.Data.SQLite.SQLiteConnection.CreateFile(dllFileName);
+                    }
+
+                    sqliteConn = new System.Data.SQLite.SQLiteConnection("Data Source='" + dllFileName + "';Version=3;");
+                    sqliteConn.Open();
+
+                    // Runs on every SQLite connect, not only on first creation. Each table is created
+                    // only when it is missing, so repeated runs leave existing data alone, but added
+                    // columns never reach an existing table.
+                    SQLiteCreateTables();
                 }
-
-                sqliteConn = new System.Data.SQLite.SQLiteConnection("Data Source='" + dllFileName + "';Version=3;");
-                sqliteConn.Open();
-
-                // Runs on every SQLite connect, not only on first creation. Each table is created
-                // only when it is missing, so repeated runs leave existing data alone, but added
-                // columns never reach an existing table.
-                SQLiteCreateTables();
-
+                catch (Exception ex)
+                {
+                    sqliteConn = null;
+                    Console.WriteLine(ex.ToString());
+                    return false;
+                }
                 return true;
             }
             else return false;
