@@ -8,8 +8,8 @@ using SIPPBXv3;
 namespace SIPPBXGUI
 {
     /// <summary>
-    /// The system options: pbx.pbx_sys_set, the voicemail e-mail server (pbx.email_set) and the
-    /// recording options. OK copies the controls into pbx; the caller then writes them with
+    /// The system options: pbx.pbx_sys_set, the log level and the other system-wide switches, and
+    /// the recording options. OK copies the controls into pbx; the caller then writes them with
     /// UpdateSysOptionsToDB.
     /// </summary>
     public class PBXSystemSetForm : Form
@@ -39,17 +39,14 @@ namespace SIPPBXGUI
         private CheckBox cbUseOpenAI;
         private GroupBox groupBox2;
         private Label label8;
-        private TextBox tbEmailServer;
+        private NumericUpDown nudLogLevel;
         private Label label9;
-        private NumericUpDown nudEmailPort;
-        private Label label10;
-        private TextBox tbEmailAddr;
-        private Label label11;
-        private TextBox tbEmailPassword;
-        private CheckBox cbEmailSSL;
+        private NumericUpDown nudNoAudioDur;
+        private CheckBox cbUseGpNameAsDispName;
+        private CheckBox cbGetRemoteContactFromRing;
         private GroupBox groupBox3;
         private CheckBox cbRecordAllCalls;
-        private Label label12;
+        private Label label10;
         private ComboBox cbAudioFormat;
         private CheckBox cbAudioEncode;
         private GroupBox groupBox4;
@@ -79,11 +76,10 @@ namespace SIPPBXGUI
             cbStopPlayingForFirstDTMFkey.Checked = ss.bStopPlayingForFirstDTMFkey;
             cbUseOpenAI.Checked = (ss.useOpenAI == 1);
 
-            tbEmailServer.Text = pbx.email_set.emailServer;
-            nudEmailPort.Value = pbx.email_set.emailPort;
-            tbEmailAddr.Text = pbx.email_set.emailAddr;
-            tbEmailPassword.Text = pbx.email_set.emailPassword;
-            cbEmailSSL.Checked = pbx.email_set.emailSSL;
+            nudLogLevel.Value = pbx.log_level;
+            nudNoAudioDur.Value = pbx.no_audio_dur;
+            cbUseGpNameAsDispName.Checked = pbx.use_gpname_as_dispname;
+            cbGetRemoteContactFromRing.Checked = pbx.get_remote_contact_from_ring;
 
             cbRecordAllCalls.Checked = pbx.RecordAllCalls;
             cbAudioFormat.SelectedIndex = pbx.AudioFormat;
@@ -107,11 +103,10 @@ namespace SIPPBXGUI
             ss.bStopPlayingForFirstDTMFkey = cbStopPlayingForFirstDTMFkey.Checked;
             ss.useOpenAI = cbUseOpenAI.Checked ? 1 : 0;
 
-            pbx.email_set.emailServer = tbEmailServer.Text;
-            pbx.email_set.emailPort = (ushort)nudEmailPort.Value;
-            pbx.email_set.emailAddr = tbEmailAddr.Text;
-            pbx.email_set.emailPassword = tbEmailPassword.Text;
-            pbx.email_set.emailSSL = cbEmailSSL.Checked;
+            pbx.log_level = (int)nudLogLevel.Value;
+            pbx.no_audio_dur = (int)nudNoAudioDur.Value;
+            pbx.use_gpname_as_dispname = cbUseGpNameAsDispName.Checked;
+            pbx.get_remote_contact_from_ring = cbGetRemoteContactFromRing.Checked;
 
             pbx.RecordAllCalls = cbRecordAllCalls.Checked;
             pbx.AudioFormat = cbAudioFormat.SelectedIndex;
@@ -160,17 +155,14 @@ namespace SIPPBXGUI
             this.cbUseOpenAI = new CheckBox();
             this.groupBox2 = new GroupBox();
             this.label8 = new Label();
-            this.tbEmailServer = new TextBox();
+            this.nudLogLevel = new NumericUpDown();
             this.label9 = new Label();
-            this.nudEmailPort = new NumericUpDown();
-            this.label10 = new Label();
-            this.tbEmailAddr = new TextBox();
-            this.label11 = new Label();
-            this.tbEmailPassword = new TextBox();
-            this.cbEmailSSL = new CheckBox();
+            this.nudNoAudioDur = new NumericUpDown();
+            this.cbUseGpNameAsDispName = new CheckBox();
+            this.cbGetRemoteContactFromRing = new CheckBox();
             this.groupBox3 = new GroupBox();
             this.cbRecordAllCalls = new CheckBox();
-            this.label12 = new Label();
+            this.label10 = new Label();
             this.cbAudioFormat = new ComboBox();
             this.cbAudioEncode = new CheckBox();
             this.groupBox4 = new GroupBox();
@@ -277,69 +269,61 @@ namespace SIPPBXGUI
             this.groupBox1.Text = "Calls";
             this.label8.AutoSize = true;
             this.label8.Location = new Point(12, 23);
-            this.label8.Text = "SMTP server:";
-            this.tbEmailServer.Location = new Point(132, 20);
-            this.tbEmailServer.Name = "tbEmailServer";
-            this.tbEmailServer.Size = new Size(180, 20);
-            this.tbEmailServer.TabIndex = 13;
+            this.label8.Text = "Log level:";
+            this.nudLogLevel.Location = new Point(162, 20);
+            this.nudLogLevel.Name = "nudLogLevel";
+            this.nudLogLevel.Size = new Size(150, 20);
+            this.nudLogLevel.TabIndex = 13;
+            this.nudLogLevel.Maximum = new decimal(10);
             this.label9.AutoSize = true;
             this.label9.Location = new Point(12, 49);
-            this.label9.Text = "Port:";
-            this.nudEmailPort.Location = new Point(132, 46);
-            this.nudEmailPort.Name = "nudEmailPort";
-            this.nudEmailPort.Size = new Size(180, 20);
-            this.nudEmailPort.TabIndex = 14;
-            this.nudEmailPort.Maximum = new decimal(65535);
-            this.label10.AutoSize = true;
-            this.label10.Location = new Point(12, 75);
-            this.label10.Text = "E-mail address:";
-            this.tbEmailAddr.Location = new Point(132, 72);
-            this.tbEmailAddr.Name = "tbEmailAddr";
-            this.tbEmailAddr.Size = new Size(180, 20);
-            this.tbEmailAddr.TabIndex = 15;
-            this.label11.AutoSize = true;
-            this.label11.Location = new Point(12, 101);
-            this.label11.Text = "Password:";
-            this.tbEmailPassword.Location = new Point(132, 98);
-            this.tbEmailPassword.Name = "tbEmailPassword";
-            this.tbEmailPassword.Size = new Size(180, 20);
-            this.tbEmailPassword.TabIndex = 16;
-            this.tbEmailPassword.PasswordChar = '*';
-            this.cbEmailSSL.AutoSize = true;
-            this.cbEmailSSL.Location = new Point(12, 124);
-            this.cbEmailSSL.Name = "cbEmailSSL";
-            this.cbEmailSSL.TabIndex = 17;
-            this.cbEmailSSL.Text = "Use SSL";
-            this.cbEmailSSL.UseVisualStyleBackColor = true;
-            this.groupBox2.Controls.AddRange(new Control[] { this.label8, this.tbEmailServer, this.label9, this.nudEmailPort, this.label10, this.tbEmailAddr, this.label11, this.tbEmailPassword, this.cbEmailSSL });
+            this.label9.Text = "No-audio duration (s):";
+            this.nudNoAudioDur.Location = new Point(162, 46);
+            this.nudNoAudioDur.Name = "nudNoAudioDur";
+            this.nudNoAudioDur.Size = new Size(150, 20);
+            this.nudNoAudioDur.TabIndex = 14;
+            this.nudNoAudioDur.Maximum = new decimal(1000000);
+            this.cbUseGpNameAsDispName.AutoSize = true;
+            this.cbUseGpNameAsDispName.Location = new Point(12, 72);
+            this.cbUseGpNameAsDispName.Name = "cbUseGpNameAsDispName";
+            this.cbUseGpNameAsDispName.TabIndex = 15;
+            this.cbUseGpNameAsDispName.Text = "Show the group name as caller name";
+            this.cbUseGpNameAsDispName.UseVisualStyleBackColor = true;
+            this.cbGetRemoteContactFromRing.AutoSize = true;
+            this.cbGetRemoteContactFromRing.Location = new Point(12, 98);
+            this.cbGetRemoteContactFromRing.Name = "cbGetRemoteContactFromRing";
+            this.cbGetRemoteContactFromRing.TabIndex = 16;
+            this.cbGetRemoteContactFromRing.Text = "Take the remote contact from ringing";
+            this.cbGetRemoteContactFromRing.UseVisualStyleBackColor = true;
+            this.groupBox2.Controls.AddRange(new Control[] { this.label8, this.nudLogLevel, this.label9, this.nudNoAudioDur, this.cbUseGpNameAsDispName, this.cbGetRemoteContactFromRing });
             this.groupBox2.Location = new Point(444, 12);
             this.groupBox2.Name = "groupBox2";
-            this.groupBox2.Size = new Size(330, 154);
+            this.groupBox2.Size = new Size(330, 128);
             this.groupBox2.TabStop = false;
-            this.groupBox2.Text = "Voicemail E-mail";
+            this.groupBox2.Text = "Other";
             this.cbRecordAllCalls.AutoSize = true;
             this.cbRecordAllCalls.Location = new Point(12, 20);
             this.cbRecordAllCalls.Name = "cbRecordAllCalls";
-            this.cbRecordAllCalls.TabIndex = 18;
+            this.cbRecordAllCalls.TabIndex = 17;
             this.cbRecordAllCalls.Text = "Record all calls";
             this.cbRecordAllCalls.UseVisualStyleBackColor = true;
-            this.label12.AutoSize = true;
-            this.label12.Location = new Point(12, 49);
-            this.label12.Text = "File format:";
+            this.label10.AutoSize = true;
+            this.label10.Location = new Point(12, 49);
+            this.label10.Text = "File format:";
             this.cbAudioFormat.Location = new Point(132, 46);
             this.cbAudioFormat.Name = "cbAudioFormat";
             this.cbAudioFormat.Size = new Size(180, 21);
-            this.cbAudioFormat.TabIndex = 19;
+            this.cbAudioFormat.TabIndex = 18;
             this.cbAudioFormat.DropDownStyle = ComboBoxStyle.DropDownList;
             this.cbAudioFormat.Items.AddRange(new object[] { "WAV", "MP3", "GSM WAV" });
             this.cbAudioEncode.AutoSize = true;
             this.cbAudioEncode.Location = new Point(12, 72);
             this.cbAudioEncode.Name = "cbAudioEncode";
-            this.cbAudioEncode.TabIndex = 20;
+            this.cbAudioEncode.TabIndex = 19;
             this.cbAudioEncode.Text = "Encode recording files";
             this.cbAudioEncode.UseVisualStyleBackColor = true;
-            this.groupBox3.Controls.AddRange(new Control[] { this.cbRecordAllCalls, this.label12, this.cbAudioFormat, this.cbAudioEncode });
-            this.groupBox3.Location = new Point(444, 180);
+            this.groupBox3.Controls.AddRange(new Control[] { this.cbRecordAllCalls, this.label10, this.cbAudioFormat, this.cbAudioEncode });
+            this.groupBox3.Location = new Point(444, 140);
             this.groupBox3.Name = "groupBox3";
             this.groupBox3.Size = new Size(330, 102);
             this.groupBox3.TabStop = false;
@@ -352,7 +336,7 @@ namespace SIPPBXGUI
             this.btnOK.Location = new Point(273, 394);
             this.btnOK.Name = "btnOK";
             this.btnOK.Size = new Size(92, 32);
-            this.btnOK.TabIndex = 21;
+            this.btnOK.TabIndex = 20;
             this.btnOK.Text = "OK";
             this.btnOK.TextImageRelation = TextImageRelation.ImageBeforeText;
             this.btnOK.UseVisualStyleBackColor = true;
@@ -361,7 +345,7 @@ namespace SIPPBXGUI
             this.btnCancel.Location = new Point(421, 394);
             this.btnCancel.Name = "btnCancel";
             this.btnCancel.Size = new Size(92, 32);
-            this.btnCancel.TabIndex = 22;
+            this.btnCancel.TabIndex = 21;
             this.btnCancel.Text = "Cancel";
             this.btnCancel.TextImageRelation = TextImageRelation.ImageBeforeText;
             this.btnCancel.UseVisualStyleBackColor = true;

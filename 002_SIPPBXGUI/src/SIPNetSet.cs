@@ -8,9 +8,9 @@ using SIPPBXv3;
 namespace SIPPBXGUI
 {
     /// <summary>
-    /// The network settings of pbx.sip_set: SIP and manager ports, addresses, RTP and codecs. OK
-    /// copies the controls into pbx.sip_set; the caller then writes them with
-    /// UpdateSysNetworkSettingsToDB, and the service uses them from its next start.
+    /// The network settings of pbx.sip_set (SIP and manager ports, addresses, RTP and codecs) and
+    /// the mail server of pbx.email_set. OK copies the controls into pbx; the caller then writes
+    /// them with UpdateSysNetworkSettingsToDB, and the service uses them from its next start.
     /// </summary>
     public class SIPNetSet : Form
     {
@@ -54,6 +54,16 @@ namespace SIPPBXGUI
         private Label label15;
         private NumericUpDown nudDTMFMethod;
         private GroupBox groupBox3;
+        private Label label16;
+        private TextBox tbEmailServer;
+        private Label label17;
+        private NumericUpDown nudEmailPort;
+        private Label label18;
+        private TextBox tbEmailAddr;
+        private Label label19;
+        private TextBox tbEmailPassword;
+        private CheckBox cbEmailSSL;
+        private GroupBox groupBox4;
         private Button btnOK;
         private Button btnCancel;
         private IContainer components = null;
@@ -85,6 +95,12 @@ namespace SIPPBXGUI
             tbAuCodecs.Text = ss.auCodecs;
             tbVideoCodecs.Text = ss.videoCodecs;
             nudDTMFMethod.Value = ss.dtmfMethod;
+
+            tbEmailServer.Text = pbx.email_set.emailServer;
+            nudEmailPort.Value = pbx.email_set.emailPort;
+            tbEmailAddr.Text = pbx.email_set.emailAddr;
+            tbEmailPassword.Text = pbx.email_set.emailPassword;
+            cbEmailSSL.Checked = pbx.email_set.emailSSL;
         }
 
         private void btnOK_Click(object sender, EventArgs e)
@@ -109,6 +125,12 @@ namespace SIPPBXGUI
             ss.auCodecs = tbAuCodecs.Text;
             ss.videoCodecs = tbVideoCodecs.Text;
             ss.dtmfMethod = (int)nudDTMFMethod.Value;
+
+            pbx.email_set.emailServer = tbEmailServer.Text;
+            pbx.email_set.emailPort = (ushort)nudEmailPort.Value;
+            pbx.email_set.emailAddr = tbEmailAddr.Text;
+            pbx.email_set.emailPassword = tbEmailPassword.Text;
+            pbx.email_set.emailSSL = cbEmailSSL.Checked;
             DialogResult = DialogResult.OK;
             Close();
         }
@@ -167,10 +189,21 @@ namespace SIPPBXGUI
             this.label15 = new Label();
             this.nudDTMFMethod = new NumericUpDown();
             this.groupBox3 = new GroupBox();
+            this.label16 = new Label();
+            this.tbEmailServer = new TextBox();
+            this.label17 = new Label();
+            this.nudEmailPort = new NumericUpDown();
+            this.label18 = new Label();
+            this.tbEmailAddr = new TextBox();
+            this.label19 = new Label();
+            this.tbEmailPassword = new TextBox();
+            this.cbEmailSSL = new CheckBox();
+            this.groupBox4 = new GroupBox();
             this.btnOK = new Button();
             this.btnCancel = new Button();
             this.groupBox1.SuspendLayout();
             this.groupBox2.SuspendLayout();
+            this.groupBox3.SuspendLayout();
             this.SuspendLayout();
             this.label1.AutoSize = true;
             this.label1.Location = new Point(12, 23);
@@ -324,32 +357,74 @@ namespace SIPPBXGUI
             this.groupBox2.Size = new Size(380, 206);
             this.groupBox2.TabStop = false;
             this.groupBox2.Text = "Media";
-            this.groupBox3.Location = new Point(12, 354);
+            this.label16.AutoSize = true;
+            this.label16.Location = new Point(12, 23);
+            this.label16.Text = "SMTP server:";
+            this.tbEmailServer.Location = new Point(162, 20);
+            this.tbEmailServer.Name = "tbEmailServer";
+            this.tbEmailServer.Size = new Size(200, 20);
+            this.tbEmailServer.TabIndex = 19;
+            this.label17.AutoSize = true;
+            this.label17.Location = new Point(12, 49);
+            this.label17.Text = "Port:";
+            this.nudEmailPort.Location = new Point(162, 46);
+            this.nudEmailPort.Name = "nudEmailPort";
+            this.nudEmailPort.Size = new Size(200, 20);
+            this.nudEmailPort.TabIndex = 20;
+            this.nudEmailPort.Maximum = new decimal(65535);
+            this.label18.AutoSize = true;
+            this.label18.Location = new Point(12, 75);
+            this.label18.Text = "E-mail address:";
+            this.tbEmailAddr.Location = new Point(162, 72);
+            this.tbEmailAddr.Name = "tbEmailAddr";
+            this.tbEmailAddr.Size = new Size(200, 20);
+            this.tbEmailAddr.TabIndex = 21;
+            this.label19.AutoSize = true;
+            this.label19.Location = new Point(12, 101);
+            this.label19.Text = "Password:";
+            this.tbEmailPassword.Location = new Point(162, 98);
+            this.tbEmailPassword.Name = "tbEmailPassword";
+            this.tbEmailPassword.Size = new Size(200, 20);
+            this.tbEmailPassword.TabIndex = 22;
+            this.tbEmailPassword.PasswordChar = '*';
+            this.cbEmailSSL.AutoSize = true;
+            this.cbEmailSSL.Location = new Point(12, 124);
+            this.cbEmailSSL.Name = "cbEmailSSL";
+            this.cbEmailSSL.TabIndex = 23;
+            this.cbEmailSSL.Text = "Use SSL";
+            this.cbEmailSSL.UseVisualStyleBackColor = true;
+            this.groupBox3.Controls.AddRange(new Control[] { this.label16, this.tbEmailServer, this.label17, this.nudEmailPort, this.label18, this.tbEmailAddr, this.label19, this.tbEmailPassword, this.cbEmailSSL });
+            this.groupBox3.Location = new Point(404, 222);
             this.groupBox3.Name = "groupBox3";
-            this.groupBox3.Size = new Size(772, 8);
+            this.groupBox3.Size = new Size(380, 154);
             this.groupBox3.TabStop = false;
+            this.groupBox3.Text = "Voicemail E-mail Server";
+            this.groupBox4.Location = new Point(12, 382);
+            this.groupBox4.Name = "groupBox4";
+            this.groupBox4.Size = new Size(772, 8);
+            this.groupBox4.TabStop = false;
             this.btnOK.Image = SIPPBXGUI.Properties.Resources.green_small_check;
-            this.btnOK.Location = new Point(278, 368);
+            this.btnOK.Location = new Point(278, 396);
             this.btnOK.Name = "btnOK";
             this.btnOK.Size = new Size(92, 32);
-            this.btnOK.TabIndex = 19;
+            this.btnOK.TabIndex = 24;
             this.btnOK.Text = "OK";
             this.btnOK.TextImageRelation = TextImageRelation.ImageBeforeText;
             this.btnOK.UseVisualStyleBackColor = true;
             this.btnOK.Click += new EventHandler(this.btnOK_Click);
             this.btnCancel.Image = SIPPBXGUI.Properties.Resources.cancel2;
-            this.btnCancel.Location = new Point(426, 368);
+            this.btnCancel.Location = new Point(426, 396);
             this.btnCancel.Name = "btnCancel";
             this.btnCancel.Size = new Size(92, 32);
-            this.btnCancel.TabIndex = 20;
+            this.btnCancel.TabIndex = 25;
             this.btnCancel.Text = "Cancel";
             this.btnCancel.TextImageRelation = TextImageRelation.ImageBeforeText;
             this.btnCancel.UseVisualStyleBackColor = true;
             this.btnCancel.Click += new EventHandler(this.btnCancel_Click);
             this.AutoScaleDimensions = new SizeF(6F, 13F);
             this.AutoScaleMode = AutoScaleMode.Font;
-            this.ClientSize = new Size(796, 413);
-            this.Controls.AddRange(new Control[] { this.groupBox1, this.groupBox2, this.groupBox3, this.btnOK, this.btnCancel });
+            this.ClientSize = new Size(796, 441);
+            this.Controls.AddRange(new Control[] { this.groupBox1, this.groupBox2, this.groupBox3, this.groupBox4, this.btnOK, this.btnCancel });
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.Name = "SIPNetSet";
             this.Text = "Network";
@@ -358,6 +433,8 @@ namespace SIPPBXGUI
             this.groupBox1.PerformLayout();
             this.groupBox2.ResumeLayout(false);
             this.groupBox2.PerformLayout();
+            this.groupBox3.ResumeLayout(false);
+            this.groupBox3.PerformLayout();
             this.ResumeLayout(false);
         }
     }
