@@ -195,6 +195,7 @@ namespace SIPPBXGUI
             this.btnCancel.Text = "Cancel";
             this.btnCancel.TextImageRelation = TextImageRelation.ImageBeforeText;
             this.btnCancel.Click += new EventHandler(this.btnCancel_Click);
+            this.CancelButton = this.btnCancel;
             this.AutoScaleDimensions = new SizeF(6F, 13F);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(452, 326);
