@@ -193,7 +193,7 @@ namespace SIPPBXGUI
             this.cbPermit.Size = new Size(150, 21);
             this.cbPermit.TabIndex = 3;
             this.btnAdd.Image = SIPPBXGUI.Properties.Resources.Add;
-            this.btnAdd.Location = new Point(270, 190);
+            this.btnAdd.Location = new Point(290, 190);
             this.btnAdd.Name = "btnAdd";
             this.btnAdd.Size = new Size(90, 32);
             this.btnAdd.TabIndex = 4;
@@ -201,7 +201,7 @@ namespace SIPPBXGUI
             this.btnAdd.TextImageRelation = TextImageRelation.ImageBeforeText;
             this.btnAdd.Click += new EventHandler(this.btnAdd_Click);
             this.btnEdit.Image = SIPPBXGUI.Properties.Resources.Write_Document;
-            this.btnEdit.Location = new Point(270, 230);
+            this.btnEdit.Location = new Point(290, 226);
             this.btnEdit.Name = "btnEdit";
             this.btnEdit.Size = new Size(90, 32);
             this.btnEdit.TabIndex = 5;
@@ -209,24 +209,24 @@ namespace SIPPBXGUI
             this.btnEdit.TextImageRelation = TextImageRelation.ImageBeforeText;
             this.btnEdit.Click += new EventHandler(this.btnEdit_Click);
             this.btnDelete.Image = SIPPBXGUI.Properties.Resources.Remove;
-            this.btnDelete.Location = new Point(366, 190);
+            this.btnDelete.Location = new Point(290, 262);
             this.btnDelete.Name = "btnDelete";
-            this.btnDelete.Size = new Size(70, 32);
+            this.btnDelete.Size = new Size(90, 32);
             this.btnDelete.TabIndex = 6;
             this.btnDelete.Text = "Delete";
             this.btnDelete.TextImageRelation = TextImageRelation.ImageBeforeText;
             this.btnDelete.Click += new EventHandler(this.btnDelete_Click);
             this.cbUserPermitEnabled.AutoSize = true;
-            this.cbUserPermitEnabled.Location = new Point(16, 278);
+            this.cbUserPermitEnabled.Location = new Point(16, 300);
             this.cbUserPermitEnabled.Name = "cbUserPermitEnabled";
             this.cbUserPermitEnabled.TabIndex = 7;
             this.cbUserPermitEnabled.Text = "Users must log in at start (user permissions on)";
-            this.groupBox1.Location = new Point(16, 300);
+            this.groupBox1.Location = new Point(16, 322);
             this.groupBox1.Name = "groupBox1";
             this.groupBox1.Size = new Size(420, 8);
             this.groupBox1.TabStop = false;
             this.btnOK.Image = SIPPBXGUI.Properties.Resources.green_small_check;
-            this.btnOK.Location = new Point(120, 316);
+            this.btnOK.Location = new Point(120, 338);
             this.btnOK.Name = "btnOK";
             this.btnOK.Size = new Size(92, 32);
             this.btnOK.TabIndex = 8;
@@ -234,7 +234,7 @@ namespace SIPPBXGUI
             this.btnOK.TextImageRelation = TextImageRelation.ImageBeforeText;
             this.btnOK.Click += new EventHandler(this.btnOK_Click);
             this.btnCancel.Image = SIPPBXGUI.Properties.Resources.cancel2;
-            this.btnCancel.Location = new Point(240, 316);
+            this.btnCancel.Location = new Point(240, 338);
             this.btnCancel.Name = "btnCancel";
             this.btnCancel.Size = new Size(92, 32);
             this.btnCancel.TabIndex = 9;
@@ -244,7 +244,7 @@ namespace SIPPBXGUI
             this.CancelButton = this.btnCancel;
             this.AutoScaleDimensions = new SizeF(6F, 13F);
             this.AutoScaleMode = AutoScaleMode.Font;
-            this.ClientSize = new Size(452, 360);
+            this.ClientSize = new Size(452, 382);
             this.Controls.AddRange(new Control[] { this.lvUsers, this.label1, this.tbUserName, this.label2, this.tbPassword, this.label3, this.cbPermit,
                 this.btnAdd, this.btnEdit, this.btnDelete, this.cbUserPermitEnabled, this.groupBox1, this.btnOK, this.btnCancel });
             this.Name = "UserList";
