@@ -3036,7 +3036,7 @@ namespace SIPPBXGUI
             tmp_list.ShowDialog();
         }
 
-        public static BindingSource GetSearchDataBinder(DBServerSetting db_set, string sqlstr)
+        public static BindingSource GetSearchDataBinder(DBServerSetting db_set, string sqlstr, Dictionary<string, object> sqlParams = null)
         {
             BindingSource bsr;
             bsr = new BindingSource();
@@ -3054,12 +3054,20 @@ namespace SIPPBXGUI
                 connStr = db_set.GetConnStr();
                 SqlDataAdapter adpt = new SqlDataAdapter(sqlstr, db_set.myConn);
                 SqlCommandBuilder bld = new SqlCommandBuilder(adpt);
+                foreach (KeyValuePair<string, object> p in sqlParams ?? new Dictionary<string, object>())
+                {
+                    adpt.SelectCommand.Parameters.AddWithValue(p.Key, p.Value);
+                }
                 adpt.Fill(dtb);
             }
             else if (db_set.dbType == -1)
             {
                 SQLiteDataAdapter adpt = new SQLiteDataAdapter(sqlstr, db_set.sqliteConn);
                 SQLiteCommandBuilder bld = new SQLiteCommandBuilder(adpt);
+                foreach (KeyValuePair<string, object> p in sqlParams ?? new Dictionary<string, object>())
+                {
+                    adpt.SelectCommand.Parameters.AddWithValue(p.Key, p.Value);
+                }
                 adpt.Fill(dtb);
             }
             
@@ -3082,6 +3090,15 @@ namespace SIPPBXGUI
         public static string GetSQLDateTime(DateTime dt)
         {
             return dt.ToString("yyyy-MM-ddTHH:mm:ss");
+        }
+
+        /// <summary>
+        /// Gives the text a search compares with stored times: SQLite holds them as
+        /// "yyyy-MM-dd HH:mm:ss" text, so the ISO 8601 'T' form would not compare right there.
+        /// </summary>
+        public static string GetSearchDateTime(DBServerSetting db_set, DateTime dt)
+        {
+            return db_set.dbType == -1 ? GetSQLiteDateTime(dt) : GetSQLDateTime(dt);
         }
 
         /// <summary>

@@ -251,7 +251,7 @@ namespace SIPPBXGUI
                 {
                     searchSql = searchSql + "AND ";
                 }
-                searchSql = searchSql + "StartTime >= '" + PBXMainForm.GetSQLDateTime(dt1) + "' ";
+                searchSql = searchSql + "StartTime >= '" + PBXMainForm.GetSearchDateTime(this.db_set, dt1) + "' ";
                 isWherePass = true;
             }
             if (this.dtPicker2.Checked)
@@ -262,7 +262,7 @@ namespace SIPPBXGUI
                 }
                 // The end bound also compares StartTime, so a call counts if it began in the
                 // range. Both bounds are inclusive.
-                searchSql = searchSql + "StartTime <= '" + PBXMainForm.GetSQLDateTime(dt2) + "' ";
+                searchSql = searchSql + "StartTime <= '" + PBXMainForm.GetSearchDateTime(this.db_set, dt2) + "' ";
                 isWherePass = true;
             }
             if (caller.Length > 0)

@@ -1,0 +1,239 @@
+namespace SIPPBXGUI
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel;
+    using System.Drawing;
+    using System.Windows.Forms;
+    using SIPPBXv3;
+
+    /// <summary>
+    /// Searches the cdr_agent table (agent log-in and log-out) by agent code, extension and
+    /// log-time range. pbx must be set before the form loads, because Load reads its database
+    /// settings.
+    /// </summary>
+    public class SearchACDAgentLog : Form
+    {
+        public SIPPBX pbx;
+        public DBServerSetting db_set;
+        private IContainer components = null;
+        private DataGridView dataGridView1;
+        private DateTimePicker dtPicker1;
+        private DateTimePicker dtPicker2;
+        private GroupBox groupBox1;
+        private Label label1;
+        private Label label2;
+        private Label label3;
+        private Label label5;
+        private Label label6;
+        private SplitContainer splitContainer1;
+        private TextBox tbAgentCode;
+        private TextBox tbExten;
+        private Button btnSearch;
+
+        public SearchACDAgentLog()
+        {
+            this.InitializeComponent();
+            this.db_set = new DBServerSetting();
+        }
+
+        private void btnSearch_Click(object sender, EventArgs e)
+        {
+            this.SearchData(this.tbAgentCode.Text.Trim(), this.tbExten.Text.Trim(), this.dtPicker1.Value, this.dtPicker2.Value);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (this.components != null))
+            {
+                this.components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.splitContainer1 = new SplitContainer();
+            this.label2 = new Label();
+            this.groupBox1 = new GroupBox();
+            this.btnSearch = new Button();
+            this.label6 = new Label();
+            this.dtPicker2 = new DateTimePicker();
+            this.dtPicker1 = new DateTimePicker();
+            this.label5 = new Label();
+            this.tbExten = new TextBox();
+            this.label3 = new Label();
+            this.tbAgentCode = new TextBox();
+            this.label1 = new Label();
+            this.dataGridView1 = new DataGridView();
+            this.splitContainer1.Panel1.SuspendLayout();
+            this.splitContainer1.Panel2.SuspendLayout();
+            this.splitContainer1.SuspendLayout();
+            this.groupBox1.SuspendLayout();
+            ((ISupportInitialize)this.dataGridView1).BeginInit();
+            base.SuspendLayout();
+            this.splitContainer1.Dock = DockStyle.Fill;
+            this.splitContainer1.Location = new Point(0, 0);
+            this.splitContainer1.Name = "splitContainer1";
+            this.splitContainer1.Orientation = Orientation.Horizontal;
+            this.splitContainer1.Panel1.Controls.Add(this.label2);
+            this.splitContainer1.Panel1.Controls.Add(this.groupBox1);
+            this.splitContainer1.Panel2.Controls.Add(this.dataGridView1);
+            this.splitContainer1.Size = new Size(0x362, 0x204);
+            this.splitContainer1.SplitterDistance = 0x77;
+            this.splitContainer1.TabIndex = 3;
+            this.label2.Location = new Point(9, 9);
+            this.label2.Name = "label2";
+            this.label2.Size = new Size(0x34d, 14);
+            this.label2.TabIndex = 0x17;
+            this.label2.Text = "Agent CDR records must be written to DB (menu Manage/CDR). This search performs on cdr_agent table; Action 1 is log-in, 0 is log-out.";
+            this.groupBox1.Controls.Add(this.btnSearch);
+            this.groupBox1.Controls.Add(this.label6);
+            this.groupBox1.Controls.Add(this.dtPicker2);
+            this.groupBox1.Controls.Add(this.dtPicker1);
+            this.groupBox1.Controls.Add(this.label5);
+            this.groupBox1.Controls.Add(this.tbExten);
+            this.groupBox1.Controls.Add(this.label3);
+            this.groupBox1.Controls.Add(this.tbAgentCode);
+            this.groupBox1.Controls.Add(this.label1);
+            this.groupBox1.Location = new Point(3, 0x23);
+            this.groupBox1.Name = "groupBox1";
+            this.groupBox1.Size = new Size(0x35c, 0x4b);
+            this.groupBox1.TabIndex = 2;
+            this.groupBox1.TabStop = false;
+            this.groupBox1.Text = "Search Condition";
+            this.btnSearch.Location = new Point(0x22c, 0x2f);
+            this.btnSearch.Name = "btnSearch";
+            this.btnSearch.Size = new Size(0x52, 0x16);
+            this.btnSearch.TabIndex = 0x16;
+            this.btnSearch.Text = "Search";
+            this.btnSearch.UseVisualStyleBackColor = true;
+            this.btnSearch.Click += new EventHandler(this.btnSearch_Click);
+            this.label6.AutoSize = true;
+            this.label6.Location = new Point(0x119, 50);
+            this.label6.Name = "label6";
+            this.label6.Size = new Size(0x37, 13);
+            this.label6.TabIndex = 0x15;
+            this.label6.Text = "End Time:";
+            this.dtPicker2.Format = DateTimePickerFormat.Custom;
+            this.dtPicker2.CustomFormat = "yyyy-MM-dd HH:mm:ss";
+            this.dtPicker2.Location = new Point(0x153, 0x2f);
+            this.dtPicker2.Name = "dtPicker2";
+            this.dtPicker2.Size = new Size(0xc5, 20);
+            this.dtPicker2.TabIndex = 20;
+            this.dtPicker2.ShowCheckBox = true;
+            this.dtPicker1.Format = DateTimePickerFormat.Custom;
+            this.dtPicker1.CustomFormat = "yyyy-MM-dd HH:mm:ss";
+            this.dtPicker1.Location = new Point(0x43, 0x2f);
+            this.dtPicker1.Name = "dtPicker1";
+            this.dtPicker1.Size = new Size(0xc5, 20);
+            this.dtPicker1.TabIndex = 0x13;
+            this.dtPicker1.ShowCheckBox = true;
+            this.label5.AutoSize = true;
+            this.label5.Location = new Point(8, 50);
+            this.label5.Name = "label5";
+            this.label5.Size = new Size(0x3a, 13);
+            this.label5.TabIndex = 0x12;
+            this.label5.Text = "Start Time:";
+            this.tbExten.Location = new Point(0x153, 20);
+            this.tbExten.Name = "tbExten";
+            this.tbExten.Size = new Size(0xc5, 20);
+            this.tbExten.TabIndex = 0x10;
+            this.label3.AutoSize = true;
+            this.label3.Location = new Point(0x119, 0x17);
+            this.label3.Name = "label3";
+            this.label3.Size = new Size(0x38, 13);
+            this.label3.TabIndex = 15;
+            this.label3.Text = "Extension:";
+            this.tbAgentCode.Location = new Point(0x43, 20);
+            this.tbAgentCode.Name = "tbAgentCode";
+            this.tbAgentCode.Size = new Size(0xc5, 20);
+            this.tbAgentCode.TabIndex = 12;
+            this.label1.AutoSize = true;
+            this.label1.Location = new Point(8, 0x17);
+            this.label1.Name = "label1";
+            this.label1.Size = new Size(0x38, 13);
+            this.label1.TabIndex = 0;
+            this.label1.Text = "Agent:";
+            this.dataGridView1.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+            this.dataGridView1.Dock = DockStyle.Fill;
+            this.dataGridView1.Location = new Point(0, 0);
+            this.dataGridView1.Name = "dataGridView1";
+            this.dataGridView1.Size = new Size(0x362, 0x189);
+            this.dataGridView1.TabIndex = 0;
+            base.AutoScaleDimensions = new SizeF(6f, 13f);
+            base.AutoScaleMode = AutoScaleMode.Font;
+            base.ClientSize = new Size(0x362, 0x204);
+            base.Controls.Add(this.splitContainer1);
+            base.Name = "SearchACDAgentLog";
+            this.Text = "Search Agent Log-in and Log-out";
+            base.Load += new EventHandler(this.SearchACDAgentLog_Load);
+            this.splitContainer1.Panel1.ResumeLayout(false);
+            this.splitContainer1.Panel2.ResumeLayout(false);
+            this.splitContainer1.ResumeLayout(false);
+            this.groupBox1.ResumeLayout(false);
+            this.groupBox1.PerformLayout();
+            ((ISupportInitialize)this.dataGridView1).EndInit();
+            base.ResumeLayout(false);
+        }
+
+        private void SearchACDAgentLog_Load(object sender, EventArgs e)
+        {
+            // The default range runs from midnight five days back to 23:59:59 today; both pickers
+            // start unchecked, so there is no time filter until one is ticked.
+            DateTime time1 = DateTime.Now.AddDays((double)-5.0);
+            this.dtPicker1.Value = new DateTime(time1.Year, time1.Month, time1.Day, 0, 0, 0);
+            this.dtPicker1.Checked = false;
+            DateTime now = DateTime.Now;
+            this.dtPicker2.Value = new DateTime(now.Year, now.Month, now.Day, 0x17, 0x3b, 0x3b);
+            this.dtPicker2.Checked = false;
+            this.db_set.CopyFrom(this.pbx.db_set);
+        }
+
+        public void SearchData(string agentCode, string exten, DateTime dt1, DateTime dt2)
+        {
+            // This column order fixes the grid index of LogTime (3) used below. Each ticked
+            // condition adds " AND ...".
+            string searchSql = "SELECT AgentCode, Extension, Action, LogTime, Param1, Param2, Param3 FROM cdr_agent WHERE 1 = 1";
+            Dictionary<string, object> sqlParams = new Dictionary<string, object>();
+            if (this.dtPicker1.Checked)
+            {
+                searchSql = searchSql + " AND LogTime >= @dt1";
+                sqlParams.Add("@dt1", PBXMainForm.GetSearchDateTime(this.db_set, dt1));
+            }
+            if (this.dtPicker2.Checked)
+            {
+                searchSql = searchSql + " AND LogTime <= @dt2";
+                sqlParams.Add("@dt2", PBXMainForm.GetSearchDateTime(this.db_set, dt2));
+            }
+            if (agentCode.Length > 0)
+            {
+                searchSql = searchSql + " AND AgentCode LIKE @agent";
+                sqlParams.Add("@agent", "%" + agentCode + "%");
+            }
+            if (exten.Length > 0)
+            {
+                searchSql = searchSql + " AND Extension LIKE @exten";
+                sqlParams.Add("@exten", "%" + exten + "%");
+            }
+            try
+            {
+                if (this.db_set.ConnectDB())
+                {
+                    this.dataGridView1.ReadOnly = true;
+                    this.dataGridView1.DataSource = PBXMainForm.GetSearchDataBinder(this.db_set, searchSql, sqlParams);
+                    this.dataGridView1.Columns[3].DefaultCellStyle.Format = "yyyy-MM-dd HH:mm:ss";
+                    this.db_set.DisconnectDB();
+                }
+                else
+                {
+                    MessageBox.Show("Cannot connect to database!");
+                }
+            }
+            catch (Exception exception)
+            {
+                MessageBox.Show(exception.ToString());
+            }
+        }
+    }
+}
