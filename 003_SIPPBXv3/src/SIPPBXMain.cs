@@ -117,6 +117,7 @@ namespace SIPPBXv3
             mainThread.Join();
             mainThread = null;
             RunInitPlugins(false);
+            pbx.SaveCDRQueue(env, dbPBXSet);
             WriteLogQueue();
             LogoutText("PBX stopped");
 
