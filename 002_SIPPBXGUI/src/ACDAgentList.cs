@@ -42,7 +42,8 @@ namespace SIPPBXGUI
             CheckBox cbRecordCall = f.AddCheck("Record calls", agent.RecordCall);
             NumericUpDown nudSkillLevel = f.AddNumber("Skill level", agent.SkillLevel);
             string atExten = agent.AtExten != null ? agent.AtExten.UserName : "";
-            ComboBox cbLogin = f.AddCombo("Logged in at", atExten, new string[] { "" }.Concat(pbx.sip_exten.Select(x => x.UserName)));
+            string[] extens = new string[] { "" }.Concat(pbx.sip_exten.Select(x => x.UserName)).ToArray();
+            ComboBox cbLogin = f.AddChoice("Logged in at", Array.IndexOf(extens, atExten), extens);
             if (f.ShowDialog() != DialogResult.OK || !HasName(tbCode))
                 return false;
             agent.Code = tbCode.Text.Trim();
@@ -50,8 +51,8 @@ namespace SIPPBXGUI
             agent.Password = tbPassword.Text;
             agent.RecordCall = cbRecordCall.Checked;
             agent.SkillLevel = (short)Math.Min(nudSkillLevel.Value, short.MaxValue);
-            _loginExten = pbx.getExtensionByName(cbLogin.Text.Trim());
-            _loginChanged = cbLogin.Text.Trim() != atExten;
+            _loginExten = pbx.getExtensionByName(cbLogin.Text);
+            _loginChanged = cbLogin.Text != atExten;
             return true;
         }
 

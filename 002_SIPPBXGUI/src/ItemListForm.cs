@@ -105,6 +105,8 @@ namespace SIPPBXGUI
             ShowItemList();
             _switchAtLoad = cbEnabled.Checked;
             cbEnabled.Visible = cbEnabled.Text.Length > 0;
+            if (btnMore != null)
+                btnMore.SetBounds(btnOK.Left - btnOK.Width * 3 / 2 - 6, btnOK.Top, btnOK.Width * 3 / 2, btnOK.Height);
         }
 
         private void btnAdd_Click(object sender, EventArgs e)
@@ -178,19 +180,18 @@ namespace SIPPBXGUI
             Close();
         }
 
+        private Button btnMore;
+
         /// <summary>
-        /// Puts an extra button of a subclass left of OK.
+        /// An extra button of a subclass, put left of OK when the form loads.
         /// </summary>
-        protected Button AddButton(string text, EventHandler click)
+        protected void AddButton(string text, EventHandler click)
         {
-            Button btn = new Button();
-            btn.Location = new global::System.Drawing.Point(382, 259);
-            btn.Size = new global::System.Drawing.Size(110, 38);
-            btn.Text = text;
-            btn.UseVisualStyleBackColor = true;
-            btn.Click += click;
-            Controls.Add(btn);
-            return btn;
+            btnMore = new Button();
+            btnMore.Text = text;
+            btnMore.UseVisualStyleBackColor = true;
+            btnMore.Click += click;
+            Controls.Add(btnMore);
         }
 
         protected override void Dispose(bool disposing)
