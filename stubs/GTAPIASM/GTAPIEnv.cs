@@ -1,5 +1,15 @@
-// PLACEHOLDER (skeleton): the surface of the GTAPIASM stand-in; bodies come with the stand-in.
+// Stand-in for the GTAPIASM SIP/RTP telephony SDK: the environment (channels, event queue, timers,
+// call commands, SIP address helpers). It speaks no SIP and carries no RTP: phones are text lines
+// on a loopback TCP port (GTAPIPhone.cs), media is simulated (GTAPIMedia.cs), and every event is
+// queued by a command, a timer or a phone line and handed out by ProcessGTAPIEvent.
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using static GTAPIASM.GTAPI_CHANNEL_STATE;
 
 namespace GTAPIASM
 {
@@ -13,97 +23,417 @@ namespace GTAPIASM
         public enum GTAPI_AUDIO_INPUT_TYPE { GTAPI_AUDIO_INPUT_TYPE_NONE = 0, GTAPI_AUDIO_INPUT_TYPE_DTMF = 1 }
     }
 
-    public class GTAPIChan
-    {
-        public int index;
-        public GTAPI_CHANNEL_STATE ch_status;
-        public string caller_num = "";
-        public string callee_num = "";
-        public bool originate;
-        public DateTime call_start_time = DateTime.Now;
-        public GTAPIEnv pEnv;
-        public bool Reserve() { throw new NotImplementedException(); }
-        public void Free() { throw new NotImplementedException(); }
-    }
-
-    public static class GTEncode
-    {
-        public static bool FileEncode(string src, string dst) { throw new NotImplementedException(); }
-        public static bool FileDecode(string src, string dst) { throw new NotImplementedException(); }
-    }
-
-    public class GTAPIEnv
+    public partial class GTAPIEnv
     {
         public static GTAPIEnv g_Env;
-        public static string GetSIPAddressInfo(int type, string addr) { throw new NotImplementedException(); }
-        public static string MakeSIPAddrByContactInfo(string contact) { throw new NotImplementedException(); }
-        public static bool IsInPrivateIPAddressRange(string ip) { throw new NotImplementedException(); }
-        public static int GTAPI_AMULAW2PCM(string src, string dst) { throw new NotImplementedException(); }
 
-        public GTAPIChan GetChannel(int ch) { throw new NotImplementedException(); }
-        public int GetChannelCount() { throw new NotImplementedException(); }
-        public bool ProcessGTAPIEvent() { throw new NotImplementedException(); }
-        public void LOG_Trace(int level, string text) { throw new NotImplementedException(); }
-        public string GetLicTo() { throw new NotImplementedException(); }
-        public int GetChanAudioCodec(int ch) { throw new NotImplementedException(); }
-        public void SetChanAudioCodec(int ch, int codec) { throw new NotImplementedException(); }
-        public object GetUserObj(int idx) { throw new NotImplementedException(); }
-        public bool SetUserObj(int idx, object obj) { throw new NotImplementedException(); }
-        public object GetChanUserObj(int ch, int idx) { throw new NotImplementedException(); }
-        public bool SetChanUserObj(int ch, int idx, object obj) { throw new NotImplementedException(); }
-        public int GetChanLastMsgCode(int ch) { throw new NotImplementedException(); }
-        public int GetChanCallCredit(int ch) { throw new NotImplementedException(); }
-        public string GetChanCallID(int ch) { throw new NotImplementedException(); }
-        public string GetMappedPublicSIPIPAddress() { throw new NotImplementedException(); }
-        public int GetMappedPublicSIPIPPort() { throw new NotImplementedException(); }
-        public string GetPAssertedIdentity(int ch) { throw new NotImplementedException(); }
-        public void SetPAssertedIdentity(int ch, string pai) { throw new NotImplementedException(); }
-        public void ProxyUpdateUserState(int pid, string user, string direction, string state) { throw new NotImplementedException(); }
-        public void ProxySetUserMsg(int pid, string user, bool waiting, string account, int newCount, int oldCount, int newUrgent, int oldUrgent) { throw new NotImplementedException(); }
+        // State changes only under _lk; the handlers run outside it, one at a time
+        internal readonly object _lk = new object();
+        private GTAPIChan[] _chans = new GTAPIChan[0];
+        private readonly Queue<Action> _events = new Queue<Action>();
+        private readonly List<KeyValuePair<DateTime, Action>> _due = new List<KeyValuePair<DateTime, Action>>();
+        private bool _running;
+        private string _traceFile = "";
+        private int _traceLevel;
+        private readonly object _traceLk = new object();
+        private readonly ConcurrentDictionary<int, object> _userObj = new ConcurrentDictionary<int, object>();
+        private readonly ConcurrentDictionary<string, string> _proxyUsers = new ConcurrentDictionary<string, string>();
 
-        public void Send_Make(int ch, string to, string from, string reqUri = "", string proxy = "", string authName = "", string authPass = "", string destIP = "", ushort destPort = 0) { throw new NotImplementedException(); }
-        public void Send_Answer(int ch) { throw new NotImplementedException(); }
-        public void Send_HangUp(int ch, int code, string desc) { throw new NotImplementedException(); }
-        public void Send_Ring(int ch) { throw new NotImplementedException(); }
-        public void Send_SessionProgress(int ch, string file) { throw new NotImplementedException(); }
-        public void Send_PlayAudio(int ch, string file, int maxDigits, string term, int timeout, int flags) { throw new NotImplementedException(); }
-        public void Send_AddAudio(int ch, string file, int flags) { throw new NotImplementedException(); }
-        public void Send_ClearAudio(int ch) { throw new NotImplementedException(); }
-        public void Send_StopAudio(int ch) { throw new NotImplementedException(); }
-        public void Send_StopAudioEx(int ch, int code, string desc) { throw new NotImplementedException(); }
-        public void Send_RecordAudio2(int ch, string file, int maxDigits, string term, int timeout, uint flags) { throw new NotImplementedException(); }
-        public void Send_EnableDTMF(int ch, int maxDigits, string term, int timeout) { throw new NotImplementedException(); }
-        public void Send_DisableDTMF(int ch) { throw new NotImplementedException(); }
-        public void Send_PlayDTMFStr(int ch, string digits) { throw new NotImplementedException(); }
-        public void Send_Hold(int ch) { throw new NotImplementedException(); }
-        public void Send_Transfer(int ch, string to) { throw new NotImplementedException(); }
-        public void Send_TransferEx(int ch, string to, int ch2) { throw new NotImplementedException(); }
-        public void Send_DuplexConnect(int ch1, int ch2) { throw new NotImplementedException(); }
-        public void Send_DuplexDisconnect(int ch1, int ch2) { throw new NotImplementedException(); }
-        public void Send_RTPDuplexConnect(int ch1, int ch2) { throw new NotImplementedException(); }
-        public void Send_ProxyConnect(int ch1, int ch2) { throw new NotImplementedException(); }
-        public void Send_HalfConnect(int ch1, int ch2) { throw new NotImplementedException(); }
-        public void Send_StartMusicOnHold(int ch, string dir, int random, int flags) { throw new NotImplementedException(); }
-        public void Send_StopMusicOnHold(int ch) { throw new NotImplementedException(); }
-        public void Send_AddTone(int ch, int freq, int ms) { throw new NotImplementedException(); }
-        public void Send_StartToneDetection(int ch) { throw new NotImplementedException(); }
-        public void Send_EnableVAD(int ch) { throw new NotImplementedException(); }
-        public void Send_DisableVAD(int ch) { throw new NotImplementedException(); }
-        public void Send_MessageText(int ch, string from, string to, string text) { throw new NotImplementedException(); }
-        public void StartTimer(int ch, uint ms) { throw new NotImplementedException(); }
-        public void StopTimer(int ch) { throw new NotImplementedException(); }
+        // The loopback port the phones connect to (the SIP port)
+        public int SIPPort { get; private set; }
 
-        public IntPtr CreateConf() { throw new NotImplementedException(); }
-        public void DestroyConf(IntPtr conf) { throw new NotImplementedException(); }
-        public int GetConfIndex(IntPtr conf) { throw new NotImplementedException(); }
-        public void SetChanInConf(IntPtr conf, int ch, int on) { throw new NotImplementedException(); }
-        public void SetChanConfMask(int ch, uint mask) { throw new NotImplementedException(); }
-        public void Send_ConfPlayAudio(int conf, string file, int maxDigits, string term, int timeout, int flags) { throw new NotImplementedException(); }
-        public void Send_ConfAddAudio(int conf, string file, int flags) { throw new NotImplementedException(); }
-        public void Send_ConfClearAudio(int conf) { throw new NotImplementedException(); }
-        public void Send_ConfStopAudioEx(int conf, int code, string desc) { throw new NotImplementedException(); }
-        public void Send_ConfRecordAudio(int conf, string file, int maxDigits, string term, int timeout, int flags) { throw new NotImplementedException(); }
+        // Makes the channels, listens for phones on 127.0.0.1:sipPort (0: a free port) and starts
+        // the timers; false when the port cannot be opened
+        public bool Initialize(int channelCount, int sipPort, string traceFile, int traceLevel)
+        {
+            _traceFile = traceFile ?? "";
+            _traceLevel = traceLevel;
+            try
+            {
+                _listener = new TcpListener(IPAddress.Loopback, sipPort);
+                _listener.Start();
+            }
+            catch (SocketException e)
+            {
+                LOG_Trace(1, "GTAPI: cannot listen for phones on port " + sipPort + ": " + e.Message);
+                return false;
+            }
+            SIPPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            _chans = new GTAPIChan[channelCount];
+            for (int i = 0; i < channelCount; i++)
+                _chans[i] = new GTAPIChan { index = i, pEnv = this };
+            g_Env = this;
+            _running = true;
+            new Thread(TimerLoop) { IsBackground = true, Name = "GTAPI timers" }.Start();
+            new Thread(AcceptLoop) { IsBackground = true, Name = "GTAPI phones" }.Start();
+            LOG_Trace(4, "GTAPI: " + channelCount + " channels, phones on 127.0.0.1:" + SIPPort);
+            return true;
+        }
 
+        public void Release()
+        {
+            List<GTAPIPhone> phones;
+            lock (_lk)
+            {
+                _running = false;
+                _due.Clear();
+                _events.Clear();
+                phones = new List<GTAPIPhone>(_phones);
+                Monitor.PulseAll(_lk);
+            }
+            _listener?.Stop();
+            foreach (GTAPIPhone p in phones)
+                p.Close();
+            if (g_Env == this)
+                g_Env = null;
+        }
+
+        // Hands the oldest queued event to its handler; false when there was none
+        public bool ProcessGTAPIEvent()
+        {
+            Action ev;
+            lock (_lk)
+            {
+                if (_events.Count == 0)
+                    return false;
+                ev = _events.Dequeue();
+            }
+            ev();
+            return true;
+        }
+
+        private void L(Action act)
+        {
+            lock (_lk)
+                act();
+        }
+
+        private void Q(Action ev) => L(() => _events.Enqueue(ev));
+
+        // Runs act on the timer thread (under _lk) after ms milliseconds; called under _lk
+        private void After(double ms, Action act)
+        {
+            _due.Add(new KeyValuePair<DateTime, Action>(DateTime.UtcNow.AddMilliseconds(Math.Max(0, ms)), act));
+            Monitor.PulseAll(_lk);
+        }
+
+        private void TimerLoop()
+        {
+            lock (_lk)
+                while (_running)
+                {
+                    DateTime now = DateTime.UtcNow;
+                    double wait = 1000;
+                    for (int i = 0; i < _due.Count; i++)
+                    {
+                        if (_due[i].Key > now)
+                        {
+                            wait = Math.Min(wait, (_due[i].Key - now).TotalMilliseconds + 1);
+                            continue;
+                        }
+                        Action act = _due[i].Value;
+                        _due.RemoveAt(i--);
+                        act();
+                    }
+                    Monitor.Wait(_lk, (int)wait);
+                }
+        }
+
+        public void LOG_Trace(int level, string text)
+        {
+            if (_traceFile.Length == 0 || level > _traceLevel)
+                return;
+            lock (_traceLk)
+            {
+                try
+                {
+                    File.AppendAllText(_traceFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff ") + text + Environment.NewLine);
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+            }
+        }
+
+        // "Name" <sip:user@host:port;params>, also without quotes, <> or sip: -> name, user, host, port
+        private static string[] SplitAddr(string addr)
+        {
+            string s = (addr ?? "").Trim(), name = "", uri = s;
+            int lt = s.IndexOf('<'), q = s.StartsWith("\"") ? s.IndexOf('"', 1) : -1;
+            if (lt >= 0)
+            {
+                name = s.Substring(0, lt).Trim().Trim('"');
+                uri = s.Substring(lt + 1);
+            }
+            else if (q > 0)
+            {
+                name = s.Substring(1, q - 1);
+                uri = s.Substring(q + 1).Trim();
+            }
+            if (uri.StartsWith("sip:", StringComparison.OrdinalIgnoreCase) || uri.StartsWith("sips:", StringComparison.OrdinalIgnoreCase))
+                uri = uri.Substring(uri.IndexOf(':') + 1);
+            int cut = uri.IndexOfAny(new[] { ';', '?', '>' });
+            if (cut >= 0)
+                uri = uri.Substring(0, cut);
+            int at = uri.LastIndexOf('@');
+            bool bare = at < 0 && uri.IndexOf('.') < 0 && uri.IndexOf(':') < 0;     // a bare number
+            string user = at >= 0 ? uri.Substring(0, at) : bare ? uri : "";
+            string hostport = at >= 0 ? uri.Substring(at + 1) : bare ? "" : uri;
+            int colon = hostport.LastIndexOf(':');
+            return new[] { name, user, colon >= 0 ? hostport.Substring(0, colon) : hostport, colon >= 0 ? hostport.Substring(colon + 1) : "" };
+        }
+
+        // 0 display name, 1 user, 2 host, 3 port ("" when none), 4 name <sip:user@host>
+        public static string GetSIPAddressInfo(int type, string addr)
+        {
+            string[] a = SplitAddr(addr);
+            if (type == 4)
+                return (a[0] + " <sip:" + a[1] + (a[1].Length > 0 && a[2].Length > 0 ? "@" : "") + a[2] + ">").Trim();
+            return type >= 0 && type <= 3 ? a[type] : "";
+        }
+
+        public static string MakeSIPAddrByContactInfo(string contact)
+        {
+            string s = (contact ?? "").Trim().TrimStart('<').TrimEnd('>');
+            bool sip = s.StartsWith("sip:", StringComparison.OrdinalIgnoreCase) || s.StartsWith("sips:", StringComparison.OrdinalIgnoreCase);
+            return "<" + (sip ? "" : "sip:") + s + ">";
+        }
+
+        // RFC 1918 ranges and loopback
+        public static bool IsInPrivateIPAddressRange(string ip)
+        {
+            IPAddress a;
+            if (!IPAddress.TryParse(ip ?? "", out a))
+                return false;
+            byte[] b = a.GetAddressBytes();
+            return IPAddress.IsLoopback(a) || (a.AddressFamily == AddressFamily.InterNetwork
+                && (b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168)));
+        }
+
+        public static int GTAPI_AMULAW2PCM(string src, string dst) => GTWav.ToPCM(src, dst);
+        public GTAPIChan GetChannel(int ch) => _chans[ch];
+        public int GetChannelCount() => _chans.Length;
+        public string GetLicTo() => "";
+        public int GetChanAudioCodec(int ch) => _chans[ch]._codec;
+        public void SetChanAudioCodec(int ch, int codec) => _chans[ch]._codec = codec;
+        public object GetUserObj(int idx) => _userObj.TryGetValue(idx, out object o) ? o : null;
+        public object GetChanUserObj(int ch, int idx) => ch >= 0 && ch < _chans.Length && _chans[ch]._userObj.TryGetValue(idx, out object o) ? o : null;
+
+        public bool SetUserObj(int idx, object obj)
+        {
+            _userObj[idx] = obj;
+            return true;
+        }
+
+        public bool SetChanUserObj(int ch, int idx, object obj)
+        {
+            if (ch < 0 || ch >= _chans.Length)
+                return false;
+            _chans[ch]._userObj[idx] = obj;
+            return true;
+        }
+
+        public int GetChanLastMsgCode(int ch) => _chans[ch]._lastCode;
+        public int GetChanCallCredit(int ch) => _chans[ch]._credit;
+        public string GetChanCallID(int ch) => _chans[ch]._callID;
+        public string GetMappedPublicSIPIPAddress() => "127.0.0.1";
+        public int GetMappedPublicSIPIPPort() => SIPPort;
+        public string GetPAssertedIdentity(int ch) => _chans[ch]._pai;
+        public void SetPAssertedIdentity(int ch, string pai) => _chans[ch]._pai = pai ?? "";
+
+        // Presence and message waiting: kept here, there is no SIP NOTIFY to send them with
+        public void ProxyUpdateUserState(int pid, string user, string direction, string state) => _proxyUsers[user + "|state"] = direction + " " + state;
+        public void ProxySetUserMsg(int pid, string user, bool waiting, string account, int newCount, int oldCount, int newUrgent, int oldUrgent)
+            => _proxyUsers[user + "|msg"] = (waiting ? "yes " : "no ") + account + " " + newCount + "/" + oldCount + " (" + newUrgent + "/" + oldUrgent + ")";
+
+        private static string Num(string addr) => GetSIPAddressInfo(1, addr);
+        private static bool IsUp(GTAPIChan c) => c.ch_status == CH_S_CONNECTED || c.ch_status == CH_S_HELD_LOCAL || c.ch_status == CH_S_HELD_REMOTE;
+
+        // The number of the party on a channel: its phone, else the far end of the call
+        private static string RemoteNum(GTAPIChan c) => c._phone != null ? c._phone._user : Num(c.originate ? c.callee_num : c.caller_num);
+
+        private void NewCall(GTAPIChan c, GTAPI_CHANNEL_STATE state, bool originate, string caller, string callee, int credit)
+        {
+            c.ch_status = state;
+            c.originate = originate;
+            c.caller_num = caller ?? "";
+            c.callee_num = callee ?? "";
+            c.call_start_time = DateTime.Now;
+            c._lastCode = 0;
+            c._credit = credit;
+            c._callID = Guid.NewGuid().ToString("N") + "@127.0.0.1";
+        }
+
+        private void Connect(GTAPIChan c, string peerNum)
+        {
+            c.ch_status = CH_S_CONNECTED;
+            c._lastCode = 200;
+            c._phone?.Write("CONNECTED " + peerNum);
+            Q(() => On_RecvConnected(c.index));
+            if (c._vad)
+                Q(() => On_DetectHumanVoiceDone(c.index, 1));
+            c._vad = false;
+        }
+
+        // The call on c ends: its media stops, a recording is finished, bridges to it are undone
+        private void GoIdle(GTAPIChan c, int code, string desc)
+        {
+            int i = c.index;
+            c.ch_status = CH_S_IDLE;
+            if (c._phone != null && c._phone._ch == i)
+                c._phone._ch = -1;
+            c._phone = null;
+            if (code >= 300)
+                c._lastCode = code;
+            c._playGen++;
+            c._audioGen++;
+            c._mohGen++;
+            c._vad = false;
+            Off(c._playDigits);
+            Off(c._dtmf);
+            c._playDigits = null;
+            if (c._rec != null)
+                EndRecord(c, 5);
+            foreach (int j in c._links)
+                if (j != i)
+                    _chans[j]._links.Remove(i);
+            c._links.Clear();
+            c._halfTo = -1;
+            Q(() => On_RecvIdle(i, code, desc));
+        }
+
+        // Calls `to` on the channel (low 16 bits of ch; the flags above are ignored). The
+        // registered phone at reqUri (or `to`) rings; any other address never answers.
+        public void Send_Make(int ch, string to, string from, string reqUri = "", string proxy = "", string authName = "", string authPass = "", string destIP = "", ushort destPort = 0)
+        {
+            lock (_lk)
+            {
+                GTAPIChan c = _chans[ch & 0xFFFF];
+                int i = c.index;
+                if (c.ch_status != CH_S_IDLE && c.ch_status != CH_S_RESERVED)
+                    return;
+                NewCall(c, CH_S_DIALING, true, from, to, 0);
+                Q(() => On_RecvDialing(i, from, to));
+                GTAPIPhone p = FindPhone(string.IsNullOrEmpty(reqUri) ? to : reqUri);
+                if (p != null && p.Busy)
+                    GoIdle(c, 486, "Busy Here");
+                else if (p != null)
+                {
+                    c._phone = p;
+                    p._ch = i;
+                    p.Write("RING " + Num(from));
+                    Q(() => On_RecvRinging(i));
+                }
+            }
+        }
+
+        public void Send_Answer(int ch)
+        {
+            lock (_lk)
+                if (_chans[ch].ch_status == CH_S_OFFERING)
+                    Connect(_chans[ch], Num(_chans[ch].callee_num));
+        }
+
+        public void Send_HangUp(int ch, int code, string desc)
+        {
+            lock (_lk)
+            {
+                if (_chans[ch].ch_status == CH_S_IDLE)
+                    return;
+                _chans[ch]._phone?.Write("BYE");
+                GoIdle(_chans[ch], code, desc ?? "");
+            }
+        }
+
+        // Ringing is heard by the caller only: no line, no state change
+        public void Send_Ring(int ch) { }
+        public void Send_SessionProgress(int ch, string file) => L(() => _chans[ch]._phone?.Write("PLAY " + file));
+
+        public void Send_Hold(int ch)
+        {
+            lock (_lk)
+            {
+                GTAPIChan c = _chans[ch];
+                if (c.ch_status == CH_S_CONNECTED || c.ch_status == CH_S_HELD_LOCAL)
+                    c.ch_status = c.ch_status == CH_S_CONNECTED ? CH_S_HELD_LOCAL : CH_S_CONNECTED;
+            }
+        }
+
+        // Refers the remote phone to `to`: it leaves this channel and calls `to` itself
+        public void Send_Transfer(int ch, string to)
+        {
+            lock (_lk)
+            {
+                GTAPIChan c = _chans[ch];
+                GTAPIPhone p = c._phone;
+                if (c.ch_status == CH_S_IDLE)
+                    return;
+                p?.Write("BYE");
+                GoIdle(c, 0, "Transferred to " + to);
+                if (p != null)
+                    PhoneCall(p, Num(to));
+            }
+        }
+
+        public void Send_TransferEx(int ch, string to, int ch2) => Send_Transfer(ch, to);
+        public void Send_RTPDuplexConnect(int ch1, int ch2) => Send_DuplexConnect(ch1, ch2);
+        public void Send_ProxyConnect(int ch1, int ch2) => Send_DuplexConnect(ch1, ch2);
+
+        // A media bridge: each phone is told who it now talks to
+        public void Send_DuplexConnect(int ch1, int ch2)
+        {
+            lock (_lk)
+            {
+                GTAPIChan a = _chans[ch1], b = _chans[ch2];
+                if (!a._links.Contains(ch2))
+                    a._links.Add(ch2);
+                if (!b._links.Contains(ch1))
+                    b._links.Add(ch1);
+                a._phone?.Write("CONNECTED " + RemoteNum(b));
+                b._phone?.Write("CONNECTED " + RemoteNum(a));
+            }
+        }
+
+        public void Send_DuplexDisconnect(int ch1, int ch2)
+        {
+            lock (_lk)
+            {
+                _chans[ch1]._links.Remove(ch2);
+                _chans[ch2]._links.Remove(ch1);
+            }
+        }
+
+        // One-way media from ch1 to ch2 (an echo when they are the same channel)
+        public void Send_HalfConnect(int ch1, int ch2) => L(() => _chans[ch1]._halfTo = ch2);
+
+        // Phones send no audio: no tone is ever heard or detected
+        public void Send_AddTone(int ch, int freq, int ms) { }
+        public void Send_StartToneDetection(int ch) { }
+
+        // Every phone is a person: a voice is detected as soon as the call is connected
+        public void Send_EnableVAD(int ch)
+        {
+            lock (_lk)
+            {
+                if (IsUp(_chans[ch]))
+                    Q(() => On_DetectHumanVoiceDone(ch, 1));
+                else
+                    _chans[ch]._vad = true;
+            }
+        }
+
+        public void Send_DisableVAD(int ch) => L(() => _chans[ch]._vad = false);
+        public void Send_MessageText(int ch, string from, string to, string text) => L(() => FindPhone(to)?.Write("MESSAGE " + Num(from) + " " + text));
+
+        public void StartTimer(int ch, uint ms)
+        {
+            lock (_lk)
+            {
+                int g = ++_chans[ch]._timerGen;
+                After(ms, () => Q(() => { if (_chans[ch]._timerGen == g) On_Timer(ch); }));
+            }
+        }
+
+        public void StopTimer(int ch) => L(() => _chans[ch]._timerGen++);
         public virtual void On_DetectHumanVoiceDone(int ch, int result) { }
         public virtual string On_ProxyNewCallSession(uint pid, uint sid, IntPtr msg, string authid, string fromid, string toid, string suri, string via, string saddr, ushort nport, bool bCredit) { return "channel"; }
         public virtual void On_ProxyUserRegistered(uint pid, string username, ulong tnow, uint exp_sec, string org_contact, string mapped_contact, string szUAName, int UANatType, string from_id, string to_id, string src_ip, ushort src_port) { }
