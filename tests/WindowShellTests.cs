@@ -73,8 +73,9 @@ namespace SIPPBX.Tests
             t.Interval = 50;
             t.Tick += (s, e) =>
             {
+                // only this test's dialogs: other test classes run on other threads
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                    if (f.Modal && f.Visible && seen.Add(f))
+                    if (f.Modal && f.Visible && !f.InvokeRequired && seen.Add(f))
                         onDialog(f);
             };
             t.Start();
