@@ -176,6 +176,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                 if (plugin.Type == "Gateway")
                 {
                     SIPPBXPluginHost pluginHost = new SIPPBXPluginHost();
+                    pbx_chan.plugin_host = pluginHost;
                     pluginHost.pbx_chan = pbx_chan;
                     pluginHost.env = this;
                     pluginHost.Client = plugin;

@@ -22,10 +22,13 @@ namespace SIPPBXv3
         ACD_CALL_ONE_AHEAD = 0,
     };
 
-    // SIPPBXACDHuntGroup.hgType
+    // SIPPBXACDHuntGroup.hgType, shown as Linear, Circle, Most Idle and Most Skill
     public enum ACD_HUNT_TYPE
     {
         ACD_HG_HUNT_ALL = 0,
+        ACD_HG_CIRCULAR = 1,
+        ACD_HG_MOST_IDLE = 2,
+        ACD_HG_MOST_SKILL = 3,
     };
 
     // SIPPBXACDHuntGroup.agentType; on-call agents log in to a queue by phone.
