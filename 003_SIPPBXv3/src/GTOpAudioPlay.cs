@@ -146,7 +146,7 @@ namespace SIPPBXv3
         public override void On_RecvDTMFDone(int ch, int doneReason, string dtmfBuf)
         {
             base.On_RecvDTMFDone(ch, doneReason, dtmfBuf);
-            if (ch != getPBXChan().index || dtmf_done)
+            if (ch != getPBXChan().index || dtmf_done || !isCollecting())
                 return;
 
             // Reasons: 0 timeout, 1 digit limit, 2 terminator (the buffer ends with it).
@@ -201,7 +201,8 @@ namespace SIPPBXv3
         public override void On_Timer(int ch)
         {
             base.On_Timer(ch);
-            if (ch != getPBXChan().index || dtmf_done)
+            // Only a step that matches keys starts a timer.
+            if (ch != getPBXChan().index || dtmf_done || dtmf_options_list == null)
                 return;
 
             // The ambiguity timer ran out, so the keys so far are taken as the match.
