@@ -11,7 +11,7 @@ namespace SIPPBXv3
     /// mailbox or dpDTMF for its dial plan. The head of the queue checks for a free agent every
     /// POLL_MS; after waitTimeout seconds (0 = no limit) the call goes to the dial plan named by
     /// waitTimeoutTo. A chosen agent is rung through GTOpACDCallTransfer; when the agent does not
-    /// answer, the call returns to the front of the queue and the next agent is hunted. The
+    /// answer, the call returns to the front of the queue and the next check hunts on. The
     /// channel's acd_* fields carry the queue data for the ACD CDR.
     /// </summary>
     public class GTOpACD : GTOpAsyncCompound
@@ -130,6 +130,11 @@ namespace SIPPBXv3
                     return;
                 }
             }
+            Wait();
+        }
+
+        public void Wait()
+        {
             _op_wait = GTOpCallPark.NewWaitOp(this, _env, _chan, _acd.vmb != null ? _acd.vmbDTMF : "", _acd.dpName.Length > 0 ? _acd.dpDTMF : "", POLL_MS);
             _op_wait.perform();
         }
@@ -206,13 +211,14 @@ namespace SIPPBXv3
             }
             else if (opAsync == _op_call_transfer)
             {
-                // An agent that did not answer sends the call back to the front of the queue.
+                // An agent that did not answer sends the call back to the front of the queue,
+                // where the next check hunts on.
                 if (!_op_call_transfer.trans_succeed)
                 {
                     _chan.acd_to_extn = null;
                     _chan.out_queue_time = _chan.in_queue_time;
                     _acd.calls.Insert(0, this);
-                    Next();
+                    Wait();
                 }
             }
             else if (opAsync == _op_wait)
