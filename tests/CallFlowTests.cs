@@ -329,6 +329,7 @@ namespace SIPPBX.Tests
             Exten("102");
             Exten("103");
             SIPPBXParkingSlot ps = new SIPPBXParkingSlot { psName = "P", psDTMF = "701", playMOH = true };
+            ps.mohDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "moh");
             pbx.sip_parkingslots.Add(ps);
             Phone p101 = Register("101");
             Phone p102 = Register("102");
