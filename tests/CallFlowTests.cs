@@ -389,6 +389,27 @@ namespace SIPPBX.Tests
             Expect(p300, "RING");
         }
 
+        [Fact]
+        public void TrunkConsultTransferReturnsWhenTheNumberHangsUp()
+        {
+            Exten("101");
+            Phone trunk = Register("900");
+            Phone p101 = Register("101");
+            Phone p300 = Register("300");
+
+            trunk.Send("CALL 101");
+            Expect(p101, "RING");
+            p101.Send("ANSWER");
+            Expect(trunk, "CONNECTED 101");
+            p101.Send("DTMF *3300#");
+            Expect(p300, "RING");
+            p300.Send("ANSWER");
+            Expect(p101, "CONNECTED 300");
+            while (trunk.Lines.TryTake(out string _)) { }
+            p300.Send("HANGUP");
+            Expect(trunk, "CONNECTED 101");
+        }
+
         private class TestPlugin : ISIPPBXPluginClient
         {
             public string Name { get; set; }
