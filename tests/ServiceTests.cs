@@ -47,24 +47,23 @@ namespace SIPPBX.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(dst));
                 File.Copy(src, dst);
             }
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + dir + "/mono-service.exe\" -l:\"" + dir + "/svc.lock\" -d:\"" + dir + "\" -n:pbxtest \"" + dir + "/SIPPBXService.exe\"");
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + dir + "/mono-service.exe\" -l:\"" + dir + "/svc.lock\" -d:\"" + dir + "\" \"" + dir + "/SIPPBXService.exe\"");
             psi.UseShellExecute = false;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            Process.Start(psi).WaitForExit();
+            Process service = Process.Start(psi);
             try
             {
                 // the manager port and the phones' port (the defaults of a new database) are up
                 using (TcpClient manager = Connect(9232))
                 using (TcpClient phone = Connect(5060))
                 {
-                    byte[] call = System.Text.Encoding.ASCII.GetBytes("CALL 999\r\n");
+                    byte[] call = System.Text.Encoding.ASCII.GetBytes("REGISTER 100\r\nCALL 999\r\n");
                     phone.GetStream().Write(call, 0, call.Length);
                     Assert.StartsWith("CallOffered:", ReadLine(manager));
                 }
             }
             finally
             {
-                Process service = Process.GetProcessById(int.Parse(File.ReadAllText(dir + "/svc.lock").Trim()));
                 Process.Start("kill", service.Id.ToString()).WaitForExit();
                 Assert.True(service.WaitForExit(30000));
             }

@@ -59,7 +59,7 @@ namespace System.ServiceProcess
                 "\"" + Path.Combine(dir, "mono-service.exe") + "\" -l:\"" + LockFile + "\" -d:\"" + dir + "\" -n:\"" + serviceName + "\" \"" + Path.Combine(dir, ServiceProgram) + "\"");
             psi.UseShellExecute = false;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            Process.Start(psi).WaitForExit();
+            Process.Start(psi);
         }
 
         public void Stop()
