@@ -704,11 +704,9 @@ namespace SIPPBXv3
                         {
                             if (defValue == pbx.sip_dialplan[inii].planName)
                             {
-                                // This index counts all dial plans, including inbound ones that
-                                // are not added. So when inbound plans come before the match,
-                                // SelectedIndex can point at the wrong item or past the end and
-                                // throw.
-                                ndefValue = inii;
+                                // The index of the item in the box, which lists outbound
+                                // plans only.
+                                ndefValue = inOutPlans;
                             }
                         }
 
