@@ -158,7 +158,7 @@ namespace SIPPBXGUI
             dp.CalledID = tbCalledID.Text;
             dp.CallPlan = (SIPPBXDialPlan.DIALPLAN_CALL_PLAN)cbCallPlan.SelectedIndex;
             dp.DestAddress = cbDest.Text;
-            dp.OutboundSIPAcct = Math.Max(cbSIPAcct.SelectedIndex, 0);
+            dp.OutboundSIPAcct = cbSIPAcct.SelectedIndex;
             dp.OutboundPreStrip = tbPreStrip.Text;
             dp.OutboundPrepend = tbPrepend.Text;
             dp.OutboundCallerID = tbOutCallerID.Text;
