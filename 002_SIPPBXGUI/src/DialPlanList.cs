@@ -353,20 +353,21 @@ namespace SIPPBXGUI
             btnIVRMenu = ExtenEdit.AddField(this, new Button(), "IVR Menu...", 402, 251, 0, 80);
             btnIVRMenu.Height = 22;
             btnIVRMenu.Click += new EventHandler(btnIVRMenu_Click);
-            GroupBox gbOut = ExtenEdit.AddField(this, new GroupBox(), "Outbound", 16, 282, 0, 396);
+            GroupBox gbOut = ExtenEdit.AddField(this, new GroupBox(), "Outbound", 16, 282, 0, 466);
             gbOut.Height = 80;
             cbSIPAcct = ExtenEdit.AddField(gbOut, new ComboBox(), "SIP account:", 8, 20, 70, 120);
             cbSIPAcct.DropDownStyle = ComboBoxStyle.DropDownList;
             tbOutCallerID = ExtenEdit.AddField(gbOut, new TextBox(), "Caller ID:", 208, 20, 70, 110);
             tbPreStrip = ExtenEdit.AddField(gbOut, new TextBox(), "Strip prefix:", 8, 48, 70, 120);
             tbPrepend = ExtenEdit.AddField(gbOut, new TextBox(), "Prepend:", 208, 48, 70, 110);
-            GroupBox gbCallers = ExtenEdit.AddField(this, new GroupBox(), "Callers", 420, 196, 0, 204);
+            GroupBox gbCallers = ExtenEdit.AddField(this, new GroupBox(), "Callers", 490, 196, 0, 134);
             gbCallers.Height = 166;
             string[] sTypes = { "Normal", "Supervisor", "Virtual" };
             for (int i = 0; i < 3; i++)
-                cbPriority[i] = ExtenEdit.AddField(gbCallers, new CheckBox(), sTypes[i], 8, 18 + i * 22, 0, 120);
-            tbMembers = ExtenEdit.AddField(gbCallers, new TextBox(), "Members:", 8, 92, 56, 132);
-            cbMemberAgents = ExtenEdit.AddField(gbCallers, new CheckBox(), "Members are agent codes", 8, 118, 0, 188);
+                cbPriority[i] = ExtenEdit.AddField(gbCallers, new CheckBox(), sTypes[i], 8, 16 + i * 20, 0, 110);
+            ExtenEdit.AddField(gbCallers, new Label(), "Members (a,b):", 8, 80, 0, 110);
+            tbMembers = ExtenEdit.AddField(gbCallers, new TextBox(), "", 8, 100, 0, 118);
+            cbMemberAgents = ExtenEdit.AddField(gbCallers, new CheckBox(), "Agent codes", 8, 128, 0, 110);
             GroupBox gbTime = ExtenEdit.AddField(this, new GroupBox(), "Time", 16, 368, 0, 608);
             gbTime.Height = 52;
             cbTimeLimited = ExtenEdit.AddField(gbTime, new CheckBox(), "Limited", 8, 20, 0, 70);
