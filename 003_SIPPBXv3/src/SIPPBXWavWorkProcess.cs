@@ -335,7 +335,7 @@ namespace SIPPBXv3
                                                 System.Diagnostics.ProcessStartInfo psi = new ProcessStartInfo();
                                                 if (wrap.type == 2)
                                                 {
-                                                    psi.FileName = "\"" + System.Windows.Forms.Application.StartupPath + "\\sox.exe\"";
+                                                    psi.FileName = System.Windows.Forms.Application.StartupPath + "\\sox.exe";
                                                 }
                                                 psi.Arguments = args;
                                                 thisClass.env.LOG_Trace(4, "SIPPBXWavWorkProcess psi.Filename=" + psi.FileName + " psi.Arguments=" + psi.Arguments);

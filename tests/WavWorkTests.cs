@@ -1,0 +1,132 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using SIPPBXv3;
+using Xunit;
+
+namespace SIPPBX.Tests
+{
+    // The audio converter as SIPPBX.StartManager starts it, fed with mu-law recordings made here;
+    // jobs are queued through processAudioFormatAndEncode, as the CDR queues queue them.
+    public class WavWorkTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "wavwork-" + Guid.NewGuid().ToString("N"));
+        readonly SIPPBXv3.SIPPBX _pbx = new SIPPBXv3.SIPPBX();
+        readonly GTSIPPBXEnv _env = new GTSIPPBXEnv();
+
+        public WavWorkTests()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "temp"));
+            _pbx.pbx_dir = _dir;
+            _env.Initialize(1, 0, Path.Combine(_dir, "trace.log"), 4);
+            _env.pbx = _pbx;
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            _pbx.sip_set.managerPort = (ushort)((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            _pbx.StartManager(_env);
+            // The code starts sox.exe from Application.StartupPath, which in tests is the test
+            // host's folder, not this one where the build put the launcher.
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sox.exe"), Path.Combine(System.Windows.Forms.Application.StartupPath, "sox.exe"), true);
+        }
+
+        public void Dispose()
+        {
+            _pbx.StopManager();
+            _env.Release();
+        }
+
+        string Recording(string name, int dataBytes)
+        {
+            string fn = Path.Combine(_dir, name);
+            using (BinaryWriter w = new BinaryWriter(File.Create(fn)))
+            {
+                w.Write(Encoding.ASCII.GetBytes("RIFF"));
+                w.Write(36 + dataBytes);
+                w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                w.Write(16); w.Write((short)7); w.Write((short)1); w.Write(8000); w.Write(8000); w.Write((short)1); w.Write((short)8);
+                w.Write(Encoding.ASCII.GetBytes("data"));
+                w.Write(dataBytes);
+                for (int i = 0; i < dataBytes; i++)
+                    w.Write((byte)(0x80 + i % 50));
+            }
+            return fn;
+        }
+
+        string Log()
+        {
+            using (StreamReader r = new StreamReader(new FileStream(Path.Combine(_dir, "trace.log"), FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite)))
+                return r.ReadToEnd();
+        }
+
+        static void WaitUntil(Func<bool> done)
+        {
+            for (int i = 0; i < 300 && !done(); i++)
+                Thread.Sleep(100);
+            Assert.True(done());
+        }
+
+        static short Int16At(string fn, int pos)
+        {
+            return BitConverter.ToInt16(File.ReadAllBytes(fn), pos);
+        }
+
+        [Fact]
+        public void RecordingBecomesTheFileTheSettingsAsk()
+        {
+            string a = Recording("a.wav", 8000), b = Recording("b.wav", 8000);
+            byte[] recorded = File.ReadAllBytes(a);
+            _pbx.AudioFormat = 0; _pbx.AudioEncode = 1;
+            string wzp = _pbx.processAudioFormatAndEncode(a, true);
+            _pbx.AudioFormat = 2; _pbx.AudioEncode = 0;
+            string gsm = _pbx.processAudioFormatAndEncode(b, true);
+            WaitUntil(() => !File.Exists(a) && !File.Exists(b));
+
+            Assert.Equal(Path.Combine(_dir, "a.wzp"), wzp);
+            Assert.True(GTAPIASM.GTEncode.FileDecode(wzp, Path.Combine(_dir, "a2.wav")));
+            Assert.Equal(recorded, File.ReadAllBytes(Path.Combine(_dir, "a2.wav")));
+            Assert.Equal(Path.Combine(_dir, "b_gsm.wav"), gsm);
+            Assert.Equal(0x31, Int16At(gsm, 20)); // WAVE_FORMAT_GSM610, written by sox
+        }
+
+        [Fact]
+        public void Mp3JobTurnsTheRecordingToPcmThenEncodes()
+        {
+            string d = Recording("d.wav", 8000);
+            _pbx.AudioFormat = 1; _pbx.AudioEncode = 0;
+            string mp3 = _pbx.processAudioFormatAndEncode(d, true);
+            Assert.Equal(Path.Combine(_dir, "d.mp3"), mp3);
+            if (Type.GetType("Mono.Runtime") == null)
+            {
+                WaitUntil(() => !File.Exists(d));
+                Assert.True(File.Exists(mp3));
+                return;
+            }
+            // Mono has no ACM codecs for NAudio's 16 kHz resample: the job stops there, logged.
+            WaitUntil(() => Log().Contains("Msacm32"));
+            Assert.Equal(1, Int16At(d, 20));
+            Assert.Equal(16, Int16At(d, 34));
+            Assert.False(File.Exists(mp3));
+        }
+
+        [Fact]
+        public void MissingOrEmptyRecordingIsSkipped()
+        {
+            string missing = Path.Combine(_dir, "missing.wav");
+            string empty = Recording("empty.wav", 0), good = Recording("good.wav", 800);
+            _pbx.wav_work.AddJob(missing, 2, 0);
+            _pbx.wav_work.AddJob(empty, 2, 0);
+            _pbx.wav_work.AddJob(good, 2, 0);
+            WaitUntil(() => !File.Exists(good));
+
+            Assert.True(File.Exists(Path.Combine(_dir, "good_gsm.wav")));
+            Assert.False(File.Exists(Path.Combine(_dir, "missing_gsm.wav")));
+            Assert.Contains(empty + " is not valid, as data trunk is 0!", Log());
+            Assert.True(File.Exists(empty));
+            Assert.False(File.Exists(Path.Combine(_dir, "empty_gsm.wav")));
+        }
+    }
+}
