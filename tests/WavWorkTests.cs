@@ -39,9 +39,15 @@ namespace SIPPBX.Tests
             _env.Release();
         }
 
+        // A path as the program makes them (record_dir + "\\" ...), mapped by MONO_IOMAP.
+        string P(string name)
+        {
+            return _dir + "\\" + name;
+        }
+
         string Recording(string name, int dataBytes)
         {
-            string fn = Path.Combine(_dir, name);
+            string fn = P(name);
             using (BinaryWriter w = new BinaryWriter(File.Create(fn)))
             {
                 w.Write(Encoding.ASCII.GetBytes("RIFF"));
@@ -85,10 +91,10 @@ namespace SIPPBX.Tests
             string gsm = _pbx.processAudioFormatAndEncode(b, true);
             WaitUntil(() => !File.Exists(a) && !File.Exists(b));
 
-            Assert.Equal(Path.Combine(_dir, "a.wzp"), wzp);
-            Assert.True(GTAPIASM.GTEncode.FileDecode(wzp, Path.Combine(_dir, "a2.wav")));
-            Assert.Equal(recorded, File.ReadAllBytes(Path.Combine(_dir, "a2.wav")));
-            Assert.Equal(Path.Combine(_dir, "b_gsm.wav"), gsm);
+            Assert.Equal(P("a.wzp"), wzp);
+            Assert.True(GTAPIASM.GTEncode.FileDecode(wzp, P("a2.wav")));
+            Assert.Equal(recorded, File.ReadAllBytes(P("a2.wav")));
+            Assert.Equal(P("b_gsm.wav"), gsm);
             Assert.Equal(0x31, Int16At(gsm, 20)); // WAVE_FORMAT_GSM610, written by sox
         }
 
@@ -98,7 +104,7 @@ namespace SIPPBX.Tests
             string d = Recording("d.wav", 8000);
             _pbx.AudioFormat = 1; _pbx.AudioEncode = 0;
             string mp3 = _pbx.processAudioFormatAndEncode(d, true);
-            Assert.Equal(Path.Combine(_dir, "d.mp3"), mp3);
+            Assert.Equal(P("d.mp3"), mp3);
             if (Type.GetType("Mono.Runtime") == null)
             {
                 WaitUntil(() => !File.Exists(d));
@@ -115,18 +121,18 @@ namespace SIPPBX.Tests
         [Fact]
         public void MissingOrEmptyRecordingIsSkipped()
         {
-            string missing = Path.Combine(_dir, "missing.wav");
+            string missing = P("missing.wav");
             string empty = Recording("empty.wav", 0), good = Recording("good.wav", 800);
             _pbx.wav_work.AddJob(missing, 2, 0);
             _pbx.wav_work.AddJob(empty, 2, 0);
             _pbx.wav_work.AddJob(good, 2, 0);
             WaitUntil(() => !File.Exists(good));
 
-            Assert.True(File.Exists(Path.Combine(_dir, "good_gsm.wav")));
-            Assert.False(File.Exists(Path.Combine(_dir, "missing_gsm.wav")));
+            Assert.True(File.Exists(P("good_gsm.wav")));
+            Assert.False(File.Exists(P("missing_gsm.wav")));
             Assert.Contains(empty + " is not valid, as data trunk is 0!", Log());
             Assert.True(File.Exists(empty));
-            Assert.False(File.Exists(Path.Combine(_dir, "empty_gsm.wav")));
+            Assert.False(File.Exists(P("empty_gsm.wav")));
         }
     }
 }
