@@ -2,6 +2,8 @@ using System;
 using SIPPBXv3;
 using Xunit;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SIPPBX.Tests
 {
     public class SQLiteTests

@@ -42,7 +42,7 @@ namespace SIPPBXv3
             {
                 _bAborting = true;
                 getEnv().LOG_Trace(4, "Aborting recording audio in GTOpAudioRecord");
-                getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                getEnv().Send_StopAudio(getPBXChan().index);
             }
             else if (!_bAborting && getPerformCount() == 0)
             {

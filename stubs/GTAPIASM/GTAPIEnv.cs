@@ -354,7 +354,11 @@ namespace GTAPIASM
             {
                 GTAPIChan c = _chans[ch];
                 if (c.ch_status == CH_S_CONNECTED || c.ch_status == CH_S_HELD_LOCAL)
+                {
                     c.ch_status = c.ch_status == CH_S_CONNECTED ? CH_S_HELD_LOCAL : CH_S_CONNECTED;
+                    int held = c.ch_status == CH_S_HELD_LOCAL ? 1 : 0;
+                    Q(() => On_RecvHolding(ch, held));    // the hold is confirmed as a SIP stack does
+                }
             }
         }
 

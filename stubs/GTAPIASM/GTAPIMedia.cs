@@ -119,14 +119,15 @@ namespace GTAPIASM
 
         public void Send_StopAudio(int ch) => Send_StopAudioEx(ch, 0, "");
 
-        // Always reports the play as stopped (5), even when nothing played; a recording ends too
+        // Always reports the play as stopped (5), even when nothing played; code 1 stops the play
+        // only, any other code ends a recording too
         public void Send_StopAudioEx(int ch, int code, string desc)
         {
             lock (_lk)
             {
                 GTAPIChan c = _chans[ch];
                 EndPlay(c, c._playGen, 5, c._playDigits != null ? c._playDigits.buf : "");
-                if (c._rec != null)
+                if (c._rec != null && code != 1)
                     EndRecord(c, 5);
             }
         }
