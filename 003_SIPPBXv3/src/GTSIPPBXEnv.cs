@@ -949,7 +949,8 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                                 pbx_chan.openAI.OpenAIKey = aiAgent.APIKey;
                                 pbx_chan.openAI.sessionUpdateJson = aiAgent.DefDesc;
                                 pbx_chan.openAI.env = this;
-                                pbx_chan.openAI.Initialize();
+                                if (!pbx_chan.openAI.Initialize())
+                                    pbx_chan.openAI = null;
                             }
                             catch (Exception e)
                             {

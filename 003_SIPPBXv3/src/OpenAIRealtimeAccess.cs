@@ -106,7 +106,7 @@ namespace SIPPBXv3
             client.Options.SetRequestHeader("openai-beta", "realtime=v1");
             try
             {
-                if(client.ConnectAsync(new Uri("wss://api.openai.com/v1/realtime?model=gpt-4o-realtime-preview-2024-12-17"), CancellationToken.None).Wait(5000))
+                if(client.ConnectAsync(new Uri(env.pbx.pbx_sys_set.sOpenAIUrl), CancellationToken.None).Wait(5000))
                 {
                     saveLog("WebSocket connected!");
                     return true;

@@ -31,7 +31,7 @@ namespace SIPPBXv3
         private static readonly string[] CDROptionKeys = Keys("cdr_option.", "pbx_cdr acd_cdr exten_cdr agent_cdr");
         private static readonly string[] OptionKeys = Keys("pbx_sys_set.", "PreferOutlineCodec PreferExtensionCodec OutPercent bExtenCanInbound " +
             "MaxProxyUserRegSec sRestartTime bRandomPlayMOH bPlayRingbackTone bNoAudioDisconnect NoAudioDisconnectDur MaxCallDuration " +
-            "bStopPlayingForFirstDTMFkey useOpenAI").Concat(Keys("", "log_level no_audio_dur use_gpname_as_dispname get_remote_contact_from_ring " +
+            "bStopPlayingForFirstDTMFkey useOpenAI sOpenAIUrl").Concat(Keys("", "log_level no_audio_dur use_gpname_as_dispname get_remote_contact_from_ring " +
             "RecordAllCalls AudioFormat AudioEncode")).ToArray();
         private static readonly string[] LicenceKeys = Keys("", "PBXLicKey LicOwner LicExpDate");
         // prompts and switches saved by the dialogs that edit them (agent prompts, call limits, black list, call back)

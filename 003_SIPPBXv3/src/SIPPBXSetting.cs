@@ -258,6 +258,8 @@ namespace SIPPBXv3
 
         //Added on 29.12.2024 for OpenAI integration
         public int useOpenAI;
+        // address of the realtime speech service the AI nodes connect to
+        public string sOpenAIUrl;
 
 
         public SysOptionSet()
@@ -280,6 +282,7 @@ namespace SIPPBXv3
             bStopPlayingForFirstDTMFkey = false;
 
             useOpenAI = 0;
+            sOpenAIUrl = "wss://api.openai.com/v1/realtime?model=gpt-4o-realtime-preview-2024-12-17";
         }
     }
 
