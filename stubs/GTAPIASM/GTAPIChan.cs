@@ -29,6 +29,10 @@ namespace GTAPIASM
         internal int _playGen, _audioGen, _mohGen, _timerGen;   // a bump cancels what runs
         internal GTCollect _playDigits, _dtmf;
         internal GTRecord _rec;
+        internal Queue<char> _tones = new Queue<char>();    // digits still to sound in the media
+        internal int _toneFrame, _replyFrames;
+        internal ushort _rtpSeq;
+        internal uint _rtpTs;
         internal ConcurrentDictionary<int, object> _userObj = new ConcurrentDictionary<int, object>();
 
         public bool Reserve()

@@ -1,7 +1,7 @@
 // Stand-in for the GTAPIASM SIP/RTP telephony SDK: the environment (channels, event queue, timers,
-// call commands, SIP address helpers). It speaks no SIP and carries no RTP: phones are text lines
-// on a loopback TCP port (GTAPIPhone.cs), media is simulated (GTAPIMedia.cs), and every event is
-// queued by a command, a timer or a phone line and handed out by ProcessGTAPIEvent.
+// call commands, SIP address helpers). It speaks no SIP: phones are text lines on a loopback TCP
+// port (GTAPIPhone.cs), media is simulated (GTAPIMedia.cs, GTAPIRtp.cs), and every event is queued
+// by a command, a timer or a phone line and handed out by ProcessGTAPIEvent.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -66,6 +66,7 @@ namespace GTAPIASM
             _running = true;
             new Thread(TimerLoop) { IsBackground = true, Name = "GTAPI timers" }.Start();
             new Thread(AcceptLoop) { IsBackground = true, Name = "GTAPI phones" }.Start();
+            new Thread(MediaLoop) { IsBackground = true, Name = "GTAPI media" }.Start();
             LOG_Trace(4, "GTAPI: " + channelCount + " channels, phones on 127.0.0.1:" + SIPPort);
             return true;
         }

@@ -1,7 +1,7 @@
 // Stand-in for the GTAPIASM SIP/RTP telephony SDK: the phones. Instead of SIP user agents, a
 // phone is a TCP connection to 127.0.0.1:<SIP port> speaking text lines, one command a line:
 //   in:  REGISTER <user>, CALL <number>, DTMF <digits>, ANSWER, HANGUP
-//   out: OK, RING <caller>, CONNECTED <peer>, PLAY <file>, MESSAGE <from> <text>, BYE
+//   out: OK, RING <caller>, CONNECTED <peer>, PLAY <file>, AUDIO <frames>, MESSAGE <from> <text>, BYE
 // A phone registered as 101 from local port P has the contact <sip:101@127.0.0.1:P>.
 using System;
 using System.Collections.Generic;
@@ -220,6 +220,7 @@ namespace GTAPIASM
             {
                 uint ticks = (uint)Environment.TickCount;
                 Q(() => On_RecvDTMFKeyUp(c.index, (byte)d, ticks));
+                c._tones.Enqueue(d);
                 Digit(c._dtmf, d);
                 if (c._playDigits != null)
                     c._audioGen++;          // a digit stops the prompt
