@@ -101,6 +101,9 @@ namespace SIPPBXv3
 				{
 					if (_rg.vmb != null)
 					{
+						// A caller still ringing is answered so that it hears the mailbox.
+						if (_env.GetChannel(_chan.index).ch_status == GTAPI_CHANNEL_STATE.CH_S_OFFERING)
+							_env.Send_Answer(_chan.index);
 						_chan.async_op_compound = new GTOpVMB(_pbx, _env, _chan, _rg.vmb);
 						_chan.async_op_compound.start();
 					}
