@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using SIPPBXv3;
 using Xunit;
 
@@ -74,6 +76,144 @@ namespace SIPPBX.Tests
             Expect(caller, "CONNECTED");
             Expect(caller, "blank1.wav");
             Expect(p201, "BYE");
+        }
+
+        [Fact]
+        public void PagingGroupCallRingsEveryMemberAndEndsWithTheCaller()
+        {
+            Exten("101");
+            SIPPBXPagingGroup pg = new SIPPBXPagingGroup { gpName = "pg", did = "700" };
+            foreach (string m in new[] { "201", "202" })
+            {
+                Exten(m);
+                pg.destList.Add(new SIPPBXDest { DestAddr = m });
+            }
+            pbx.sip_paginggroups.Add(pg);
+            Phone p201 = Register("201");
+            Phone p202 = Register("202");
+            Phone caller = Register("101");
+
+            caller.Send("CALL 700");
+            Expect(caller, "CONNECTED 700");
+            Expect(p201, "RING 101");
+            Expect(p202, "RING 101");
+            p201.Send("ANSWER");
+            Pump(() => pbx.getExtensionByName("201").InCalling == 30);
+            caller.Send("HANGUP");
+            Expect(p201, "BYE");
+            Expect(p202, "BYE");
+        }
+
+        /// <summary>
+        /// 101 talks to 202; the supervisor 301 is registered.
+        /// </summary>
+        private Phone[] AgentCallAndSupervisor()
+        {
+            Exten("101");
+            Exten("202");
+            Exten("301").PriorityLevel = (uint)PBXExtenType.EXTEN_TYPE_SUPERVISOR;
+            Phone p101 = Register("101");
+            Phone p202 = Register("202");
+            p101.Send("CALL 202");
+            Expect(p202, "RING");
+            p202.Send("ANSWER");
+            Expect(p101, "CONNECTED 202");
+            PumpFor(300);
+            while (p101.Lines.TryTake(out string _) || p202.Lines.TryTake(out string _)) { }
+            return new[] { p101, p202, Register("301") };
+        }
+
+        private void PumpFor(int ms)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
+            Pump(() => DateTime.Now > end);
+        }
+
+        [Fact]
+        public void SupervisorMonitorsAnExtensionThroughTheMonitorGroup()
+        {
+            Phone[] p = AgentCallAndSupervisor();
+            pbx.sip_monitorgroups.Add(new SIPPBXMonitorGroup { mgName = "mg", mgNumber = "800", mgExtenPrompt = pbx.please_enter_extension_number_dir });
+
+            p[2].Send("CALL 800");
+            Expect(p[2], "Please-enter-extension-number.wav");
+            p[2].Send("DTMF 202");
+            Pump(() => pbx.chan_list.Any(c => c.async_op_compound != null && c.async_op_compound.op is GTOpCallMonitor));
+            PumpFor(300);
+            p[2].Send("DTMF #");
+            Expect(p[0], "CONNECTED 202");
+            Expect(p[1], "CONNECTED 101");
+            Expect(p[2], "Please-enter-extension-number.wav");
+        }
+
+        [Fact]
+        public void MonitorCallCommandSetsTheModeAndEndsTheMonitoring()
+        {
+            Phone[] p = AgentCallAndSupervisor();
+            Plan("echo", "999", SIPPBXDialPlan.DIALPLAN_CALL_PLAN.ECHO_TEST, "");
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            pbx.manager.Start(port, "", 2);
+            Phone manager = new Phone(port);
+            phones.Add(manager);
+            p[2].Send("CALL 999");
+            Pump(() => pbx.getExtensionByName("301").InCalling == 30);
+
+            foreach (string mode in new[] { "2", "-1" })
+            {
+                lock (env)
+                {
+                    pbx.opt_cmd_queue.Enqueue(new PBXOptCmd { CmdName = "monitorcall", CmdArgs = "301|202|" + mode });
+                    PBXOptCmdProcess.ProcessPBXOptCmdQueue(pbx, env);
+                }
+                Expect(manager, "CallMonitoring:301|202|" + mode);
+            }
+            Expect(p[0], "CONNECTED 202");
+            pbx.manager.Stop();
+        }
+
+        [Theory]
+        [InlineData("#")]       // a ringing member of the picker's pickup group
+        [InlineData("#201")]    // the named ringing extension
+        public void RingingCallIsPickedUpByAnotherExtension(string code)
+        {
+            Exten("201");
+            Exten("202");
+            PickUpGroup pug = new PickUpGroup { name = "pu" };
+            pug.ml.members.AddRange(new[] { "201", "202" });
+            pbx.pickup_groups.Add(pug);
+            Phone p201 = Register("201");
+            Phone p202 = Register("202");
+            Phone caller = Register("900");
+
+            caller.Send("CALL 201");
+            Expect(p201, "RING");
+            p202.Send("CALL " + code);
+            Expect(p201, "BYE");
+            Expect(caller, "CONNECTED 202");
+            caller.Send("HANGUP");
+            Expect(p202, "BYE");
+        }
+
+        [Fact]
+        public void PickupFromARingGroupDropsTheOtherMembers()
+        {
+            Ring(0, false, "201", "203");
+            Exten("202");
+            Phone p201 = Register("201");
+            Phone p203 = Register("203");
+            Phone p202 = Register("202");
+            Phone caller = Register("900");
+
+            caller.Send("CALL 600");
+            Expect(p201, "RING");
+            Expect(p203, "RING");
+            p202.Send("CALL #201");
+            Expect(p201, "BYE");
+            Expect(p203, "BYE");
+            Expect(caller, "CONNECTED 202");
         }
     }
 }
