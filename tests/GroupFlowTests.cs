@@ -11,8 +11,10 @@ namespace SIPPBX.Tests
     /// <summary>
     /// Ring, paging, monitor and pickup groups and conference rooms, on the telephony stand-in.
     /// </summary>
-    public class GroupFlowTests : CallFlowHarness
+    public class GroupFlowTests : CallFlowHarness, IDisposable
     {
+        private bool managerUp;
+
         private SIPPBXRingGroup Ring(int ringType, bool answerFirst, params string[] members)
         {
             SIPPBXRingGroup rg = new SIPPBXRingGroup { gpName = "rg", ringType = ringType, bAnswerCallFirst = answerFirst };
@@ -123,6 +125,29 @@ namespace SIPPBX.Tests
             return new[] { p101, p202, Register("301") };
         }
 
+        /// <summary>
+        /// A client of the manager port, started on a free port; stopped with the test.
+        /// </summary>
+        private Phone Manager()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            pbx.manager.Start(port, "", 2);
+            managerUp = true;
+            Phone manager = new Phone(port);
+            phones.Add(manager);
+            return manager;
+        }
+
+        public new void Dispose()
+        {
+            if (managerUp)
+                pbx.manager.Stop();
+            base.Dispose();
+        }
+
         private void PumpFor(int ms)
         {
             DateTime end = DateTime.Now.AddMilliseconds(ms);
@@ -151,13 +176,7 @@ namespace SIPPBX.Tests
         {
             Phone[] p = AgentCallAndSupervisor();
             Plan("echo", "999", SIPPBXDialPlan.DIALPLAN_CALL_PLAN.ECHO_TEST, "");
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            pbx.manager.Start(port, "", 2);
-            Phone manager = new Phone(port);
-            phones.Add(manager);
+            Phone manager = Manager();
             p[2].Send("CALL 999");
             Pump(() => pbx.getExtensionByName("301").InCalling == 30);
 
@@ -171,7 +190,6 @@ namespace SIPPBX.Tests
                 Expect(manager, "CallMonitoring:301|202|" + mode);
             }
             Expect(p[0], "CONNECTED 202");
-            pbx.manager.Stop();
         }
 
         [Theory]
@@ -214,6 +232,67 @@ namespace SIPPBX.Tests
             Expect(p201, "BYE");
             Expect(p203, "BYE");
             Expect(caller, "CONNECTED 202");
+        }
+
+        [Fact]
+        public void ConferenceRoomJoinsCallersWithPromptsAndEndsWithTheLastButOne()
+        {
+            Exten("101");
+            Exten("102");
+            SIPConferRoom room = new SIPConferRoom { conf_name = "cr", conf_handle = env.CreateConf() };
+            room.moh_dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "moh");
+            pbx.sip_conferooms.Add(room);
+            Plan("conf", "555", SIPPBXDialPlan.DIALPLAN_CALL_PLAN.CONFERENCE_ROOM, "cr");
+            Phone manager = Manager();
+            Phone p101 = Register("101");
+            Phone p102 = Register("102");
+
+            p101.Send("CALL 555");
+            Expect(p101, "conf-join.wav");
+            Expect(p101, "conf-onlyone.wav");
+            Expect(p101, "hold-music.wav");
+            Expect(manager, "ConferenceStatus:cr|0;");
+            p102.Send("CALL 555");
+            Expect(p102, "conf-join.wav");
+            Expect(p101, "conf-join.wav");
+            Expect(manager, "ConferenceStatus:cr|0;1;");
+            p102.Send("HANGUP");
+            Expect(manager, "ConferenceStatus:cr|0;");
+            Expect(p101, "BYE");
+            Pump(() => room.conf_chans.Count == 0);
+        }
+
+        [Theory]
+        [InlineData("12#")]     // the host gets in; a caller after him joins at once and leaves with him
+        [InlineData("9#")]      // a third wrong password ends the call
+        public void ConferenceRoomAsksForTheHostPassword(string keys)
+        {
+            Exten("101");
+            Exten("102");
+            SIPConferRoom room = new SIPConferRoom { conf_name = "cr", conf_handle = env.CreateConf(), host_pw = "12", moh_dir = "" };
+            pbx.sip_conferooms.Add(room);
+            Plan("conf", "555", SIPPBXDialPlan.DIALPLAN_CALL_PLAN.CONFERENCE_ROOM, "cr");
+            Phone p101 = Register("101");
+
+            p101.Send("CALL 555");
+            for (int i = 0; i < (keys == "12#" ? 1 : 3); i++)
+            {
+                Expect(p101, "conf-host.wav");
+                p101.Send("DTMF " + keys);
+            }
+            if (keys != "12#")
+            {
+                Expect(p101, "too-many-errors.wav");
+                Expect(p101, "BYE");
+                Assert.Empty(room.conf_chans);
+                return;
+            }
+            Pump(() => room.conf_chans.Count == 1);
+            Phone p102 = Register("102");
+            p102.Send("CALL 555");
+            Pump(() => room.conf_chans.Count == 2);
+            p101.Send("HANGUP");
+            Expect(p102, "BYE");
         }
     }
 }

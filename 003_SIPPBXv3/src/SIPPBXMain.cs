@@ -90,6 +90,8 @@ namespace SIPPBXv3
             {
                 pbx.chan_list[i] = new SIPPBXChan(i);
             }
+            foreach (SIPConferRoom room in pbx.sip_conferooms)
+                room.conf_handle = env.CreateConf();
             pbx.StartManager(env);
 
             SIPPBXDBUtil.InitAllStatusTables(pbx, env, dbPBXSet);
