@@ -47,6 +47,22 @@ namespace SIPPBX.Tests
         }
 
         [Fact]
+        public void CallerHangingUpStopsTheRingGroup()
+        {
+            Ring(0, false, "201", "202");
+            Phone p201 = Register("201");
+            Phone p202 = Register("202");
+            Phone caller = Register("900");
+
+            caller.Send("CALL 600");
+            Expect(p201, "RING");
+            Expect(p202, "RING");
+            caller.Send("HANGUP");
+            Expect(p201, "BYE");
+            Expect(p202, "BYE");
+        }
+
+        [Fact]
         public void RingGroupOneByOneGoesOnWhenAMemberDoesNotAnswer()
         {
             Ring(1, false, "201", "202");
