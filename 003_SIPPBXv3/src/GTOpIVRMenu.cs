@@ -555,6 +555,7 @@ namespace SIPPBXv3
                         SIPPBXDialPlan dp = _pbx.getDialPlanByPlanName(_ivr.transfer_to);
                         if (dp != null)
                         {
+                            _chan.dp = dp;
                             _env.DoDialPlan(_chan.index, _chan, null, null);
                         }
                         else
@@ -868,6 +869,7 @@ namespace SIPPBXv3
                         SIPPBXDialPlan dp = _pbx.getDialPlanByPlanName(_ivr.transfer_to);
                         if (dp != null)
                         {
+                            _chan.dp = dp;
                             _env.DoDialPlan(_chan.index, _chan, null, null);
                         }
                         else

@@ -384,14 +384,14 @@ namespace SIPPBXv3
             }
             _dir_list.Add(_pbx.please_enter_password_dir);
             List<string> _valid_dtmf = new List<string>();
-            // The only accepted input is the mailbox password. The digit limit comes from the
-            // extension's Password length, and '#' ends input early. The timeout is 15000 ms.
+            // The only accepted input is the mailbox password. The digit limit is its length,
+            // and '#' ends input early. The timeout is 15000 ms.
             _valid_dtmf.Add(_extn.vmb.vmbPassword);
             // The DTMF buffer is cleared before each prompt, so digits pressed earlier do not
             // count as input.
             this._chan.DTMFBuf = "";
             this._audio_password = new GTOpAudioPlayEx(this,
-                this._env, this._chan, this._chan.DTMFBuf, _dir_list, _valid_dtmf, this._extn.Password.Length, "#", 15000, this._pbx.pbx_sys_set.bStopPlayingForFirstDTMFkey);
+                this._env, this._chan, this._chan.DTMFBuf, _dir_list, _valid_dtmf, this._extn.vmb.vmbPassword.Length, "#", 15000, this._pbx.pbx_sys_set.bStopPlayingForFirstDTMFkey);
 
             this._audio_password.perform();
         }
