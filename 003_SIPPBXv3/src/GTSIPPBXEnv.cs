@@ -176,6 +176,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                 if (plugin.Type == "Gateway")
                 {
                     SIPPBXPluginHost pluginHost = new SIPPBXPluginHost();
+                    pbx_chan.plugin_host = pluginHost;
                     pluginHost.pbx_chan = pbx_chan;
                     pluginHost.env = this;
                     pluginHost.Client = plugin;
@@ -949,7 +950,8 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                                 pbx_chan.openAI.OpenAIKey = aiAgent.APIKey;
                                 pbx_chan.openAI.sessionUpdateJson = aiAgent.DefDesc;
                                 pbx_chan.openAI.env = this;
-                                pbx_chan.openAI.Initialize();
+                                if (!pbx_chan.openAI.Initialize())
+                                    pbx_chan.openAI = null;
                             }
                             catch (Exception e)
                             {

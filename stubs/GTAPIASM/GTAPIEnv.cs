@@ -1,7 +1,7 @@
 // Stand-in for the GTAPIASM SIP/RTP telephony SDK: the environment (channels, event queue, timers,
-// call commands, SIP address helpers). It speaks no SIP and carries no RTP: phones are text lines
-// on a loopback TCP port (GTAPIPhone.cs), media is simulated (GTAPIMedia.cs), and every event is
-// queued by a command, a timer or a phone line and handed out by ProcessGTAPIEvent.
+// call commands, SIP address helpers). It speaks no SIP: phones are text lines on a loopback TCP
+// port (GTAPIPhone.cs), media is simulated (GTAPIMedia.cs, GTAPIRtp.cs), and every event is queued
+// by a command, a timer or a phone line and handed out by ProcessGTAPIEvent.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -66,6 +66,7 @@ namespace GTAPIASM
             _running = true;
             new Thread(TimerLoop) { IsBackground = true, Name = "GTAPI timers" }.Start();
             new Thread(AcceptLoop) { IsBackground = true, Name = "GTAPI phones" }.Start();
+            new Thread(MediaLoop) { IsBackground = true, Name = "GTAPI media" }.Start();
             LOG_Trace(4, "GTAPI: " + channelCount + " channels, phones on 127.0.0.1:" + SIPPort);
             return true;
         }
@@ -274,11 +275,12 @@ namespace GTAPIASM
             c._vad = false;
         }
 
-        // The call on c ends: its media stops, a recording is finished, bridges to it are undone
+        // The call on c ends: its media stops, a recording is finished, bridges to it are undone;
+        // the channel is disconnecting (not free) until its idle event is handed out
         private void GoIdle(GTAPIChan c, int code, string desc)
         {
             int i = c.index;
-            c.ch_status = CH_S_IDLE;
+            c.ch_status = CH_S_DISCONNECTING;
             if (c._phone != null && c._phone._ch == i)
                 c._phone._ch = -1;
             c._phone = null;
@@ -298,7 +300,11 @@ namespace GTAPIASM
                     _chans[j]._links.Remove(i);
             c._links.Clear();
             c._halfTo = -1;
-            Q(() => On_RecvIdle(i, code, desc));
+            Q(() =>
+            {
+                L(() => c.ch_status = CH_S_IDLE);
+                On_RecvIdle(i, code, desc);
+            });
         }
 
         // Calls `to` on the channel (low 16 bits of ch; the flags above are ignored). The
@@ -337,7 +343,7 @@ namespace GTAPIASM
         {
             lock (_lk)
             {
-                if (_chans[ch].ch_status == CH_S_IDLE)
+                if (_chans[ch].ch_status == CH_S_IDLE || _chans[ch].ch_status == CH_S_DISCONNECTING)
                     return;
                 _chans[ch]._phone?.Write("BYE");
                 GoIdle(_chans[ch], code, desc ?? "");
@@ -354,7 +360,11 @@ namespace GTAPIASM
             {
                 GTAPIChan c = _chans[ch];
                 if (c.ch_status == CH_S_CONNECTED || c.ch_status == CH_S_HELD_LOCAL)
+                {
                     c.ch_status = c.ch_status == CH_S_CONNECTED ? CH_S_HELD_LOCAL : CH_S_CONNECTED;
+                    int held = c.ch_status == CH_S_HELD_LOCAL ? 1 : 0;
+                    Q(() => On_RecvHolding(ch, held));    // the hold is confirmed as a SIP stack does
+                }
             }
         }
 
@@ -365,7 +375,7 @@ namespace GTAPIASM
             {
                 GTAPIChan c = _chans[ch];
                 GTAPIPhone p = c._phone;
-                if (c.ch_status == CH_S_IDLE)
+                if (c.ch_status == CH_S_IDLE || c.ch_status == CH_S_DISCONNECTING)
                     return;
                 p?.Write("BYE");
                 GoIdle(c, 0, "Transferred to " + to);
