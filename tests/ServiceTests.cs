@@ -76,6 +76,9 @@ namespace SIPPBX.Tests
                 var cmd = db.CreateCommand();
                 cmd.CommandText = "SELECT COUNT(*) FROM status_channel";
                 Assert.Equal(8L, (long)cmd.ExecuteScalar());
+                // the loaded plugins are listed for the window's plugin list
+                cmd.CommandText = "SELECT Name || '/' || Type FROM status_plugin";
+                Assert.Equal("Init Plugin Demo/Init", (string)cmd.ExecuteScalar());
             }
             Directory.Delete(dir, true);
         }

@@ -93,6 +93,7 @@ namespace SIPPBXv3
             foreach (SIPConferRoom room in pbx.sip_conferooms)
                 room.conf_handle = env.CreateConf();
             pbx.StartManager(env);
+            pbx.LoadPlugins(env);
 
             SIPPBXDBUtil.InitAllStatusTables(pbx, env, dbPBXSet);
             dbAgent = new SIPPBXDBAgent();
@@ -101,7 +102,6 @@ namespace SIPPBXv3
             dbAgent.env = env;
             dbAgent.Start();
 
-            pbx.LoadPlugins(env);
             RunInitPlugins(true);
 
             LogoutText("PBX started with " + pbx.chan_list.Length.ToString() + " channels, SIP port " + pbx.sip_set.sipPort.ToString() + ", manager port " + pbx.sip_set.managerPort.ToString());
