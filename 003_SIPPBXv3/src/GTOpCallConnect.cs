@@ -872,13 +872,13 @@ namespace SIPPBXv3
         public override void On_RecvHolding(int ch, int hold_on)
         {
             // Hold is mirrored to the other leg. Send_Hold is issued both to hold and to release.
-            // A hold is passed on only while the reporting leg reads as connected, and a release
-            // only while the other leg reads as held. Events that change nothing send nothing.
+            // A hold is passed on only while the reporting leg reads as held by its far end, and a
+            // release only while the other leg reads as held. Events that change nothing send nothing.
             base.On_RecvHolding(ch, hold_on);
             GTAPIChan pda = _env.GetChannel(getPBXChan().index);
             GTAPIChan pdb = _env.GetChannel(trans_chan.index);
 
-            if (ch == trans_chan.index && hold_on == 1 && (pdb.ch_status == GTAPI_CHANNEL_STATE.CH_S_CONNECTED))
+            if (ch == trans_chan.index && hold_on == 1 && (pdb.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE))
             {
                 _env.Send_Hold(getPBXChan().index);
             }
@@ -886,7 +886,7 @@ namespace SIPPBXv3
             {
                 _env.Send_Hold(getPBXChan().index);
             }
-            else if (ch == getPBXChan().index && hold_on == 1 && (pda.ch_status == GTAPI_CHANNEL_STATE.CH_S_CONNECTED))
+            else if (ch == getPBXChan().index && hold_on == 1 && (pda.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE))
             {
                 _env.Send_Hold(trans_chan.index);
             }

@@ -996,11 +996,12 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                 pbx_chan.dp = pbx.getDialPlanByPlanName(pbx_chan.call_job.Task.dial_plan);
                 if (pbx_chan.dp != null)
                 {
-                    if (pbx_chan.dp.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_INBOUND
+                    if (pbx_chan.dp.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_BOTH
                         && pbx_chan.dp.CallPlan == SIPPBXDialPlan.DIALPLAN_CALL_PLAN.DIAL_EXTENSION)
                     {
-                        // For an inbound DIAL_EXTENSION job plan, the answered auto-dialer leg is
-                        // turned into an outbound call to the job's callee. Caller and callee are
+                        // For a two-way DIAL_EXTENSION job plan, the auto dialer rang the
+                        // extension first (ProcessJobs), and its answered leg is turned into an
+                        // outbound call to the job's callee. Caller and callee are
                         // swapped on the channel so the CDR and the outbound operation see the
                         // correct direction.
                         if (pbx_chan.link_chan == null)
@@ -1167,7 +1168,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                 pbx_chan.dp = pbx.getDialPlanByPlanName(pbx_chan.call_job.Task.dial_plan);
                 if (pbx_chan.dp != null)
                 {
-                    if (pbx_chan.dp.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_INBOUND
+                    if (pbx_chan.dp.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_BOTH
                         && pbx_chan.dp.CallPlan == SIPPBXDialPlan.DIALPLAN_CALL_PLAN.DIAL_EXTENSION)
                     {
                         if (pbx_chan.link_chan == null)

@@ -313,10 +313,9 @@ namespace SIPPBXv3
                                 SIPPBXCFGDB.RefreshDialplansConfig(env.pbxMain, pbx, env, env.pbxMain.dbPBXSet, env.pbxMain.GetPBXLog());
                             }
 
-                            // The job is queued under the extension name, with the number parsed
-                            // as Int16. That parse throws for extension names that are not
-                            // numbers.
-                            SIPPBXDBUtil.AddAutoDialerJob(env.pbxMain.dbPBXSet, exten.UserName, phoneno, Convert.ToInt16(exten.UserName), DateTime.Now, 1, nextCall);
+                            // The job is queued under the extension name, with the task's type
+                            // code, which is what the task fetches its jobs by.
+                            SIPPBXDBUtil.AddAutoDialerJob(env.pbxMain.dbPBXSet, exten.UserName, phoneno, task.type_code, DateTime.Now, 1, nextCall);
                         }
                     }
                 }

@@ -274,11 +274,12 @@ namespace GTAPIASM
             c._vad = false;
         }
 
-        // The call on c ends: its media stops, a recording is finished, bridges to it are undone
+        // The call on c ends: its media stops, a recording is finished, bridges to it are undone;
+        // the channel is disconnecting (not free to take) until its idle event is handed out
         private void GoIdle(GTAPIChan c, int code, string desc)
         {
             int i = c.index;
-            c.ch_status = CH_S_IDLE;
+            c.ch_status = CH_S_DISCONNECTING;
             if (c._phone != null && c._phone._ch == i)
                 c._phone._ch = -1;
             c._phone = null;
@@ -298,7 +299,11 @@ namespace GTAPIASM
                     _chans[j]._links.Remove(i);
             c._links.Clear();
             c._halfTo = -1;
-            Q(() => On_RecvIdle(i, code, desc));
+            Q(() =>
+            {
+                L(() => c.ch_status = c.ch_status == CH_S_DISCONNECTING ? CH_S_IDLE : c.ch_status);
+                On_RecvIdle(i, code, desc);
+            });
         }
 
         // Calls `to` on the channel (low 16 bits of ch; the flags above are ignored). The
@@ -337,7 +342,7 @@ namespace GTAPIASM
         {
             lock (_lk)
             {
-                if (_chans[ch].ch_status == CH_S_IDLE)
+                if (_chans[ch].ch_status == CH_S_IDLE || _chans[ch].ch_status == CH_S_DISCONNECTING)
                     return;
                 _chans[ch]._phone?.Write("BYE");
                 GoIdle(_chans[ch], code, desc ?? "");
@@ -357,6 +362,7 @@ namespace GTAPIASM
                 {
                     c.ch_status = c.ch_status == CH_S_CONNECTED ? CH_S_HELD_LOCAL : CH_S_CONNECTED;
                     int held = c.ch_status == CH_S_HELD_LOCAL ? 1 : 0;
+                    c._phone?.Write(held == 1 ? "HELD" : "RESUMED");
                     Q(() => On_RecvHolding(ch, held));    // the hold is confirmed as a SIP stack does
                 }
             }
@@ -369,7 +375,7 @@ namespace GTAPIASM
             {
                 GTAPIChan c = _chans[ch];
                 GTAPIPhone p = c._phone;
-                if (c.ch_status == CH_S_IDLE)
+                if (c.ch_status == CH_S_IDLE || c.ch_status == CH_S_DISCONNECTING)
                     return;
                 p?.Write("BYE");
                 GoIdle(c, 0, "Transferred to " + to);

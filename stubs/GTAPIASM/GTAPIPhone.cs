@@ -1,7 +1,7 @@
 // Stand-in for the GTAPIASM SIP/RTP telephony SDK: the phones. Instead of SIP user agents, a
 // phone is a TCP connection to 127.0.0.1:<SIP port> speaking text lines, one command a line:
-//   in:  REGISTER <user>, CALL <number>, DTMF <digits>, ANSWER, HANGUP
-//   out: OK, RING <caller>, CONNECTED <peer>, PLAY <file>, MESSAGE <from> <text>, BYE
+//   in:  REGISTER <user>, CALL <number>, DTMF <digits>, ANSWER, HOLD (puts on hold or takes off), HANGUP
+//   out: OK, RING <caller>, CONNECTED <peer>, PLAY <file>, MESSAGE <from> <text>, HELD, RESUMED, BYE
 // A phone registered as 101 from local port P has the contact <sip:101@127.0.0.1:P>.
 using System;
 using System.Collections.Generic;
@@ -119,6 +119,14 @@ namespace GTAPIASM
                     PhoneAnswer(p);
                 else if (cmd == "HANGUP")
                     PhoneHangup(p);
+                else if (cmd == "HOLD" && p._ch >= 0 && IsUp(_chans[p._ch]))
+                {
+                    // A re-INVITE from the phone: the call is held by the far end, or taken off hold
+                    GTAPIChan c = _chans[p._ch];
+                    c.ch_status = c.ch_status == CH_S_HELD_REMOTE ? CH_S_CONNECTED : CH_S_HELD_REMOTE;
+                    int held = c.ch_status == CH_S_HELD_REMOTE ? 1 : 0;
+                    Q(() => On_RecvHolding(c.index, held));
+                }
             }
         }
 
