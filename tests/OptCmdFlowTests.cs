@@ -57,6 +57,25 @@ namespace SIPPBX.Tests
         }
 
         [Fact]
+        public void MagicTransferParksTheCallInTheSlot()
+        {
+            Exten("101");
+            SIPPBXParkingSlot ps = new SIPPBXParkingSlot { psName = "P", psDTMF = "701", playMOH = true };
+            ps.mohDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "moh");
+            pbx.sip_parkingslots.Add(ps);
+            Phone caller = Register("900");
+            Phone p101 = Register("101");
+            caller.Send("CALL 101");
+            Expect(p101, "RING");
+            Answer(p101);
+            Sql("INSERT INTO opt_cmd VALUES(0, 'magictransfer', '0|P')");     // the caller's call is on channel 0
+            Serve();
+            Expect(p101, "BYE");
+            Expect(caller, "hold-music.wav");
+            Assert.Same(pbx.chan_list[0], ps.pbxChan);
+        }
+
+        [Fact]
         public void ResetAcdDropsTheQueuedCalls()
         {
             SIPPBXACDHuntGroup acd = new SIPPBXACDHuntGroup { hgName = "Q" };

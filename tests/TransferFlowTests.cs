@@ -59,6 +59,21 @@ namespace SIPPBX.Tests
         }
 
         [Fact]
+        public void TrunkConsultTransferHandsTheCallerToTheNumber()
+        {
+            Phone[] p = Bridged();
+            p[1].Send("DTMF *3600#");
+            Expect(p[3], "RING");
+            Answer(p[3]);
+            while (p[0].Lines.TryTake(out string _)) { }
+            p[1].Send("HANGUP");
+            Expect(p[0], "CONNECTED 600");
+            Pump(() => Array.TrueForAll(pbx.chan_list, c => env.GetChannel(c.index).ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_IDLE));
+            p[0].Send("HANGUP");
+            Expect(p[3], "BYE");
+        }
+
+        [Fact]
         public void HoldIsPassedToTheOtherParty()
         {
             Phone[] p = Bridged();

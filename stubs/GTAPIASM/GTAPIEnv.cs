@@ -384,7 +384,26 @@ namespace GTAPIASM
             }
         }
 
-        public void Send_TransferEx(int ch, string to, int ch2) => Send_Transfer(ch, to);
+        // An attended transfer (REFER with Replaces): the remote phone of ch takes the place of
+        // the PBX in the call on ch2, so both channels end and the two phones talk directly
+        public void Send_TransferEx(int ch, string to, int ch2)
+        {
+            lock (_lk)
+            {
+                GTAPIPhone p = _chans[ch]._phone, t = _chans[ch2]._phone;
+                if (p == null || t == null || !IsUp(_chans[ch]) || !IsUp(_chans[ch2]))
+                {
+                    Send_Transfer(ch, to);
+                    return;
+                }
+                GoIdle(_chans[ch], 0, "Transferred to " + to);
+                GoIdle(_chans[ch2], 0, "Replaced");
+                p._peer = t;
+                t._peer = p;
+                p.Write("CONNECTED " + t._user);
+                t.Write("CONNECTED " + p._user);
+            }
+        }
         public void Send_RTPDuplexConnect(int ch1, int ch2) => Send_DuplexConnect(ch1, ch2);
         public void Send_ProxyConnect(int ch1, int ch2) => Send_DuplexConnect(ch1, ch2);
 
