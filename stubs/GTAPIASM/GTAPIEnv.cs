@@ -276,7 +276,7 @@ namespace GTAPIASM
         }
 
         // The call on c ends: its media stops, a recording is finished, bridges to it are undone;
-        // the channel is disconnecting (not free) until its idle event is handed out
+        // the channel is disconnecting (not free to take) until its idle event is handed out
         private void GoIdle(GTAPIChan c, int code, string desc)
         {
             int i = c.index;
@@ -302,7 +302,7 @@ namespace GTAPIASM
             c._halfTo = -1;
             Q(() =>
             {
-                L(() => c.ch_status = CH_S_IDLE);
+                L(() => c.ch_status = c.ch_status == CH_S_DISCONNECTING ? CH_S_IDLE : c.ch_status);
                 On_RecvIdle(i, code, desc);
             });
         }
@@ -363,6 +363,7 @@ namespace GTAPIASM
                 {
                     c.ch_status = c.ch_status == CH_S_CONNECTED ? CH_S_HELD_LOCAL : CH_S_CONNECTED;
                     int held = c.ch_status == CH_S_HELD_LOCAL ? 1 : 0;
+                    c._phone?.Write(held == 1 ? "HELD" : "RESUMED");
                     Q(() => On_RecvHolding(ch, held));    // the hold is confirmed as a SIP stack does
                 }
             }
@@ -384,7 +385,26 @@ namespace GTAPIASM
             }
         }
 
-        public void Send_TransferEx(int ch, string to, int ch2) => Send_Transfer(ch, to);
+        // An attended transfer (REFER with Replaces): the remote phone of ch takes the place of
+        // the PBX in the call on ch2, so both channels end and the two phones talk directly
+        public void Send_TransferEx(int ch, string to, int ch2)
+        {
+            lock (_lk)
+            {
+                GTAPIPhone p = _chans[ch]._phone, t = _chans[ch2]._phone;
+                if (p == null || t == null || !IsUp(_chans[ch]) || !IsUp(_chans[ch2]))
+                {
+                    Send_Transfer(ch, to);
+                    return;
+                }
+                GoIdle(_chans[ch], 0, "Transferred to " + to);
+                GoIdle(_chans[ch2], 0, "Replaced");
+                p._peer = t;
+                t._peer = p;
+                p.Write("CONNECTED " + t._user);
+                t.Write("CONNECTED " + p._user);
+            }
+        }
         public void Send_RTPDuplexConnect(int ch1, int ch2) => Send_DuplexConnect(ch1, ch2);
         public void Send_ProxyConnect(int ch1, int ch2) => Send_DuplexConnect(ch1, ch2);
 
