@@ -160,6 +160,8 @@ namespace SIPPBX.Tests
                 Assert.True(File.Exists(file.Replace('\\', '/')));
                 if (smtp != null)
                     Pump(() => { lock (mail) return mail.ToString().Contains("To: owner@example.com"); });
+                // the mail's send ends by removing the temporary recording
+                Pump(() => Directory.GetFiles(Path.Combine(System.Windows.Forms.Application.StartupPath, "temp")).Length == 0);
             }
             finally
             {
