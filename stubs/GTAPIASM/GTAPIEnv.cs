@@ -418,8 +418,11 @@ namespace GTAPIASM
                     a._links.Add(ch2);
                 if (!b._links.Contains(ch1))
                     b._links.Add(ch1);
-                a._phone?.Write("CONNECTED " + RemoteNum(b));
-                b._phone?.Write("CONNECTED " + RemoteNum(a));
+                // a phone still ringing or calling hears no connection until its call is answered
+                if (IsUp(a))
+                    a._phone?.Write("CONNECTED " + RemoteNum(b));
+                if (IsUp(b))
+                    b._phone?.Write("CONNECTED " + RemoteNum(a));
             }
         }
 
