@@ -18,7 +18,11 @@ namespace SIPPBXv3
         protected override void OnStart(string[] args)
         {
             pbxMain = new SIPPBXMain();
-            pbxMain.StartPBX();
+            if (!pbxMain.StartPBX())
+            {
+                pbxMain = null;
+                throw new InvalidOperationException("The PBX did not start, see log\\sippbxv3.log.");
+            }
         }
 
         protected override void OnStop()

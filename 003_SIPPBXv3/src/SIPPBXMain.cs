@@ -84,7 +84,11 @@ namespace SIPPBXv3
             env = new GTSIPPBXEnv();
             env.pbx = pbx;
             env.pbxMain = this;
-            env.Initialize(pbx.ChanNum, pbx.sip_set.sipPort, pbx.log_dir + "gtapi.log", pbx.log_level);
+            if (!env.Initialize(pbx.ChanNum, pbx.sip_set.sipPort, pbx.log_dir + "gtapi.log", pbx.log_level))
+            {
+                DoLog("Cannot open the SIP port " + pbx.sip_set.sipPort.ToString() + "!");
+                return false;
+            }
             pbx.chan_list = new SIPPBXChan[env.GetChannelCount()];
             for (int i = 0; i < pbx.chan_list.Length; i++)
             {
