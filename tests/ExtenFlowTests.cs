@@ -101,6 +101,31 @@ namespace SIPPBX.Tests
             Assert.False(File.Exists(dir + "/exten_cdr.txt"));
         }
 
+        [Fact]
+        public void ManagerClientThatClosedLeavesTheFreeSlotToTheNext()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            pbx.sip_set.managerPort = (ushort)((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            pbx.StartManager(env);      // no licence: one client
+            try
+            {
+                new Phone(pbx.sip_set.managerPort).Dispose();
+                Phone manager = new Phone(pbx.sip_set.managerPort);
+                phones.Add(manager);
+                Exten("101");
+                Plan("to101", "101", SIPPBXDialPlan.DIALPLAN_CALL_PLAN.DIAL_EXTENSION, "101");
+                Register("101");
+                Register("900").Send("CALL 101");
+                Expect(manager, "CallOffered:");
+            }
+            finally
+            {
+                pbx.StopManager();
+            }
+        }
+
         [Theory]
         [InlineData("busy")]
         [InlineData("noanswer")]

@@ -40,6 +40,12 @@ namespace SIPPBXv3
                     TcpClient client = listener.AcceptTcpClient();
                     lock (clients)
                     {
+                        // a client that has closed its connection holds no slot
+                        foreach (TcpClient closed in clients.FindAll(c => c.Client.Poll(0, SelectMode.SelectRead) && c.Client.Available == 0))
+                        {
+                            closed.Close();
+                            clients.Remove(closed);
+                        }
                         if (clients.Count < maxClients)
                         {
                             clients.Add(client);
