@@ -232,6 +232,31 @@ namespace SIPPBX.Tests
         }
 
         [Fact]
+        public void AgentPickupGroupPicksUpTheCallRingingAtAMemberAgent()
+        {
+            SIPPBXExten e101 = Exten("101");
+            SIPPBXExten e102 = Exten("102");
+            SIPPBXAgent a1 = new SIPPBXAgent { Code = "1001" }, a2 = new SIPPBXAgent { Code = "1002" };
+            pbx.sip_agents.AddRange(new[] { a1, a2 });
+            PickUpGroup pug = new PickUpGroup { name = "pu" };
+            pug.ml.mb_type = 1;
+            pug.ml.members.AddRange(new[] { "1001", "1002" });
+            pbx.pickup_groups.Add(pug);
+            Phone p101 = Register("101");
+            Phone p102 = Register("102");
+            Assert.True(pbx.AgentLogin(a1, e101, env, "", "", "", null));
+            Assert.True(pbx.AgentLogin(a2, e102, env, "", "", "", null));
+            Phone caller = Register("900");
+
+            caller.Send("CALL 102");
+            Expect(p102, "RING");
+            p101.Send("CALL #");
+            Expect(p102, "BYE");
+            Expect(caller, "CONNECTED 101");
+            Expect(p101, "CONNECTED 900");
+        }
+
+        [Fact]
         public void PickupFromARingGroupDropsTheOtherMembers()
         {
             Ring(0, false, "201", "203");

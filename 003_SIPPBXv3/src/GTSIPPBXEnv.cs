@@ -1288,9 +1288,9 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                                 }
                                 else if (link_exten.Agent != null)
                                 {
-                                    // For agent-type groups this yields the caller's own
-                                    // extension, whatever member is being scanned.
-                                    exten = link_exten.Agent.AtExten;
+                                    // For agent-type groups this yields the extension the
+                                    // scanned member agent is logged in at.
+                                    exten = pbx.getAgentByCode(pug.ml.members[j])?.AtExten;
                                 }
                                 else
                                 {
