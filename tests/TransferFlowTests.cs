@@ -48,12 +48,17 @@ namespace SIPPBX.Tests
         public void ConsultTransferJoinsTheCallerWhenTheTransferorHangsUp(string keys, int target)
         {
             Phone[] p = Bridged();
+            pbx.moh_dir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "moh");
             p[1].Send("DTMF " + keys);
+            Expect(p[0], "hold-music.wav");
             Expect(p[target], "RING");
             Answer(p[target]);
-            while (p[0].Lines.TryTake(out string _)) { }
             p[1].Send("HANGUP");
             Expect(p[0], "CONNECTED " + (target == 2 ? "102" : "600"));
+            // the caller's music on hold ends with the join
+            DateTime end = DateTime.Now.AddSeconds(3);
+            Pump(() => DateTime.Now > end);
+            Assert.DoesNotContain(p[0].Lines, l => l.StartsWith("PLAY"));
             p[0].Send("HANGUP");
             Expect(p[target], "BYE");
         }

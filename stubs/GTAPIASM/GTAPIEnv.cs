@@ -408,12 +408,15 @@ namespace GTAPIASM
         public void Send_RTPDuplexConnect(int ch1, int ch2) => Send_DuplexConnect(ch1, ch2);
         public void Send_ProxyConnect(int ch1, int ch2) => Send_DuplexConnect(ch1, ch2);
 
-        // A media bridge: each phone is told who it now talks to
+        // A media bridge: each phone is told who it now talks to; the bridged media takes the
+        // place of a music on hold that played on either channel
         public void Send_DuplexConnect(int ch1, int ch2)
         {
             lock (_lk)
             {
                 GTAPIChan a = _chans[ch1], b = _chans[ch2];
+                a._mohGen++;
+                b._mohGen++;
                 if (!a._links.Contains(ch2))
                     a._links.Add(ch2);
                 if (!b._links.Contains(ch1))
