@@ -37,6 +37,18 @@ namespace SIPPBX.Tests
         }
 
         [Fact]
+        public void CallGoesOutOverTheAccountRegisteredAtStart()
+        {
+            acct.RegWithProxyServer = true;
+            env.pbxMain.pbx = pbx;
+            env.pbxMain.env = env;
+            env.pbxMain.RegisterSIPAccounts();
+            Pump(() => acct.Registered);
+            p101.Send("CALL 9300");
+            Expect(p300, "RING pbx");
+        }
+
+        [Fact]
         public void CallTimeIsTakenFromTheCallLimit()
         {
             CallLimit cl = new CallLimit { Name = "out", dp = dp, Seconds = 600 };

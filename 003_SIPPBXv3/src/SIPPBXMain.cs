@@ -96,6 +96,7 @@ namespace SIPPBXv3
             }
             foreach (SIPConferRoom room in pbx.sip_conferooms)
                 room.conf_handle = env.CreateConf();
+            RegisterSIPAccounts();
             pbx.StartManager(env);
             pbx.LoadPlugins(env);
 
@@ -133,6 +134,20 @@ namespace SIPPBXv3
             env.Release();
             pbxLog.db_set = null;
             dbPBXSet.DisconnectDB();
+        }
+
+        /// <summary>
+        /// Each account that is not disabled and registers with its proxy server is registered;
+        /// the answer comes as On_RecvRegStatus with the account's index in sip_acct.
+        /// </summary>
+        public void RegisterSIPAccounts()
+        {
+            for (int i = 0; i < pbx.sip_acct.Count; i++)
+            {
+                SIPAccount acct = pbx.sip_acct[i];
+                if (!acct.Disabled && acct.RegWithProxyServer)
+                    acct.accHandle = env.Send_Register(i, acct.UserName, acct.DomainServer, acct.ProxyServer, acct.AuthName, acct.Password, acct.ExpireSec);
+            }
         }
 
         /// <summary>

@@ -460,6 +460,18 @@ namespace GTAPIASM
         public void Send_DisableVAD(int ch) => L(() => _chans[ch]._vad = false);
         public void Send_MessageText(int ch, string from, string to, string text) => L(() => FindPhone(to)?.Write("MESSAGE " + Num(from) + " " + text));
 
+        private int _accSeq;
+
+        // Registers a SIP account with its registrar, which is this stand-in: an account that
+        // names a user and a domain server is taken (status 1), any other is refused (0). The
+        // answer comes as On_RecvRegStatus(user_id, status, regtime); returns the account's handle.
+        public IntPtr Send_Register(int user_id, string user, string domain, string proxy, string authName, string authPass, int expSec)
+        {
+            int status = string.IsNullOrEmpty(user) || string.IsNullOrEmpty(domain) ? 0 : 1;
+            Q(() => On_RecvRegStatus(user_id, status, status == 1 ? expSec : 0));
+            return new IntPtr(Interlocked.Increment(ref _accSeq));
+        }
+
         public void StartTimer(int ch, uint ms)
         {
             lock (_lk)
