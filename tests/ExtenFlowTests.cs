@@ -101,14 +101,22 @@ namespace SIPPBX.Tests
             Assert.False(File.Exists(dir + "/exten_cdr.txt"));
         }
 
-        [Fact]
-        public void ManagerClientThatClosedLeavesTheFreeSlotToTheNext()
+        /// <summary>
+        /// The manager port, on a free port, and the audio converter, as the service starts them.
+        /// </summary>
+        private void StartManager()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             pbx.sip_set.managerPort = (ushort)((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            pbx.StartManager(env);      // no licence: one client
+            pbx.StartManager(env);
+        }
+
+        [Fact]
+        public void ManagerClientThatClosedLeavesTheFreeSlotToTheNext()
+        {
+            StartManager();     // no licence: one client
             try
             {
                 new Phone(pbx.sip_set.managerPort).Dispose();
@@ -119,6 +127,41 @@ namespace SIPPBX.Tests
                 Register("101");
                 Register("900").Send("CALL 101");
                 Expect(manager, "CallOffered:");
+            }
+            finally
+            {
+                pbx.StopManager();
+            }
+        }
+
+        [Fact]
+        public void Mp3RecordingOfACallIsEncoded()
+        {
+            Exten("101").RecordCall = true;
+            Plan("to101", "101", SIPPBXDialPlan.DIALPLAN_CALL_PLAN.DIAL_EXTENSION, "101");
+            pbx.AudioFormat = 1;
+            pbx.AudioEncode = 1;
+            StartManager();
+            try
+            {
+                Phone p101 = Register("101");
+                Phone caller = Register("900");
+                caller.Send("CALL 101");
+                Expect(p101, "RING");
+                p101.Send("ANSWER");
+                Expect(caller, "CONNECTED 101");
+                Pump(() => pbx.chan_list.Count(c => c.call_connected) == 2);
+                caller.Send("HANGUP");
+                Expect(p101, "BYE");
+                Pump(() => pbx.exten_cdr_queue.Count == 1);
+                pbx.SaveCDRQueue(env, db);
+                // the .mp3 recording is encoded to .mzp and removed; its data is MP3 frames
+                Pump(() => Directory.GetFiles(dir, "*.mp3", SearchOption.AllDirectories).Length == 0);
+                string[] mzp = Directory.GetFiles(dir, "*.mzp", SearchOption.AllDirectories);
+                Assert.Single(mzp);
+                Assert.True(GTAPIASM.GTEncode.FileDecode(mzp[0], dir + "/check"));
+                byte[] data = File.ReadAllBytes(dir + "/check");
+                Assert.True(data[0] == 0xFF && (data[1] & 0xE0) == 0xE0, "no MPEG frame");
             }
             finally
             {

@@ -372,10 +372,15 @@ namespace SIPPBXv3
                                     }
                                 }
                             }
+                            else
+                            {
+                                fn1 = wrap.fn;
+                            }
 
-                            // Encoding reads fn1, which must be the converted output. If the MP3
-                            // step swallowed an error, FileEncode gets a missing file and the
-                            // exception ends the worker thread.
+                            // Encoding reads fn1: the converted output, or the .mp3 recording
+                            // itself when it skipped conversion. If the MP3 step swallowed an
+                            // error, FileEncode gets a missing file and the exception ends the
+                            // worker thread.
                             if (wrap.encode == 1 && !isLocked)
                             {
                                 if (wrap.type == 0)

@@ -1,11 +1,13 @@
 // Stand-in for the GTAPIASM SIP/RTP telephony SDK: its file helpers. GTEncode stores recordings
 // gzip-compressed (a reversible encoding of its own); GTWav reads and writes the WAV files the
-// stand-in plays, records and converts (G.711 mu-law/A-law to 16-bit PCM).
+// stand-in plays, records and converts (G.711 mu-law/A-law to 16-bit PCM); recordings named .mp3
+// are written as MP3.
 using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using Yeti.MMedia.Mp3;
 
 namespace GTAPIASM
 {
@@ -110,13 +112,23 @@ namespace GTAPIASM
             }
         }
 
-        // A mu-law 8 kHz mono file of ms milliseconds of silence
+        // A mu-law 8 kHz mono file of ms milliseconds of silence; an MP3 file (through the MP3
+        // writer, from 16-bit PCM) when the name ends in .mp3
         public static bool WriteSilence(string path, double ms)
         {
             int n = (int)(ms * 8) & ~1;
             byte[] chunk = Enumerable.Repeat((byte)0xFF, 8000).ToArray();     // mu-law silence
             try
             {
+                if (path.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase))
+                {
+                    Mp3Writer mp3 = new Mp3Writer(File.Create(path), new Mp3WriterConfig(new WaveLib.WaveFormat { wFormatTag = 1, nChannels = 1, nSamplesPerSec = 8000, nAvgBytesPerSec = 16000, nBlockAlign = 2, wBitsPerSample = 16 }));
+                    byte[] pcm = new byte[16000];
+                    for (int left = n; left > 0; left -= 8000)
+                        mp3.Write(pcm, 0, Math.Min(left, 8000) * 2);
+                    mp3.Close();
+                    return true;
+                }
                 using (BinaryWriter o = new BinaryWriter(File.Create(path)))
                 {
                     Header(o, 7, 1, 8000, 8, n);
