@@ -374,13 +374,21 @@ namespace SIPPBXGUI
         {
             // Setting DialogResult only records the result; the form stays open until Close below,
             // and values are written to ivr even though the result is already OK.
+            int menuWait;
+            int extenWait = 0;
+            if (!int.TryParse(tbMenuDTMFWaitMS.Text, out menuWait) ||
+                (cbAccpetExten.Checked && !int.TryParse(tbDTMFWait.Text, out extenWait)))
+            {
+                MessageBox.Show("Please enter a valid number for the wait time!", "Error");
+                return;
+            }
+
             DialogResult = DialogResult.OK;
 
             ivr.name = tbIVRName.Text;
             ivr.sound_file = tbSoundFile.Text;
-            // Convert.ToInt32 throws on empty or non-numeric text. MaxLength 8 caps the value at
-            // 99999999, which fits in an int.
-            ivr.menu_dtmf_wait_ms = Convert.ToInt32(tbMenuDTMFWaitMS.Text);
+            // The wait values were parsed above; empty or non-numeric text keeps the form open.
+            ivr.menu_dtmf_wait_ms = menuWait;
             // The edited menu itself is always saved with action code 1; per-key codes come from
             // GetDTMFItem.
             ivr.action = 1;
@@ -388,9 +396,8 @@ namespace SIPPBXGUI
             if (cbAccpetExten.Checked)
             {
                 ivr.dtmf_accept_exten = true;
-                // tbDTMFWait has no MaxLength, so very long digit strings raise OverflowException
-                // here.
-                ivr.dtmf_accept_exten_wait_ms = Convert.ToInt32(tbDTMFWait.Text);
+                // tbDTMFWait has no MaxLength; values outside the int range are refused above.
+                ivr.dtmf_accept_exten_wait_ms = extenWait;
             }
             else
             {
