@@ -49,6 +49,10 @@ namespace SIPPBXGUI
         private void dataGridView1_CellContentDoubleClick(object sender, DataGridViewCellEventArgs e)
         {
             string str = "";
+            if (e.RowIndex < 0)
+            {
+                return;
+            }
             // Column 4 is RecordFile in the SELECT order, so a double-click on any cell of a row
             // plays that row's recording.
             if (e.ColumnIndex == 4)
