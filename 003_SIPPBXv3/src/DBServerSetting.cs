@@ -309,8 +309,8 @@ namespace SIPPBXv3
 
         /// <summary>
         /// Builds the connection string for the application database itself, using sDBName or
-        /// "sippbxv3" when it is empty. For dbType 1 or higher the server name is used as given,
-        /// with no "localhost" fallback as in GetConnStr1. For example, dbType 0, an empty server
+        /// "sippbxv3" when it is empty. For dbType 1 or higher an empty server name falls back to
+        /// "localhost", as in GetConnStr1. For example, dbType 0, an empty server
         /// and the default name give "Data Source=.\SQLEXPRESS;Initial Catalog=sippbxv3;User
         /// Id=sa;Password=;".
         /// </summary>
@@ -331,7 +331,7 @@ namespace SIPPBXv3
             }
             else if (dbType >= 1)
             {
-                connStr += sDBServer + ";Initial Catalog=";
+                connStr += (sDBServer.Length == 0 ? "localhost" : sDBServer) + ";Initial Catalog=";
             }
 
             if (sDBName.Length == 0)
