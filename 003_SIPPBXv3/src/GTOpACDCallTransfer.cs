@@ -1059,7 +1059,7 @@ namespace SIPPBXv3
                 //put party on hold, because I think caller want to disconnect audio
                 if (hold_on == 1)
                 {
-                    _env.Send_DuplexDisconnect(getPBXChan().index, ch);
+                    _env.Send_DuplexDisconnect(getPBXChan().index, trans_chan.index);
 
                     _env.Send_StartMusicOnHold(trans_chan.index, _env.pbx.moh_dir, getEnv().pbx.pbx_sys_set.bRandomPlayMOH ? 1 : 0, 0);
                 }
