@@ -52,11 +52,11 @@ namespace SIPPBXv3
         {
             base.beginOp();
             LogoutText(4, "Start perform asyncronized step - GTOpAudioPlayEx!");
-            // A disconnected channel fires the aborted result, but execution continues into the
-            // audio setup below.
+            // A disconnected channel fires the aborted result and skips the audio setup below.
             if (!getEnv().IsChanConnected(getPBXChan().index))
             {
                 fireDone(ResultCode.OP_RESULT_ABORTED, 0);
+                return;
             }
             if (audio_file_list == null)
             {
@@ -103,6 +103,12 @@ namespace SIPPBXv3
                 if ((max_digits != 0) || (term_str.Length > 0) || (time_out != 0))
                 {
                     getEnv().Send_DisableDTMF(getPBXChan().index);
+                }
+                else
+                {
+                    dtmf_done = true;
+                    dtmf_done_result = ResultCode.OP_RESULT_ABORTED;
+                    dtmf_done_res_code = 0;
                 }
             }
             else if ((!_bAborting) && (getPerformCount() == 0))
