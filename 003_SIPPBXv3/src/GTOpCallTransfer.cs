@@ -631,10 +631,6 @@ namespace SIPPBXv3
                                 disc_code = 0;
                                 disc_desc = "";
 
-                                audio_recording_fn = "";
-
-                                _cl = null;
-
                                 callConnectedTime = callDisconnectedTime = DateTime.Now;
                             }
 
