@@ -67,6 +67,18 @@ namespace SIPPBX.Tests
                 Assert.Equal(540L, Convert.ToInt64(cmd.ExecuteScalar()));
         }
 
+        [Fact]
+        public void VirtualExtensionCallsOutOverTheOutboundPlanItNames()
+        {
+            SIPPBXExten vx = Exten("500");
+            vx.PriorityLevel = (uint)PBXExtenType.EXTEN_TYPE_VIRTUAL;
+            vx.VirtualExtenDestAddr = "9300@out";
+            Plan("in", "500", SIPPBXDialPlan.DIALPLAN_CALL_PLAN.DIAL_EXTENSION, "500");
+            Phone caller = Register("900");
+            caller.Send("CALL 500");
+            Expect(p300, "RING pbx");
+        }
+
         [Theory]
         [InlineData("limit")]       // no seconds left
         [InlineData("black")]       // the number is in the black list

@@ -114,10 +114,10 @@ namespace SIPPBXv3
 
 
                     // ExtenPriorityLevel is a bit mask; at least one bit must match the caller's
-                    // level. A plan level of 0 switches this check off. exten is read here without
-                    // a null check.
+                    // level. A plan level of 0 switches this check off. A caller that is not an
+                    // extension has no level and is refused.
                     if (_dp.ExtenPriorityLevel != 0 &&
-                        (_dp.ExtenPriorityLevel & exten.PriorityLevel) == 0)
+                        (exten == null || (_dp.ExtenPriorityLevel & exten.PriorityLevel) == 0))
                     {
                         //Call is rejected!!!
                         _env.DisconnectCall(_chan.index, 0, "", "PBX: not authorized to make this call");
@@ -263,9 +263,9 @@ namespace SIPPBXv3
                                         if (acct != null)
                                         {
 
-                                            // The strip length is applied to the whole substituted
-                                            // address, not only to the number.
-                                            string calleeStr = diaplan.OutboundPrepend + assumeCalleeSIPAddress.Substring(diaplan.OutboundPreStrip.Length);
+                                            // The strip length is applied to the substituted
+                                            // address before the "@" plan name.
+                                            string calleeStr = diaplan.OutboundPrepend + assumeCalleeSIPAddress.Substring(0, assumeCalleeSIPAddress.IndexOf('@')).Substring(diaplan.OutboundPreStrip.Length);
                                             calleeStr = calleeStr + "@" + acct.DomainServer;
                                             calleeStr = "<sip:" + calleeStr + ">";
 
