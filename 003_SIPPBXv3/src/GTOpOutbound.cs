@@ -145,9 +145,8 @@ namespace SIPPBXv3
         }
 
         /// <summary>
-        /// Keys are collected into _dtmf_str, which is cleared after every key. So only single-key
-        /// sequences can ever match mgKeyWhisper, mgKeyBargeIn or mgKeyOut, and an unknown key is
-        /// dropped.
+        /// Keys are collected into _dtmf_str, which is cleared once it matches mgKeyWhisper,
+        /// mgKeyBargeIn or mgKeyOut, or once it can no longer begin any of them.
         /// </summary>
         public override void On_RecvDTMFKeyUp(int ch, byte keyValue, uint ticks)
         {
@@ -224,7 +223,11 @@ namespace SIPPBXv3
 
                     fireDone(GTOpAsync.ResultCode.OP_RESULT_SUCCESS, 0);
                 }
-                _dtmf_str = "";
+                if (_dtmf_str == _mg.mgKeyWhisper || _dtmf_str == _mg.mgKeyBargeIn || _dtmf_str == _mg.mgKeyOut
+                    || !(_mg.mgKeyWhisper.StartsWith(_dtmf_str, StringComparison.Ordinal)
+                        || _mg.mgKeyBargeIn.StartsWith(_dtmf_str, StringComparison.Ordinal)
+                        || _mg.mgKeyOut.StartsWith(_dtmf_str, StringComparison.Ordinal)))
+                    _dtmf_str = "";
             }
 
         }
@@ -356,7 +359,16 @@ namespace SIPPBXv3
                 {
                     _monitorType = monitorType;
 
-                    if (_monitorType == 0)
+                    if (_conf == IntPtr.Zero)
+                    {
+                        if (_monitorType != -1)
+                        {
+                            _extn_chan = null;
+                            _b_whisper_or_bargin = false;
+                            perform();
+                        }
+                    }
+                    else if (_monitorType == 0)
                     {
                         // Unlike the DTMF variant, mode changes go straight to the target mode
                         // rather than toggling.
