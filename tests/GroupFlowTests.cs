@@ -106,6 +106,7 @@ namespace SIPPBX.Tests
                 Exten(m);
                 pg.destList.Add(new SIPPBXDest { DestAddr = m });
             }
+            pg.destList.Add(new SIPPBXDest { DestType = 1, DestAddr = "9300" });     // a number is not paged
             pbx.sip_paginggroups.Add(pg);
             Phone p201 = Register("201");
             Phone p202 = Register("202");
@@ -120,6 +121,7 @@ namespace SIPPBX.Tests
             caller.Send("HANGUP");
             Expect(p201, "BYE");
             Expect(p202, "BYE");
+            Pump(() => Array.TrueForAll(pbx.chan_list, c => env.GetChannel(c.index).ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_IDLE));
         }
 
         /// <summary>

@@ -97,8 +97,7 @@ namespace SIPPBXv3
 
             SIPPBXDest dest = null;
             // Every destination gets its own outbound channel. Only internal-extension
-            // destinations are dialled; for other types the reserved channel is neither used nor
-            // freed here.
+            // destinations are dialled; for other types the reserved channel is freed unused.
             for (Int32 i = 0; i < paging_group.destList.Count; i++)
             {
                 //start dial each extension for ring timer_msec seconds if ringing
@@ -138,6 +137,10 @@ namespace SIPPBXv3
                             getEnv().GetChannel(idx).Free();
                         }
                     }
+                    else
+                    {
+                        getEnv().GetChannel(idx).Free();
+                    }
                 }
             }
 
@@ -146,6 +149,7 @@ namespace SIPPBXv3
             // arrive.
             if (trans_chans.Count <= 0)
             {
+                this._env.SetChanInConf(paging_group.conf_handle, this.getPBXChan().index, 0);
                 this.fireDone(ResultCode.OP_RESULT_ERROR, -1);
             }
         }
