@@ -10,7 +10,7 @@ namespace SIPPBXv3
 		public int ring_seconds;
 		public SIPPBXRingGroup ring_group;
 		/// <summary>
-		/// This is the index of the next destination to ring. It wraps to 0 after the last one.
+		/// This is the index of the next destination to ring. It wraps around after the last one.
 		/// </summary>
 		public int idx_current_in_round = 0; //start to dial from 1st extension
 
@@ -52,10 +52,21 @@ namespace SIPPBXv3
 			// One destination is dialled each time the op performs, and the index moves on to the
 			// next one. An empty destList throws here.
 			SIPPBXDest dest = ring_group.destList[idx_current_in_round];
-			idx_current_in_round++;
-			if (idx_current_in_round >= ring_group.destList.Count)
+			if (ring_group.Strategy == SIPPBXRingGroup.SIPPBXRingGroupStrategy.RING_GROUP_DESCENDING.ToString())
 			{
-				idx_current_in_round = 0;
+				idx_current_in_round--;
+				if (idx_current_in_round < 0)
+				{
+					idx_current_in_round = ring_group.destList.Count - 1;
+				}
+			}
+			else
+			{
+				idx_current_in_round++;
+				if (idx_current_in_round >= ring_group.destList.Count)
+				{
+					idx_current_in_round = 0;
+				}
 			}
 			
 			//start dial each extension for ring timer_msec seconds if ringing
@@ -92,6 +103,10 @@ namespace SIPPBXv3
 						SIPPBXWinUtil.SendBackFeedback(getEnv()._env, "Couldn't find extension in ring group " + dest.DestAddr + "!", SIPPBXWinUtil.FeedbackType.Warning, getPBXChan().unique_call_id);
 						getEnv().GetChannel(idx).Free();
 					}
+				}
+				else
+				{
+					getEnv().GetChannel(idx).Free();
 				}
 			}
 		}
@@ -368,7 +383,7 @@ namespace SIPPBXv3
 				//we got an idle, so terminate that transfer
 				getEnv().StopTimer(ch);	
 
-				// An idle leg is removed here, but unlike the timeout path this never ends the op
+				// An idle leg is removed here and, like the timeout path, the op ends with an error
 				// when the list becomes empty.
 				for (int i =0; i < trans_chans.Count; i++)
 				{
@@ -377,6 +392,10 @@ namespace SIPPBXv3
 						trans_chans.RemoveAt(i);
 						break;
 					}
+				}
+				if (trans_chans.Count == 0 && !isDone())
+				{
+					fireDone(ResultCode.OP_RESULT_ERROR, 0);
 				}
 			}
 		}
