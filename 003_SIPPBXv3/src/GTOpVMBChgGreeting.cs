@@ -328,6 +328,18 @@ namespace SIPPBXv3
                         File.Delete(_audio_fn);
                         StartRecordPrompt();
                     }
+                    else
+                    {
+                        if( ++_error_cnt >= 3)
+                        {
+                            _call_wait = new GTOpCallWait(this, _env, _chan, "", 200, 1);
+                            _call_wait.perform();
+                        } else
+                        {
+                            _call_wait = new GTOpCallWait(this, _env, _chan, "", 200, 0);
+                            _call_wait.perform();
+                        }
+                    }
                 } else if (_env.IsChanConnected(_chan.index) == true)
                 {
                     // On the play menu, a failure or timeout waits 200 first. Tag 1 then leads to
