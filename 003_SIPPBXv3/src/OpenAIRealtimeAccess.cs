@@ -37,6 +37,8 @@ namespace SIPPBXv3
 
         CancellationTokenSource playbackCancellationTokenSource;
         CancellationTokenSource recordCancellationTokenSource;
+        // Serializes sends, since the socket allows only one send at a time.
+        private readonly object sendLock = new object();
         public bool isSessionUpdated;
         public string errMsg;
 
@@ -209,13 +211,16 @@ namespace SIPPBXv3
             }.ToString();
             // A non-empty sessionUpdateJson is sent verbatim in place of the built-in payload. The
             // payload above is still constructed but then ignored.
-            if (sessionUpdateJson.Length > 0)
+            lock (sendLock)
             {
-                client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(sessionUpdateJson)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-            }
-            else
-            {
-                client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(sessionUpdate)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                if (sessionUpdateJson.Length > 0)
+                {
+                    client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(sessionUpdateJson)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                }
+                else
+                {
+                    client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(sessionUpdate)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                }
             }
 
             saveLog("Sent session update:... ");
@@ -408,14 +413,20 @@ namespace SIPPBXv3
             };
 
             // Send the result back to OpenAI
-            client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(functionCallResultJson.ToString())), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+            lock (sendLock)
+            {
+                client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(functionCallResultJson.ToString())), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+            }
 
             saveLog($"Sent function call result: {functionCallResultJson}");
             var responseJson = new JObject
             {
                 ["type"] = "response.create"
             };
-            client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(responseJson.ToString())), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+            lock (sendLock)
+            {
+                client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(responseJson.ToString())), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+            }
         }
 
 
@@ -575,7 +586,6 @@ namespace SIPPBXv3
             OpenAIRealtimeAccess rtc = (OpenAIRealtimeAccess)data;
             // The same token is passed to ReceiveAsync, so cancelling it from Free also ends a
             // receive that is waiting, not just the loop.
-            rtc.playbackCancellationTokenSource = new CancellationTokenSource();
             try
             {
                 while (!rtc.playbackCancellationTokenSource.Token.IsCancellationRequested)
@@ -638,9 +648,6 @@ namespace SIPPBXv3
             OpenAIRealtimeAccess rtc = (OpenAIRealtimeAccess)data;
             rtc.isRecording = true;
             rtc.saveLog("Audio recording started.");
-            // The token source is created on the worker thread, so it exists only once this thread
-            // has started running.
-            rtc.recordCancellationTokenSource = new CancellationTokenSource();
             try
             {
 
@@ -668,9 +675,12 @@ namespace SIPPBXv3
                             try
                             {
                                 var sendData = Encoding.UTF8.GetBytes(audioAppend.ToString());
-                                // Waits at most 100 ms for the send, then moves on to the next
-                                // buffer whether or not the send has finished.
-                                rtc.client.SendAsync(new ArraySegment<byte>(sendData), WebSocketMessageType.Text, true, CancellationToken.None).Wait(100);
+                                // Waits for the send to finish before moving on to the next
+                                // buffer.
+                                lock (rtc.sendLock)
+                                {
+                                    rtc.client.SendAsync(new ArraySegment<byte>(sendData), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                                }
                             }
                             catch (Exception ex)
                             {
@@ -697,6 +707,8 @@ namespace SIPPBXv3
         public bool Initialize()
         {
             if (InitializeWebSocket(true) == false) return false;
+            recordCancellationTokenSource = new CancellationTokenSource();
+            playbackCancellationTokenSource = new CancellationTokenSource();
             recordThread = new Thread(new ParameterizedThreadStart(AudioRecordingProc));
             recordThread.Start(this);
             playbackThread = new Thread(new ParameterizedThreadStart(ReceiveMessagesProc));
@@ -726,7 +738,14 @@ namespace SIPPBXv3
                 saveLog(ex.ToString());
             }
 
-            client.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing connection", CancellationToken.None).Wait(200);
+            try
+            {
+                client.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing connection", CancellationToken.None).Wait(200);
+            }
+            catch (Exception ex)
+            {
+                saveLog(ex.ToString());
+            }
             client.Dispose();
             client = null;
             saveLog("WebSocket closed successfully.");
