@@ -210,14 +210,14 @@ namespace SIPPBXv3
                     String nextCall = "";
                     int detectPerson = 0;
                     int discAfterDetect = 0;
-                    // The detect flags are read only when there are exactly six fields. The
-                    // next-call value is read only when there are exactly seven.
-                    if (strArray.Length == 6)
+                    // The detect flags are read when there are at least six fields. The
+                    // next-call value is read when there are at least seven.
+                    if (strArray.Length >= 6)
                     {
                         detectPerson = Convert.ToInt32(strArray[4]);
                         discAfterDetect = Convert.ToInt32(strArray[5]);
                     }
-                    if (strArray.Length == 7)
+                    if (strArray.Length >= 7)
                     {
                         nextCall = strArray[6];
                     }
