@@ -1908,7 +1908,14 @@ namespace SIPPBXv3
                         {
 
                         }
-                        active_dbset.ConnectDB();
+                        try
+                        {
+                            active_dbset.ConnectDB();
+                        }
+                        catch (Exception e)
+                        {
+                            env.LOG_Trace(1, "Reconnecting DB error: " + e.ToString());
+                        }
                     }
                   
                 }
@@ -1956,7 +1963,14 @@ namespace SIPPBXv3
                         {
 
                         }
-                        active_dbset.ConnectDB();
+                        try
+                        {
+                            active_dbset.ConnectDB();
+                        }
+                        catch (Exception e)
+                        {
+                            env.LOG_Trace(1, "Reconnecting DB error: " + e.ToString());
+                        }
                     }
                    
                 }
@@ -2000,7 +2014,14 @@ namespace SIPPBXv3
                         {
 
                         }
-                        active_dbset.ConnectDB();
+                        try
+                        {
+                            active_dbset.ConnectDB();
+                        }
+                        catch (Exception e)
+                        {
+                            env.LOG_Trace(1, "Reconnecting DB error: " + e.ToString());
+                        }
                     }
                     
                 }
