@@ -737,20 +737,20 @@ namespace     SIPPBXv3
                             // whether the file name is stored. Without an agent, the extension's
                             // own RecordCall decides.
                             if (pbx.chan_list[i].acd_to_extn.Agent.RecordCall)
-                                sSQL = sSQL + "'" + EscapeSQLStr(pbx.chan_list[i].RecordFileName) + "')";
+                                sSQL = sSQL + "'" + EscapeSQLStr(pbx.chan_list[i].RecordFileName) + "', 0, '')";
                             else
-                                sSQL = sSQL + "'')";
+                                sSQL = sSQL + "'', 0, '')";
                         }
                         else
                         {
                             sSQL = sSQL + "'', ";
 
-                            // This branch closes the VALUES list after RecordFile, so the two auto
-                            // dialer columns get no value here.
+                            // This branch closes the VALUES list after RecordFile with 0 and '' for
+                            // the two auto dialer columns.
                             if (pbx.chan_list[i].acd_to_extn.RecordCall)
-                                sSQL = sSQL + "'" + EscapeSQLStr(pbx.chan_list[i].RecordFileName) + "')";
+                                sSQL = sSQL + "'" + EscapeSQLStr(pbx.chan_list[i].RecordFileName) + "', 0, '')";
                             else
-                                sSQL = sSQL + "'')";
+                                sSQL = sSQL + "'', 0, '')";
                         }
                     }
                     else
