@@ -74,6 +74,20 @@ namespace SIPPBX.Tests
         }
 
         [Fact]
+        public void JobThatFailsUndialedLeavesTheRingingCallCounted()
+        {
+            Exten("201");       // not registered
+            string due = SIPPBXWinUtil.GetSQLDateTime(DateTime.Now.AddMinutes(-1));
+            Sql("INSERT INTO auto_dialer_jobs VALUES(10, 5, '', '300', '" + due + "', '')");
+            Sql("INSERT INTO auto_dialer_jobs VALUES(11, 5, '', '201', '" + due + "', '')");
+            RunAutoDialer();
+            Expect(p300, "RING");
+            RunAutoDialer();
+            Assert.Equal(-104L, Sql("SELECT FinalCode FROM auto_dialer_done WHERE ID = 11"));
+            Assert.Equal(1, task.m_curNumCalls);
+        }
+
+        [Fact]
         public void CallerOfACallBackRuleIsRefusedAndCalledBack()
         {
             Exten("101");

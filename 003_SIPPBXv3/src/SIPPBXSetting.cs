@@ -796,7 +796,7 @@ namespace SIPPBXv3
         /// <summary>
         /// Writes each finished job to auto_dialer_done. The values are positional, so their order
         /// must match the table's column order. The active-call count drops once for every job
-        /// dequeued, including callbacks and nulls that are not saved.
+        /// dequeued that was dialed, including callbacks and nulls that are not saved.
         /// </summary>
         public void SaveJobs(DBServerSetting db_set, GTSIPPBXEnv env)
         {
@@ -804,8 +804,9 @@ namespace SIPPBXv3
             CallJob job = null;
             while (m_JobsDone.Count > 0)
             {
-                DecCallNum();
                 job = (CallJob)m_JobsDone.Dequeue();
+                if (job == null || !(job.CallResult == -1 && job.finalCode <= -100 && job.finalCode >= -108))
+                    DecCallNum();
                 if (job == null || job.isCallBack) continue;
                 // sInitTime is computed here.
                 string sInitTime = SIPPBXWinUtil.GetSQLDateTime(DateTime.Now);
