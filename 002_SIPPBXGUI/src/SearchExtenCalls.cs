@@ -43,6 +43,10 @@ namespace SIPPBXGUI
 
         private void dataGridView1_CellContentDoubleClick(object sender, DataGridViewCellEventArgs e)
         {
+            if (e.RowIndex < 0)
+            {
+                return;
+            }
             // Column 4 is RecordFile in the SELECT order, so a double-click on any cell of a row
             // plays that row's recording.
             string str = this.dataGridView1.Rows[e.RowIndex].Cells[4].Value.ToString();
