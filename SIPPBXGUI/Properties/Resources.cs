@@ -6,7 +6,7 @@ namespace SIPPBXGUI.Properties
 {
     /// <summary>
     /// The images the forms put on their buttons, and the brand icon. Each one is read from the
-    /// file embedded as SIPPBXGUI.Resources.&lt;file name&gt; (002_SIPPBXGUI/Resources).
+    /// file embedded as SIPPBXGUI.Resources.&lt;file name&gt; (SIPPBXGUI/Resources).
     /// </summary>
     internal static class Resources
     {
