@@ -1,537 +1,567 @@
 using System;
+using System.Linq;
 using GTAPIASM;
+
 
 namespace SIPPBXv3
 {
     /// <summary>
-    /// Supervisor-side monitor of one extension's connected call, steered by DTMF key sequences
-    /// from the monitor group. The supervisor channel is this op's own channel; the agent's two
-    /// legs are taken out of their direct connection and placed in a spare conference for the life
-    /// of the op.
+    /// Routes a call matched by a dial plan. Outbound plans go through caller, minute, blacklist
+    /// and priority checks, then out through the plan's SIP account. Extension plans go to a
+    /// virtual destination, a registered extension, or voicemail/forwarding when the extension is
+    /// busy or offline. Each rejection disconnects the inbound channel and returns.
     /// </summary>
-    public class GTOpCallMonitor : GTOpAsync
-    {
-        public SIPPBXMonitorGroup _mg;
-
-        public SIPPBXExten _extn;
-        public SIPPBXChan _extn_chan;
-        public IntPtr _conf;
-
-        public string _dtmf_str;
-        public bool _b_whisper_or_bargin;
-
-        public GTOpCallMonitor(GTOpAsyncCompound ac, GTSIPPBXEnv env, SIPPBXChan pbx_chan, string extnname, SIPPBXMonitorGroup mg)
-            : base(ac, env, pbx_chan, "")
-        {
-            // Can be null when no extension has this name; beginOp then aborts without touching
-            // any channel.
-            _extn = env.pbx.getExtensionByName(extnname);
-            _conf = IntPtr.Zero;
-            _extn_chan = null;
-
-            _dtmf_str = "";
-            _mg = mg;
-            _b_whisper_or_bargin = false;
-        }
-
-        public override void beginOp()
-        {
-            base.beginOp();
-
-            this.LogoutText(4, "Start perform asyncronized step - GTOpCallMonitor!");
-
-            // Every path that does not reach the timer falls through to the abort below, so no
-            // conference is taken unless both call legs exist.
-            if (_extn != null)
-            {
-                // 30 is the connected channel state, as the inline note says; ringing or idle
-                // extensions are not monitored.
-                if(_extn.InCalling == 30) //Only connected call could be monitored (30 : GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_CONNECTED)
-                {
-                    _extn_chan = getEnv().pbx.getChanByExten(_extn);
-                    if (_extn_chan != null)
-                    {
-                        if (_extn_chan.link_chan != null)
-                        {
-                            // The direct link is broken before the conference is taken; every exit
-                            // path that finds both legs rejoins them.
-                            getEnv().Send_DuplexDisconnect(_extn_chan.index, _extn_chan.link_chan.index);
-
-                            _conf = getEnv().pbx.getSpareConf(getEnv());
-
-                            // The legs are added to the conference later, in On_Timer, after a 200
-                            // ms delay on the supervisor's channel, not straight away.
-                            getEnv().StartTimer(getPBXChan().index, 200);
-                            return;
-                        }
-
-                    }
-                }
-            }
-            fireDone(GTOpAsync.ResultCode.OP_RESULT_ABORTED, 0);
-        }
-
-        /// <summary>
-        /// Runs once the delay from beginOp ends. Both agent legs join in mode 1, and the
-        /// supervisor joins in mode 2 with a full mask, which is the listen-only setup.
-        /// </summary>
-        public override void On_Timer(int ch)
-        {
-            base.On_Timer(ch);
-
-            if (ch == getPBXChan().index)
-            {
-                if (_extn_chan != null)
-                {
-                    getEnv().SetChanInConf(_conf, _extn_chan.index, 1);
-                    if (_extn_chan.link_chan != null) getEnv().SetChanInConf(_conf, _extn_chan.link_chan.index, 1);
-                }
-
-                getEnv().SetChanConfMask(getPBXChan().index, 0xffffffff);
-                getEnv().SetChanInConf(_conf, getPBXChan().index, 2);
-
-                // DTMF is turned on only after the supervisor is in the conference, so key
-                // handling starts from the listen state.
-                getEnv().Send_EnableDTMF(getPBXChan().index, 0, "", 0);
-            }
-        }
-
-        /// <summary>
-        /// Supervisor hangs up (result 1): tear down the conference and rejoin the agent legs.
-        /// Either agent leg goes idle (result 0): release only the supervisor's part and the
-        /// conference, and leave the legs unlinked since the call is ending.
-        /// </summary>
-        public override void On_RecvIdle(int ch, int code, string desc)
-        {
-            base.On_RecvIdle(ch, code, desc);
-
-            if (ch == getPBXChan().index)
-            {
-                if (_extn_chan != null)
-                {
-                    getEnv().SetChanInConf(_conf, _extn_chan.index, 0);
-                    if (_extn_chan.link_chan != null) getEnv().SetChanInConf(_conf, _extn_chan.link_chan.index, 0);
-                }
-
-                getEnv().SetChanInConf(_conf, getPBXChan().index, 0);
-                // The conference goes back to the pool and the handle is set to zero, so later
-                // calls to SetChanInConf get a zero handle.
-                getEnv().pbx.retSpareConf(_conf);
-                _conf = IntPtr.Zero;
-
-                if (_extn_chan != null && _extn_chan.link_chan != null)
-                {
-                    getEnv().Send_DuplexConnect(_extn_chan.index, _extn_chan.link_chan.index);
-                }
-
-                fireDone(GTOpAsync.ResultCode.OP_RESULT_SUCCESS, 1);
-            }
-            else
-            {
-                bool outExtn = false;
-                if (_extn_chan != null && ch == _extn_chan.index) outExtn = true;
-                if (_extn_chan != null && _extn_chan.link_chan != null && ch == _extn_chan.link_chan.index) outExtn = true;
-                if (outExtn)
-                {
-                    getEnv().SetChanInConf(_conf, getPBXChan().index, 0);
-                    getEnv().pbx.retSpareConf(_conf);
-                    _conf = IntPtr.Zero;
-
-                    getEnv().Send_DisableDTMF(getPBXChan().index);
-
-                    fireDone(GTOpAsync.ResultCode.OP_RESULT_SUCCESS, 0);
-                }
-            }
-        }
-
-        /// <summary>
-        /// Keys are collected into _dtmf_str, which is cleared once it matches mgKeyWhisper,
-        /// mgKeyBargeIn or mgKeyOut, or once it can no longer begin any of them.
-        /// </summary>
-        public override void On_RecvDTMFKeyUp(int ch, byte keyValue, uint ticks)
-        {
-            base.On_RecvDTMFKeyUp(ch, keyValue, ticks);
-
-            if (ch == getPBXChan().index)
-            {
-                char c1 = Convert.ToChar(keyValue);
-
-                _dtmf_str += c1.ToString();
-
-                // Whisper and barge-in share one flag. Pressing either key while active goes back
-                // to listen, even if the other mode was the one active.
-                if (_dtmf_str == _mg.mgKeyWhisper)
-                {
-                    if (_b_whisper_or_bargin == false)
-                    {
-                        getEnv().SetChanInConf(_conf, getPBXChan().index, 0); //Disable REC and TX first
-                        // Mask 1 lets the supervisor's audio reach the conference without hearing
-                        // it back (see DoWhisper); a full mask in mode 1 is barge-in, and in mode
-                        // 2 it is listen.
-                        getEnv().SetChanConfMask(getPBXChan().index, 1);
-                        getEnv().SetChanInConf(_conf, getPBXChan().index, 1);
-                        _b_whisper_or_bargin = true;
-                    }
-                    else
-                    {
-                        getEnv().SetChanInConf(_conf, getPBXChan().index, 0); //Disable REC and TX first
-                        getEnv().SetChanConfMask(getPBXChan().index, 0xffffffff);
-                        getEnv().SetChanInConf(_conf, getPBXChan().index, 2);
-                        _b_whisper_or_bargin = false;
-                    }
-                }
-                else if (_dtmf_str == _mg.mgKeyBargeIn)
-                {
-                    if (_b_whisper_or_bargin == false)
-                    {
-                        getEnv().SetChanInConf(_conf, getPBXChan().index, 0); //Disable REC and TX first
-                        getEnv().SetChanConfMask(getPBXChan().index, 0xffffffff);
-                        getEnv().SetChanInConf(_conf, getPBXChan().index, 1);
-                        _b_whisper_or_bargin = true;
-                    }
-                    else
-                    {
-                        getEnv().SetChanInConf(_conf, getPBXChan().index, 0); //Disable REC and TX first
-                        getEnv().SetChanConfMask(getPBXChan().index, 0xffffffff);
-                        getEnv().SetChanInConf(_conf, getPBXChan().index, 2);
-                        _b_whisper_or_bargin = false;
-                    }
-                }
-                else if (_dtmf_str == _mg.mgKeyOut)
-                {
-                    if (_extn_chan != null)
-                    {
-                        getEnv().SetChanInConf(_conf, _extn_chan.index, 0);
-                        if (_extn_chan.link_chan != null) getEnv().SetChanInConf(_conf, _extn_chan.link_chan.index, 0);
-                    }
-                    getEnv().SetChanInConf(_conf, getPBXChan().index, 0);
-                    getEnv().pbx.retSpareConf(_conf);
-                    _conf = IntPtr.Zero;
-
-                    getEnv().Send_DisableDTMF(getPBXChan().index);
-
-                    if (_extn_chan != null && _extn_chan.link_chan != null)
-                    {
-                        // When both legs use the same codec and RTP relay is on, the legs are
-                        // rejoined at RTP level; otherwise a media duplex connect is used.
-                        if (getEnv().GetChanAudioCodec(_extn_chan.index) == getEnv().GetChanAudioCodec(_extn_chan.link_chan.index)
-                            && _env.pbx.sip_set.doRTPRelay == true)
-                            getEnv().Send_RTPDuplexConnect(_extn_chan.index, _extn_chan.link_chan.index);
-                        else
-                            getEnv().Send_DuplexConnect(_extn_chan.index, _extn_chan.link_chan.index);
-                    }
-
-                    fireDone(GTOpAsync.ResultCode.OP_RESULT_SUCCESS, 0);
-                }
-                if (_dtmf_str == _mg.mgKeyWhisper || _dtmf_str == _mg.mgKeyBargeIn || _dtmf_str == _mg.mgKeyOut
-                    || !(_mg.mgKeyWhisper.StartsWith(_dtmf_str, StringComparison.Ordinal)
-                        || _mg.mgKeyBargeIn.StartsWith(_dtmf_str, StringComparison.Ordinal)
-                        || _mg.mgKeyOut.StartsWith(_dtmf_str, StringComparison.Ordinal)))
-                    _dtmf_str = "";
-            }
-
-        }
-    }
-
-
-    /// <summary>
-    /// Compound op that starts a GTOpCallMonitorEx for an explicit supervisor/agent pair and keeps
-    /// it in _callmonitor, so later commands can be sent to the running monitor through
-    /// ProcessMonitorCallCommand.
-    /// </summary>
-    public class GTOpMonitorCmd : GTOpAsyncCompound
+    public class GTOpOutbound : GTOpAsyncCompound
     {
         public GTSIPPBXEnv _env;
         public SIPPBX _pbx;
+        public SIPPBXDialPlan _dp;
         public SIPPBXChan _chan;
-        public SIPPBXExten _extnSupervisor;
-        public SIPPBXExten _extnAgent;
-        public int _monitorType;
+        public GTOpCallTransfer _op_call_transfer;
+        public GTOpAnswerCall _op_answer_call;
+        public SIPPBXExten _exten;
 
-        public GTOpCallMonitorEx _callmonitor;
+        /// <summary>
+        /// Set to true by default; when false the extension lookup below is skipped and exten stays
+        /// null.
+        /// </summary>
+        public bool _check_caller_extn;
 
-        public GTOpMonitorCmd(SIPPBX pbx, GTSIPPBXEnv env, SIPPBXChan pbxChan, SIPPBXExten extnSupervisor, SIPPBXExten extnAgent, int monitorType)
+        public string _caller_id;
+        public string _called_id;
+        public CallJob _call_job;
+        public CallLimit _cl = null;
+
+
+        public GTOpOutbound(SIPPBX pbx, GTSIPPBXEnv env, SIPPBXChan pbxChan, SIPPBXDialPlan dp)
         {
             _pbx = pbx;
             _env = env;
             _chan = pbxChan;
-            _extnSupervisor = extnSupervisor;
-            _extnAgent = extnAgent;
-            _monitorType = monitorType;
+
+            _dp = dp;
+
+            _op_call_transfer = null;
+            _exten = null;
+
+            _check_caller_extn = true;
+            _caller_id = "";
+            _called_id = "";
+
+            _call_job = null;
         }
 
         public override void start()
         {
             base.start();
 
-            _callmonitor = new GTOpCallMonitorEx(this, _env, _chan, _extnSupervisor, _extnAgent, _monitorType);
-            _callmonitor.perform();
-        }
-    }
+            _env.LOG_Trace(4, "GTOpOutbound::start()" + "########################====>>");
 
-    /// <summary>
-    /// Command-driven variant of GTOpCallMonitor. The mode comes from _monitorType (0 listen, 1
-    /// whisper, 2 barge-in, -1 leave) instead of DTMF, and every change is reported to clients
-    /// through the "CallMonitoring" event.
-    /// </summary>
-    public class GTOpCallMonitorEx : GTOpAsync
-    {
-        public SIPPBXExten _extn;
-        public SIPPBXChan _extn_chan;
-        public IntPtr _conf;
+            GTAPIASM.GTAPIChan ch0 = _env.GetChannel(_chan.index);
+            string from_str = SIPPBXWinUtil.BuildCallerID(ch0, "");
+            string to_str = ch0.callee_num;
+            string from_id = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, from_str);
+            string to_id = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, to_str);
 
-        public bool _b_whisper_or_bargin;
+            // A preset _called_id or _caller_id replaces the number parsed from the SIP headers,
+            // so later lookups use these values.
+            if (_called_id.Length > 0) to_id = _called_id;
+            if (_caller_id.Length > 0) from_id = _caller_id;
 
-        public SIPPBXExten _extnSupervisor;
-        public SIPPBXExten _extnAgent;
-        public int _monitorType;
 
-        public GTOpCallMonitorEx(GTOpAsyncCompound ac, GTSIPPBXEnv env, SIPPBXChan pbx_chan, SIPPBXExten extnSupervisor, SIPPBXExten extnAgent, int monitorType)
-            : base(ac, env, pbx_chan, "")
-        {
-            _extnAgent = _extn = extnAgent;
-            _conf = IntPtr.Zero;
-            _extn_chan = null;
-
-            _b_whisper_or_bargin = false;
-
-            _extnSupervisor = extnSupervisor;
-            _monitorType = monitorType;
-        }
-
-        public override void beginOp()
-        {
-            base.beginOp();
-
-            this.LogoutText(4, "Start perform asyncronized step - GTOpCallMonitorEx!");
-
-            // Unlike GTOpCallMonitor, the agent's connected state is not checked here; only the
-            // presence of a channel and a linked leg is required.
-            _extn_chan = getEnv().pbx.getChanByExten(_extn);
-            if (_extn_chan != null)
+            SIPPBXExten exten = null;
+            if (_dp != null)
             {
-                if (_extn_chan.link_chan != null)
+                _env.LOG_Trace(4, "Start perform asyncronized compound - GTOpOutbound 1!");
+                if (_dp.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
                 {
-                    getEnv().Send_DuplexDisconnect(_extn_chan.index, _extn_chan.link_chan.index);
-
-                    _conf = getEnv().pbx.getSpareConf(getEnv());
-
-                    getEnv().StartTimer(getPBXChan().index, 200);
-                    return;
-                }
-               
-            }
-            fireDone(GTOpAsync.ResultCode.OP_RESULT_ABORTED, 0);
-        }
-
-        /// <summary>
-        /// Another supervisor or agent ends the current session first (DoGetOut rejoins the legs
-        /// and fires done) and then calls perform() again with the new pair. With the same pair
-        /// only the mode changes, and repeating the current mode does nothing apart from a log
-        /// line.
-        /// </summary>
-        public void ProcessMonitorCallCommand(SIPPBXExten supervisorExten, SIPPBXExten normalExten , int monitorType)
-        {
-            this.LogoutText(4, "Start perform ProcessMonitorCallCommand - GTOpCallMonitorEx! " + supervisorExten.UserName + " " + normalExten.UserName + " " + monitorType.ToString());
-
-            if (supervisorExten != _extnSupervisor || normalExten != _extnAgent)
-            {
-                this.LogoutText(4, "GTOpCallMonitorEx! Supervisor extension or agent extension is not same with previous value!");
-
-                // Must run while _conf and _extn_chan still belong to the old session, because the
-                // fields are overwritten just below.
-                DoGetOut();
-
-                _extnAgent = _extn = normalExten;
-                _conf = IntPtr.Zero;
-                _extn_chan = null;
-
-                _b_whisper_or_bargin = false;
-
-                _extnSupervisor = supervisorExten;
-                _monitorType = monitorType;
-
-                perform();
-            }
-            else
-            {
-                if (_monitorType != monitorType)
-                {
-                    _monitorType = monitorType;
-
-                    if (_conf == IntPtr.Zero)
+                    _env.LOG_Trace(4, "Start perform asyncronized compound - GTOpOutbound 2!");
+                    if (_check_caller_extn == true)
                     {
-                        if (_monitorType != -1)
+                        exten = _pbx.getExtensionBySIPAddr(from_str);
+                        // A caller that is not an extension is refused only when the plan has a
+                        // member list; with no list, exten can stay null.
+                        if (exten == null && _dp.MemberList != null)
                         {
-                            _extn_chan = null;
-                            _b_whisper_or_bargin = false;
-                            perform();
+                            _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because caller is not an extension!");
+                            _env.LOG_Trace(4, "Call is rejected because caller is not an extension!");
+
+                            _env.LogoutText("Call is rejected because caller is not an extension!");
+                            return;
                         }
                     }
-                    else if (_monitorType == 0)
+
+                    _cl = _pbx.getCallLimit(_dp, from_id, to_id, _chan);
+                    // Zero or negative seconds left refuses the call. A null limit means no limit
+                    // applies. _cl is kept so the call time can be charged in done().
+                    if (_cl != null && _cl.Seconds <= 0)
                     {
-                        // Unlike the DTMF variant, mode changes go straight to the target mode
-                        // rather than toggling.
-                        DoListen();
+                        _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because there is no enough minute left!");
+                        _env.LOG_Trace(4, "Call is rejected because there is no enough minute left!");
+
+                        _env.LogoutText("Call is rejected bbecause there is no enough minute left!");
+                        return;
                     }
-                    else if (_monitorType == 1)
+
+                    if (_pbx.passCallBlackList(_env, _dp, from_id, to_id) == false)
                     {
-                        DoWhisper();
+                        _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because it is in blacklist!");
+                        _env.LOG_Trace(4, "Call is rejected because it is in blacklist!");
+
+                        _env.LogoutText("Call is rejected bbecause it is in blacklist!");
+                        return;
                     }
-                    else if (_monitorType == 2)
+
+
+                    // ExtenPriorityLevel is a bit mask; at least one bit must match the caller's
+                    // level. A plan level of 0 switches this check off. A caller that is not an
+                    // extension has no level and is refused.
+                    if (_dp.ExtenPriorityLevel != 0 &&
+                        (exten == null || (_dp.ExtenPriorityLevel & exten.PriorityLevel) == 0))
                     {
-                        DoBargeIn();
+                        //Call is rejected!!!
+                        _env.DisconnectCall(_chan.index, 0, "", "PBX: not authorized to make this call");
+                        return;
                     }
-                    else if (_monitorType == -1)
+
+                    SIPAccount acct = _pbx.getDialPlanSIPAccount(_dp);
+                    if (acct != null)
                     {
-                        DoGetOut();
+                        _env.LOG_Trace(4, "GTOpOutbound::start()####" + " Calling out using sip_account: "
+                                + acct.DisplayName + " "
+                                + acct.UserName + " "
+                                + _dp.OutboundPrepend + " "
+                                + _dp.OutboundPreStrip);
+
+                        // Strips as many leading characters as OutboundPreStrip has (its length
+                        // only, the content is not compared) and then adds OutboundPrepend. With
+                        // prepend "9", strip "0" and to_id "0123", the callee is "9123". A to_id
+                        // shorter than the strip throws.
+                        string calleeStr = _dp.OutboundPrepend + to_id.Substring(_dp.OutboundPreStrip.Length);
+                        calleeStr = calleeStr + "@" + acct.DomainServer;
+                        calleeStr = "<sip:" + calleeStr + ">";
+
+                        string fromId = acct.UserName;
+
+                        // Caller identity order, for accounts that accept other IDs or trunks: the
+                        // extension's alternative number first, then the first DID (with the
+                        // extension name added when OutboundAppendExtenID is set), and for
+                        // non-extensions the raw caller ID, where "unknown" is replaced by the
+                        // account user name.
+                        if (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == 1)
+                        {
+                            SIPPBXExten exten1 = _pbx.getExtensionByName(from_id);
+                            if (exten1 != null)
+                            {
+                                if (exten1.AlternativePhoneNumber.Length > 0)
+                                {
+                                    fromId = exten1.AlternativePhoneNumber;
+                                }
+                                else if (acct.DIDList.Count > 0)
+                                {
+                                    fromId = acct.DIDList[0];
+                                    if (acct.OutboundAppendExtenID == true)
+                                    {
+                                        fromId += exten1.UserName;
+                                    }
+                                }
+
+                            }
+                            else
+                            {
+                                fromId = from_id;
+                                if (fromId == "unknown") fromId = acct.UserName;
+                            }
+                        }
+                        // Reached only when the steps above gave an empty string, for example an
+                        // account with an empty user name.
+                        if (fromId == "")
+                        {
+                            if (from_id.Length > 0 &&
+                                (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == 1))
+                            {
+                                fromId = from_id;
+                            }
+                            else if (acct.DIDList.Count > 0 &&
+                                (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == 1))
+                            {
+                                fromId = acct.DIDList[0];
+                            }
+                            else if (acct.UserName.Length > 0)
+                            {
+                                fromId = acct.UserName;
+                            }
+                            else
+                            {
+                                fromId = "unknown";
+                            }
+                        }
+
+                        // The From host is the configured SIP address, or the mapped public IP
+                        // when none is set, or otherwise the account's domain.
+                        if (acct.UseLocalIPInFrom==true)
+                        {
+                            if (_pbx.sip_set.sipAddr.Length > 0)
+                            {
+                                fromId = fromId + "@" + _pbx.sip_set.sipAddr;
+                            }
+                            else
+                            {
+                                fromId = fromId + "@" + _env.GetMappedPublicSIPIPAddress();
+                            }
+                        }
+                        else
+                        {
+                            fromId = fromId + "@" + acct.DomainServer;
+                        }
+
+                        fromId = SIPPBXWinUtil.GetCallerDisplayName(ch0) + "<sip:"
+                            + fromId + ">";
+
+                        // false only means that no outbound channel could be seized; other
+                        // transfer failures come back later in done().
+                        if (transferCall(calleeStr, fromId, null, acct) == false)
+                        {
+                            _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+                            this._env.LOG_Trace(4, "Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+
+                            _env.LogoutText("Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because it cannot find right SIP account for outbound!");
+                        this._env.LOG_Trace(4, "Call is rejected because it cannot find right SIP account for outbound!");
+
+                        _env.LogoutText("Call is rejected because it cannot find right SIP account for outbound!");
+                        return;
+                    }
+                }
+                else if (_dp.CallPlan == SIPPBXDialPlan.DIALPLAN_CALL_PLAN.DIAL_EXTENSION)
+                {
+                    exten = _pbx.getExtensionByName(_dp.DestAddress);
+                    if (exten != null)
+                    {
+                        if (exten.IsVirtualExten() == true)
+                        {
+                            // A destination with "." or "@" is treated as an address; "*" in it is
+                            // replaced by the dialled number. When the text after "@" names an
+                            // outbound dial plan, that plan's account and rules are used, the same
+                            // way as the outbound branch above.
+                            if (exten.VirtualExtenDestAddr.Contains(".") || exten.VirtualExtenDestAddr.Contains("@"))
+                            {
+                                string assumeCalleeSIPAddress = exten.VirtualExtenDestAddr.Replace("*", to_id);
+                                if (assumeCalleeSIPAddress.Contains("@"))
+                                {
+                                    string assumeOutboundPlanName = assumeCalleeSIPAddress.Substring(assumeCalleeSIPAddress.IndexOf('@') + 1);
+
+                                    SIPPBXDialPlan diaplan = _pbx.getDialPlanByPlanName(assumeOutboundPlanName);
+                                    if (diaplan != null && diaplan.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
+                                    {
+                                        SIPAccount acct = _pbx.getDialPlanSIPAccount(diaplan);
+                                        if (acct != null)
+                                        {
+
+                                            // The strip length is applied to the substituted
+                                            // address before the "@" plan name.
+                                            string calleeStr = diaplan.OutboundPrepend + assumeCalleeSIPAddress.Substring(0, assumeCalleeSIPAddress.IndexOf('@')).Substring(diaplan.OutboundPreStrip.Length);
+                                            calleeStr = calleeStr + "@" + acct.DomainServer;
+                                            calleeStr = "<sip:" + calleeStr + ">";
+
+                                            string fromId = acct.UserName;
+
+                                            if (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == 1)
+                                            {
+                                                SIPPBXExten exten1 = _pbx.getExtensionByName(from_id);
+                                                if (exten1 != null)
+                                                {
+                                                    if (exten1.AlternativePhoneNumber.Length > 0)
+                                                    {
+                                                        fromId = exten1.AlternativePhoneNumber;
+                                                    }
+                                                    else if (acct.DIDList.Count > 0)
+                                                    {
+                                                        fromId = acct.DIDList[0];
+                                                        if (acct.OutboundAppendExtenID == true)
+                                                        {
+                                                            fromId += exten1.UserName;
+                                                        }
+                                                    }
+                                                }
+                                                else
+                                                {
+                                                    fromId = from_id;
+                                                    if (fromId == "unknown") fromId = acct.UserName;
+                                                }
+                                            }
+                                            if (fromId == "")
+                                            {
+                                                if (from_id.Length > 0 &&
+                                                    (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == 1))
+                                                {
+                                                    fromId = from_id;
+                                                }
+                                                else if (acct.DIDList.Count > 0 &&
+                                                    (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == 1))
+                                                {
+                                                    fromId = acct.DIDList[0];
+                                                }
+                                                else if (acct.UserName.Length > 0)
+                                                {
+                                                    fromId = acct.UserName;
+                                                }
+                                                else
+                                                {
+                                                    fromId = "unknown";
+                                                }
+                                            }
+                                            if (acct.UseLocalIPInFrom == true)
+                                            {
+                                                if (_pbx.sip_set.sipAddr.Length > 0)
+                                                {
+                                                    fromId = fromId + "@" + _pbx.sip_set.sipAddr;
+                                                }
+                                                else
+                                                {
+                                                    fromId = fromId + "@" + _env.GetMappedPublicSIPIPAddress();
+                                                }
+                                            }
+                                            else
+                                            {
+                                                fromId = fromId + "@" + acct.DomainServer;
+                                            }
+
+                                            fromId = SIPPBXWinUtil.GetCallerDisplayName(ch0) + "<sip:"
+                                                + fromId + ">";
+
+                                            if (transferCall(calleeStr, fromId, exten, acct) == false)
+                                            {
+                                                _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+                                                this._env.LOG_Trace(4, "Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+
+                                                _env.LogoutText("Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+                                                return;
+                                            }
+                                        }
+                                        else
+                                        {
+                                            _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because it cannot find right SIP account for outbound!");
+                                            this._env.LOG_Trace(4, "Call is rejected because it cannot find right SIP account for outbound!");
+
+                                            _env.LogoutText("Call is rejected because it cannot find right SIP account for outbound!");
+                                        }
+
+                                        // Returns whether or not the account was found, so the
+                                        // plain SIP address paths below run only when the "@" part
+                                        // does not name an outbound plan.
+                                        return;
+                                    }
+                                }
+
+                                if (assumeCalleeSIPAddress.Contains("sip:"))
+                                {
+                                    if (transferCall(assumeCalleeSIPAddress, from_str, exten, null) == false)
+                                    {
+                                        _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+                                        this._env.LOG_Trace(4, "Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+
+                                        _env.LogoutText("Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+                                        return;
+                                    }
+                                }
+                                else
+                                {
+                                    if (transferCall("<sip:" + assumeCalleeSIPAddress + ">", from_str, exten, null) == false)
+                                    {
+                                        _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+                                        this._env.LOG_Trace(4, "Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+
+                                        _env.LogoutText("Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+                                        return;
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                //Virtual extension pass _env
+                                SIPPBXVirExtenTransferWrap tfWorp
+                                    = _env.pbx.transferCallToVirtualExtension(_env, exten, _chan, from_str, to_id);
+                                if (tfWorp != null)
+                                {
+                                    if (transferCall(tfWorp.callee,
+                                        tfWorp.caller,
+                                        tfWorp.extn,
+                                        tfWorp.acct) == false)
+                                    {
+                                        _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+                                        this._env.LOG_Trace(4, "Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+
+                                        _env.LogoutText("Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+                                        return;
+                                    }
+                                }
+                                else
+                                {
+                                    _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because there is no outbound dialplan matched!");
+                                    this._env.LOG_Trace(4, "Call is rejected because there is no outbound dialplan matched!");
+
+                                    _env.LogoutText("Call is rejected because there is no outbound dialplan matched!");
+                                    return;
+                                }
+                            }
+                        }
+                        else
+                        {
+                            // A registered extension is rung only when it is idle or allows
+                            // multiple calls; otherwise the call goes to voicemail or forwarding.
+                            if (exten.IsRegistered() == true
+                                && (exten.InCalling == 0 || exten.bMultipleCalls == true))
+                            {
+                                string calleeStr = SIPPBXWinUtil.BuildCalleeID(ch0, exten, _chan);
+                                if (transferCall(calleeStr, from_str, exten, null) == false)
+                                {
+                                    _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+                                    this._env.LOG_Trace(4, "Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+
+                                    _env.LogoutText("Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
+                                    return;
+                                }
+                            }
+                            else
+                            {
+                                // Stored so that done() can forward once the answer op finishes.
+                                _exten = exten;
+                                toVMB(exten);
+                            }
+                        }
+                    }
+
+                }
+
+            }
+        }
+
+        /// <summary>
+        /// Success: drop the inbound leg unless it is parked, and charge the call limit with the
+        /// time since the outbound leg started. Failure: if an extension was targeted and the
+        /// inbound leg is still live or ringing, fall back to voicemail; otherwise pass on the far
+        /// end's disconnect code.
+        /// </summary>
+        public override void done(GTOpAsync opAsync, GTOpAsync.ResultCode result, int hwStatus)
+        {
+            base.done(opAsync, result, hwStatus);
+
+            if (opAsync == _op_call_transfer)
+            {
+                GTAPIChan ch = _env.GetChannel(_chan.index);
+                if (_op_call_transfer.trans_succeed == true)
+                {
+                    if (_env.IsChanConnected(_chan.index) == true
+                        && _pbx.IsPBXChanInParkingSlot(_chan) == null)
+                        _env.DisconnectCall(_chan.index, 0, "", "PBX: transfer call done in Outbound");
+
+                    if (_cl != null)
+                    {
+                        GTAPIChan ch1 = _env.GetChannel(_op_call_transfer.trans_chan.index);
+                        TimeSpan ts = DateTime.Now - ch1.call_start_time;
+
+                        _pbx.countCallLimit(_env, _cl, ts);
                     }
                 }
                 else
                 {
-                    _env.pbxMain.LogoutText("Already in monitoring status " + _monitorType.ToString());
+                    _exten = _op_call_transfer.trans_chan.link_exten;
+                    if (_exten != null)
+                    {
+                        if (_env.IsChanConnected(_chan.index) == true
+                            || ch.ch_status == GTAPI_CHANNEL_STATE.CH_S_OFFERING)
+                        {
+                            toVMB(_exten);
+                        }
+                        else
+                        {
+                            // An idle inbound leg has already cleared, so it is not disconnected
+                            // again.
+                            if (ch.ch_status != GTAPI_CHANNEL_STATE.CH_S_IDLE)
+                            {
+                                _env.DisconnectCall(_chan.index,
+                                    _op_call_transfer.disc_code, _op_call_transfer.disc_desc, "PBX: transfer failed in Outbound");
+                            }
+                        }
+                    }
+                    else
+                    {
+                        _env.DisconnectCall(_chan.index,
+                            _op_call_transfer.disc_code, _op_call_transfer.disc_desc, "PBX: transfer failed in Outbound");
+                    }
                 }
+
+
             }
-        }
-
-        public override void On_Timer(int ch)
-        {
-            base.On_Timer(ch);
-
-            if (ch == getPBXChan().index)
+            else if (opAsync == _op_answer_call && result == GTOpAsync.ResultCode.OP_RESULT_SUCCESS)
             {
-                if (_extn_chan != null)
+                if (_exten != null)
                 {
-                    getEnv().SetChanInConf(_conf, _extn_chan.index, 1);
-                    if (_extn_chan.link_chan != null) getEnv().SetChanInConf(_conf, _extn_chan.link_chan.index, 1);
+                    SIPPBXWinUtil.DoCallForwardingForExtension(_pbx, _env, _chan, _exten);
                 }
-
-                // Applies the requested mode as soon as the legs join. A mode of -1 leaves
-                // straight away and rejoins the agent legs.
-                if (_monitorType == 0)
-                {
-                    DoListen();
-                }
-                else if (_monitorType == 1)
-                {
-                    DoWhisper();
-                }
-                else if (_monitorType == 2)
-                {
-                    DoBargeIn();
-                }
-                else if (_monitorType == -1)
-                {
-                    DoGetOut();
-                }
-            }
-        }
-
-        public void SendServerEventToClient(string extenSupervisor, string extenAgent, int monitorType)
-        {
-            string eventStr = "";
-            // Event payload is "supervisor|agent|type", e.g. "201|105|2" for barge-in.
-            eventStr = eventStr + extenSupervisor + "|" + extenAgent + "|" + monitorType.ToString();
-            _env.pbx.manager.SendEvent("CallMonitoring", eventStr);
-        }
-
-        //Supervisor type
-        public void DoListen()
-        {
-            getEnv().SetChanInConf(_conf, getPBXChan().index, 0);
-            getEnv().SetChanConfMask(getPBXChan().index, 0xffffffff);
-            getEnv().SetChanInConf(_conf, getPBXChan().index, 2);
-
-            SendServerEventToClient(_extnSupervisor.UserName, _extnAgent.UserName, 0);
-        }
-        public void DoWhisper()
-        {
-            getEnv().SetChanInConf(_conf, getPBXChan().index, 0);
-            getEnv().SetChanConfMask(getPBXChan().index, 1); //Disable rec but allow TX
-            getEnv().SetChanInConf(_conf, getPBXChan().index, 1);
-            _b_whisper_or_bargin = true;
-            SendServerEventToClient(_extnSupervisor.UserName, _extnAgent.UserName, 1);
-        }
-        public void DoBargeIn()
-        {
-            getEnv().SetChanInConf(_conf, getPBXChan().index, 0);
-            getEnv().SetChanConfMask(getPBXChan().index, 0xffffffff);//Enable rec and tx
-            getEnv().SetChanInConf(_conf, getPBXChan().index, 1);
-            _b_whisper_or_bargin = true;
-            SendServerEventToClient(_extnSupervisor.UserName, _extnAgent.UserName, 2);
-        }
-        /// <summary>
-        /// Ends the session: clears all conference membership, returns the conference, rejoins the
-        /// legs (RTP-level when codecs match and relay is on), notifies clients with -1 and fires
-        /// success 0.
-        /// </summary>
-        public void DoGetOut()
-        {
-            if (_extn_chan != null)
-            {
-                getEnv().SetChanInConf(_conf, _extn_chan.index, 0);
-                if (_extn_chan.link_chan != null) getEnv().SetChanInConf(_conf, _extn_chan.link_chan.index, 0);
-            }
-            getEnv().SetChanInConf(_conf, getPBXChan().index, 0);
-            getEnv().pbx.retSpareConf(_conf);
-            _conf = IntPtr.Zero;
-
-            if (_extn_chan != null && _extn_chan.link_chan != null)
-            {
-                if (getEnv().GetChanAudioCodec(_extn_chan.index) == getEnv().GetChanAudioCodec(_extn_chan.link_chan.index)
-                    && _env.pbx.sip_set.doRTPRelay == true)
-                    getEnv().Send_RTPDuplexConnect(_extn_chan.index, _extn_chan.link_chan.index);
                 else
-                    getEnv().Send_DuplexConnect(_extn_chan.index, _extn_chan.link_chan.index);
+                {
+                    _env.DisconnectCall(_chan.index, 0, "", "PBX: answered call, but _exten is null in Outbound");
+                }
             }
-
-            SendServerEventToClient(_extnSupervisor.UserName, _extnAgent.UserName, -1);
-
-            fireDone(GTOpAsync.ResultCode.OP_RESULT_SUCCESS, 0); 
         }
 
         /// <summary>
-        /// Same teardown rules as GTOpCallMonitor.On_RecvIdle, except that DTMF is not disabled
-        /// here because this variant never enables it.
+        /// Seizes a free outbound channel, tags it with this call's id, direction, extension and
+        /// job, and starts the transfer. Returns false only when no channel is free.
         /// </summary>
-        public override void On_RecvIdle(int ch, int code, string desc)
+        public bool transferCall(string callee, string caller, SIPPBXExten extn, SIPAccount acct)
         {
-            base.On_RecvIdle(ch, code, desc);
-
-            if (ch == getPBXChan().index)
+            SIPPBXChan pbxChanTx = _pbx.SeizeChannelForOutbound(_env);
+            if (pbxChanTx == null)
             {
-                if (_extn_chan != null)
-                {
-                    getEnv().SetChanInConf(_conf, _extn_chan.index, 0);
-                    if (_extn_chan.link_chan != null) getEnv().SetChanInConf(_conf, _extn_chan.link_chan.index, 0);
-                }
-
-                getEnv().SetChanInConf(_conf, getPBXChan().index, 0);
-                getEnv().pbx.retSpareConf(_conf);
-                _conf = IntPtr.Zero;
-
-                if (_extn_chan != null && _extn_chan.link_chan != null)
-                {
-                    getEnv().Send_DuplexConnect(_extn_chan.index, _extn_chan.link_chan.index);
-                }
-
-                fireDone(GTOpAsync.ResultCode.OP_RESULT_SUCCESS, 1);
+                _env.LogoutText("GTOpOutbound::transferCall SeizeChannelForOutbound return null. No enough outbound channel for calling!");
+                return false;
             }
-            else
-            {
-                bool outExtn = false;
-                if (_extn_chan != null && ch == _extn_chan.index) outExtn = true;
-                if (_extn_chan != null && _extn_chan.link_chan != null && ch == _extn_chan.link_chan.index) outExtn = true;
-                if (outExtn)
-                {
-                    getEnv().SetChanInConf(_conf, getPBXChan().index, 0);
-                    getEnv().pbx.retSpareConf(_conf);
-                    _conf = IntPtr.Zero;
 
-                    fireDone(GTOpAsync.ResultCode.OP_RESULT_SUCCESS, 0);
-                }
+            pbxChanTx.ResetAll(_chan.unique_call_id, _chan.call_dir, _pbx, extn);
+            pbxChanTx.link_exten = extn;
+
+            // Marks the extension as calling (state 10). A negative RingTimeoutSec skips this;
+            // with no extension the transfer uses timeout 0.
+            if (extn != null && extn.RingTimeoutSec >= 0)
+            {
+                _pbx.SetExtenCallingState(extn, this._env, 10);
+            }
+            if (_call_job != null) pbxChanTx.call_job = _call_job;
+
+            _op_call_transfer = new GTOpCallTransfer(this, _env, _chan, _chan.DTMFBuf, pbxChanTx,
+                                callee, caller, (extn != null) ? extn.RingTimeoutSec : 0, acct);
+            _op_call_transfer._cl = _cl;
+            _op_call_transfer.perform();
+
+            return true;
+        }
+
+        /// <summary>
+        /// A ringing inbound call is answered first, and forwarding runs in done() after the answer
+        /// succeeds. A dialing channel is forwarded straight away. In any other state nothing
+        /// happens.
+        /// </summary>
+        public void toVMB(SIPPBXExten extn)
+        {
+            GTAPIChan ch = _env.GetChannel(_chan.index);
+
+            if (ch.ch_status == GTAPI_CHANNEL_STATE.CH_S_OFFERING)
+            {
+                _op_answer_call = new GTOpAnswerCall(this, _env, _chan);
+                _op_answer_call.perform();
+            }
+            else if (ch.ch_status == GTAPI_CHANNEL_STATE.CH_S_DIALING)
+            {
+                SIPPBXWinUtil.DoCallForwardingForExtension(_pbx, _env, _chan, extn);
             }
         }
     }
-
 }
