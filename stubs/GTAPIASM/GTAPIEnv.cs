@@ -55,7 +55,7 @@ namespace GTAPIASM
             }
             catch (SocketException e)
             {
-                LOG_Trace(1, "GTAPI: cannot listen for phones on port " + sipPort + ": " + e.Message);
+                LOG_Trace((int)GTAPI_LOG.GTAPI_LOG_ERROR, "GTAPI: cannot listen for phones on port " + sipPort + ": " + e.Message);
                 return false;
             }
             SIPPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
@@ -67,7 +67,7 @@ namespace GTAPIASM
             new Thread(TimerLoop) { IsBackground = true, Name = "GTAPI timers" }.Start();
             new Thread(AcceptLoop) { IsBackground = true, Name = "GTAPI phones" }.Start();
             new Thread(MediaLoop) { IsBackground = true, Name = "GTAPI media" }.Start();
-            LOG_Trace(4, "GTAPI: " + channelCount + " channels, phones on 127.0.0.1:" + SIPPort);
+            LOG_Trace((int)GTAPI_LOG.GTAPI_LOG_STATE, "GTAPI: " + channelCount + " channels, phones on 127.0.0.1:" + SIPPort);
             return true;
         }
 
@@ -103,13 +103,13 @@ namespace GTAPIASM
             return true;
         }
 
-        private void L(Action act)
+        private void Locked(Action act)
         {
             lock (_lk)
                 act();
         }
 
-        private void Q(Action ev) => L(() => _events.Enqueue(ev));
+        private void QueueEvent(Action ev) => Locked(() => _events.Enqueue(ev));
 
         // Runs act on the timer thread (under _lk) after ms milliseconds; called under _lk
         private void After(double ms, Action act)
@@ -246,7 +246,7 @@ namespace GTAPIASM
         public void ProxySetUserMsg(int pid, string user, bool waiting, string account, int newCount, int oldCount, int newUrgent, int oldUrgent)
             => _proxyUsers[user + "|msg"] = (waiting ? "yes " : "no ") + account + " " + newCount + "/" + oldCount + " (" + newUrgent + "/" + oldUrgent + ")";
 
-        private static string Num(string addr) => GetSIPAddressInfo(1, addr);
+        private static string Num(string addr) => GetSIPAddressInfo((int)GTAPI_SIP_ADDR_TAG.GTAPI_SIP_ADDR_TAG_USER, addr);
         private static bool IsUp(GTAPIChan c) => c.ch_status == CH_S_CONNECTED || c.ch_status == CH_S_HELD_LOCAL || c.ch_status == CH_S_HELD_REMOTE;
 
         // The number of the party on a channel: its phone, else the far end of the call
@@ -269,9 +269,9 @@ namespace GTAPIASM
             c.ch_status = CH_S_CONNECTED;
             c._lastCode = 200;
             c._phone?.Write("CONNECTED " + peerNum);
-            Q(() => On_RecvConnected(c.index));
+            QueueEvent(() => On_RecvConnected(c.index));
             if (c._vad)
-                Q(() => On_DetectHumanVoiceDone(c.index, 1));
+                QueueEvent(() => On_DetectHumanVoiceDone(c.index, 1));
             c._vad = false;
         }
 
@@ -300,9 +300,9 @@ namespace GTAPIASM
                     _chans[j]._links.Remove(i);
             c._links.Clear();
             c._halfTo = -1;
-            Q(() =>
+            QueueEvent(() =>
             {
-                L(() => c.ch_status = c.ch_status == CH_S_DISCONNECTING ? CH_S_IDLE : c.ch_status);
+                Locked(() => c.ch_status = c.ch_status == CH_S_DISCONNECTING ? CH_S_IDLE : c.ch_status);
                 On_RecvIdle(i, code, desc);
             });
         }
@@ -318,7 +318,7 @@ namespace GTAPIASM
                 if (c.ch_status != CH_S_IDLE && c.ch_status != CH_S_RESERVED)
                     return;
                 NewCall(c, CH_S_DIALING, true, from, to, 0);
-                Q(() => On_RecvDialing(i, from, to));
+                QueueEvent(() => On_RecvDialing(i, from, to));
                 GTAPIPhone p = FindPhone(string.IsNullOrEmpty(reqUri) ? to : reqUri);
                 if (p != null && p.Busy)
                     GoIdle(c, 486, "Busy Here");
@@ -327,7 +327,7 @@ namespace GTAPIASM
                     c._phone = p;
                     p._ch = i;
                     p.Write("RING " + Num(from));
-                    Q(() => On_RecvRinging(i));
+                    QueueEvent(() => On_RecvRinging(i));
                 }
             }
         }
@@ -352,7 +352,7 @@ namespace GTAPIASM
 
         // Ringing is heard by the caller only: no line, no state change
         public void Send_Ring(int ch) { }
-        public void Send_SessionProgress(int ch, string file) => L(() => _chans[ch]._phone?.Write("PLAY " + file));
+        public void Send_SessionProgress(int ch, string file) => Locked(() => _chans[ch]._phone?.Write("PLAY " + file));
 
         public void Send_Hold(int ch)
         {
@@ -364,7 +364,7 @@ namespace GTAPIASM
                     c.ch_status = c.ch_status == CH_S_CONNECTED ? CH_S_HELD_LOCAL : CH_S_CONNECTED;
                     int held = c.ch_status == CH_S_HELD_LOCAL ? 1 : 0;
                     c._phone?.Write(held == 1 ? "HELD" : "RESUMED");
-                    Q(() => On_RecvHolding(ch, held));    // the hold is confirmed as a SIP stack does
+                    QueueEvent(() => On_RecvHolding(ch, held));    // the hold is confirmed as a SIP stack does
                 }
             }
         }
@@ -439,7 +439,7 @@ namespace GTAPIASM
         }
 
         // One-way media from ch1 to ch2 (an echo when they are the same channel)
-        public void Send_HalfConnect(int ch1, int ch2) => L(() => _chans[ch1]._halfTo = ch2);
+        public void Send_HalfConnect(int ch1, int ch2) => Locked(() => _chans[ch1]._halfTo = ch2);
 
         // Phones send no audio: no tone is ever heard or detected
         public void Send_AddTone(int ch, int freq, int ms) { }
@@ -451,14 +451,14 @@ namespace GTAPIASM
             lock (_lk)
             {
                 if (IsUp(_chans[ch]))
-                    Q(() => On_DetectHumanVoiceDone(ch, 1));
+                    QueueEvent(() => On_DetectHumanVoiceDone(ch, 1));
                 else
                     _chans[ch]._vad = true;
             }
         }
 
-        public void Send_DisableVAD(int ch) => L(() => _chans[ch]._vad = false);
-        public void Send_MessageText(int ch, string from, string to, string text) => L(() => FindPhone(to)?.Write("MESSAGE " + Num(from) + " " + text));
+        public void Send_DisableVAD(int ch) => Locked(() => _chans[ch]._vad = false);
+        public void Send_MessageText(int ch, string from, string to, string text) => Locked(() => FindPhone(to)?.Write("MESSAGE " + Num(from) + " " + text));
 
         private int _accSeq;
 
@@ -468,7 +468,7 @@ namespace GTAPIASM
         public IntPtr Send_Register(int user_id, string user, string domain, string proxy, string authName, string authPass, int expSec)
         {
             int status = string.IsNullOrEmpty(user) || string.IsNullOrEmpty(domain) ? 0 : 1;
-            Q(() => On_RecvRegStatus(user_id, status, status == 1 ? expSec : 0));
+            QueueEvent(() => On_RecvRegStatus(user_id, status, status == 1 ? expSec : 0));
             return new IntPtr(Interlocked.Increment(ref _accSeq));
         }
 
@@ -477,11 +477,11 @@ namespace GTAPIASM
             lock (_lk)
             {
                 int g = ++_chans[ch]._timerGen;
-                After(ms, () => Q(() => { if (_chans[ch]._timerGen == g) On_Timer(ch); }));
+                After(ms, () => QueueEvent(() => { if (_chans[ch]._timerGen == g) On_Timer(ch); }));
             }
         }
 
-        public void StopTimer(int ch) => L(() => _chans[ch]._timerGen++);
+        public void StopTimer(int ch) => Locked(() => _chans[ch]._timerGen++);
         public virtual void On_DetectHumanVoiceDone(int ch, int result) { }
         public virtual string On_ProxyNewCallSession(uint pid, uint sid, IntPtr msg, string authid, string fromid, string toid, string suri, string via, string saddr, ushort nport, bool bCredit) { return "channel"; }
         public virtual void On_ProxyUserRegistered(uint pid, string username, ulong tnow, uint exp_sec, string org_contact, string mapped_contact, string szUAName, int UANatType, string from_id, string to_id, string src_ip, ushort src_port) { }

@@ -64,17 +64,17 @@ namespace GTAPIASM
             lock (_lk)
             {
                 Off(_chans[ch]._dtmf);
-                _chans[ch]._dtmf = NewCollect(maxDigits, term, timeout, (r, buf) => Q(() => On_RecvDTMFDone(ch, r, buf)));
+                _chans[ch]._dtmf = NewCollect(maxDigits, term, timeout, (r, buf) => QueueEvent(() => On_RecvDTMFDone(ch, r, buf)));
                 Arm(_chans[ch]._dtmf);
             }
         }
 
-        public void Send_DisableDTMF(int ch) => L(() => Off(_chans[ch]._dtmf));
+        public void Send_DisableDTMF(int ch) => Locked(() => Off(_chans[ch]._dtmf));
 
         // Digits sent to the far end travel in the media; a text phone gets no line for them
         public void Send_PlayDTMFStr(int ch, string digits) { }
-        public void Send_ClearAudio(int ch) => L(() => _chans[ch]._playList.Clear());
-        public void Send_AddAudio(int ch, string file, int flags) => L(() => _chans[ch]._playList.Add(file));
+        public void Send_ClearAudio(int ch) => Locked(() => _chans[ch]._playList.Clear());
+        public void Send_AddAudio(int ch, string file, int flags) => Locked(() => _chans[ch]._playList.Add(file));
 
         // Plays file, or the play list when file is "". With digit limits the first digit stops
         // the prompt, and the play ends when the digits are complete (2) or time out (0).
@@ -114,7 +114,7 @@ namespace GTAPIASM
             c._audioGen++;
             Off(c._playDigits);
             c._playDigits = null;
-            Q(() => On_RecvAudioPlayDone(c.index, reason, buf));
+            QueueEvent(() => On_RecvAudioPlayDone(c.index, reason, buf));
         }
 
         public void Send_StopAudio(int ch) => Send_StopAudioEx(ch, 0, "");
@@ -127,7 +127,7 @@ namespace GTAPIASM
             {
                 GTAPIChan c = _chans[ch];
                 EndPlay(c, c._playGen, 5, c._playDigits != null ? c._playDigits.buf : "");
-                if (c._rec != null && code != 1)
+                if (c._rec != null && code != (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE)
                     EndRecord(c, 5);
             }
         }
@@ -151,14 +151,14 @@ namespace GTAPIASM
             GTRecord r = c._rec;
             c._rec = null;
             WriteRecording(r);
-            Q(() => On_RecvAudioRecordDone(c.index, reason, r.digits.buf));
+            QueueEvent(() => On_RecvAudioRecordDone(c.index, reason, r.digits.buf));
         }
 
         private void WriteRecording(GTRecord r)
         {
             Off(r.digits);
             if (!GTWav.WriteSilence(r.file, (DateTime.Now - r.start).TotalMilliseconds))
-                LOG_Trace(1, "GTAPI: cannot write the recording " + r.file);
+                LOG_Trace((int)GTAPI_LOG.GTAPI_LOG_ERROR, "GTAPI: cannot write the recording " + r.file);
         }
 
         // Plays the first (or a random) *.wav of dir over and over until stopped; no done event
@@ -181,7 +181,7 @@ namespace GTAPIASM
             After(Math.Max(1000, GTWav.Millis(f)), () => MusicNext(c, g, files, random));
         }
 
-        public void Send_StopMusicOnHold(int ch) => L(() => _chans[ch]._mohGen++);
+        public void Send_StopMusicOnHold(int ch) => Locked(() => _chans[ch]._mohGen++);
 
         private GTConf Conf(int index) => _confs.Find(x => x.index == index);
         private GTConf Conf(IntPtr handle) => _confs.Find(x => x.handle == handle);
@@ -231,9 +231,9 @@ namespace GTAPIASM
             }
         }
 
-        public void SetChanConfMask(int ch, uint mask) => L(() => _chans[ch]._confMask = mask);
-        public void Send_ConfAddAudio(int conf, string file, int flags) => L(() => Conf(conf)?.list.Add(file));
-        public void Send_ConfClearAudio(int conf) => L(() => Conf(conf)?.list.Clear());
+        public void SetChanConfMask(int ch, uint mask) => Locked(() => _chans[ch]._confMask = mask);
+        public void Send_ConfAddAudio(int conf, string file, int flags) => Locked(() => Conf(conf)?.list.Add(file));
+        public void Send_ConfClearAudio(int conf) => Locked(() => Conf(conf)?.list.Clear());
 
         // Plays to every channel in the room; digit limits do not apply to a room
         public void Send_ConfPlayAudio(int conf, string file, int maxDigits, string term, int timeout, int flags)
@@ -261,7 +261,7 @@ namespace GTAPIASM
             }
             f.playGen++;
             f.playing = false;
-            Q(() => On_RecvConfAudioPlayDone(f.index, 1, ""));
+            QueueEvent(() => On_RecvConfAudioPlayDone(f.index, 1, ""));
         }
 
         // code 1 stops the play, 2 the recording, any other both; only what runs reports 5
@@ -274,7 +274,7 @@ namespace GTAPIASM
                 {
                     f.playGen++;
                     f.playing = false;
-                    Q(() => On_RecvConfAudioPlayDone(conf, 5, ""));
+                    QueueEvent(() => On_RecvConfAudioPlayDone(conf, 5, ""));
                 }
                 if (f != null && code != 1 && f.rec != null)
                     EndConfRecord(f, 5);
@@ -301,7 +301,7 @@ namespace GTAPIASM
         {
             WriteRecording(f.rec);
             f.rec = null;
-            Q(() => On_RecvConfAudioRecordDone(f.index, reason, ""));
+            QueueEvent(() => On_RecvConfAudioRecordDone(f.index, reason, ""));
         }
     }
 }

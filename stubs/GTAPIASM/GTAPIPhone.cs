@@ -99,7 +99,7 @@ namespace GTAPIASM
         {
             int sp = line.IndexOf(' ');
             string cmd = (sp < 0 ? line : line.Substring(0, sp)).ToUpperInvariant(), arg = sp < 0 ? "" : line.Substring(sp + 1).Trim();
-            LOG_Trace(4, "GTAPI phone " + p._port + ": " + line);
+            LOG_Trace((int)GTAPI_LOG.GTAPI_LOG_STATE, "GTAPI phone " + p._port + ": " + line);
             lock (_lk)
             {
                 if (cmd == "REGISTER" && arg.Length > 0)
@@ -126,7 +126,7 @@ namespace GTAPIASM
                     GTAPIChan c = _chans[p._ch];
                     c.ch_status = c.ch_status == CH_S_HELD_REMOTE ? CH_S_CONNECTED : CH_S_HELD_REMOTE;
                     int held = c.ch_status == CH_S_HELD_REMOTE ? 1 : 0;
-                    Q(() => On_RecvHolding(c.index, held));
+                    QueueEvent(() => On_RecvHolding(c.index, held));
                 }
             }
         }
@@ -137,7 +137,7 @@ namespace GTAPIASM
             uint pid = (uint)p._id;
             ushort port = (ushort)p._port;
             ulong now = (ulong)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
-            Q(() => On_ProxyUserRegistered(pid, user, now, exp, contact, "", "phone", 0, "\"" + user + "\" " + aor, aor, "127.0.0.1", port));
+            QueueEvent(() => On_ProxyUserRegistered(pid, user, now, exp, contact, "", "phone", 0, "\"" + user + "\" " + aor, aor, "127.0.0.1", port));
         }
 
         // The registered phone at addr: same user, host and port first, else the same user
@@ -158,7 +158,7 @@ namespace GTAPIASM
             string user = p._user, caller = "\"" + p._user + "\" " + p.Contact;
             string uri = "sip:" + num + "@127.0.0.1:" + SIPPort, callee = "<" + uri + ">", via = "127.0.0.1:" + p._port;
             p._calling = true;
-            Q(() =>
+            QueueEvent(() =>
             {
                 string r = On_ProxyNewCallSession(pid, sid, IntPtr.Zero, user, caller, callee, uri, via, "127.0.0.1", port, true);
                 lock (_lk)
@@ -174,7 +174,7 @@ namespace GTAPIASM
                         NewCall(c, CH_S_OFFERING, false, caller, callee, 1);
                         c._phone = p;
                         p._ch = i;
-                        Q(() => On_RecvOffered(i, caller, callee, uri, via, "127.0.0.1", port));
+                        QueueEvent(() => On_RecvOffered(i, caller, callee, uri, via, "127.0.0.1", port));
                     }
                     else if (t != null && t != p && !t.Busy)
                     {
@@ -228,7 +228,7 @@ namespace GTAPIASM
             foreach (char d in digits)
             {
                 uint ticks = (uint)Environment.TickCount;
-                Q(() => On_RecvDTMFKeyUp(c.index, (byte)d, ticks));
+                QueueEvent(() => On_RecvDTMFKeyUp(c.index, (byte)d, ticks));
                 c._tones.Enqueue(d);
                 Digit(c._dtmf, d);
                 if (c._playDigits != null)

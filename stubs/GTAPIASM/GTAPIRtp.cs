@@ -47,7 +47,7 @@ namespace GTAPIASM
                     }
                     catch (Exception e)
                     {
-                        LOG_Trace(1, "GTAPI: RTP handler: " + e.Message);
+                        LOG_Trace((int)GTAPI_LOG.GTAPI_LOG_ERROR, "GTAPI: RTP handler: " + e.Message);
                     }
                     finally
                     {
