@@ -52,11 +52,11 @@ namespace SIPPBX.Tests
         }
 
         [Theory]
-        [InlineData(0, false, "201")]   // linear: the first free one in the list
-        [InlineData(0, true, "202")]    // a paused agent is passed over
-        [InlineData(1, false, "202")]   // circle: the next one after circularCursor
-        [InlineData(2, false, "202")]   // most idle
-        [InlineData(3, false, "202")]   // most skill
+        [InlineData((int)ACD_HUNT_TYPE.ACD_HG_HUNT_ALL, false, "201")]   // linear: the first free one in the list
+        [InlineData((int)ACD_HUNT_TYPE.ACD_HG_HUNT_ALL, true, "202")]    // a paused agent is passed over
+        [InlineData((int)ACD_HUNT_TYPE.ACD_HG_CIRCULAR, false, "202")]   // circle: the next one after circularCursor
+        [InlineData((int)ACD_HUNT_TYPE.ACD_HG_MOST_IDLE, false, "202")]   // most idle
+        [InlineData((int)ACD_HUNT_TYPE.ACD_HG_MOST_SKILL, false, "202")]   // most skill
         public void AcdPicksAgentByDistributionMethod(int hgType, bool pause201, string rung)
         {
             SIPPBXExten e201 = Exten("201");

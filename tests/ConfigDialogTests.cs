@@ -162,7 +162,7 @@ namespace SIPPBX.Tests
             Set(frm, "tbMembers", "201,202");
             Click(frm, "btnAdd_Click");
             Set(frm, "tbPlanName", "out");
-            Get<ComboBox>(frm, "cbDirection").SelectedIndex = 1;
+            Get<ComboBox>(frm, "cbDirection").SelectedIndex = (int)SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND;
             Set(frm, "tbPrepend", "9");
             Click(frm, "btnAdd_Click");
             SIPPBXv3.SIPPBX loaded = Reload();

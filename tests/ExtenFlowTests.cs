@@ -139,7 +139,7 @@ namespace SIPPBX.Tests
         {
             Exten("101").RecordCall = true;
             Plan("to101", "101", SIPPBXDialPlan.DIALPLAN_CALL_PLAN.DIAL_EXTENSION, "101");
-            pbx.AudioFormat = 1;
+            pbx.AudioFormat = (int)RECORD_AUDIO_FORMAT.MP3_FORMAT;
             pbx.AudioEncode = 1;
             StartManager();
             try

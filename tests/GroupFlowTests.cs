@@ -33,7 +33,7 @@ namespace SIPPBX.Tests
         [InlineData(true)]
         public void RingGroupRingsAllAndBridgesTheOneWhoAnswers(bool answerFirst)
         {
-            Ring(0, answerFirst, "201", "202");
+            Ring((int)RING_GROUP_TYPE.RING_GROUP_HUNT_ALL, answerFirst, "201", "202");
             Phone p201 = Register("201");
             Phone p202 = Register("202");
             Phone caller = Register("900");
@@ -49,7 +49,7 @@ namespace SIPPBX.Tests
         [Fact]
         public void CallerHangingUpStopsTheRingGroup()
         {
-            Ring(0, false, "201", "202");
+            Ring((int)RING_GROUP_TYPE.RING_GROUP_HUNT_ALL, false, "201", "202");
             Phone p201 = Register("201");
             Phone p202 = Register("202");
             Phone caller = Register("900");
@@ -84,7 +84,7 @@ namespace SIPPBX.Tests
         [InlineData(true)]
         public void RingGroupGoesToVoicemailWhenNobodyAnswers(bool answerFirst)
         {
-            SIPPBXRingGroup rg = Ring(0, answerFirst, "201");
+            SIPPBXRingGroup rg = Ring((int)RING_GROUP_TYPE.RING_GROUP_HUNT_ALL, answerFirst, "201");
             SIPPBXExten e101 = Exten("101");
             rg.vmb = e101.vmb = new VoiceMailBox { vmbExten = e101 };
             Phone p201 = Register("201");
@@ -261,7 +261,7 @@ namespace SIPPBX.Tests
         [Fact]
         public void PickupFromARingGroupDropsTheOtherMembers()
         {
-            Ring(0, false, "201", "203");
+            Ring((int)RING_GROUP_TYPE.RING_GROUP_HUNT_ALL, false, "201", "203");
             Exten("202");
             Phone p201 = Register("201");
             Phone p203 = Register("203");

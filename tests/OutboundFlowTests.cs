@@ -109,7 +109,7 @@ namespace SIPPBX.Tests
         public void LoadBalancerSendsCallsToItsAddressesInTurn()
         {
             pbx.lb_on = true;
-            pbx.lb_addrs.Add(new SIPPBXDest { DestType = 0, DestAddr = "101" });
+            pbx.lb_addrs.Add(new SIPPBXDest { DestType = (int)SIPPBXDestType.SIPPBX_DEST_INTERNAL, DestAddr = "101" });
             pbx.lb_addrs.Add(new SIPPBXDest { DestType = 1, DestAddr = "9300" });
             Phone caller = Register("900");
             caller.Send("CALL 555");

@@ -85,7 +85,7 @@ namespace SIPPBX.Tests
         {
             string a = Recording("a.wav", 8000), b = Recording("b.wav", 8000);
             byte[] recorded = File.ReadAllBytes(a);
-            _pbx.AudioFormat = 0; _pbx.AudioEncode = 1;
+            _pbx.AudioFormat = (int)RECORD_AUDIO_FORMAT.WAV_FORMAT; _pbx.AudioEncode = 1;
             string wzp = _pbx.processAudioFormatAndEncode(a, true);
             _pbx.AudioFormat = 2; _pbx.AudioEncode = 0;
             string gsm = _pbx.processAudioFormatAndEncode(b, true);
@@ -102,7 +102,7 @@ namespace SIPPBX.Tests
         public void Mp3JobTurnsTheRecordingToPcmThenEncodes()
         {
             string d = Recording("d.wav", 8000);
-            _pbx.AudioFormat = 1; _pbx.AudioEncode = 0;
+            _pbx.AudioFormat = (int)RECORD_AUDIO_FORMAT.MP3_FORMAT; _pbx.AudioEncode = 0;
             string mp3 = _pbx.processAudioFormatAndEncode(d, true);
             Assert.Equal(P("d.mp3"), mp3);
             if (Type.GetType("Mono.Runtime") == null)
