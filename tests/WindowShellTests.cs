@@ -59,7 +59,7 @@ namespace SIPPBX.Tests
             f.Users.Clear();
             f.Users.AddRange(users);
             f.UserPermitEnabled = permitEnabled;
-            f.SaveConfigToRegsitry();
+            f.SaveConfigToRegistry();
             f.Dispose();
         }
 

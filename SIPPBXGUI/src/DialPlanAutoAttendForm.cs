@@ -119,51 +119,51 @@ namespace SIPPBXGUI
                     // destination list as filled at startup.
                     switch (dtmf.IVRMenu.action)
                     {
-                        case 0:
+                        case (int)ACTION_FOR_IVR_MENU.IVR_INVALID:
                             break;
-                        case 1:
+                        case (int)ACTION_FOR_IVR_MENU.IVR_INPUT_DTMFS:
                             break;
-                        case 2:
+                        case (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_EXTEN:
                             // SelectedIndex is set before the fill so the change event's refill
                             // with no preselection runs first and the fill that passes the saved
                             // transfer_to runs last.
                             actions[i].SelectedIndex = 1;
                             SIPPBXWinUtil.AddExtensionsIntoComboBox(pbx, destinations[i], dtmf.IVRMenu.transfer_to);
                             break;
-                        case 3:
+                        case (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_IVR:
                             actions[i].SelectedIndex = 0;
                             SIPPBXWinUtil.AddIVRMenusIntoComboBox(pbx, destinations[i], dtmf.IVRMenu.transfer_to);
                             break;
-                        case 4:
+                        case (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_ACD:
                             actions[i].SelectedIndex = 2;
                             SIPPBXWinUtil.AddHuntgroupsIntoComboBox(pbx, destinations[i], dtmf.IVRMenu.transfer_to);
                             break;
-                        case 6:
+                        case (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_MONITOR_GROUP:
                             actions[i].SelectedIndex = 3;
                             SIPPBXWinUtil.AddMonitorgroupsIntoComboBox(pbx, destinations[i], dtmf.IVRMenu.transfer_to);
                             break;
-                        case 7:
+                        case (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_RING_GROUP:
                             actions[i].SelectedIndex = 4;
                             SIPPBXWinUtil.AddRinggroupsIntoComboBox(pbx, destinations[i], dtmf.IVRMenu.transfer_to);
                             break;
-                        case 8:
+                        case (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_CONF_ROOM:
                             actions[i].SelectedIndex = 5;
                             SIPPBXWinUtil.AddConferoomsIntoComboBox(pbx, destinations[i], dtmf.IVRMenu.transfer_to);
                             break;
-                        case 9:
+                        case (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_VMB:
                             actions[i].SelectedIndex = 6;
                             SIPPBXWinUtil.AddExtensionsIntoComboBox(pbx, destinations[i], dtmf.IVRMenu.transfer_to);
                             break;
-                        case 10:
+                        case (int)ACTION_FOR_IVR_MENU.IVR_END_OF_CALL:
                             actions[i].SelectedIndex = 7;
                             break;
-                        case 11:
+                        case (int)ACTION_FOR_IVR_MENU.IVR_RUN_PLUGIN:
                             actions[i].SelectedIndex = 8;
                             // Plugins are listed through the database helper with the pbx database
                             // settings and the main form log.
                             SIPPBXDBUtil.AddPluginsIntoComboBox(pbx, destinations[i], dtmf.IVRMenu.transfer_to, pbx.db_set, PBXMainForm.log);
                             break;
-                        case 12:
+                        case (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_DIALPLAN:
                             actions[i].SelectedIndex = 9;
                             SIPPBXWinUtil.AddDialplanIntoComboBox(pbx, destinations[i], dtmf.IVRMenu.transfer_to);
                             break;
@@ -323,46 +323,46 @@ namespace SIPPBXGUI
                 switch (act.SelectedIndex)
                 {
                     case 0:
-                        dtmf.IVRMenu.action = 3;
+                        dtmf.IVRMenu.action = (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_IVR;
                         // The destination is taken as text, so a typed name not in the list, or an
                         // empty box, is saved as is.
                         dtmf.IVRMenu.transfer_to = dest.Text;
                         break;
                     case 1:
-                        dtmf.IVRMenu.action = 2;
+                        dtmf.IVRMenu.action = (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_EXTEN;
                         dtmf.IVRMenu.transfer_to = dest.Text;
                         break;
                     case 2:
-                        dtmf.IVRMenu.action = 4;
+                        dtmf.IVRMenu.action = (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_ACD;
                         dtmf.IVRMenu.transfer_to = dest.Text;
                         break;
                     case 3:
-                        dtmf.IVRMenu.action = 6;
+                        dtmf.IVRMenu.action = (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_MONITOR_GROUP;
                         dtmf.IVRMenu.transfer_to = dest.Text;
                         break;
                     case 4:
-                        dtmf.IVRMenu.action = 7;
+                        dtmf.IVRMenu.action = (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_RING_GROUP;
                         dtmf.IVRMenu.transfer_to = dest.Text;
                         break;
                     case 5:
-                        dtmf.IVRMenu.action = 8;
+                        dtmf.IVRMenu.action = (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_CONF_ROOM;
                         dtmf.IVRMenu.transfer_to = dest.Text;
                         break;
                     case 6:
-                        dtmf.IVRMenu.action = 9;
+                        dtmf.IVRMenu.action = (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_VMB;
                         dtmf.IVRMenu.transfer_to = dest.Text;
                         break;
                     // Hang-up stores no destination; OnActionOptionChanged disables the
                     // destination box for this choice.
                     case 7:
-                        dtmf.IVRMenu.action = 10;
+                        dtmf.IVRMenu.action = (int)ACTION_FOR_IVR_MENU.IVR_END_OF_CALL;
                         break;
                     case 8:
-                        dtmf.IVRMenu.action = 11;
+                        dtmf.IVRMenu.action = (int)ACTION_FOR_IVR_MENU.IVR_RUN_PLUGIN;
                         dtmf.IVRMenu.transfer_to = dest.Text;
                         break;
                     case 9:
-                        dtmf.IVRMenu.action = 12;
+                        dtmf.IVRMenu.action = (int)ACTION_FOR_IVR_MENU.IVR_TRANSFER_TO_DIALPLAN;
                         dtmf.IVRMenu.transfer_to = dest.Text;
                         break;
                 }
@@ -391,7 +391,7 @@ namespace SIPPBXGUI
             ivr.menu_dtmf_wait_ms = menuWait;
             // The edited menu itself is always saved with action code 1; per-key codes come from
             // GetDTMFItem.
-            ivr.action = 1;
+            ivr.action = (int)ACTION_FOR_IVR_MENU.IVR_INPUT_DTMFS;
 
             if (cbAccpetExten.Checked)
             {

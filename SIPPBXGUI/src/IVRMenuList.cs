@@ -130,8 +130,7 @@ namespace SIPPBXGUI
                 MessageBox.Show("Please select an item first!", "Error");
                 return;
             }
-            DialogResult dialogResult = MessageBox.Show("Are you sure to delete the item?", "Confirmation", MessageBoxButtons.YesNo);
-            if (dialogResult == DialogResult.No)
+            if (MessageBox.Show("Are you sure to delete the item?", "Confirmation", MessageBoxButtons.YesNo) == DialogResult.No)
             {
                 return;
             }

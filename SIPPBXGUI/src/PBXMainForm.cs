@@ -161,16 +161,16 @@ namespace SIPPBXGUI
             reg = Registry.LocalMachine.CreateSubKey(SIPPBXV3_REG_KEY_ROOT);
             if (reg == null) return;
 
-            object rKey;
-            rKey = reg.GetValue("UserPermitEnabled");
+            object regValue;
+            regValue = reg.GetValue("UserPermitEnabled");
             // The (int) casts require DWORD values. A value of another kind throws
             // InvalidCastException, uncaught here, so the constructor fails.
-            if (rKey != null) UserPermitEnabled = (int)rKey;
+            if (regValue != null) UserPermitEnabled = (int)regValue;
 
             int num;
             num = 0;
-            rKey = reg.GetValue("Users");
-            if (rKey != null) num = (int)rKey;
+            regValue = reg.GetValue("Users");
+            if (regValue != null) num = (int)regValue;
             // Registry slots are numbered from 1: the first user is UserName1, Password1 and
             // Permit1. A missing slot value leaves that field at its UserAcct default.
             for (int i = 0; i < num; i++)
@@ -181,23 +181,23 @@ namespace SIPPBXGUI
                 acct = new UserAcct();
 
                 str = "UserName" + (i + 1).ToString();
-                rKey = reg.GetValue(str);
-                if (rKey != null) acct.userName = (string)rKey;
+                regValue = reg.GetValue(str);
+                if (regValue != null) acct.userName = (string)regValue;
                 
                 str = "Password" + (i + 1).ToString();
-                rKey = reg.GetValue(str);
-                if (rKey != null) acct.passWord = (string)rKey;
+                regValue = reg.GetValue(str);
+                if (regValue != null) acct.passWord = (string)regValue;
 
                 str = "Permit" + (i + 1).ToString();
-                rKey = reg.GetValue(str);
-                if (rKey != null) acct.permit = (int)rKey;
+                regValue = reg.GetValue(str);
+                if (regValue != null) acct.permit = (int)regValue;
 
                 Users.Add(acct);
             }
             reg.Close();
         }
 
-        public void SaveConfigToRegsitry()
+        public void SaveConfigToRegistry()
         {
             RegistryKey reg;
             reg = Registry.LocalMachine.CreateSubKey(SIPPBXV3_REG_KEY_ROOT);
@@ -532,8 +532,8 @@ namespace SIPPBXGUI
 
             // One SIPPBXChan per channel number, from 0 to ChanNum - 1. The Channels tree children
             // and the Reset actions index this array by position.
-            pbx.chan_list = new SIPPBXChan[(int)pbx.ChanNum];
-            for (int i = 0; i < (int)(pbx.ChanNum); i++)
+            pbx.chan_list = new SIPPBXChan[pbx.ChanNum];
+            for (int i = 0; i < pbx.ChanNum; i++)
             {
                 pbx.chan_list[i] = new SIPPBXChan(i);
             }
@@ -743,7 +743,7 @@ namespace SIPPBXGUI
                 }
             }
 
-            // Keep the order in which the category nodes are added below. RefreshListView maps
+            // Keep the order in which the category nodes are added below. RefreshGrid maps
             // tn_pbx child index 0 to 10 onto the grid views, and dataGridView1_CellClick tests
             // Index 3, 4 and 10, so moving or inserting a category shifts all of those.
             tvMainForm.Nodes.Clear();
@@ -858,7 +858,7 @@ namespace SIPPBXGUI
         {
             try
             {
-                RefreshListView();
+                RefreshGrid();
 
                 // The service state is acted on only when it differs from serviceRunning. Menus
                 // are therefore rewritten once per change, not every tick. Pending and paused
@@ -1006,10 +1006,10 @@ namespace SIPPBXGUI
         }
         void tvMainForm_AfterSelect(object sender, System.Windows.Forms.TreeViewEventArgs e)
         {
-            RefreshListView();
+            RefreshGrid();
         }
 
-        public void RefreshListView()
+        public void RefreshGrid()
         {
             bool bRedef;
             TreeNode selectedNode;
@@ -1034,47 +1034,47 @@ namespace SIPPBXGUI
                     // Extensions are looked up by name. Every other kind is looked up by the
                     // node's position, which matches the list only while the tree was built from
                     // the current pbx lists. A stale index throws, and the catch below logs it.
-                    ShowExtensionInListView(pbx.getExtensionByName(selectedNode.Text), bRedef);
+                    ShowExtensionInGrid(pbx.getExtensionByName(selectedNode.Text), bRedef);
                 }
                 else if (selectedNode.Parent == tn_sip_accounts)
                 {
-                    ShowSIPAcctInListView(pbx.sip_acct[selectedNode.Index], bRedef);
+                    ShowSIPAcctInGrid(pbx.sip_acct[selectedNode.Index], bRedef);
                 }
                 else if (selectedNode.Parent == tn_dial_plans)
                 {
-                    ShowDialPlanInListView(pbx.sip_dialplan[selectedNode.Index], bRedef);
+                    ShowDialPlanInGrid(pbx.sip_dialplan[selectedNode.Index], bRedef);
                 }
                 else if (selectedNode.Parent == tn_hunt_groups)
                 {
-                    ShowHuntGroupInListView(pbx.sip_huntgroups[selectedNode.Index], bRedef);
+                    ShowHuntGroupInGrid(pbx.sip_huntgroups[selectedNode.Index], bRedef);
                 }
                 else if (selectedNode.Parent == tn_chans)
                 {
-                    ShowChansInListView(pbx.chan_list[selectedNode.Index], bRedef);
+                    ShowChansInGrid(pbx.chan_list[selectedNode.Index], bRedef);
                 }
                 else if (selectedNode.Parent == tn_parking_slot)
                 {
-                    ShowParkingSlotInListView(pbx.sip_parkingslots[selectedNode.Index], bRedef);
+                    ShowParkingSlotInGrid(pbx.sip_parkingslots[selectedNode.Index], bRedef);
                 }
                 else if (selectedNode.Parent == tn_ring_groups)
                 {
-                    ShowRingGroupInListView(pbx.sip_ringgroups[selectedNode.Index], bRedef);
+                    ShowRingGroupInGrid(pbx.sip_ringgroups[selectedNode.Index], bRedef);
                 }
                 else if (selectedNode.Parent == tn_ivrs)
                 {
-                    ShowIVRMenusInListView(pbx.sip_ivrs[selectedNode.Index], bRedef);
+                    ShowIVRMenusInGrid(pbx.sip_ivrs[selectedNode.Index], bRedef);
                 }
                 else if (selectedNode.Parent == tn_monitor_groups)
                 {
-                    ShowMonitorGroupInListView(pbx.sip_monitorgroups[selectedNode.Index], bRedef);
+                    ShowMonitorGroupInGrid(pbx.sip_monitorgroups[selectedNode.Index], bRedef);
                 }
                 else if (selectedNode.Parent == tn_acd_agents)
                 {
-                    ShowACDAgentInListView(pbx.sip_agents[selectedNode.Index], bRedef);
+                    ShowACDAgentInGrid(pbx.sip_agents[selectedNode.Index], bRedef);
                 }
                 else if (selectedNode.Parent == tn_conferooms)
                 {
-                    ShowConferoomInListView(pbx.sip_conferooms[selectedNode.Index], bRedef);
+                    ShowConferoomInGrid(pbx.sip_conferooms[selectedNode.Index], bRedef);
                 }
                 else if (selectedNode.Parent == tn_pbx)
                 {
@@ -1083,37 +1083,37 @@ namespace SIPPBXGUI
                     switch (selectedNode.Index)
                     {
                         case 0://tn_extens
-                            ShowExtensionInListView(null, bRedef);
+                            ShowExtensionInGrid(null, bRedef);
                             break;
                         case 1://tn_sip_accounts
-                            ShowSIPAcctInListView(null, bRedef);
+                            ShowSIPAcctInGrid(null, bRedef);
                             break;
                         case 2://tn_dial_plans
-                            ShowDialPlanInListView(null, bRedef);
+                            ShowDialPlanInGrid(null, bRedef);
                             break;
                         case 3://tn_acd_agents
-                            ShowACDAgentInListView(null, bRedef);
+                            ShowACDAgentInGrid(null, bRedef);
                             break;
                         case 4://tn_hunt_groups
-                            ShowHuntGroupInListView(null, bRedef);
+                            ShowHuntGroupInGrid(null, bRedef);
                             break;
                         case 5://tn_parking_slot
-                            ShowParkingSlotInListView(null, bRedef);
+                            ShowParkingSlotInGrid(null, bRedef);
                             break;
                         case 6://tn_ring_groups
-                            ShowRingGroupInListView(null, bRedef);
+                            ShowRingGroupInGrid(null, bRedef);
                             break;
                         case 7://tn_ivrs
-                            ShowIVRMenusInListView(null, bRedef);
+                            ShowIVRMenusInGrid(null, bRedef);
                             break;
                         case 8://tn_monitor_groups
-                            ShowMonitorGroupInListView(null, bRedef);
+                            ShowMonitorGroupInGrid(null, bRedef);
                             break;
                         case 9://tn_conferooms
-                            ShowConferoomInListView(null, bRedef);
+                            ShowConferoomInGrid(null, bRedef);
                             break;
                         case 10://tn_chans
-                            ShowChansInListView(null, bRedef);
+                            ShowChansInGrid(null, bRedef);
                             break;
                     }
                 }
@@ -1127,7 +1127,7 @@ namespace SIPPBXGUI
             }
         }
 
-        private void ShowConferoomInListView(SIPConferRoom rm, bool bRefreshColumn)
+        private void ShowConferoomInGrid(SIPConferRoom rm, bool bRefreshColumn)
         {
             int numRows;
 
@@ -1307,7 +1307,7 @@ namespace SIPPBXGUI
             }
         }
 
-        private void ShowACDAgentInListView(SIPPBXAgent agent, bool bRefreshColumn)
+        private void ShowACDAgentInGrid(SIPPBXAgent agent, bool bRefreshColumn)
         {
             int numRows;
 
@@ -1437,7 +1437,7 @@ namespace SIPPBXGUI
             }
         }
 
-        private void ShowMonitorGroupInListView(SIPPBXMonitorGroup mg, bool bRefreshColumn)
+        private void ShowMonitorGroupInGrid(SIPPBXMonitorGroup mg, bool bRefreshColumn)
         {
             int numRows;
 
@@ -1503,7 +1503,7 @@ namespace SIPPBXGUI
             }                       
         }
 
-        private void ShowIVRMenusInListView(SIPPBXIVR ivr, bool bRefreshColumn)
+        private void ShowIVRMenusInGrid(SIPPBXIVR ivr, bool bRefreshColumn)
         {
             int numRows;
 
@@ -1568,7 +1568,7 @@ namespace SIPPBXGUI
         }
 
 
-        private void ShowRingGroupInListView(SIPPBXRingGroup rg, bool bRefreshColumn)
+        private void ShowRingGroupInGrid(SIPPBXRingGroup rg, bool bRefreshColumn)
         {
             int numRows;
 
@@ -1611,7 +1611,7 @@ namespace SIPPBXGUI
 
                 dataGridView1.Rows[i].Cells[0].Value = pbx.sip_ringgroups[j].gpName;
                 // 0 is Ring All. Every other value shows as Ring by order.
-                if(pbx.sip_ringgroups[j].ringType == 0)
+                if(pbx.sip_ringgroups[j].ringType == (int)RING_GROUP_TYPE.RING_GROUP_HUNT_ALL)
                     dataGridView1.Rows[i].Cells[1].Value = "Ring All";
                 else
                     dataGridView1.Rows[i].Cells[1].Value = "Ring by order";
@@ -1630,7 +1630,7 @@ namespace SIPPBXGUI
             }
         }
 
-        private void ShowParkingSlotInListView(SIPPBXParkingSlot ps, bool bRefreshColumn)
+        private void ShowParkingSlotInGrid(SIPPBXParkingSlot ps, bool bRefreshColumn)
         {
             int numRows;
 
@@ -1721,7 +1721,7 @@ namespace SIPPBXGUI
             }
         }
 
-        private void ShowChansInListView(SIPPBXChan chan, bool bRefreshColumn)
+        private void ShowChansInGrid(SIPPBXChan chan, bool bRefreshColumn)
         {
             int numRows;
 
@@ -1755,7 +1755,7 @@ namespace SIPPBXGUI
                 if (chan != null)
                     numRows = 1;
                 else
-                    numRows = (int)pbx.ChanNum;
+                    numRows = pbx.ChanNum;
             }
             else
             {
@@ -1799,53 +1799,53 @@ namespace SIPPBXGUI
                         if (i < numRows)
                         {
                             int chanID;
-                            string str;
+                            string status;
 
                             chanID = sqldr.GetInt32(0);
 
                             dataGridView1.Rows[i].Cells[0].Value = chanID.ToString();
-                            str = sqldr.GetString(1);
-                            dataGridView1.Rows[i].Cells[2].Value = str;
+                            status = sqldr.GetString(1);
+                            dataGridView1.Rows[i].Cells[2].Value = status;
 
                             // Statuses are compared case-insensitively. A start time is shown only
                             // for active states. An unrecognised status leaves the icon and time
                             // cells as the previous fill wrote them.
-                            if (string.Compare(str, "IDLE", true) == 0)
+                            if (string.Compare(status, "IDLE", true) == 0)
                             {
                                 dataGridView1.Rows[i].Cells[1].Value = bmpChanIdle;
                                 dataGridView1.Rows[i].Cells[5].Value = "";
                             }
-                            else if (string.Compare(str, "DIALING", true) == 0)
+                            else if (string.Compare(status, "DIALING", true) == 0)
                             {
                                 dataGridView1.Rows[i].Cells[1].Value = bmpChanFlashing;
                                 dataGridView1.Rows[i].Cells[5].Value = sqldr.GetDateTime(4).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (string.Compare(str, "OFFERED", true) == 0)
+                            else if (string.Compare(status, "OFFERED", true) == 0)
                             {
                                 dataGridView1.Rows[i].Cells[1].Value = bmpChanFlashing;
                                 dataGridView1.Rows[i].Cells[5].Value = sqldr.GetDateTime(4).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (string.Compare(str, "CONNECTED", true) == 0)
+                            else if (string.Compare(status, "CONNECTED", true) == 0)
                             {
                                 dataGridView1.Rows[i].Cells[1].Value = bmpChanInCall;
                                 dataGridView1.Rows[i].Cells[5].Value = sqldr.GetDateTime(4).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (string.Compare(str, "DISCONNECTING", true) == 0)
+                            else if (string.Compare(status, "DISCONNECTING", true) == 0)
                             {
                                 dataGridView1.Rows[i].Cells[1].Value = bmpChanFlashing;
                                 dataGridView1.Rows[i].Cells[5].Value = sqldr.GetDateTime(4).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (string.Compare(str, "HOLDING", true) == 0)
+                            else if (string.Compare(status, "HOLDING", true) == 0)
                             {
                                 dataGridView1.Rows[i].Cells[1].Value = bmpChanInCall;
                                 dataGridView1.Rows[i].Cells[5].Value = sqldr.GetDateTime(4).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (string.Compare(str, "BE HOLDED", true) == 0)
+                            else if (string.Compare(status, "BE HOLDED", true) == 0)
                             {
                                 dataGridView1.Rows[i].Cells[1].Value = bmpChanInCall;
                                 dataGridView1.Rows[i].Cells[5].Value = sqldr.GetDateTime(4).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (string.Compare(str, "RESERVED", true) == 0)
+                            else if (string.Compare(status, "RESERVED", true) == 0)
                             {
                                 dataGridView1.Rows[i].Cells[1].Value = bmpChanFlashing;
                                 dataGridView1.Rows[i].Cells[5].Value = "";
@@ -1965,7 +1965,7 @@ namespace SIPPBXGUI
             }
         }
 
-        private void ShowHuntGroupInListView(SIPPBXACDHuntGroup hg, bool bRefreshColumn)
+        private void ShowHuntGroupInGrid(SIPPBXACDHuntGroup hg, bool bRefreshColumn)
         {
             int numRows;
 
@@ -2071,7 +2071,7 @@ namespace SIPPBXGUI
             }
         }
 
-        private void ShowDialPlanInListView(SIPPBXDialPlan dp, bool bRefreshColumn)
+        private void ShowDialPlanInGrid(SIPPBXDialPlan dp, bool bRefreshColumn)
         {
             int numRows;
 
@@ -2124,7 +2124,7 @@ namespace SIPPBXGUI
                 i++;
             }
         }
-        private void ShowSIPAcctInListView(SIPAccount acct, bool bRefreshColumn)
+        private void ShowSIPAcctInGrid(SIPAccount acct, bool bRefreshColumn)
         {
             int numRows;
 
@@ -2239,7 +2239,7 @@ namespace SIPPBXGUI
             }
         }
 
-        private void ShowExtensionInListView(SIPPBXExten extn, bool bRefreshColumn)
+        private void ShowExtensionInGrid(SIPPBXExten extn, bool bRefreshColumn)
         {
             int numRows = 0;
             int i = 0;
@@ -2333,7 +2333,7 @@ namespace SIPPBXGUI
                             else
                                 dataGridView1.Rows[i].Cells[6].Value = sqldr.GetInt32(3).ToString();
 
-                            dataGridView1.Rows[i].Cells[7].Value = sqldr.GetString(4).ToString();
+                            dataGridView1.Rows[i].Cells[7].Value = sqldr.GetString(4);
 
                             string in_status;
 

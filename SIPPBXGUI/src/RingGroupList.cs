@@ -20,7 +20,7 @@ namespace SIPPBXGUI
 
         protected override string[] Row(SIPPBXRingGroup rg)
         {
-            return new string[] { rg.gpName, rg.ringType == 0 ? "Ring All" : "Ring by order", string.Join(";", rg.destList.Select(d => d.DestAddr)) };
+            return new string[] { rg.gpName, rg.ringType == (int)RING_GROUP_TYPE.RING_GROUP_HUNT_ALL ? "Ring All" : "Ring by order", string.Join(";", rg.destList.Select(d => d.DestAddr)) };
         }
 
         protected override SIPPBXRingGroup NewItem()

@@ -80,7 +80,7 @@ namespace SIPPBXGUI
             cbAcceptOtherID.Checked = acct.OutboundAcceptOtherID;
             cbUseLocalIP.Checked = acct.UseLocalIPInFrom;
             cbAppendExtenID.Checked = acct.OutboundAppendExtenID;
-            cbSIPTrunk.Checked = acct.SIPTrunk == 1;
+            cbSIPTrunk.Checked = acct.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH;
         }
 
         private void SaveSIPAcctFields(SIPAccount acct)
@@ -101,7 +101,7 @@ namespace SIPPBXGUI
             acct.OutboundAcceptOtherID = cbAcceptOtherID.Checked;
             acct.UseLocalIPInFrom = cbUseLocalIP.Checked;
             acct.OutboundAppendExtenID = cbAppendExtenID.Checked;
-            acct.SIPTrunk = cbSIPTrunk.Checked ? 1 : 0;
+            acct.SIPTrunk = cbSIPTrunk.Checked ? (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH : 0;
         }
 
         private void lvSIPAcct_SelectedIndexChanged(object sender, EventArgs e)
@@ -156,8 +156,7 @@ namespace SIPPBXGUI
                 MessageBox.Show("Please select an item first!", "Error");
                 return;
             }
-            DialogResult dialogResult = MessageBox.Show("Are you sure to delete the item?", "Confirmation", MessageBoxButtons.YesNo);
-            if (dialogResult == DialogResult.No)
+            if (MessageBox.Show("Are you sure to delete the item?", "Confirmation", MessageBoxButtons.YesNo) == DialogResult.No)
             {
                 return;
             }

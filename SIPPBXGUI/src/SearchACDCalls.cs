@@ -210,8 +210,8 @@ namespace SIPPBXGUI
             // The default range runs from midnight five days back to 23:59:59 today. Opened on the
             // 10th, it covers the 5th 00:00:00 to the 10th 23:59:59. Both pickers start unchecked,
             // so there is no time filter until one is ticked.
-            DateTime time1 = DateTime.Now.AddDays((double)-5.0);
-            this.dtPicker1.Value = new DateTime(time1.Year, time1.Month, time1.Day, 0, 0, 0);
+            DateTime fiveDaysAgo = DateTime.Now.AddDays(-5.0);
+            this.dtPicker1.Value = new DateTime(fiveDaysAgo.Year, fiveDaysAgo.Month, fiveDaysAgo.Day, 0, 0, 0);
             this.dtPicker1.Checked = false;
             DateTime now = DateTime.Now;
             this.dtPicker2.Value = new DateTime(now.Year, now.Month, now.Day, 0x17, 0x3b, 0x3b);

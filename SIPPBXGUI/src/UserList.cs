@@ -8,7 +8,7 @@ namespace SIPPBXGUI
 {
     /// <summary>
     /// Edits the window's users and their permits on a copy of mainForm.Users. OK puts the copy
-    /// into mainForm and saves it with SaveConfigToRegsitry, which the next start reads back.
+    /// into mainForm and saves it with SaveConfigToRegistry, which the next start reads back.
     /// </summary>
     public class UserList : Form
     {
@@ -121,7 +121,7 @@ namespace SIPPBXGUI
             mainForm.Users.Clear();
             mainForm.Users.AddRange(users);
             mainForm.UserPermitEnabled = cbUserPermitEnabled.Checked ? 1 : 0;
-            mainForm.SaveConfigToRegsitry();
+            mainForm.SaveConfigToRegistry();
             DialogResult = DialogResult.OK;
             Close();
         }
