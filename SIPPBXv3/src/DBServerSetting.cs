@@ -110,7 +110,7 @@ namespace SIPPBXv3
         /// database exists. It has no SQLite branch, so any dbType below 0 leaves the Data Source
         /// empty.
         /// </summary>
-        public string GetConnStr1()
+        public string GetMasterConnStr()
         {
             string connStr = "Data Source=";
             // This rewrites the stored user name to "sa" when it is empty. The side effect remains
@@ -168,8 +168,7 @@ namespace SIPPBXv3
                 return false;
 
             bool bret = false;
-            string connStr = GetConnStr1();
-            SqlConnection connection = new SqlConnection(connStr);
+            SqlConnection connection = new SqlConnection(GetMasterConnStr());
 
             try
             {
@@ -203,8 +202,7 @@ namespace SIPPBXv3
                 return false;
 
             bool bret = false;
-            string connStr = GetConnStr1();
-            SqlConnection connection = new SqlConnection(connStr);
+            SqlConnection connection = new SqlConnection(GetMasterConnStr());
 
             if (databaseName.Length == 0) databaseName = this.sDBName;
             if (databaseName.Length == 0) databaseName = "sippbxv3";
@@ -254,8 +252,7 @@ namespace SIPPBXv3
             if (dbType < 0)
                 return;
 
-            string connStr = GetConnStr1();
-            SqlConnection myConn = new SqlConnection(connStr);
+            SqlConnection masterConn = new SqlConnection(GetMasterConnStr());
 
             string dbName = sDBName;
             if (dbName.Length == 0) dbName = "sippbxv3";
@@ -288,11 +285,11 @@ namespace SIPPBXv3
                 "FILENAME = '" + safeLogName + "', " +
                 "SIZE = 5MB, " +
                 "MAXSIZE = 100MB, " +
-                "FILEGROWTH = 10%)", myConn);
+                "FILEGROWTH = 10%)", masterConn);
 
             try
             {
-                myConn.Open();
+                masterConn.Open();
                 command.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -300,9 +297,9 @@ namespace SIPPBXv3
             }
             finally
             {
-                if (myConn.State == ConnectionState.Open)
+                if (masterConn.State == ConnectionState.Open)
                 {
-                    myConn.Close();
+                    masterConn.Close();
                 }
             }
         }
@@ -310,7 +307,7 @@ namespace SIPPBXv3
         /// <summary>
         /// Builds the connection string for the application database itself, using sDBName or
         /// "sippbxv3" when it is empty. For dbType 1 or higher an empty server name falls back to
-        /// "localhost", as in GetConnStr1. For example, dbType 0, an empty server
+        /// "localhost", as in GetMasterConnStr. For example, dbType 0, an empty server
         /// and the default name give "Data Source=.\SQLEXPRESS;Initial Catalog=sippbxv3;User
         /// Id=sa;Password=;".
         /// </summary>
@@ -365,8 +362,7 @@ namespace SIPPBXv3
         {
             if (dbType >= 0)
             {
-                string strConn = GetConnStr();
-                myConn = new SqlConnection(strConn);
+                myConn = new SqlConnection(GetConnStr());
                 try
                 {
                     myConn.Open();
@@ -386,14 +382,14 @@ namespace SIPPBXv3
                 // gives a file called just ".db".
                 try
                 {
-                    string dllFileName = Application.StartupPath + "\\" + sDBName + ".db";
-                    if (!System.IO.File.Exists(dllFileName)) {
+                    string dbFileName = Application.StartupPath + "\\" + sDBName + ".db";
+                    if (!System.IO.File.Exists(dbFileName)) {
                         // CreateFile makes an empty database file. The tables are added right after
                         // the open, below.
-                        System.Data.SQLite.SQLiteConnection.CreateFile(dllFileName);
+                        System.Data.SQLite.SQLiteConnection.CreateFile(dbFileName);
                     }
 
-                    sqliteConn = new System.Data.SQLite.SQLiteConnection("Data Source='" + dllFileName + "';Version=3;");
+                    sqliteConn = new System.Data.SQLite.SQLiteConnection("Data Source='" + dbFileName + "';Version=3;");
                     sqliteConn.Open();
 
                     // Runs on every SQLite connect, not only on first creation. Each table is created
@@ -537,8 +533,7 @@ namespace SIPPBXv3
             bool bret = false;
 
             var cmd = sqliteConn.CreateCommand();
-            string stm = "SELECT name FROM sqlite_master WHERE type='table' AND name=@name;";
-            cmd.CommandText = stm;
+            cmd.CommandText = "SELECT name FROM sqlite_master WHERE type='table' AND name=@name;";
             cmd.Parameters.AddWithValue("@name", tableName ?? "");
             System.Data.Common.DbDataReader drd = cmd.ExecuteReader();
             if (drd.HasRows)

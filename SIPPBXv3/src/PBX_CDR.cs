@@ -259,7 +259,7 @@ namespace SIPPBXv3
 			// gives a negative number.
 			int iDiff = Convert.ToInt32(diff.TotalSeconds);
 
-			string sqlstr = "INSERT INTO DTH_CallRecordMaster_TBR VALUES(" + "'" +
+			return "INSERT INTO DTH_CallRecordMaster_TBR VALUES(" + "'" +
 				QuoteLiteral(unique_call_id) + "', " + "'" +
 				QuoteLiteral(caller) + "', " + "'" +
 				QuoteLiteral(callee) + "', " + "'" +
@@ -268,8 +268,6 @@ namespace SIPPBXv3
 				"'', '', '', "
 				+ "'" + QuoteLiteral(org_caller_id) + "', "
 				+ "'" + QuoteLiteral(org_called_id) + "', '')";
-
-			return sqlstr;
 		}
 
 		/// <summary>

@@ -97,11 +97,11 @@ namespace SIPPBXv3
         static void Run(object obj)
         {
             SIPPBXDBAgent agent = (SIPPBXDBAgent)obj;
-            Queue<string> sql_ = new Queue<string>();
+            Queue<string> pending = new Queue<string>();
             DateTime lastOptCmdtime = DateTime.Now;
             while (!agent.isExiting)
             {
-                sql_.Clear();
+                pending.Clear();
                 // Statements are moved to a local queue under the lock and run after it is
                 // released, so AddSQL callers never wait on database work.
                 if (Monitor.TryEnter(agent.sql_query, 500))
@@ -110,7 +110,7 @@ namespace SIPPBXv3
                     {
                         while (agent.sql_query.Count > 0)
                         {
-                            sql_.Enqueue(agent.sql_query.Dequeue());
+                            pending.Enqueue(agent.sql_query.Dequeue());
                         }
                     }
                     catch (Exception)
@@ -121,15 +121,15 @@ namespace SIPPBXv3
                         Monitor.Exit(agent.sql_query);
                     }    
                 }
-                if (sql_.Count > 0)
+                if (pending.Count > 0)
                 {
-                    while (sql_.Count > 0)
+                    while (pending.Count > 0)
                     {
-                        string a = sql_.Dequeue();
+                        string sql = pending.Dequeue();
                         // A failed statement is logged and dropped; it is not put back for a
                         // retry.
-                        if(!agent.RunSQLNonQuery(a)) {
-                                agent.env.LOG_Trace(1, "SIPPBXDBAgent::Run Failed to run SQL: " + a);
+                        if(!agent.RunSQLNonQuery(sql)) {
+                                agent.env.LOG_Trace(1, "SIPPBXDBAgent::Run Failed to run SQL: " + sql);
                         }
                     }
                 }
@@ -173,7 +173,7 @@ namespace SIPPBXv3
                     return false;
                 }
                 // All rows are collected first so the reader is closed before any DELETE runs.
-                Queue ttable = new Queue();
+                Queue readCmds = new Queue();
                 DbDataReader rdr = db_set.ExcuteQuerySQL(sql, env);
                 try
                 {
@@ -185,7 +185,7 @@ namespace SIPPBXv3
                         t.ID = rdr.GetInt64(0);
                         t.CmdName = rdr.GetString(2);
                         t.CmdArgs = rdr.GetString(3);
-                        ttable.Enqueue(t);
+                        readCmds.Enqueue(t);
                     }
                 }
                 catch (Exception e)
@@ -196,8 +196,8 @@ namespace SIPPBXv3
                 }
                 // If Read throws partway, the rows already read are still processed below.
                 rdr.Close();
-                while (ttable.Count > 0) { 
-                    PBXOptCmd t = (PBXOptCmd)ttable.Dequeue();
+                while (readCmds.Count > 0) { 
+                    PBXOptCmd t = (PBXOptCmd)readCmds.Dequeue();
                     if (db_set.dbType >= 0)
                     {
                         sql = "DELETE FROM opt_cmd where ID = " + t.ID.ToString();
@@ -231,7 +231,7 @@ namespace SIPPBXv3
                         env.LogoutText(e.ToString());
                         ret = false;
                     }
-                } // while (ttable.Count > 0)
+                } // while (readCmds.Count > 0)
             }
             catch (Exception e)
             {

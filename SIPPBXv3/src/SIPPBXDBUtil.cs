@@ -71,7 +71,7 @@ namespace     SIPPBXv3
                 string sPaticipants = "";
                 for (int j = 0; j < room.conf_chans.Count; j++)
                 {
-                    sPaticipants += (string)room.conf_chans[j].index.ToString() + ";";
+                    sPaticipants += room.conf_chans[j].index.ToString() + ";";
                 }
                 sSQL += "Chans = '" + sPaticipants + "' ";
 
@@ -97,7 +97,7 @@ namespace     SIPPBXv3
                 string sPaticipants = "";
                 for (int j = 0; j < room.conf_chans.Count; j++)
                 {
-                    sPaticipants += (string)room.conf_chans[j].index.ToString() + ";";
+                    sPaticipants += room.conf_chans[j].index.ToString() + ";";
                 }
                 sSQL += "'" + sPaticipants + "')";
 
@@ -130,7 +130,7 @@ namespace     SIPPBXv3
         /// </summary>
         static public void AddPluginsIntoComboBox(SIPPBX pbx, ComboBox cb, string defValue, DBServerSetting db_set, SIPPBXLog log)
         {
-            int nRowLen = 0;
+            int nRow = 0;
             int nPluginIdx = 0;
 
             cb.Enabled = true;
@@ -150,10 +150,10 @@ namespace     SIPPBXv3
                     {
                         while (data_reader.Read())
                         {
-                            cb.Items.Add((string)data_reader.GetString(0));
+                            cb.Items.Add(data_reader.GetString(0));
                             if (defValue.Length > 0 && defValue == data_reader.GetString(0))
-                                nPluginIdx = nRowLen;
-                            nRowLen++;
+                                nPluginIdx = nRow;
+                            nRow++;
                         }
                     }
                     catch (Exception x)
@@ -174,11 +174,11 @@ namespace     SIPPBXv3
                     {
                         while (data_reader.Read())
                         {
-                            cb.Items.Add((string)data_reader.GetString(0));
+                            cb.Items.Add(data_reader.GetString(0));
                             if (defValue.Length > 0 && defValue == data_reader.GetString(0))
-                                nPluginIdx = nRowLen;
+                                nPluginIdx = nRow;
 
-                            nRowLen++;
+                            nRow++;
                         }
                     }
                     catch (Exception x)
@@ -792,50 +792,50 @@ namespace     SIPPBXv3
                 sSQL = "UPDATE status_channel SET CallStatus = ";
 
                 GTAPIChan pChan = env.GetChannel(pbx.chan_list[i].index);
-                SIPPBXChan tempChan = pbx.chan_list[i];
+                SIPPBXChan pbxChan = pbx.chan_list[i];
 
                 switch (pChan.ch_status)
                 {
                     case GTAPI_CHANNEL_STATE.CH_S_IDLE:
                         sSQL += "'IDLE', ";
                         bIdle = true;
-                        tempChan.reserved_cnt = 0;
+                        pbxChan.reserved_cnt = 0;
                         break;
                     case GTAPI_CHANNEL_STATE.CH_S_DIALING:
                         sSQL += "'DIALING', ";
-                        tempChan.reserved_cnt = 0;
+                        pbxChan.reserved_cnt = 0;
                         break;
                     case GTAPI_CHANNEL_STATE.CH_S_OFFERING:
                         sSQL += "'OFFERED', ";
-                        tempChan.reserved_cnt = 0;
+                        pbxChan.reserved_cnt = 0;
                         break;
                     case GTAPI_CHANNEL_STATE.CH_S_CONNECTED:
                         sSQL += "'CONNECTED', ";
-                        tempChan.reserved_cnt = 0;
+                        pbxChan.reserved_cnt = 0;
                         break;
                     case GTAPI_CHANNEL_STATE.CH_S_DISCONNECTING:
                         sSQL += "'DISCONNECTING', ";
-                        tempChan.reserved_cnt = 0;
+                        pbxChan.reserved_cnt = 0;
                         break;
                     case GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE:
                         sSQL += "'HOLDING', ";
-                        tempChan.reserved_cnt = 0;
+                        pbxChan.reserved_cnt = 0;
                         break;
                     case GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL:
                         sSQL += "'BE HOLDED', ";
-                        tempChan.reserved_cnt = 0;
+                        pbxChan.reserved_cnt = 0;
                         break;
                     case GTAPI_CHANNEL_STATE.CH_S_RESERVED:
                         sSQL += "'RESERVED', ";
                         // reserved_cnt counts consecutive saves that found the channel RESERVED.
                         // Any other state resets it to 0 in the cases above. A state not listed in
                         // the switch leaves it unchanged.
-                        tempChan.reserved_cnt++;
+                        pbxChan.reserved_cnt++;
                         // Frees the channel on the 31st consecutive RESERVED reading. The log text
                         // says this is more than a minute, which holds only if saves run about
                         // every two seconds. The counter is not reset here, so each later save
                         // that still sees RESERVED calls Free again.
-                        if (tempChan.reserved_cnt>30)
+                        if (pbxChan.reserved_cnt>30)
                         {
                             pChan.Free();
                             env.LOG_Trace(1, "ERROR: Chan " + i.ToString() + " has been reserved more than minute. Freeing...");
@@ -949,12 +949,12 @@ namespace     SIPPBXv3
 
                 // CallID and the auto dialer columns are set even when the channel is idle.
                 // AutoDialerId is 0 and AutoDialerJobId is empty when there is no call job.
-                sSQL = sSQL + "CallID = '" + EscapeSQLStr(Convert.ToString(pbx.chan_list[i].unique_call_id)) + "', ";
+                sSQL = sSQL + "CallID = '" + EscapeSQLStr(pbx.chan_list[i].unique_call_id) + "', ";
 
                 if (pbx.chan_list[i].call_job != null)
                 {
                     sSQL = sSQL + "AutoDialerId = " + pbx.chan_list[i].call_job.ID.ToString() + ", ";
-                    sSQL = sSQL + "AutoDialerJobId = '" + EscapeSQLStr(Convert.ToString(pbx.chan_list[i].call_job.JobID)) + "' ";
+                    sSQL = sSQL + "AutoDialerJobId = '" + EscapeSQLStr(pbx.chan_list[i].call_job.JobID) + "' ";
                 }
                 else
                 {
@@ -986,16 +986,16 @@ namespace     SIPPBXv3
                 int iType = pbx.sip_huntgroups[i].hgType;
                 switch (iType)
                 {
-                    case 0:
+                    case (int)ACD_HUNT_TYPE.ACD_HG_HUNT_ALL:
                         sSQL += "'Linear', ";
                         break;
-                    case 1:
+                    case (int)ACD_HUNT_TYPE.ACD_HG_CIRCULAR:
                         sSQL += "'Circle', ";
                         break;
-                    case 2:
+                    case (int)ACD_HUNT_TYPE.ACD_HG_MOST_IDLE:
                         sSQL += "'Most Idle', ";
                         break;
-                    case 3:
+                    case (int)ACD_HUNT_TYPE.ACD_HG_MOST_SKILL:
                         sSQL += "'Most Skill', ";
                         break;
                     default:
@@ -1030,33 +1030,33 @@ namespace     SIPPBXv3
         static public bool SaveACDStatusIntoDB(SIPPBX pbx, GTSIPPBXEnv env, SIPPBXDBAgent db_agent)
         {
             string sSQL = "";
-            string sAgents = "";
+            string sColValue = "";
             bool bdone = true;
 
             for (int i = 0; i < pbx.sip_huntgroups.Count; i++)
             {
                 sSQL = "UPDATE status_acd SET Calls = '";
                 SIPPBXACDHuntGroup h = pbx.sip_huntgroups[i];
-                sAgents = h.calls.Count.ToString();
+                sColValue = h.calls.Count.ToString();
                 if (h.calls.Count > 0)
                 {
-                    sAgents = sAgents + "(";
+                    sColValue = sColValue + "(";
                     for (int j = 0; j < h.calls.Count; j++)
                     {
                         GTOpAsync asyn = h.calls[j].op;
                         if (asyn != null && asyn.getPBXChan() != null)
-                            sAgents = sAgents + asyn.getPBXChan().index.ToString();
+                            sColValue = sColValue + asyn.getPBXChan().index.ToString();
 
                         if (j != h.calls.Count - 1)
                         {
-                            sAgents = sAgents + ",";
+                            sColValue = sColValue + ",";
                         }
                     }
-                    sAgents = sAgents + ")";
+                    sColValue = sColValue + ")";
                 }
-                sSQL = sSQL + sAgents + "', WaitTime = '";
+                sSQL = sSQL + sColValue + "', WaitTime = '";
 
-                sAgents = "";
+                sColValue = "";
                 if (h.calls.Count > 0)
                 {
                     for (int j = 0; j < h.calls.Count; j++)
@@ -1067,21 +1067,21 @@ namespace     SIPPBXv3
                             // Wait time runs from the channel's queue entry to now on the local
                             // clock. Example: 75 seconds is written as "00.00:01:15".
                             TimeSpan ts = DateTime.Now - asyn.getPBXChan().in_queue_time;
-                            sAgents = sAgents + FormatTimeSpan(ts, false);
+                            sColValue = sColValue + FormatTimeSpan(ts, false);
                         }
                         if (j != h.calls.Count - 1)
                         {
-                            sAgents = sAgents + ",";
+                            sColValue = sColValue + ",";
                         }
                     }
                 }
-                sSQL = sSQL + sAgents + "', Agents='";
+                sSQL = sSQL + sColValue + "', Agents='";
 
                 // agentType 2 lists every logged-in agent whose LoggedInACD contains this group
                 // name. Type 1 lists the group's agent codes. Type 0 treats the entries as
                 // extension names and marks registered ones with "(on)". Any other type leaves
                 // Agents empty.
-                if (h.agentType == 2)
+                if (h.agentType == (int)ACD_AGENT_TYPE.ACD_AGENT_ONCALL)
                 {
                     for (int j = 0; j < pbx.sip_agents.Count; j++)
                     {
@@ -1157,13 +1157,13 @@ namespace     SIPPBXv3
                         while (data_reader.Read())
                         {
                             SIPPBXExtenVoiceMail vm = new SIPPBXExtenVoiceMail();
-                            vm.UserName = (string)data_reader.GetString(0);
-                            vm.ToEmail = (string)data_reader.GetString(1);
-                            vm.Caller = (string)data_reader.GetString(2);
-                            vm.Callee = (string)data_reader.GetString(3);
+                            vm.UserName = data_reader.GetString(0);
+                            vm.ToEmail = data_reader.GetString(1);
+                            vm.Caller = data_reader.GetString(2);
+                            vm.Callee = data_reader.GetString(3);
                             vm.tBegin = data_reader.GetDateTime(4);
                             vm.nDurSec = data_reader.GetInt32(5);
-                            vm.VMFile = (string)data_reader.GetString(6);
+                            vm.VMFile = data_reader.GetString(6);
                             vm.VMStatus = data_reader.GetInt32(7);
 
                             vmlist.Add(vm);
@@ -1188,13 +1188,13 @@ namespace     SIPPBXv3
                         while (data_reader.Read())
                         {
                             SIPPBXExtenVoiceMail vm = new SIPPBXExtenVoiceMail();
-                            vm.UserName = (string)data_reader.GetString(0);
-                            vm.ToEmail = (string)data_reader.GetString(1);
-                            vm.Caller = (string)data_reader.GetString(2);
-                            vm.Callee = (string)data_reader.GetString(3);
+                            vm.UserName = data_reader.GetString(0);
+                            vm.ToEmail = data_reader.GetString(1);
+                            vm.Caller = data_reader.GetString(2);
+                            vm.Callee = data_reader.GetString(3);
                             vm.tBegin = data_reader.GetDateTime(4);
                             vm.nDurSec = data_reader.GetInt32(5);
-                            vm.VMFile = (string)data_reader.GetString(6);
+                            vm.VMFile = data_reader.GetString(6);
                             vm.VMStatus = data_reader.GetInt32(7);
 
                             vmlist.Add(vm);
@@ -1596,8 +1596,8 @@ namespace     SIPPBXv3
         {
             // The start ID is read before the argument checks, so a rejected call still costs two
             // MAX queries.
-            long varId = GetAutoDialerJobsStartID(db_set);
-            string sDataTime = SIPPBXWinUtil.GetSQLDateTime(dt);
+            long nextId = GetAutoDialerJobsStartID(db_set);
+            string sDateTime = SIPPBXWinUtil.GetSQLDateTime(dt);
 
             // sCallee and jobId are read with .Length, so a null for either throws here or in the
             // loop instead of being treated as empty.
@@ -1608,15 +1608,15 @@ namespace     SIPPBXv3
             {
                 try
                 {
-                    string csql = "INSERT INTO auto_dialer_jobs VALUES(" + varId.ToString() + ", " + nTypeCode.ToString() + ", '";
+                    string csql = "INSERT INTO auto_dialer_jobs VALUES(" + nextId.ToString() + ", " + nTypeCode.ToString() + ", '";
                     csql = csql + EscapeSQLStr(sCaller) + "', '" + EscapeSQLStr(sCallee) + "', '";
                     // An empty jobId gets a fresh 12-character random job ID on each pass. With no
                     // jobId given, each of the ct rows therefore gets its own job ID; with one
                     // given, all ct rows share it.
                     if (jobId.Length > 0)
-                        csql = csql + sDataTime + "', '" + EscapeSQLStr(jobId) + "')";
+                        csql = csql + sDateTime + "', '" + EscapeSQLStr(jobId) + "')";
                     else
-                        csql = csql + sDataTime + "', '" + SIPPBXWinUtil.RandomString(12, false) + "')";
+                        csql = csql + sDateTime + "', '" + SIPPBXWinUtil.RandomString(12, false) + "')";
                     // Stops at the first insert that does not report exactly one affected row, so
                     // later rows are not attempted. An exception is caught instead and the loop
                     // carries on with the next ID.
@@ -1630,7 +1630,7 @@ namespace     SIPPBXv3
 
                 // The ID advances even after a swallowed exception, so a failed row leaves a gap
                 // of one.
-                varId = varId + 1;
+                nextId = nextId + 1;
             }
             return 0;
         }
