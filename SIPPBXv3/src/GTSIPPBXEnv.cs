@@ -181,8 +181,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                     pluginHost.env = this;
                     pluginHost.Client = plugin;
                     plugin.Host = pluginHost;
-                    bool done0 = pluginHost.Register(plugin);
-                    if (done0)
+                    if (pluginHost.Register(plugin))
                     {
                         pbx_chan.async_op_compound = new GTOpPluginCompound(pbx, this, pbx_chan);
                         pluginHost.event_wait_handle.Set();
@@ -274,7 +273,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
 
                 // Convert.ToInt16 throws if the ID is outside the Int16 range. The 23000 offset is
                 // added to the short afterwards, so a large ID can wrap around.
-                task.type_code = (short)Convert.ToInt16(callback_info.ID);
+                task.type_code = Convert.ToInt16(callback_info.ID);
                 task.type_code += 23000;
                 task.task_name = "CallBack-AutoDialer-Task" + callback_info.ID.ToString();
                 task.sip_acc = callback_info.ExtraAttr;
@@ -308,7 +307,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
             pbx_chan.target_did = pbx.GetTargetDID(s_called_num, s_tg_num);
             if (pbx_chan.link_exten != null)
             {
-                pbx.SetExtenCallingState(pbx_chan.link_exten, this, 10);
+                pbx.SetExtenCallingState(pbx_chan.link_exten, this, SIPPBXState.OfferingCall);
                 RefreshMainWnd();
             }
             /* check paging groups */
@@ -339,7 +338,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                 // order: pin code, then credit or AuthType 2, then the agent login rule.
                 if (dp.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
                 {
-                    pbx_chan.call_dir = 1;
+                    pbx_chan.call_dir = (int)SIPCALLDIR.CALL_DIR_OUTBOUND;
                     if (caller_exten != null)
                     {
                         // An extension that has a pin code set must call that pin code first. Its
@@ -354,7 +353,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
 
                         // A positive call credit passes this check. So does AuthType 2, even with
                         // no credit.
-                        if (base.GetChanCallCredit((Int32)ch) > 0 || caller_exten.AuthType == 2)
+                        if (base.GetChanCallCredit(ch) > 0 || caller_exten.AuthType == 2)
                         {
                             //OK to have a call.
                             if (caller_exten.bOnlyAgentLogin==true && caller_exten.Agent==null)
@@ -393,7 +392,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                         if (pbx.pbx_sys_set.bExtenCanInbound == false)
                         {
                             String sMsg2 = "Extensions cannot try inbound dialplan. You can change this setting in menu server/system options/extensions.";
-                            DisconnectCall((Int32)ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
+                            DisconnectCall(ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
                             LogoutText(sMsg2);
                             return;
                         }
@@ -544,7 +543,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                 else
                 {
                     String sMsg2 = "Extension " + caller_exten.UserName + " voice mailbox is NOT enabled.";
-                    DisconnectCall((Int32)ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
+                    DisconnectCall(ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
                     LogoutText("Extension " + caller_exten.UserName + " called to " + pbx.vmb_code + " to access voice mail box. Rejected because its voice mail box is NOT enabled.");
                 }
             }
@@ -573,7 +572,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                 else
                 {
                     String sMsg2 = "Extension " + caller_exten.UserName + " is not allowed to call " + pbx.acd_number;
-                    DisconnectCall((Int32)ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
+                    DisconnectCall(ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
                     LogoutText(sMsg2);
                 }
             }
@@ -604,7 +603,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
             else if (caller_exten != null && pbx.getParkingSlot(s_called_num) != null)
             {
                 String sMsg2 = "Call to " + sCallee + " is rejected because there is no call parked in!";
-                DisconnectCall((Int32)ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
+                DisconnectCall(ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
                 LogoutText(sMsg2);
             }
             else if (mg != null)
@@ -620,21 +619,21 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                     else
                     {
                         String sMsg2 = "Call to " + sCallee + " is rejected! Only supervisor exten can call monitor group!";
-                        DisconnectCall((Int32)ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
+                        DisconnectCall(ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
                         LogoutText(sMsg2);
                     }
                 }
                 else
                 {
                     String sMsg2 = "Call to " + sCallee + " is rejected! Only supervisor exten can call monitor group!";
-                    DisconnectCall((Int32)ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
+                    DisconnectCall(ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
                     LogoutText(sMsg2);
                 }
             }
             else
             {
                 String sMsg2 = "Call to " + sCallee + " is rejected! No any dial plan match!";
-                DisconnectCall((Int32)ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
+                DisconnectCall(ch, 488, "Not Acceptable Here", "PBX: " + sMsg2);
                 LogoutText(sMsg2);
 
             }
@@ -684,7 +683,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                     // sends it to another dial plan.
                     if (acd.calls.Count >= acd.maxNumOfCalls && acd.maxNumOfCalls > 0)
                     {
-                        if (acd.callForwardingType == 0)
+                        if (acd.callForwardingType == (int)ACDcallForwardingType.Forwarding2ACD)
                         {
                             SIPPBXACDHuntGroup? acd1 = pbx.getACDByName(acd.callForwardingPlan);
                             if (acd1 != null)
@@ -699,7 +698,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                                 DisconnectCall(ch, 0, "", "PBX: " + sMsg3);
                             }
                         }
-                        else if (acd.callForwardingType == 1)
+                        else if (acd.callForwardingType == (int)ACDcallForwardingType.Forwarding2Dialplan)
                         {
                             SIPPBXDialPlan? dp1 = pbx.getDialPlanByPlanName(acd.callForwardingPlan);
                             if (dp1 != null)
@@ -864,8 +863,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                 pluginHost.pbx_chan = pbx_chan;
                 pluginHost.env = this;
                 // Unlike the Gateway case, Client and Host are not set here before Register.
-                bool done0 = pluginHost.Register(plugin);
-                if (done0)
+                if (pluginHost.Register(plugin))
                 {
                     pbx_chan.async_op_compound = new GTOpPluginCompound(pbx, this, pbx_chan);
                     pluginHost.event_wait_handle.Set();
@@ -972,7 +970,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
     void On_DetectHumanVoiceDone(Int32 ch, Int32 result)
     {
         base.On_DetectHumanVoiceDone(ch, result);
-        GTAPIChan channel = GetChannel((Int32)ch);
+        GTAPIChan channel = GetChannel(ch);
         SIPPBXChan pbx_chan = pbx.chan_list[ch];
         SIPPBXExten? link_exten = pbx_chan.link_exten;
         // This only acts on auto-dialer jobs with detection enabled.
@@ -1038,7 +1036,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                     }
                     else
                     {
-                        DoDialPlan((Int32)ch, pbx_chan, link_exten, null);
+                        DoDialPlan(ch, pbx_chan, link_exten, null);
                         return;
                     }
                 }
@@ -1070,7 +1068,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
     void On_RecvConnected(Int32 ch)
     {
         base.On_RecvConnected(ch);
-        GTAPIChan channel = GetChannel((Int32)ch);
+        GTAPIChan channel = GetChannel(ch);
         SIPPBXChan pbx_chan = pbx.chan_list[ch];
         // call_connected is set and the extension state updated before the event and the plugins,
         // so both see the connected state.
@@ -1107,8 +1105,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                 pbx_chan.plugin_host = pluginHost;
                 pluginHost.pbx_chan = pbx_chan;
                 pluginHost.env = this;
-                bool done0 = pluginHost.Register(plugin);
-                if (done0)
+                if (pluginHost.Register(plugin))
                 {
                     pbx_chan.async_op_compound = new GTOpPluginCompound(pbx, this, pbx_chan);
                     pluginHost.event_wait_handle.Set();
@@ -1121,7 +1118,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
         }
         // The callee number is read from the channel rather than the offer. For auto-dialer calls
         // the swap above may have changed it.
-        String internal_callee = GetSIPAddressInfo(1, GetChannel((Int32)ch).callee_num);
+        String internal_callee = GetSIPAddressInfo(1, GetChannel(ch).callee_num);
         SIPPBXParkingSlot? parking_slot = pbx.getParkingSlotByNumber(internal_callee);
         SIPPBXMonitorGroup? mg = pbx.getMonitorGroupByNumber(internal_callee);
 
@@ -1202,7 +1199,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                     }
                     else
                     {
-                        DoDialPlan((Int32)ch, pbx_chan, link_exten, mg);
+                        DoDialPlan(ch, pbx_chan, link_exten, mg);
                         return;
                     }
                 }
@@ -1219,7 +1216,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
         {
             if (pbx_chan.dp != null)
             {
-                DoDialPlan((Int32)ch, pbx_chan, link_exten, mg);
+                DoDialPlan(ch, pbx_chan, link_exten, mg);
             }
             else
             {
@@ -1299,7 +1296,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                                 if (exten != null)
                                 {
                                     //Found extension
-                                    if (exten.InCalling != 21)
+                                    if (exten.InCalling != SIPPBXState.Ringing)
                                     {
                                         base.LOG_Trace(1, "Exten " + exten.UserName + " is not in ringing status!"
                                             + exten.InCalling.ToString());
@@ -1308,7 +1305,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                                     for (int idx = 0; idx < GetChannelCount(); idx++)
                                     {
                                         if (pbx.chan_list[idx].link_exten == exten
-                                            && exten.InCalling == 21)
+                                            && exten.InCalling == SIPPBXState.Ringing)
                                         {
                                             // The pickup leg takes on the ringing call's id and
                                             // direction, so both legs report as one call.
@@ -1344,7 +1341,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                     {
                         if (pbx.chan_list[idx].link_exten != null)
                         {
-                            if (pbx.chan_list[idx].link_exten.InCalling == 21)
+                            if (pbx.chan_list[idx].link_exten.InCalling == SIPPBXState.Ringing)
                             {
                                 if (pbx.chan_list[idx].link_exten.UserName == call_id
                                     || (pbx.chan_list[idx].link_exten.Agent != null ? pbx.chan_list[idx].link_exten.Agent.Code : "") == call_id)
@@ -1410,7 +1407,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
     void On_RecvIdle(Int32 ch, Int32 code, String desc)
     {
         base.On_RecvIdle(ch, code, desc);
-        GTAPIChan channel = GetChannel((Int32)ch);
+        GTAPIChan channel = GetChannel(ch);
         SIPPBXChan pbx_chan = pbx.chan_list[ch];
         // The AI session is freed under the channel lock, so no RTP handler can use it at the same
         // time. openAI is nulled even if Free throws.
@@ -1437,8 +1434,8 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
         int idx = desc.IndexOf("HangupParty:");
         if (idx >= 0)
         {
-            string hangup_called_num = GetSIPAddressInfo(1, desc.Substring(idx + 12));
-            pbx_chan.SetHangupParty(this, hangup_called_num);
+            string hangup_party_num = GetSIPAddressInfo(1, desc.Substring(idx + 12));
+            pbx_chan.SetHangupParty(this, hangup_party_num);
             pbx_chan.SetDiscReason(this, desc.Substring(0, idx));
         }
         else
@@ -1494,7 +1491,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
         SIPPBXExten? link_exten = pbx_chan.link_exten;
         if (link_exten != null)
         {
-            pbx.SetExtenCallingState(link_exten, this, 0);
+            pbx.SetExtenCallingState(link_exten, this, SIPPBXState.NotInCall);
             link_exten.IdleStartTime = DateTime.Now;
             RefreshMainWnd();
             base.LOG_Trace(4, "On_RecvIdle " + ch.ToString() + " extension " + link_exten.UserName + " is set to idle");
@@ -1536,7 +1533,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                     pbx_chan.call_job.BeginTime = pbx_chan.call_job.EndTime = DateTime.Now;
                     if (pbx_chan.call_job.CallResult == 0)
                     {
-                        pbx_chan.call_job.CallResult = (Int32)GetChanLastMsgCode((Int32)ch);
+                        pbx_chan.call_job.CallResult = GetChanLastMsgCode(ch);
                     }
                 }
                 pbx_chan.call_job.finalCode = code;
@@ -1597,7 +1594,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
         SIPPBXExten? link_exten = pbx.chan_list[ch].link_exten;
         if (link_exten != null)
         {
-            pbx.SetExtenCallingState(link_exten, this, 21);
+            pbx.SetExtenCallingState(link_exten, this, SIPPBXState.Ringing);
             RefreshMainWnd();
             base.LOG_Trace(4, "On_RecvRinging " + ch.ToString() + " extension " + link_exten.UserName + " is set to ringing.");
         }
@@ -1662,7 +1659,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
         SIPPBXExten? link_exten = pbx.chan_list[ch].link_exten;
         if (link_exten != null)
         {
-            pbx.SetExtenCallingState(link_exten, this, 20);
+            pbx.SetExtenCallingState(link_exten, this, SIPPBXState.Dialing);
             RefreshMainWnd();
             base.LOG_Trace(4, "On_RecvDialing " + ch.ToString() + " extension " + link_exten.UserName + " is set to calling.");
         }
@@ -1834,7 +1831,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
         SIPPBXExten? link_exten = pbx.chan_list[ch].link_exten;
         if (link_exten != null)
         {
-            pbx.SetExtenCallingState(link_exten, this, 21);
+            pbx.SetExtenCallingState(link_exten, this, SIPPBXState.Ringing);
             RefreshMainWnd();
             base.LOG_Trace(4, "On_RecvSessionProgress " + ch.ToString() + " extension " + link_exten.UserName + " is set to ringing.");
         }
@@ -1901,7 +1898,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                 || pbx.chan_list[ch].call_job.CallResult == 183)
             {
                 //This is only for auto dialer call mode.
-                DisconnectCall((Int32)ch, 0, "", "PBX: Ring timeout for auto dialer call job");
+                DisconnectCall(ch, 0, "", "PBX: Ring timeout for auto dialer call job");
                 pbx.chan_list[ch].call_job.BeginTime = pbx.chan_list[ch].call_job.EndTime = DateTime.Now;
                 pbx.chan_list[ch].call_job.CallID = pbx.chan_list[ch].unique_call_id;
                 pbx.chan_list[ch].call_job.RecordFile = pbx.chan_list[ch].RecordFileName;
@@ -2105,17 +2102,17 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                 + " " + suri + " " + via + " " + saddr + " " + nport.ToString() + " " + (bCredit ? "1" : "0"));
             String sCalleeNum = GetSIPAddressInfo(1, toid);
             String sCallerNum = GetSIPAddressInfo(1, fromid);
-            SIPPBXExten? extn0 = pbx.getExtensionBySIPAddr(fromid);
+            SIPPBXExten? caller_extn = pbx.getExtensionBySIPAddr(fromid);
             SIPPBXExten? extn1 = pbx.getExtensionBySIPAddr(toid);
 
-            SIPPBXDialPlan? dp = pbx.getDialPlanByCalledNum(this, sCalleeNum, GetSIPAddressInfo(2, toid), sCallerNum, GetSIPAddressInfo(2, fromid), extn0, 2);
+            SIPPBXDialPlan? dp = pbx.getDialPlanByCalledNum(this, sCalleeNum, GetSIPAddressInfo(2, toid), sCallerNum, GetSIPAddressInfo(2, fromid), caller_extn, 2);
 
             SIPPBXParkingSlot? parking_slot = pbx.getParkingSlotByNumber(sCalleeNum);
-            if (extn0 != null)
+            if (caller_extn != null)
             {
                 // An extension without credit is refused unless its AuthType is 2, whatever the
                 // dial plan.
-                if (!bCredit && extn0.AuthType != 2)
+                if (!bCredit && caller_extn.AuthType != 2)
                 {
                     result = "unauthorized";
                     return result;
@@ -2125,10 +2122,10 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
             {
                 if (dp.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND && (!bCredit))
                 {
-                    if (extn0 != null)
+                    if (caller_extn != null)
                     {
                         //This is a call from extension to outside.
-                        if (extn0.AuthType != 2)
+                        if (caller_extn.AuthType != 2)
                         {
                             result = "unauthorized";
                         }
@@ -2161,7 +2158,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                     {
                         switch (dest.DestType)
                         {
-                            case 0:// SIP_DEST_TYPE_EXTENSION:
+                            case (int)SIPPBXDestType.SIPPBX_DEST_INTERNAL:// SIP_DEST_TYPE_EXTENSION:
                                 SIPPBXExten? dest_extn = pbx.getExtensionByName(dest.DestAddr);
                                 if (dest_extn != null)
                                 {
@@ -2169,7 +2166,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
                                 }
                                 break;
                             case 1://SIP_DEST_TYPE_SIP_URI:
-                                result = ProxyLBOutboundCall(dest, sCalleeNum, sCallerNum, extn0);
+                                result = ProxyLBOutboundCall(dest, sCalleeNum, sCallerNum, caller_extn);
                                 break;
                             case 2://SIP_DEST_TYPE_SIP_IP_Address:
                                 result = dest.DestAddr;
@@ -2251,7 +2248,7 @@ public class GTSIPPBXEnv : GTAPIASM.GTAPIEnv
     }
     public Boolean IsChanConnected(Int32 ch)
     {
-        GTAPIChan channel = GetChannel((Int32)ch);
+        GTAPIChan channel = GetChannel(ch);
         // Only the connected and held states count as connected.
         if (channel.ch_status == GTAPI_CHANNEL_STATE.CH_S_CONNECTED
             || channel.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL

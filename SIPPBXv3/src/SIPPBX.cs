@@ -123,18 +123,17 @@ namespace SIPPBXv3
             {
                 try
                 {
-                    Assembly testAssembly = null;
+                    Assembly pluginAssembly = null;
 
-                    testAssembly = Assembly.LoadFile(sPlugfiles[i]);
-                    if (testAssembly != null)
+                    pluginAssembly = Assembly.LoadFile(sPlugfiles[i]);
+                    if (pluginAssembly != null)
                     {
-                        foreach (Type testType in testAssembly.GetTypes())
+                        foreach (Type pluginType in pluginAssembly.GetTypes())
                         {
 
-                            Type ComponentType = typeof(ISIPPBXPluginClient);
-                            if (ComponentType.IsAssignableFrom(testType) == true)
+                            if (typeof(ISIPPBXPluginClient).IsAssignableFrom(pluginType) == true)
                             {
-                                ISIPPBXPluginClient plugclient = (ISIPPBXPluginClient)Activator.CreateInstance(testType);
+                                ISIPPBXPluginClient plugclient = (ISIPPBXPluginClient)Activator.CreateInstance(pluginType);
 
                                 plugins.Add(plugclient);
                             }
@@ -344,24 +343,24 @@ namespace SIPPBXv3
             chan_list[idx].sip_acct = sip_acct;
             if (sip_acct.MappedExten.Length > 0)
             {
-                SIPPBXExten vir_extn = getExtensionByName(sip_acct.MappedExten);
-                if (vir_extn != null)
+                SIPPBXExten mapped_extn = getExtensionByName(sip_acct.MappedExten);
+                if (mapped_extn != null)
                 {
-                    env.LOG_Trace(4, "MakeOutboundCall extn.getChanIndexMask() returns " + vir_extn.getChanIndexMask().ToString());
-                    if (vir_extn.IsVirtualExten() == false)
+                    env.LOG_Trace(4, "MakeOutboundCall extn.getChanIndexMask() returns " + mapped_extn.getChanIndexMask().ToString());
+                    if (mapped_extn.IsVirtualExten() == false)
                     {
                         string sBoundAddr;
                         string to_uri;
                         string to_id;
                         string domain;
                         string via_port;
-                        if (vir_extn.IsRegistered() && vir_extn.MappedContactAddr.Length > 0)
+                        if (mapped_extn.IsRegistered() && mapped_extn.MappedContactAddr.Length > 0)
                         {
-                            sBoundAddr = vir_extn.MappedContactAddr;
+                            sBoundAddr = mapped_extn.MappedContactAddr;
                         }
                         else
                         {
-                            sBoundAddr = vir_extn.ContactAddr;
+                            sBoundAddr = mapped_extn.ContactAddr;
                         }
                         if (sBoundAddr.Length > 0)
                         {
@@ -379,7 +378,7 @@ namespace SIPPBXv3
                                 sBoundAddr = "<sip:" + to_id + "@" + domain + ">";
                             }
                             
-                            env.Send_Make(idx | vir_extn.getChanIndexMask(), to_uri, sCaller,sBoundAddr, "", "", "");
+                            env.Send_Make(idx | mapped_extn.getChanIndexMask(), to_uri, sCaller,sBoundAddr, "", "", "");
                         }
                         // This returns even when the extension has no address, so in that case no
                         // call is sent and the trunk path below is not used.
@@ -418,16 +417,16 @@ namespace SIPPBXv3
             // The manager event has the form "user|state".
             switch (extn.InCalling)
             {
-                case 0:
+                case SIPPBXState.NotInCall:
                     env.ProxyUpdateUserState(0,  extn.UserName, "", "terminated");
                     break;
-                case 10:
+                case SIPPBXState.OfferingCall:
                     env.ProxyUpdateUserState(0,  extn.UserName, "initiator", "early");
                     break;
-                case 20:
+                case SIPPBXState.Dialing:
                     env.ProxyUpdateUserState(0,  extn.UserName, "recipient", "early");
                     break;
-                case 21:
+                case SIPPBXState.Ringing:
                     env.ProxyUpdateUserState(0,  extn.UserName, "recipient", "early");
                     break;
                 default:
@@ -1305,7 +1304,7 @@ namespace SIPPBXv3
                     // OutboundAppendExtenID is set), then the caller's user part for callers that
                     // are not extensions. The account user name is used when that user part is
                     // "unknown".
-                    if (acct.OutboundAcceptOtherID || acct.SIPTrunk == 1)
+                    if (acct.OutboundAcceptOtherID || acct.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH)
                     {
                         SIPPBXExten caller_extn = env.pbx.getExtensionBySIPAddr(caller_num);
                         if (caller_extn != null)
@@ -1337,12 +1336,12 @@ namespace SIPPBXv3
                     if (uac == "")
                     {
                         if (caller_num.Length > 0 &&
-                            (acct.OutboundAcceptOtherID || acct.SIPTrunk == 1))
+                            (acct.OutboundAcceptOtherID || acct.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH))
                         {
                             uac = caller_num;
                         }
                         else if (acct.DIDList.Count > 0 &&
-                            (acct.OutboundAcceptOtherID || acct.SIPTrunk == 1))
+                            (acct.OutboundAcceptOtherID || acct.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH))
                         {
                             uac = acct.DIDList[0];
                         }
@@ -1598,7 +1597,7 @@ namespace SIPPBXv3
             // Up to four attempts are made, with 100 ms between them. API events are pumped during
             // the wait so call handling does not stall while the file is locked. When all attempts
             // fail, the records are lost.
-            int count1 = 0;
+            int retry_count = 0;
             // An empty batch writes nothing, so no empty file is created.
             if (cdr_str.Length > 0 )
             {
@@ -1622,7 +1621,7 @@ namespace SIPPBXv3
                     }
                     catch (Exception)
                     {
-                        if (count1++ >= 3)
+                        if (retry_count++ >= 3)
                         {
                             break;
                         }
@@ -1635,8 +1634,7 @@ namespace SIPPBXv3
 
         public static string getFileExtension(string fileName)
         {
-            FileInfo fi = new FileInfo(fileName);
-            return fi.Extension;
+            return new FileInfo(fileName).Extension;
         }
 
         public static string GetFileNameOnly(string sFileName)
@@ -1735,7 +1733,7 @@ namespace SIPPBXv3
             // becomes "a.mzp"; with AudioFormat 2 and no encoding, it becomes "a_gsm.wav".
             if (fn.Length > 0)
             {
-                if (AudioFormat == 0 && AudioEncode == 1)
+                if (AudioFormat == (int)RECORD_AUDIO_FORMAT.WAV_FORMAT && AudioEncode == 1)
                 {
                     if (doConvert)
                     {
@@ -1745,7 +1743,7 @@ namespace SIPPBXv3
                 }
                 
 
-                if (AudioFormat == 1)
+                if (AudioFormat == (int)RECORD_AUDIO_FORMAT.MP3_FORMAT)
                 {
                     if (fn.Contains(".wav"))
                     {
