@@ -30,7 +30,7 @@ namespace SIPPBXv3
 
         public GTOpACDCallTransfer(GTOpAsyncCompound ac, GTSIPPBXEnv env,
                                                 SIPPBXChan pbx_chan, string dtmfStr,
-                                                SIPPBXChan pbx_chan1,
+                                                SIPPBXChan transChan,
                                                 string callee, string caller,
                                                 int ringSeconds, SIPPBXACDHuntGroup hg,
                                                 SIPAccount acct)
@@ -39,7 +39,7 @@ namespace SIPPBXv3
             this.callee_num = callee;
             this.caller_num = caller;
             this.sip_acct = acct;
-            this.trans_chan = pbx_chan1;
+            this.trans_chan = transChan;
             this.trans_chan.sip_acct = acct;
             this.ring_seconds = ringSeconds;
             this.trans_succeed = false;
@@ -179,7 +179,7 @@ namespace SIPPBXv3
                 }
 
                 // Any prompt still playing to the caller is stopped.
-                getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
 
                 if (getPBXChan().link_exten != null)
                 {
@@ -212,12 +212,12 @@ namespace SIPPBXv3
                     }
                     else
                     {
-                        getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                        getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                     }
                 }
                 else
                 {
-                    getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                    getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                 }
 
                 //call establish, build audio connection of two channel
@@ -302,7 +302,7 @@ namespace SIPPBXv3
                             }
                         }
 
-                        getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                        getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
 
                         if (getPBXChan().link_exten != null)
                         {
@@ -731,19 +731,19 @@ namespace SIPPBXv3
                     if (trunk_num.Length > 0)
                     {
                         GTAPIChan chan = getEnv().GetChannel(getPBXChan().index);
-                        string sCaller;
+                        string remote_number;
                         if (chan.originate)
                         {
-                            sCaller = chan.callee_num;
+                            remote_number = chan.callee_num;
                         }
                         else
                         {
-                            sCaller = chan.caller_num;
+                            remote_number = chan.caller_num;
                         }
                         // The SIP URI for the trunk REFER is built from the host and port in the
                         // other leg's address. Index 2 is the host, and index 3 is the port.
-                        string sIP = GTAPIEnv.GetSIPAddressInfo(2, sCaller);
-                        string sPort = GTAPIEnv.GetSIPAddressInfo(3, sCaller);
+                        string sIP = GTAPIEnv.GetSIPAddressInfo(2, remote_number);
+                        string sPort = GTAPIEnv.GetSIPAddressInfo(3, remote_number);
                         if (!chan.originate && !SIPPBXWinUtil.IsValidIPAddress(sIP))
                         {
                             //not registered endpoint, use IP/Port in INVITE
@@ -776,9 +776,7 @@ namespace SIPPBXv3
                         trunk_num = getEnv().pbx.isTrunkConsultTransferCode(trans_chan.link_dtmf);
                         if (trunk_num.Length > 0)
                         {
-                            GTOpCallTransConsultTrunk op = new GTOpCallTransConsultTrunk(_env.pbx, _env, getPBXChan(), trans_chan, trunk_num);
-
-                            getPBXChan().async_op_compound = op;
+                            getPBXChan().async_op_compound = new GTOpCallTransConsultTrunk(_env.pbx, _env, getPBXChan(), trans_chan, trunk_num);
                             getPBXChan().async_op_compound.start();
 
                             trans_chan.link_dtmf = "";
@@ -801,9 +799,8 @@ namespace SIPPBXv3
                                     && dp_info.dp.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
                                 {
                                     trans_chan.async_op_compound = null;
-                                    GTOpCallTransConsultDP op = new GTOpCallTransConsultDP(_env.pbx, _env, getPBXChan(), trans_chan,
+                                    getPBXChan().async_op_compound = new GTOpCallTransConsultDP(_env.pbx, _env, getPBXChan(), trans_chan,
                                         dp_info.dp, dp_info.called_id);
-                                    getPBXChan().async_op_compound = op;
 
                                     getPBXChan().async_op_compound.start();
 
@@ -900,17 +897,17 @@ namespace SIPPBXv3
                     if (trunk_num.Length > 0)
                     {
                         GTAPIChan chan = getEnv().GetChannel(trans_chan.index);
-                        string sCaller;
+                        string remote_number;
                         if (chan.originate)
                         {
-                            sCaller = chan.callee_num;
+                            remote_number = chan.callee_num;
                         }
                         else
                         {
-                            sCaller = chan.caller_num;
+                            remote_number = chan.caller_num;
                         }
-                        string sIP = GTAPIEnv.GetSIPAddressInfo(2, sCaller);
-                        string sPort = GTAPIEnv.GetSIPAddressInfo(3, sCaller);
+                        string sIP = GTAPIEnv.GetSIPAddressInfo(2, remote_number);
+                        string sPort = GTAPIEnv.GetSIPAddressInfo(3, remote_number);
                         if (!chan.originate && !SIPPBXWinUtil.IsValidIPAddress(sIP))
                         {
                             //not registered endpoint, use IP/Port in INVITE
@@ -943,9 +940,7 @@ namespace SIPPBXv3
                         trunk_num = getEnv().pbx.isTrunkConsultTransferCode(getPBXChan().link_dtmf);
                         if (trunk_num.Length > 0)
                         {
-                            GTOpCallTransConsultTrunk op = new GTOpCallTransConsultTrunk(_env.pbx, _env, trans_chan, getPBXChan(), trunk_num);
-
-                            trans_chan.async_op_compound = op;
+                            trans_chan.async_op_compound = new GTOpCallTransConsultTrunk(_env.pbx, _env, trans_chan, getPBXChan(), trunk_num);
                             trans_chan.async_op_compound.start();
 
                             getPBXChan().link_dtmf = "";
@@ -965,9 +960,8 @@ namespace SIPPBXv3
                                     && dp_info.dp.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
                                 {
                                     getPBXChan().async_op_compound = null;
-                                    GTOpCallTransConsultDP op = new GTOpCallTransConsultDP(_env.pbx, _env, trans_chan, getPBXChan(),
+                                    trans_chan.async_op_compound = new GTOpCallTransConsultDP(_env.pbx, _env, trans_chan, getPBXChan(),
                                         dp_info.dp, dp_info.called_id);
-                                    trans_chan.async_op_compound = op;
 
                                     trans_chan.async_op_compound.start();
 
@@ -1116,13 +1110,13 @@ namespace SIPPBXv3
                     _env.Send_DuplexDisconnect(getPBXChan().index, ch);
 
                     //found and disconnect channel with call_id being replaced in transfer process
-                    for (int zz = 0; zz < _env.GetChannelCount(); zz++)
+                    for (int i = 0; i < _env.GetChannelCount(); i++)
                     {
-                        GTAPIChan ch_repl = _env.GetChannel(zz);
-                        string sCallID = _env.GetChanCallID(zz);
+                        GTAPIChan ch_repl = _env.GetChannel(i);
+                        string sCallID = _env.GetChanCallID(i);
                         if (sCallID.Length > 0)
                         {
-                            _env.LOG_Trace(LOG_LEVEL_APP_DEBUG, "Channel-" + zz.ToString() + " CallID: " + sCallID);
+                            _env.LOG_Trace(LOG_LEVEL_APP_DEBUG, "Channel-" + i.ToString() + " CallID: " + sCallID);
 
                             string sCallID1;
                             // Only the part of the call-id before '@' is compared. The match is a
@@ -1138,7 +1132,7 @@ namespace SIPPBXv3
                                 sCallID1 = sCallID;
                             }
 
-                            _env.LOG_Trace(LOG_LEVEL_APP_DEBUG, "Channel-" + zz.ToString() + " CallID1: " + sCallID1);
+                            _env.LOG_Trace(LOG_LEVEL_APP_DEBUG, "Channel-" + i.ToString() + " CallID1: " + sCallID1);
 
                             // Idle channels are skipped so that a stale call-id on a free channel
                             // is never picked as the call being replaced.
@@ -1148,11 +1142,11 @@ namespace SIPPBXv3
                                 // The channel that carries the matching call-id is the far leg of
                                 // the consult call. The party that will be joined to the waiting
                                 // caller is its linked channel.
-                                transfering_replaces_chan = _env.pbx.chan_list[zz].link_chan;
+                                transfering_replaces_chan = _env.pbx.chan_list[i].link_chan;
 
                                 if (transfering_replaces_chan != null)
                                 {
-                                    _env.Send_DuplexDisconnect(zz, transfering_replaces_chan.index);
+                                    _env.Send_DuplexDisconnect(i, transfering_replaces_chan.index);
 
                                     //check replace channel status
                                     if (_env.IsChanConnected(transfering_replaces_chan.index))
@@ -1188,8 +1182,8 @@ namespace SIPPBXv3
                                         }
 
                                         //connect player <-> A  and channel <-> B
-                                        getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
-                                        getEnv().Send_StopAudioEx(trans_chan.index, 1, "");
+                                        getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
+                                        getEnv().Send_StopAudioEx(trans_chan.index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
 
                                         if (getPBXChan().link_exten != null)
                                         {
@@ -1224,9 +1218,9 @@ namespace SIPPBXv3
                                 // The matched consult leg is unlinked and has its op cleared
                                 // before it is hung up. This keeps its idle event from being
                                 // routed back to the caller.
-                                _env.pbx.chan_list[zz].link_chan = null;
-                                _env.pbx.chan_list[zz].async_op_compound = null;
-                                _env.DisconnectCall(zz, 0, "", "PBX: call disconnected in On_RecvTransfering in OpACDCallTransfer");
+                                _env.pbx.chan_list[i].link_chan = null;
+                                _env.pbx.chan_list[i].async_op_compound = null;
+                                _env.DisconnectCall(i, 0, "", "PBX: call disconnected in On_RecvTransfering in OpACDCallTransfer");
 
                                 // Only the first matching channel is replaced.
                                 break;

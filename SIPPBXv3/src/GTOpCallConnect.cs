@@ -38,13 +38,13 @@ namespace SIPPBXv3
         public SIPPBXChan transfering_replaces_chan = null;
 
         /// <summary>
-        /// pbx_chan becomes _pbxChan through the base class and pbx_chan1 becomes trans_chan. hg
+        /// pbx_chan becomes _pbxChan through the base class and transChan becomes trans_chan. hg
         /// may be null; it only decides how waiting audio is stopped.
         /// </summary>
-        public GTOpCallConnect(GTOpAsyncCompound ac, GTSIPPBXEnv env, SIPPBXChan pbx_chan, SIPPBXChan pbx_chan1, SIPPBXACDHuntGroup hg) :
+        public GTOpCallConnect(GTOpAsyncCompound ac, GTSIPPBXEnv env, SIPPBXChan pbx_chan, SIPPBXChan transChan, SIPPBXACDHuntGroup hg) :
             base(ac, env, pbx_chan, "")
         {
-            trans_chan = pbx_chan1;
+            trans_chan = transChan;
             hunt_group = hg;
         }
 
@@ -74,12 +74,12 @@ namespace SIPPBXv3
                 }
                 else
                 {
-                    getEnv().Send_StopAudioEx(_pbxChan.index, 1, "");
+                    getEnv().Send_StopAudioEx(_pbxChan.index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                 }
             }
             else
             {
-                getEnv().Send_StopAudioEx(_pbxChan.index, 1, "");
+                getEnv().Send_StopAudioEx(_pbxChan.index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
             }
 
             //if call record is turned on, both will be connected by voice record operation
@@ -168,7 +168,7 @@ namespace SIPPBXv3
                 }
 
                 //stop music on hold
-                getEnv().Send_StopAudioEx(getPBXChan().index, 1, ""); //first, stop current audio
+                getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, ""); //first, stop current audio
 
                 //listen to DTMF events for call transfer
                 if (getPBXChan().link_exten != null)
@@ -239,7 +239,7 @@ namespace SIPPBXv3
                         }
 
                         //stop music on hold
-                        getEnv().Send_StopAudioEx(getPBXChan().index, 1, ""); //first, stop current audio
+                        getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, ""); //first, stop current audio
 
                         //listen to DTMF events for call transfer
                         if (getPBXChan().link_exten != null)
@@ -314,13 +314,13 @@ namespace SIPPBXv3
                 // and the extension is called from that channel.
                 if (transfering_chan_got_idle_evt == false)//first idle event, then transfer call to the extension at that PBX
                 {
-                    GTAPIChan pda = getEnv().GetChannel(this.transfering_wait_chan.index);
+                    GTAPIChan wait_chan_info = getEnv().GetChannel(this.transfering_wait_chan.index);
                     transfering_chan_got_idle_evt = true;
 
                     //we need to keep current audio connected to destiation extension
                     if (transfering_wait_chan.async_op_compound == null)//a direct transfer
                     {
-                        getEnv().Send_StopAudioEx(transfering_wait_chan.index, 1, "");
+                        getEnv().Send_StopAudioEx(transfering_wait_chan.index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                         transfering_wait_chan.async_op_compound = new GTOpDialExten(getEnv().pbx, getEnv(), this.transfering_wait_chan, null, exten);
                         transfering_wait_chan.async_op_compound.start();
                     }
@@ -328,7 +328,7 @@ namespace SIPPBXv3
                     {
                         // If no channel is free, the waiting leg is disconnected and the step ends
                         // with a success code.
-                        SIPPBXChan chan = _env.pbx.SeizeChannelForOutbound((GTAPIEnv)_env, transfering_chan_index);
+                        SIPPBXChan chan = _env.pbx.SeizeChannelForOutbound(_env, transfering_chan_index);
                         if (chan != null)
                         {
                             // The codec setup, the audio connect and MakeExtensionCall below all
@@ -361,12 +361,12 @@ namespace SIPPBXv3
                         }
 
 
-                        String caller_id = SIPPBXWinUtil.BuildCallerID(pda, "");
+                        String caller_id = SIPPBXWinUtil.BuildCallerID(wait_chan_info, "");
 
                         // chan was checked above, so here this test turns only on registration.
                         if (exten.IsRegistered() && chan != null) //call bridged extension
                         {
-                            String callee_id = SIPPBXWinUtil.BuildCalleeID(pda, exten, getEnv().pbx.chan_list[transfering_wait_chan.index]);
+                            String callee_id = SIPPBXWinUtil.BuildCalleeID(wait_chan_info, exten, getEnv().pbx.chan_list[transfering_wait_chan.index]);
                             SIPPBXWinUtil.SetChanAudioCodec(exten, _env, _env.pbx, _env.pbx.chan_list[transfering_chan_index], transfering_wait_chan);
 
                             if (_env.pbx.sip_set.doRTPRelay)
@@ -633,8 +633,7 @@ namespace SIPPBXv3
 
                 if (peer_num_transfer.Length > 0)
                 {
-                    GTOpCallTransConsultTrunk op = new GTOpCallTransConsultTrunk(_env.pbx, _env, _pbxChan, trans_chan, peer_num_transfer);
-                    _pbxChan.async_op_compound = op;
+                    _pbxChan.async_op_compound = new GTOpCallTransConsultTrunk(_env.pbx, _env, _pbxChan, trans_chan, peer_num_transfer);
                     _pbxChan.async_op_compound.start();
                     trans_chan.link_dtmf = "";
                     trans_chan.async_op_compound = null;
@@ -810,8 +809,7 @@ namespace SIPPBXv3
 
                 if (peer_num_transfer.Length > 0)
                 {
-                    GTOpCallTransConsultTrunk op = new GTOpCallTransConsultTrunk(_env.pbx, _env, trans_chan, _pbxChan, peer_num_transfer);
-                    trans_chan.async_op_compound = op;
+                    trans_chan.async_op_compound = new GTOpCallTransConsultTrunk(_env.pbx, _env, trans_chan, _pbxChan, peer_num_transfer);
                     trans_chan.async_op_compound.start();
                     getPBXChan().link_dtmf = "";
                     getPBXChan().async_op_compound = null;
@@ -875,22 +873,22 @@ namespace SIPPBXv3
             // A hold is passed on only while the reporting leg reads as held by its far end, and a
             // release only while the other leg reads as held. Events that change nothing send nothing.
             base.On_RecvHolding(ch, hold_on);
-            GTAPIChan pda = _env.GetChannel(getPBXChan().index);
-            GTAPIChan pdb = _env.GetChannel(trans_chan.index);
+            GTAPIChan main_info = _env.GetChannel(getPBXChan().index);
+            GTAPIChan trans_info = _env.GetChannel(trans_chan.index);
 
-            if (ch == trans_chan.index && hold_on == 1 && (pdb.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE))
+            if (ch == trans_chan.index && hold_on == 1 && (trans_info.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE))
             {
                 _env.Send_Hold(getPBXChan().index);
             }
-            else if (ch == trans_chan.index && hold_on == 0 && (pda.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL))
+            else if (ch == trans_chan.index && hold_on == 0 && (main_info.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL))
             {
                 _env.Send_Hold(getPBXChan().index);
             }
-            else if (ch == getPBXChan().index && hold_on == 1 && (pda.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE))
+            else if (ch == getPBXChan().index && hold_on == 1 && (main_info.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE))
             {
                 _env.Send_Hold(trans_chan.index);
             }
-            else if (ch == getPBXChan().index && hold_on == 0 && (pdb.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL))
+            else if (ch == getPBXChan().index && hold_on == 0 && (trans_info.ch_status == GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL))
             {
                 _env.Send_Hold(trans_chan.index);
             }
@@ -926,7 +924,7 @@ namespace SIPPBXv3
                     this._env.Send_DuplexDisconnect(trans_chan.index, ch);
                     for (int iPos = 0; iPos < this._env.GetChannelCount(); iPos++)
                     {
-                        GTAPIChan ch_pda = this._env.GetChannel(iPos);
+                        GTAPIChan ch_info = this._env.GetChannel(iPos);
                         String callid = this._env.GetChanCallID(iPos);
                         if (callid.Length > 0)
                         {
@@ -944,7 +942,7 @@ namespace SIPPBXv3
                                 sCallId = callid;
                             }
                             this._env.LOG_Trace(4, "Channel-" + iPos + " CallID1: " + sCallId);
-                            if (ch_pda.ch_status != GTAPI_CHANNEL_STATE.CH_S_IDLE
+                            if (ch_info.ch_status != GTAPI_CHANNEL_STATE.CH_S_IDLE
                                 && sReplaceCallID.IndexOf(sCallId) == 0)
                             {
                                 // The matched channel's linked peer is the party that will join
@@ -1021,7 +1019,7 @@ namespace SIPPBXv3
                     this._env.Send_DuplexDisconnect(getPBXChan().index, ch);
                     for (int iPos = 0; iPos < this._env.GetChannelCount(); iPos++)
                     {
-                        GTAPIChan ch_pda = this._env.GetChannel(iPos);
+                        GTAPIChan ch_info = this._env.GetChannel(iPos);
                         String callid = this._env.GetChanCallID(iPos);
                         if (callid.Length > 0)
                         {
@@ -1039,7 +1037,7 @@ namespace SIPPBXv3
                                 sCallId = callid;
                             }
                             this._env.LOG_Trace(4, "Channel-" + iPos + " CallID1: " + sCallId);
-                            if (ch_pda.ch_status != GTAPI_CHANNEL_STATE.CH_S_IDLE
+                            if (ch_info.ch_status != GTAPI_CHANNEL_STATE.CH_S_IDLE
                                 && sReplaceCallID.IndexOf(sCallId) == 0)
                             {
                                 transfering_replaces_chan = this._env.pbx.chan_list[iPos].link_chan;
@@ -1079,8 +1077,8 @@ namespace SIPPBXv3
                                         }
 
                                         //stop music on hold
-                                        getEnv().Send_StopAudioEx(getPBXChan().index, 1, ""); //first, stop current audio
-                                        getEnv().Send_StopAudioEx(trans_chan.index, 1, ""); //first, stop current audio
+                                        getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, ""); //first, stop current audio
+                                        getEnv().Send_StopAudioEx(trans_chan.index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, ""); //first, stop current audio
 
                                         //listen to DTMF events for call transfer
                                         if (getPBXChan().link_exten != null)

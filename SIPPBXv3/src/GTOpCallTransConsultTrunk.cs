@@ -24,12 +24,12 @@ namespace SIPPBXv3
         public GTOpCallTransConsultTrunkCallRelease _op_release;
         public GTOpCallConnect _op_call_connect;
 
-        public GTOpCallTransConsultTrunk(SIPPBX pbx, GTSIPPBXEnv env, SIPPBXChan pbxChan, SIPPBXChan pbxChan1, string trunk_num)
+        public GTOpCallTransConsultTrunk(SIPPBX pbx, GTSIPPBXEnv env, SIPPBXChan pbxChan, SIPPBXChan transChan, string trunk_num)
         {
             _pbx = pbx;
             _env = env;
             _chan = pbxChan;
-            _trans_chan = pbxChan1;
+            _trans_chan = transChan;
             _trunk_num = trunk_num;
             _chan2 = null;
         }

@@ -36,12 +36,12 @@ namespace SIPPBXv3
         public string audio_recording_fn;
 
         public GTOpCallTransfer(GTOpAsyncCompound ac, SIPPBXv3.GTSIPPBXEnv env, SIPPBXv3.SIPPBXChan pbx_chan, string dtmfStr,//  from active channel
-            SIPPBXv3.SIPPBXChan pbx_chan1, string callee, string caller, int ringSeconds, SIPPBXv3.SIPAccount acct) : base(ac, env, pbx_chan, dtmfStr)
+            SIPPBXv3.SIPPBXChan transChan, string callee, string caller, int ringSeconds, SIPPBXv3.SIPAccount acct) : base(ac, env, pbx_chan, dtmfStr)
         {
             callee_num = callee;
             caller_num = caller;
             sip_acct = acct;
-            trans_chan = pbx_chan1;
+            trans_chan = transChan;
             trans_chan.sip_acct = acct;
             ring_seconds = ringSeconds;
             trans_succeed = false;
@@ -142,7 +142,7 @@ namespace SIPPBXv3
                 _bAborting = true;
                 getEnv().LOG_Trace(4, "Aborting transfer in GTOpCallTransfer::abort");
                 if (played_ringback_tone)
-                    getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                    getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPIASM.GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                 getEnv().DisconnectCall(trans_chan.index, 0, "", "PBX: aborting in CallTransfer");
                 fireDone(ResultCode.OP_RESULT_ABORTED, 0);
             }
@@ -163,7 +163,7 @@ namespace SIPPBXv3
                 getEnv().StopTimer(ch);
                 if (played_ringback_tone)
                 {
-                    getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                    getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPIASM.GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                 }
 
                 _pbxChan = transfering_wait_chan;
@@ -187,7 +187,7 @@ namespace SIPPBXv3
 
                 }
 
-                getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPIASM.GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                 // DTMF detection is turned on again only on legs that are local extensions, so
                 // that transfer and park codes typed after the bridge can be matched. Each key
                 // buffer starts empty.
@@ -215,7 +215,7 @@ namespace SIPPBXv3
                 getEnv().StopTimer(ch);
                 if (played_ringback_tone)
                 {
-                    getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                    getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPIASM.GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                 }
 
                 // The target answered while the main channel is still unanswered. The main channel
@@ -326,7 +326,7 @@ namespace SIPPBXv3
                 {
                     if (played_ringback_tone)
                     {
-                        getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                        getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPIASM.GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                     }
                     getEnv().DisconnectCall(getPBXChan().index, code, desc, "PBX: call transfer failed in On_RecvIdle of CallTransfer");
                     getEnv().DisconnectCall(trans_chan.index, code, desc, "PBX: call transfer failed in On_RecvIdle of CallTransfer");
@@ -362,7 +362,7 @@ namespace SIPPBXv3
                             else
                                 getEnv().Send_DuplexConnect(getPBXChan().index, trans_chan.index);
                         }
-                        getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                        getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPIASM.GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                         if (getPBXChan().link_exten != null)
                         {
                             getPBXChan().link_dtmf = "";
@@ -434,7 +434,7 @@ namespace SIPPBXv3
                     if (transfering_wait_chan.async_op_compound == null)
                     {
                         // Blind transfering, wait chan. do dial and get response!
-                        getEnv().Send_StopAudioEx(transfering_wait_chan.index, 1, "");
+                        getEnv().Send_StopAudioEx(transfering_wait_chan.index, (int)GTAPIASM.GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                         transfering_wait_chan.async_op_compound = new GTOpDialExten(getEnv().pbx, getEnv(), transfering_wait_chan, null, dest);
                         transfering_wait_chan.async_op_compound.start();
                     }
@@ -478,7 +478,7 @@ namespace SIPPBXv3
 
                             // Marks the extension as being called before the INVITE is sent, so
                             // that other calls see it as busy while it rings.
-                            getEnv().pbx.SetExtenCallingState(dest, getEnv(), 10);
+                            getEnv().pbx.SetExtenCallingState(dest, getEnv(), SIPPBXState.OfferingCall);
                             getEnv().pbx.MakeExtensionCall(getEnv(), transfering_chan_index, sCalleeID, strCallerID, dest);
 
                             if (_env.pbx.sip_set.doRTPRelay && _cl == null)
@@ -597,7 +597,7 @@ namespace SIPPBXv3
                     }
                     else if (played_ringback_tone)
                     {
-                        getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                        getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPIASM.GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                         wait_for_ringback_tone_done = true;
                     }
                     else if (disc_code == 300 ||
@@ -758,7 +758,7 @@ namespace SIPPBXv3
                 _bAborting = true;
                 getEnv().LOG_Trace(4, "Aborting transfer in GTOpCallTransfer::On_Timer");
                 if (played_ringback_tone)
-                    getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                    getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPIASM.GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                 getEnv().DisconnectCall(trans_chan.index, 0, "", "PBX: ring timeout in On_Timer of CallTransfer");
             }
             else if (ch == getPBXChan().index)
@@ -891,8 +891,7 @@ namespace SIPPBXv3
                 if (sSIPAddr.Length > 0)//get destination sip address
                 {
                     LogoutText(4, "Trunk Consult transfer call to " + sSIPAddr);
-                    SIPPBXv3.GTOpCallTransConsultTrunk opTrans = new SIPPBXv3.GTOpCallTransConsultTrunk(_env.pbx, _env, _pbxChan, trans_chan, sSIPAddr);
-                    _pbxChan.async_op_compound = opTrans;
+                    _pbxChan.async_op_compound = new SIPPBXv3.GTOpCallTransConsultTrunk(_env.pbx, _env, _pbxChan, trans_chan, sSIPAddr);
                     _pbxChan.async_op_compound.start();
                     trans_chan.link_dtmf = "";
                     trans_chan.async_op_compound = null;
@@ -1043,8 +1042,7 @@ namespace SIPPBXv3
                 sSIPAddr = getEnv().pbx.isTrunkConsultTransferCode(getPBXChan().link_dtmf);
                 if (sSIPAddr.Length > 0)//get destination sip address
                 {
-                    SIPPBXv3.GTOpCallTransConsultTrunk opTrans = new SIPPBXv3.GTOpCallTransConsultTrunk(_env.pbx, _env, trans_chan, _pbxChan, sSIPAddr);
-                    trans_chan.async_op_compound = opTrans;
+                    trans_chan.async_op_compound = new SIPPBXv3.GTOpCallTransConsultTrunk(_env.pbx, _env, trans_chan, _pbxChan, sSIPAddr);
                     trans_chan.async_op_compound.start();
                     getPBXChan().link_dtmf = "";
                     getPBXChan().async_op_compound = null;
@@ -1098,24 +1096,24 @@ namespace SIPPBXv3
         public override void On_RecvHolding(int ch, int hold_on)
         {
             base.On_RecvHolding(ch, hold_on);
-            GTAPIASM.GTAPIChan info_1 = _env.GetChannel(getPBXChan().index);
-            GTAPIASM.GTAPIChan info_2 = _env.GetChannel(trans_chan.index);
+            GTAPIASM.GTAPIChan main_info = _env.GetChannel(getPBXChan().index);
+            GTAPIASM.GTAPIChan trans_info = _env.GetChannel(trans_chan.index);
             // Hold is passed across: one side holding holds the other, and resuming releases a
             // peer that is held. The second Send_Hold, used while held, is taken to toggle the
             // state back.
-            if (ch == trans_chan.index && hold_on == 1 && info_2.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE)
+            if (ch == trans_chan.index && hold_on == 1 && trans_info.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE)
             {
                 _env.Send_Hold(getPBXChan().index);
             }
-            else if (ch == trans_chan.index && hold_on == 0 && info_1.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL)
+            else if (ch == trans_chan.index && hold_on == 0 && main_info.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL)
             {
                 _env.Send_Hold(getPBXChan().index);
             }
-            else if (ch == getPBXChan().index && hold_on == 1 && info_1.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE)
+            else if (ch == getPBXChan().index && hold_on == 1 && main_info.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_HELD_REMOTE)
             {
                 _env.Send_Hold(trans_chan.index);
             }
-            else if (ch == getPBXChan().index && hold_on == 0 && info_2.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL)
+            else if (ch == getPBXChan().index && hold_on == 0 && trans_info.ch_status == GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_HELD_LOCAL)
             {
                 _env.Send_Hold(trans_chan.index);
             }
@@ -1288,8 +1286,8 @@ namespace SIPPBXv3
                                             getEnv().Send_DuplexConnect(getPBXChan().index, trans_chan.index);
                                     }
 
-                                    getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
-                                    getEnv().Send_StopAudioEx(trans_chan.index, 1, "");
+                                    getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPIASM.GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
+                                    getEnv().Send_StopAudioEx(trans_chan.index, (int)GTAPIASM.GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
 
                                     if (getPBXChan().link_exten != null)
                                     {

@@ -80,7 +80,7 @@ namespace SIPPBXv3
                 // or more.
                 if (extn != null && extn.RingTimeoutSec >= 0)
                 {
-                    _pbx.SetExtenCallingState(extn, _env, 10);
+                    _pbx.SetExtenCallingState(extn, _env, SIPPBXState.OfferingCall);
                 }
                 // A null extension gives a ring timeout of 0, so the value passed is never
                 // negative for an unknown extension.
@@ -252,14 +252,14 @@ namespace SIPPBXv3
                     }
                 }
             }
-            ISIPPBXPluginClient cpif = _pbx.GetPluginClientInterfaceByName(plugin_name);
-            if (cpif == null)
+            ISIPPBXPluginClient plugin_client = _pbx.GetPluginClientInterfaceByName(plugin_name);
+            if (plugin_client == null)
             {
                 _env.LogoutText("Plugin(" + plugin_name + ") doesn't exist!");
                 return false;
             }
             // Only plugins that declare the type "IVRMenu" can be started from a menu.
-            if (cpif.Type != "IVRMenu")
+            if (plugin_client.Type != "IVRMenu")
             {
                 _env.LogoutText("Plugin(" + plugin_name + ") is not IVRMenu Type!");
                 return false;
@@ -272,7 +272,7 @@ namespace SIPPBXv3
             host.env = _env;
             // The wait handle is set only when registration succeeded. The method still returns
             // true when registration fails.
-            if (host.Register(cpif))
+            if (host.Register(plugin_client))
             {
                 _chan.async_op_compound = new GTOpPluginCompound(_pbx, _env, _chan);
                 host.event_wait_handle.Set();
@@ -296,11 +296,11 @@ namespace SIPPBXv3
             }
 
             GTAPIChan gtChan = _env.GetChannel(_chan.index);
-            string _caller = SIPPBXWinUtil.BuildCallerID(gtChan, "");               //IVRMENU
-            // Takes the host part of the caller ID and of the dialed number. The incoming host
+            string caller = SIPPBXWinUtil.BuildCallerID(gtChan, "");               //IVRMENU
+            // Takes the user part of the caller ID and of the dialed number. The dialed number
             // replaces "*" in a virtual extension's destination.
-            string myPublicHost = GTAPIEnv.GetSIPAddressInfo(1, _caller);   /* get my public host */
-            string inPubHost = GTAPIEnv.GetSIPAddressInfo(1, gtChan.callee_num); /* incoming public  host */
+            string caller_id = GTAPIEnv.GetSIPAddressInfo(1, caller);
+            string called_num = GTAPIEnv.GetSIPAddressInfo(1, gtChan.callee_num);
 
             if (extn.IsVirtualExten())
             {
@@ -308,12 +308,12 @@ namespace SIPPBXv3
                 // value is resolved through the PBX's virtual-extension transfer rules.
                 if (extn.VirtualExtenDestAddr.Contains(".") == true || extn.VirtualExtenDestAddr.Contains("@"))
                 {
-                    // For example, "1001@*" becomes "1001@" followed by the host the call arrived
-                    // on.
-                    string destAddr = extn.VirtualExtenDestAddr.Replace("*", inPubHost);
+                    // For example, "1001@*" becomes "1001@" followed by the number that was
+                    // dialed.
+                    string destAddr = extn.VirtualExtenDestAddr.Replace("*", called_num);
                     if (destAddr.Contains("sip:"))
                     {
-                        if (!transferCall(destAddr, _caller, extn, null))
+                        if (!transferCall(destAddr, caller, extn, null))
                         {
                             if (extn.vmb != null)
                                 TryReachVoiceMailBox(extn.vmb);
@@ -326,7 +326,7 @@ namespace SIPPBXv3
                     {
                         // A bare address is wrapped as "<sip:...>" so the transfer receives a SIP
                         // URI.
-                        if (!transferCall("<sip:" + destAddr + ">", _caller, extn, null))     //IVRMENU
+                        if (!transferCall("<sip:" + destAddr + ">", caller, extn, null))     //IVRMENU
                         {
                             if (extn.vmb != null)
                                 TryReachVoiceMailBox(extn.vmb);
@@ -340,14 +340,14 @@ namespace SIPPBXv3
                 else
                 {
                     //Check if this virtual extension has TransferCallee&&TransferCaller
-                    SIPPBXVirExtenTransferWrap w = _env.pbx.transferCallToVirtualExtension(_env,
+                    SIPPBXVirExtenTransferWrap wrap = _env.pbx.transferCallToVirtualExtension(_env,
                                                                 extn,
                                                                 _chan,
-                                                                _caller,
-                                                                inPubHost);
-                    if (w != null)
+                                                                caller,
+                                                                called_num);
+                    if (wrap != null)
                     {
-                        if (!transferCall(w.callee, w.caller, w.extn, w.acct))
+                        if (!transferCall(wrap.callee, wrap.caller, wrap.extn, wrap.acct))
                         {
                             if (extn.vmb != null)
                                 TryReachVoiceMailBox(extn.vmb);
@@ -366,8 +366,8 @@ namespace SIPPBXv3
             }
             else if (extn.IsRegistered())
             {
-                string _callee = SIPPBXWinUtil.BuildCalleeID(gtChan, extn, _chan);
-                if (!transferCall(_callee, _caller, extn, null))
+                string callee = SIPPBXWinUtil.BuildCalleeID(gtChan, extn, _chan);
+                if (!transferCall(callee, caller, extn, null))
                 {
                     if (extn.vmb != null)
                         TryReachVoiceMailBox(extn.vmb);
@@ -399,8 +399,7 @@ namespace SIPPBXv3
             {
                 if (_chan.call_job != null && _ivr.name.Length > 0)
                 {
-                    CallJob job = _chan.call_job;
-                    job.DTMFs += _ivr.name + "," + dtmfStr + ";";
+                    _chan.call_job.DTMFs += _ivr.name + "," + dtmfStr + ";";
                 }
                 return true;
             }
@@ -410,8 +409,7 @@ namespace SIPPBXv3
                 {
                     if (_chan.call_job != null && _ivr.name.Length > 0)
                     {
-                        CallJob job = _chan.call_job;
-                        job.DTMFs += _ivr.name + "," + dtmfStr + ";";
+                        _chan.call_job.DTMFs += _ivr.name + "," + dtmfStr + ";";
                     }
                     // The branch is taken by swapping in the next menu and restarting this same
                     // object, without creating a new operation.
@@ -423,8 +421,7 @@ namespace SIPPBXv3
                 {
                     if (_chan.call_job != null && _ivr.name.Length > 0)
                     {
-                        CallJob job = _chan.call_job;
-                        job.DTMFs += _ivr.name + "," + dtmfStr + ";";
+                        _chan.call_job.DTMFs += _ivr.name + "," + dtmfStr + ";";
                     }
                     _ivr = _ivr.dtmfs[i].IVRMenu;
                     start();

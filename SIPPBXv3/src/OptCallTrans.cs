@@ -92,7 +92,7 @@ namespace SIPPBXv3
                     // A normal extension is tried only when it is registered and either idle
                     // (InCalling 0) or allows multiple calls; otherwise the caller goes straight
                     // to forwarding or voicemail.
-                    if (toexten.IsRegistered() && (toexten.InCalling == 0  || toexten.bMultipleCalls ))
+                    if (toexten.IsRegistered() && (toexten.InCalling == SIPPBXState.NotInCall  || toexten.bMultipleCalls ))
                     {
                         string callee = SIPPBXWinUtil.BuildCalleeID(pchan, toexten, _chan);
                         if (!transferCall(callee, chanCallerID, toexten, null))
@@ -126,8 +126,8 @@ namespace SIPPBXv3
                 {
                     // A first caller sitting in a parking slot is left alone; no forwarding or
                     // hang-up is done here.
-                    SIPPBXParkingSlot pchan = _pbx.IsPBXChanInParkingSlot(_chan);
-                    if (pchan == null)
+                    SIPPBXParkingSlot park_slot = _pbx.IsPBXChanInParkingSlot(_chan);
+                    if (park_slot == null)
                     {
                         if( !_op_call_transfer.trans_succeed )
                         {
@@ -329,7 +329,7 @@ namespace SIPPBXv3
                 }
                 else
                 {
-                    if (toexten.IsRegistered() && (toexten.InCalling == 0 || toexten.bMultipleCalls ))
+                    if (toexten.IsRegistered() && (toexten.InCalling == SIPPBXState.NotInCall || toexten.bMultipleCalls ))
                     {
                         string callee = SIPPBXWinUtil.BuildCalleeID(pchan, toexten, _chan);
                         if (!transferCall(callee, chanCallerID, toexten, null))
