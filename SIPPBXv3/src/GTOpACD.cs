@@ -171,7 +171,7 @@ namespace SIPPBXv3
             {
                 int i = _acd.hgType == (int)ACD_HUNT_TYPE.ACD_HG_CIRCULAR ? (_acd.circularCursor + k) % extns.Count : k;
                 SIPPBXExten e = extns[i];
-                if (e == null || !e.IsRegistered() || e.InCalling != 0 || (e.Agent != null && e.Agent.Paused) || _tried.Contains(e))
+                if (e == null || !e.IsRegistered() || e.InCalling != SIPPBXState.NotInCall || (e.Agent != null && e.Agent.Paused) || _tried.Contains(e))
                     continue;
                 if (_acd.hgType == (int)ACD_HUNT_TYPE.ACD_HG_CIRCULAR)
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using GTAPIASM;
 
 namespace SIPPBXv3
 {
@@ -25,11 +26,11 @@ namespace SIPPBXv3
         public int dtmf_done_res_code;
 
         public GTOpAudioPlay(GTOpAsyncCompound ac, GTSIPPBXEnv env, SIPPBXChan pbx_chan, string dtmfStr,
-             List<string> a_f, List<string> d_o, int maxDigits, string termStr, int timeOut)
+             List<string> audioFiles, List<string> dtmfOptions, int maxDigits, string termStr, int timeOut)
           : base(ac, env, pbx_chan, dtmfStr)
         {
-            audio_file_list = a_f;
-            dtmf_options_list = d_o;
+            audio_file_list = audioFiles;
+            dtmf_options_list = dtmfOptions;
             max_digits = maxDigits;
             term_str = termStr;
             time_out = timeOut;
@@ -98,7 +99,7 @@ namespace SIPPBXv3
             if (audio_playing)
             {
                 audio_playing = false;
-                getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
             }
             else
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using GTAPIASM;
 
 namespace SIPPBXv3
 {
@@ -22,12 +23,12 @@ namespace SIPPBXv3
 
         public GTOpAudioPlayEx(GTOpAsyncCompound ac,
              GTSIPPBXEnv env, SIPPBXChan pbx_chan, string dtmfStr,
-             List<string> a_f, List<string> d_o,
+             List<string> audioFiles, List<string> dtmfOptions,
              int maxDigits, string termStr, int timeOut, bool stop_playing)
           : base(ac, env, pbx_chan, dtmfStr)
         {
-            audio_file_list  = a_f;
-            dtmf_options_list = d_o;
+            audio_file_list  = audioFiles;
+            dtmf_options_list = dtmfOptions;
             max_digits = maxDigits;
             term_str = termStr;
             time_out = timeOut;
@@ -94,7 +95,7 @@ namespace SIPPBXv3
 
                 if (audio_playing)
                 {
-                    getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                    getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                     audio_playing = false;
                 }
                 /* To ensure continuous call, dtmf should be stopped manually
@@ -141,9 +142,9 @@ namespace SIPPBXv3
                 case 1: //maxdigits
                     // Reason 1 means max_digits keys arrived, and the whole buffer is matched as
                     // it is.
-                    getDTMFResult(dtmfBuf);
+                    matchDTMFOption(dtmfBuf);
                     // dtmf_matched may already be true from an earlier key-up match, because
-                    // getDTMFResult only ever sets it and never clears it.
+                    // matchDTMFOption only ever sets it and never clears it.
                     if (dtmf_matched)
                     {
                         dtmf_done_result = ResultCode.OP_RESULT_SUCCESS;
@@ -156,12 +157,12 @@ namespace SIPPBXv3
                     break;
                 case 2: //TermChars
                         //strip the termination char
-                    char[] arTrimb = new char[term_str.Length];
+                    char[] term_chars = new char[term_str.Length];
                     for (int i = 0; i < term_str.Length; i++)
                     {
-                        arTrimb[i] = term_str[i];
+                        term_chars[i] = term_str[i];
                     }
-                    getDTMFResult(dtmfBuf.TrimEnd(arTrimb));
+                    matchDTMFOption(dtmfBuf.TrimEnd(term_chars));
                     if (dtmf_matched)
                     {
                         dtmf_done_result = ResultCode.OP_RESULT_SUCCESS;
@@ -180,7 +181,7 @@ namespace SIPPBXv3
             // result.
             if (audio_playing)
             {
-                getEnv().Send_StopAudioEx(ch, 1, "");
+                getEnv().Send_StopAudioEx(ch, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                 audio_playing = false;
             }
             else
@@ -214,7 +215,7 @@ namespace SIPPBXv3
             }
         }
 
-        public void getDTMFResult(string dtmfValue)
+        public void matchDTMFOption(string dtmfValue)
         {
             //Matching DTMF input with the preset options
             for (int i = 0; i < dtmf_options_list.Count; i++)
@@ -246,7 +247,7 @@ namespace SIPPBXv3
             getEnv().StopTimer(getPBXChan().index);
             if (audio_playing && stop_playing_audio_for_first_dtmf_key)
             {
-                getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                 audio_playing = false;
                 getEnv().LOG_Trace(4, "Stop playing audio in GTOpAudioPlayEx::On_RecvDTMFKeyUp because stop_playing_audio_for_first_dtmf_key is true");
                 dtmf_matched_before = true;
@@ -340,7 +341,7 @@ namespace SIPPBXv3
                             // fired here.
                             if (audio_playing)
                             {
-                                getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                                getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                                 audio_playing = false;
                                 getEnv().LOG_Trace(4, "Stop playing audio in GTOpAudioPlayEx::On_RecvDTMFKeyUp");
                             }
@@ -401,7 +402,7 @@ namespace SIPPBXv3
             if (audio_playing)
             {
                 getEnv().LOG_Trace(4, "Stop playing audio in On_Timer");
-                getEnv().Send_StopAudioEx(getPBXChan().index, 1, "");
+                getEnv().Send_StopAudioEx(getPBXChan().index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                 audio_playing = false;
             }
             else

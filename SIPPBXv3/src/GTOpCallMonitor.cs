@@ -44,9 +44,9 @@ namespace SIPPBXv3
             // conference is taken unless both call legs exist.
             if (_extn != null)
             {
-                // 30 is the connected channel state, as the inline note says; ringing or idle
-                // extensions are not monitored.
-                if(_extn.InCalling == 30) //Only connected call could be monitored (30 : GTAPI_CHANNEL_STATE.GTAPI_CHANNEL_STATE_CONNECTED)
+                // 30 is the extension's connected state; ringing or idle extensions are not
+                // monitored.
+                if(_extn.InCalling == 30) //Only a connected call can be monitored (InCalling 30 = connected)
                 {
                     _extn_chan = getEnv().pbx.getChanByExten(_extn);
                     if (_extn_chan != null)

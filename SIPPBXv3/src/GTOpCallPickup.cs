@@ -57,7 +57,7 @@ namespace SIPPBXv3
                          注意：ringAll和ringSeq 會有資源衝突，需要等待dial all完成後再進行callpickup要求，否則會使ports lock進入恒久busy
                          SoftGateway.dll incomingchannel可能被使用很長時間
                          */
-                        if(op._rg.ringType==0)
+                        if(op._rg.ringType==(int)RING_GROUP_TYPE.RING_GROUP_HUNT_ALL)
                         {
                             //disconnect 所有其他線路
                             for (int i = 0; i<op.op_ringgroup_dial.trans_chans.Count; i++)
@@ -106,7 +106,7 @@ namespace SIPPBXv3
             //如果PickUpChannel正在處於接通狀態，那麼需要將其bridge起來
             if (_env.IsChanConnected(pbxChanOrg.index))
             {
-                _env.Send_StopAudioEx(pbxChanOrg.index, 1, "");
+                _env.Send_StopAudioEx(pbxChanOrg.index, (int)GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                 pbxChanOrg.async_op_compound=new GTOpCallBridge(_pbx, _env, pbxChanOrg, _chan);
                 pbxChanOrg.async_op_compound.start();
                 done(null, GTOpAsync.ResultCode.OP_RESULT_SUCCESS, 0);

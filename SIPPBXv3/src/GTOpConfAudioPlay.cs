@@ -11,10 +11,10 @@ namespace SIPPBXv3
     {
         public List<String> audio_file_list;
         public SIPConferRoom _conf;
-        public GTOpConfAudioPlay(GTOpAsyncCompound ac, GTSIPPBXEnv env, SIPPBXChan pbx_chan, List<String> a_f,SIPConferRoom conf)
+        public GTOpConfAudioPlay(GTOpAsyncCompound ac, GTSIPPBXEnv env, SIPPBXChan pbx_chan, List<String> audioFiles,SIPConferRoom conf)
             : base(ac, env, pbx_chan, "")
         {
-            audio_file_list = a_f;
+            audio_file_list = audioFiles;
             _conf = conf;
         }
 

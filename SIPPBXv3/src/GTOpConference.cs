@@ -135,11 +135,11 @@ namespace SIPPBXv3
 
             if (opAsync == _op_audio_play)
             {
-                string str = _op_audio_play.getDTMFStr();
+                string entered_pw = _op_audio_play.getDTMFStr();
                 // The terminating '#' is dropped before the entry is compared, so "1234#" matches
                 // host password "1234".
-                str = str.TrimEnd('#');
-                if (str == "")
+                entered_pw = entered_pw.TrimEnd('#');
+                if (entered_pw == "")
                 {
                     _env.LOG_Trace(4, "GTOpConference::done() psw is null");
                     if (_conf.attendance_need_password == true)
@@ -149,9 +149,9 @@ namespace SIPPBXv3
                         // exactly the third failure.
                         if (_err_cnt == 3)
                         {
-                            List<string> audio_file_list3 = new List<string>();
-                            audio_file_list3.Add(System.Windows.Forms.Application.StartupPath + "\\audio\\too-many-errors.wav");
-                            _op_audio_play_error = new GTOpAudioPlay(this, _env, _chan, _chan.DTMFBuf, audio_file_list3, null, 0, "", 0);
+                            List<string> audio_file_list = new List<string>();
+                            audio_file_list.Add(System.Windows.Forms.Application.StartupPath + "\\audio\\too-many-errors.wav");
+                            _op_audio_play_error = new GTOpAudioPlay(this, _env, _chan, _chan.DTMFBuf, audio_file_list, null, 0, "", 0);
                             _op_audio_play_error.perform();
 
                         }
@@ -173,7 +173,7 @@ namespace SIPPBXv3
                         SetChanIntoConferenceRoom();
                     }
                 }
-                else if (str == _conf.host_pw)
+                else if (entered_pw == _conf.host_pw)
                 {
                     // When every attendee needs the password, entering it only admits the caller.
                     // It does not make them host.
@@ -218,9 +218,9 @@ namespace SIPPBXv3
                     _err_cnt++;
                     if (_err_cnt == 3)
                     {
-                        List<string> audio_file_list3 = new List<string>();
-                        audio_file_list3.Add(System.Windows.Forms.Application.StartupPath + "\\audio\\too-many-errors.wav");
-                        _op_audio_play_error = new GTOpAudioPlay(this, _env, _chan, _chan.DTMFBuf, audio_file_list3, null, 0, "", 0);
+                        List<string> audio_file_list = new List<string>();
+                        audio_file_list.Add(System.Windows.Forms.Application.StartupPath + "\\audio\\too-many-errors.wav");
+                        _op_audio_play_error = new GTOpAudioPlay(this, _env, _chan, _chan.DTMFBuf, audio_file_list, null, 0, "", 0);
                         _op_audio_play_error.perform();
                     }
                     else
@@ -244,12 +244,12 @@ namespace SIPPBXv3
                     if (_conf.moh_dir.Length > 0)
                     {
                         string[] moh = Directory.GetFiles(_conf.moh_dir, "*.wav");
-                        List<string> audio_file_list3 = new List<string>();
+                        List<string> audio_file_list = new List<string>();
                         for (int i = 0; i < moh.Length; i++)
                         {
-                            audio_file_list3.Add(moh[i]);
+                            audio_file_list.Add(moh[i]);
                         }
-                        _op_moh = new GTOpConfAudioPlay(this, _env, _chan, audio_file_list3, _conf);
+                        _op_moh = new GTOpConfAudioPlay(this, _env, _chan, audio_file_list, _conf);
                         _op_moh.perform();
                     }
                 }
@@ -260,7 +260,7 @@ namespace SIPPBXv3
         //
         public bool SetChanIntoConferenceRoom()
         {
-            bool b = true;
+            bool joined = true;
             string log;
             SIPConferRoom room = _conf;
             _env.LOG_Trace(4, "SetChanIntoConferenceRoom()");
@@ -282,7 +282,7 @@ namespace SIPPBXv3
                     log = "Cannot add channel into conference room(" + room.conf_name + ") for incoming calls, because it has reached the max number of calls for this conference room.";
                     _env.LogoutText(log);
                     _env.DisconnectCall(_chan.index, 0, "PBX: " + log);
-                    b = false;
+                    joined = false;
                 }
             }
             else
@@ -297,7 +297,7 @@ namespace SIPPBXv3
 
             _env.LOG_Trace(4, "SetChanIntoConferenceRoom channels " + room.conf_chans.Count.ToString() +" MOH:" + room.moh_dir);
 
-            if (b == true)
+            if (joined == true)
             {
                 // The first caller hears the join prompt, then the "only one" notice, then every
                 // .wav in the hold folder. Recording starts only for this first caller.
@@ -421,7 +421,7 @@ namespace SIPPBXv3
                     _chan.doConfRecordConvert = false;
                 }
             }
-            return b;
+            return joined;
         }
 
         /// <summary>
@@ -551,7 +551,7 @@ namespace SIPPBXv3
                 filepath = filepath + SIPPBXWinUtil.GetDirDateTime(time) + "\\";
                 _pbx.CreateDir(filepath);
                 filepath = filepath + room.conf_name + "-" + time.ToString("yyyyMMdd-HHmmss") + "-" + SIPPBXWinUtil.RandomString(6, true);
-                if (_env.pbx.AudioFormat == 1)
+                if (_env.pbx.AudioFormat == (int)RECORD_AUDIO_FORMAT.MP3_FORMAT)
                 {
                     filepath += ".mp3";
                 }

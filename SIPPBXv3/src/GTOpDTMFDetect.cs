@@ -20,13 +20,13 @@ namespace SIPPBXv3
     public GTOpDTMFDetect(GTOpAsyncCompound ac, GTSIPPBXEnv env, 
       SIPPBXChan pbx_chan,
       String dtmfStr,
-      List<String> d_o,
+      List<String> dtmfOptions,
       int maxDigits,
       String termStr,
       int timeOut):
       base(ac, env, pbx_chan, dtmfStr) 
     {
-      dtmf_options_list = d_o;
+      dtmf_options_list = dtmfOptions;
       max_digits = maxDigits;
       term_str = termStr;
       time_out = timeOut;

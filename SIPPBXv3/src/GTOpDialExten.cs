@@ -55,16 +55,16 @@ namespace SIPPBXv3
           {
             // Each "*" is replaced by the dialed number, so "*@host" becomes "1234@host" when 1234
             // was dialed.
-            String strTmp = extn.VirtualExtenDestAddr.Replace("*", ext_callee_num);
+            String dest_addr = extn.VirtualExtenDestAddr.Replace("*", ext_callee_num);
 
-            if (strTmp.Contains("sip:"))
+            if (dest_addr.Contains("sip:"))
             {
-              if (!transferCall(strTmp, from_header_uri, extn, null))
+              if (!transferCall(dest_addr, from_header_uri, extn, null))
               {
                 toVMB(extn);
               }
             }
-            else if (!transferCall("<sip:" + strTmp + ">", from_header_uri, extn, null))
+            else if (!transferCall("<sip:" + dest_addr + ">", from_header_uri, extn, null))
             {
               toVMB(extn);
             }
@@ -88,7 +88,7 @@ namespace SIPPBXv3
         else if (extn.IsRegistered())
         { // PBX logic inside extension(call to other extension number), Registerred extension
           // A busy extension still takes the call when it allows multiple calls.
-          if (extn.InCalling == 0 || extn.bMultipleCalls == true)
+          if (extn.InCalling == SIPPBXState.NotInCall || extn.bMultipleCalls == true)
           { // extension is not In Calling
             String full_header_uri = SIPPBXWinUtil.BuildCalleeID(peer, extn, _chan);
             if (!transferCall(full_header_uri, from_header_uri, extn, null))
@@ -187,7 +187,7 @@ namespace SIPPBXv3
       {
         _pbx.SetExtenCallingState(
           extn,
-          _env, 10);
+          _env, SIPPBXState.OfferingCall);
       }
 
       _op_call_transfer = new GTOpCallTransfer(

@@ -141,59 +141,59 @@ namespace SIPPBXv3
                         calleeStr = calleeStr + "@" + acct.DomainServer;
                         calleeStr = "<sip:" + calleeStr + ">";
 
-                        string fromId = acct.UserName;
+                        string from_header = acct.UserName;
 
                         // Caller identity order, for accounts that accept other IDs or trunks: the
                         // extension's alternative number first, then the first DID (with the
                         // extension name added when OutboundAppendExtenID is set), and for
                         // non-extensions the raw caller ID, where "unknown" is replaced by the
                         // account user name.
-                        if (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == 1)
+                        if (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH)
                         {
                             SIPPBXExten exten1 = _pbx.getExtensionByName(from_id);
                             if (exten1 != null)
                             {
                                 if (exten1.AlternativePhoneNumber.Length > 0)
                                 {
-                                    fromId = exten1.AlternativePhoneNumber;
+                                    from_header = exten1.AlternativePhoneNumber;
                                 }
                                 else if (acct.DIDList.Count > 0)
                                 {
-                                    fromId = acct.DIDList[0];
+                                    from_header = acct.DIDList[0];
                                     if (acct.OutboundAppendExtenID == true)
                                     {
-                                        fromId += exten1.UserName;
+                                        from_header += exten1.UserName;
                                     }
                                 }
 
                             }
                             else
                             {
-                                fromId = from_id;
-                                if (fromId == "unknown") fromId = acct.UserName;
+                                from_header = from_id;
+                                if (from_header == "unknown") from_header = acct.UserName;
                             }
                         }
                         // Reached only when the steps above gave an empty string, for example an
                         // account with an empty user name.
-                        if (fromId == "")
+                        if (from_header == "")
                         {
                             if (from_id.Length > 0 &&
-                                (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == 1))
+                                (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH))
                             {
-                                fromId = from_id;
+                                from_header = from_id;
                             }
                             else if (acct.DIDList.Count > 0 &&
-                                (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == 1))
+                                (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH))
                             {
-                                fromId = acct.DIDList[0];
+                                from_header = acct.DIDList[0];
                             }
                             else if (acct.UserName.Length > 0)
                             {
-                                fromId = acct.UserName;
+                                from_header = acct.UserName;
                             }
                             else
                             {
-                                fromId = "unknown";
+                                from_header = "unknown";
                             }
                         }
 
@@ -203,24 +203,24 @@ namespace SIPPBXv3
                         {
                             if (_pbx.sip_set.sipAddr.Length > 0)
                             {
-                                fromId = fromId + "@" + _pbx.sip_set.sipAddr;
+                                from_header = from_header + "@" + _pbx.sip_set.sipAddr;
                             }
                             else
                             {
-                                fromId = fromId + "@" + _env.GetMappedPublicSIPIPAddress();
+                                from_header = from_header + "@" + _env.GetMappedPublicSIPIPAddress();
                             }
                         }
                         else
                         {
-                            fromId = fromId + "@" + acct.DomainServer;
+                            from_header = from_header + "@" + acct.DomainServer;
                         }
 
-                        fromId = SIPPBXWinUtil.GetCallerDisplayName(ch0) + "<sip:"
-                            + fromId + ">";
+                        from_header = SIPPBXWinUtil.GetCallerDisplayName(ch0) + "<sip:"
+                            + from_header + ">";
 
                         // false only means that no outbound channel could be seized; other
                         // transfer failures come back later in done().
-                        if (transferCall(calleeStr, fromId, null, acct) == false)
+                        if (transferCall(calleeStr, from_header, null, acct) == false)
                         {
                             _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
                             this._env.LOG_Trace(4, "Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
@@ -256,86 +256,86 @@ namespace SIPPBXv3
                                 {
                                     string assumeOutboundPlanName = assumeCalleeSIPAddress.Substring(assumeCalleeSIPAddress.IndexOf('@') + 1);
 
-                                    SIPPBXDialPlan diaplan = _pbx.getDialPlanByPlanName(assumeOutboundPlanName);
-                                    if (diaplan != null && diaplan.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
+                                    SIPPBXDialPlan outbound_plan = _pbx.getDialPlanByPlanName(assumeOutboundPlanName);
+                                    if (outbound_plan != null && outbound_plan.CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
                                     {
-                                        SIPAccount acct = _pbx.getDialPlanSIPAccount(diaplan);
+                                        SIPAccount acct = _pbx.getDialPlanSIPAccount(outbound_plan);
                                         if (acct != null)
                                         {
 
                                             // The strip length is applied to the substituted
                                             // address before the "@" plan name.
-                                            string calleeStr = diaplan.OutboundPrepend + assumeCalleeSIPAddress.Substring(0, assumeCalleeSIPAddress.IndexOf('@')).Substring(diaplan.OutboundPreStrip.Length);
+                                            string calleeStr = outbound_plan.OutboundPrepend + assumeCalleeSIPAddress.Substring(0, assumeCalleeSIPAddress.IndexOf('@')).Substring(outbound_plan.OutboundPreStrip.Length);
                                             calleeStr = calleeStr + "@" + acct.DomainServer;
                                             calleeStr = "<sip:" + calleeStr + ">";
 
-                                            string fromId = acct.UserName;
+                                            string from_header = acct.UserName;
 
-                                            if (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == 1)
+                                            if (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH)
                                             {
                                                 SIPPBXExten exten1 = _pbx.getExtensionByName(from_id);
                                                 if (exten1 != null)
                                                 {
                                                     if (exten1.AlternativePhoneNumber.Length > 0)
                                                     {
-                                                        fromId = exten1.AlternativePhoneNumber;
+                                                        from_header = exten1.AlternativePhoneNumber;
                                                     }
                                                     else if (acct.DIDList.Count > 0)
                                                     {
-                                                        fromId = acct.DIDList[0];
+                                                        from_header = acct.DIDList[0];
                                                         if (acct.OutboundAppendExtenID == true)
                                                         {
-                                                            fromId += exten1.UserName;
+                                                            from_header += exten1.UserName;
                                                         }
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    fromId = from_id;
-                                                    if (fromId == "unknown") fromId = acct.UserName;
+                                                    from_header = from_id;
+                                                    if (from_header == "unknown") from_header = acct.UserName;
                                                 }
                                             }
-                                            if (fromId == "")
+                                            if (from_header == "")
                                             {
                                                 if (from_id.Length > 0 &&
-                                                    (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == 1))
+                                                    (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH))
                                                 {
-                                                    fromId = from_id;
+                                                    from_header = from_id;
                                                 }
                                                 else if (acct.DIDList.Count > 0 &&
-                                                    (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == 1))
+                                                    (acct.OutboundAcceptOtherID == true || acct.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH))
                                                 {
-                                                    fromId = acct.DIDList[0];
+                                                    from_header = acct.DIDList[0];
                                                 }
                                                 else if (acct.UserName.Length > 0)
                                                 {
-                                                    fromId = acct.UserName;
+                                                    from_header = acct.UserName;
                                                 }
                                                 else
                                                 {
-                                                    fromId = "unknown";
+                                                    from_header = "unknown";
                                                 }
                                             }
                                             if (acct.UseLocalIPInFrom == true)
                                             {
                                                 if (_pbx.sip_set.sipAddr.Length > 0)
                                                 {
-                                                    fromId = fromId + "@" + _pbx.sip_set.sipAddr;
+                                                    from_header = from_header + "@" + _pbx.sip_set.sipAddr;
                                                 }
                                                 else
                                                 {
-                                                    fromId = fromId + "@" + _env.GetMappedPublicSIPIPAddress();
+                                                    from_header = from_header + "@" + _env.GetMappedPublicSIPIPAddress();
                                                 }
                                             }
                                             else
                                             {
-                                                fromId = fromId + "@" + acct.DomainServer;
+                                                from_header = from_header + "@" + acct.DomainServer;
                                             }
 
-                                            fromId = SIPPBXWinUtil.GetCallerDisplayName(ch0) + "<sip:"
-                                                + fromId + ">";
+                                            from_header = SIPPBXWinUtil.GetCallerDisplayName(ch0) + "<sip:"
+                                                + from_header + ">";
 
-                                            if (transferCall(calleeStr, fromId, exten, acct) == false)
+                                            if (transferCall(calleeStr, from_header, exten, acct) == false)
                                             {
                                                 _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
                                                 this._env.LOG_Trace(4, "Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
@@ -385,14 +385,14 @@ namespace SIPPBXv3
                             else
                             {
                                 //Virtual extension pass _env
-                                SIPPBXVirExtenTransferWrap tfWorp
+                                SIPPBXVirExtenTransferWrap transfer_wrap
                                     = _env.pbx.transferCallToVirtualExtension(_env, exten, _chan, from_str, to_id);
-                                if (tfWorp != null)
+                                if (transfer_wrap != null)
                                 {
-                                    if (transferCall(tfWorp.callee,
-                                        tfWorp.caller,
-                                        tfWorp.extn,
-                                        tfWorp.acct) == false)
+                                    if (transferCall(transfer_wrap.callee,
+                                        transfer_wrap.caller,
+                                        transfer_wrap.extn,
+                                        transfer_wrap.acct) == false)
                                     {
                                         _env.DisconnectCall(_chan.index, 0, "", "PBX: Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
                                         this._env.LOG_Trace(4, "Call is rejected because there is no idle channel! You need to upgrade your PBX for more channels.");
@@ -416,7 +416,7 @@ namespace SIPPBXv3
                             // A registered extension is rung only when it is idle or allows
                             // multiple calls; otherwise the call goes to voicemail or forwarding.
                             if (exten.IsRegistered() == true
-                                && (exten.InCalling == 0 || exten.bMultipleCalls == true))
+                                && (exten.InCalling == SIPPBXState.NotInCall || exten.bMultipleCalls == true))
                             {
                                 string calleeStr = SIPPBXWinUtil.BuildCalleeID(ch0, exten, _chan);
                                 if (transferCall(calleeStr, from_str, exten, null) == false)
@@ -532,7 +532,7 @@ namespace SIPPBXv3
             // with no extension the transfer uses timeout 0.
             if (extn != null && extn.RingTimeoutSec >= 0)
             {
-                _pbx.SetExtenCallingState(extn, this._env, 10);
+                _pbx.SetExtenCallingState(extn, this._env, SIPPBXState.OfferingCall);
             }
             if (_call_job != null) pbxChanTx.call_job = _call_job;
 

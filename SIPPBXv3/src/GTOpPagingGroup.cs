@@ -102,7 +102,7 @@ namespace SIPPBXv3
             {
                 //start dial each extension for ring timer_msec seconds if ringing
 
-                dest = (SIPPBXDest)paging_group.destList[i];
+                dest = paging_group.destList[i];
 
                 //find 1st free acquired channel
                 int idx = -1;
@@ -122,13 +122,13 @@ namespace SIPPBXv3
                 {
                     if (dest.DestType == (int)SIPPBXDestType.SIPPBX_DEST_INTERNAL)
                     {
-                        SIPPBXExten tmpExten = getEnv().pbx.getExtensionByName(dest.DestAddr);
-                        if (tmpExten != null)
+                        SIPPBXExten dest_extn = getEnv().pbx.getExtensionByName(dest.DestAddr);
+                        if (dest_extn != null)
                         {
                             // The new leg is reset with the caller's call id and direction before
                             // dialling, so it is logged as part of the same call.
-                            getEnv().pbx.chan_list[idx].ResetAll(getPBXChan().unique_call_id, getPBXChan().call_dir, getEnv().pbx, tmpExten);
-                            DialExtension(idx, tmpExten, from, dest, cc);
+                            getEnv().pbx.chan_list[idx].ResetAll(getPBXChan().unique_call_id, getPBXChan().call_dir, getEnv().pbx, dest_extn);
+                            DialExtension(idx, dest_extn, from, dest, cc);
                         }
                         else
                         {
@@ -186,7 +186,7 @@ namespace SIPPBXv3
         /// </summary>
         public bool DialExtension(int idx, SIPPBXExten extn, string sCaller, SIPPBXDest dest, GTAPIChan api_chan)
         {
-            string cdname = GTAPIEnv.GetSIPAddressInfo(1, api_chan.callee_num);
+            string calleeNum = GTAPIEnv.GetSIPAddressInfo(1, api_chan.callee_num);
 
             if (extn.IsVirtualExten())
             {
@@ -196,7 +196,7 @@ namespace SIPPBXv3
                 // added only if the text lacks "sip:".
                 if (extn.VirtualExtenDestAddr.Contains(".") || extn.VirtualExtenDestAddr.Contains("@"))
                 {
-                    virtualNumber = (extn.VirtualExtenDestAddr).Replace("*", cdname);
+                    virtualNumber = (extn.VirtualExtenDestAddr).Replace("*", calleeNum);
                     if (virtualNumber.Contains("sip:"))
                     {
                         getEnv().pbx.MakeSIPAddrCall(getEnv(), idx, virtualNumber, sCaller);
@@ -240,9 +240,9 @@ namespace SIPPBXv3
                             // "0012345", the result is "912345". Substring throws if the target is
                             // shorter than the pre-strip.
                             string phone_number = dp.OutboundPrepend + extn.VirtualExtenDestAddr.Substring(dp.OutboundPreStrip.Length);
-                            if (extn.bAcceptOtherID && cdname.Length > 0) //this is for virtual extensions such as call forward
+                            if (extn.bAcceptOtherID && calleeNum.Length > 0) //this is for virtual extensions such as call forward
                             {
-                                phone_number = cdname;
+                                phone_number = calleeNum;
                             }
                             phone_number = phone_number + "@" + sip_account.DomainServer;
                             phone_number = "<sip:" + phone_number + ">";
@@ -253,7 +253,7 @@ namespace SIPPBXv3
                             // allow other IDs, or trunks, may present the extension's alternative
                             // number or the first DID. A DID can be followed by the extension's
                             // username.
-                            if (sip_account.OutboundAcceptOtherID || sip_account.SIPTrunk == 1) //this SIP service provider accepts the username from our end!
+                            if (sip_account.OutboundAcceptOtherID || sip_account.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH) //this SIP service provider accepts the username from our end!
                             {
                                 SIPPBXExten orig_caller_exten = getEnv().pbx.getExtensionBySIPAddr(sCaller);
                                 if (orig_caller_exten != null)
@@ -291,11 +291,11 @@ namespace SIPPBXv3
                             // "unknown".
                             if (from == "")
                             {
-                                if (orig_caller.Length > 0 && (sip_account.OutboundAcceptOtherID || sip_account.SIPTrunk == 1))
+                                if (orig_caller.Length > 0 && (sip_account.OutboundAcceptOtherID || sip_account.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH))
                                 {
                                     from = orig_caller;
                                 }
-                                else if (sip_account.DIDList.Count > 0 && (sip_account.OutboundAcceptOtherID || sip_account.SIPTrunk == 1))
+                                else if (sip_account.DIDList.Count > 0 && (sip_account.OutboundAcceptOtherID || sip_account.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH))
                                 {
                                     from = sip_account.DIDList[0];
                                 }
@@ -370,9 +370,9 @@ namespace SIPPBXv3
                 // freed and this member is skipped.
                 if (extn.IsRegistered())
                 {
-                    string cidname = SIPPBXWinUtil.BuildCalleeID(api_chan, extn, getEnv().pbx.chan_list[idx]);
+                    string callee_id = SIPPBXWinUtil.BuildCalleeID(api_chan, extn, getEnv().pbx.chan_list[idx]);
 
-                    getEnv().pbx.MakeExtensionCall(getEnv(), idx, cidname, sCaller, extn);
+                    getEnv().pbx.MakeExtensionCall(getEnv(), idx, callee_id, sCaller, extn);
 
                     getEnv().pbx.chan_list[idx].link_chan = getPBXChan();
                     getEnv().pbx.chan_list[idx].link_exten = extn;

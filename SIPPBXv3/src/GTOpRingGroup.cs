@@ -42,7 +42,7 @@ namespace SIPPBXv3
 
 			if (_rg.playMOH && _env.IsChanConnected(_chan.index))
 			{
-				_env.Send_StartMusicOnHold(_chan.index, _rg.mohDir, _pbx.pbx_sys_set.bRandomPlayMOH ? (int)1 : 0, (int)0);
+				_env.Send_StartMusicOnHold(_chan.index, _rg.mohDir, _pbx.pbx_sys_set.bRandomPlayMOH ? 1 : 0, 0);
 			}
 
 			//call ring group dialing op

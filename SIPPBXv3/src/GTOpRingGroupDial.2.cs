@@ -61,9 +61,9 @@ namespace SIPPBXv3
             SIPPBXDest cur_dest = null;
             // In simultaneous mode a destination that cannot be dialed, or has no free channel, is
             // skipped. The loop goes on with the remaining destinations.
-            if (ring_group.ringType == 0) {  //simultaneous ring
+            if (ring_group.ringType == (int)RING_GROUP_TYPE.RING_GROUP_HUNT_ALL) {  //simultaneous ring
                 for (int k = 0; k < ring_group.destList.Count; k++) {
-                    cur_dest = (SIPPBXDest)ring_group.destList[k];
+                    cur_dest = ring_group.destList[k];
 
                     int chan_index = -1;
                     // Channels are searched from the highest index down, and the first one whose
@@ -79,7 +79,7 @@ namespace SIPPBXv3
                     // simultaneous mode. No error is raised unless every destination ends up not
                     // dialed.
                     if (chan_index >= 0) {   //found an empty line
-                        if (cur_dest.DestType == 0) {  //extension
+                        if (cur_dest.DestType == (int)SIPPBXDestType.SIPPBX_DEST_INTERNAL) {  //extension
                             SIPPBXExten pbx_dest = getEnv().pbx.getExtensionByName(cur_dest.DestAddr);
                             if (pbx_dest != null) {
                                 //we use incoming's callID and call_dir here
@@ -137,7 +137,7 @@ namespace SIPPBXv3
                 ring_group.uiCurrentPos = 0;
 
                 while (ring_group.uiCurrentPos < ring_group.destList.Count) {
-                    cur_dest = (SIPPBXDest)ring_group.destList[ring_group.uiCurrentPos];
+                    cur_dest = ring_group.destList[ring_group.uiCurrentPos];
                     ring_group.uiCurrentPos++;
                     
                     int chan_index = -1;
@@ -154,7 +154,7 @@ namespace SIPPBXv3
                         break;
                     }
 
-                    if (cur_dest.DestType == 0) {  //extension
+                    if (cur_dest.DestType == (int)SIPPBXDestType.SIPPBX_DEST_INTERNAL) {  //extension
                         SIPPBXExten pbx_dest = getEnv().pbx.getExtensionByName(cur_dest.DestAddr);
                         if (pbx_dest != null) {
                             //we use incoming's callID and call_dir here
@@ -290,7 +290,7 @@ namespace SIPPBXv3
                         // extension: the first DID, else the caller's own number. All of these
                         // apply only when the account accepts other IDs or is a trunk; otherwise
                         // the account user name is used.
-                        if ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == 1))
+                        if ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH))
                         {
                             //if Accept Other ID, use extension's DID or its alternative phone number
                             SIPPBXExten pbx_exten = getEnv().pbx.getExtensionBySIPAddr(sCaller);
@@ -333,11 +333,11 @@ namespace SIPPBXv3
                         // From user is never empty.
                         if (setFromPhone == "")
                         {
-                            if ((szFromPhone.Length > 0) && ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == 1)))
+                            if ((szFromPhone.Length > 0) && ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH)))
                             {
                                 setFromPhone = szFromPhone;
                             }
-                            else if ((sip_account.DIDList.Count > 0) && ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == 1)))
+                            else if ((sip_account.DIDList.Count > 0) && ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH)))
                             {
                                 setFromPhone = sip_account.DIDList[0];
                             }
@@ -459,7 +459,7 @@ namespace SIPPBXv3
                             str_dest = "<sip:" + str_dest + ">";
 
                             string setFromPhone = sip_account.UserName;
-                            if ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == 1)) {
+                            if ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH)) {
                                 SIPPBXExten pbx_exten = getEnv().pbx.getExtensionBySIPAddr(sCaller);
                                 if (pbx_exten != null) {
                                     if (pbx_exten.AlternativePhoneNumber.Length > 0) {  //use alternative phone number first
@@ -479,13 +479,13 @@ namespace SIPPBXv3
                                         setFromPhone = sip_account.UserName;
                                     }
                                 }
-                            }// end if ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == 1))
+                            }// end if ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH))
 
                             string szFromPhone = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, sCaller);
                             if (setFromPhone == "") {
-                                if ((szFromPhone.Length > 0) && ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == 1))) {
+                                if ((szFromPhone.Length > 0) && ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH))) {
                                     setFromPhone = szFromPhone;
-                                } else if ((sip_account.DIDList.Count > 0) && ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == 1))) {
+                                } else if ((sip_account.DIDList.Count > 0) && ((sip_account.OutboundAcceptOtherID) || (sip_account.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH))) {
                                     setFromPhone = sip_account.DIDList[0];
                                 } else {
                                     if (sip_account.UserName.Length > 0) {
@@ -576,7 +576,7 @@ namespace SIPPBXv3
 
             // In simultaneous mode the answered leg wins. All other legs are hung up, and
             // trans_chans is left holding only the winner for the parent flow.
-            if (ring_group.ringType == 0) {  //simultaneous ring
+            if (ring_group.ringType == (int)RING_GROUP_TYPE.RING_GROUP_HUNT_ALL) {  //simultaneous ring
                 for (int i = 0; i < trans_chans.Count; i++) {
                     if (trans_chans[i].index != ch) {
                         getEnv().DisconnectCall(trans_chans[i].index, 0, "", "PBX: disconnecting in ringgroup dial of OpRingGroup because another channel got connected");
@@ -619,7 +619,7 @@ namespace SIPPBXv3
             // that may be reused.
             getEnv().StopTimer(ch);
             
-            GTAPIASM.GTAPIChan cur_chan = (GTAPIASM.GTAPIChan)getEnv().GetChannel(getPBXChan().index);
+            GTAPIASM.GTAPIChan cur_chan = getEnv().GetChannel(getPBXChan().index);
             // The caller ID is rebuilt because sequential mode may dial the next destination from
             // here.
             string strCallerID;
@@ -631,7 +631,7 @@ namespace SIPPBXv3
             
             // In simultaneous mode only the ended leg is removed. The step fails only when the
             // last ringing leg is gone.
-            if (ring_group.ringType == 0) {  //simultaneous ring
+            if (ring_group.ringType == (int)RING_GROUP_TYPE.RING_GROUP_HUNT_ALL) {  //simultaneous ring
                 for (int i = 0; i < trans_chans.Count; i++) {
                     if (trans_chans[i].index == ch) {
                         trans_chans.RemoveAt(i);
@@ -650,7 +650,7 @@ namespace SIPPBXv3
                 bool bNoChannel = false;
                 SIPPBXDest cur_dest = null;
                 while (ring_group.uiCurrentPos < ring_group.destList.Count) {
-                    cur_dest = (SIPPBXDest)ring_group.destList[ring_group.uiCurrentPos];
+                    cur_dest = ring_group.destList[ring_group.uiCurrentPos];
                     ring_group.uiCurrentPos++;
 
                     int chan_index = -1;
@@ -666,7 +666,7 @@ namespace SIPPBXv3
                         break;
                     }
 
-                    if (cur_dest.DestType == 0) {  //extension
+                    if (cur_dest.DestType == (int)SIPPBXDestType.SIPPBX_DEST_INTERNAL) {  //extension
                         SIPPBXExten pbx_dest = getEnv().pbx.getExtensionByName(cur_dest.DestAddr);
                         if (pbx_dest != null) {
                             //we use incoming's callID and call_dir here
@@ -772,7 +772,7 @@ namespace SIPPBXv3
                 return;
             }
 
-            GTAPIASM.GTAPIChan cur_chan = (GTAPIASM.GTAPIChan)getEnv().GetChannel(getPBXChan().index);
+            GTAPIASM.GTAPIChan cur_chan = getEnv().GetChannel(getPBXChan().index);
             string strCallerID;
             if (ring_group.bUseGroupName) {
                 strCallerID = SIPPBXWinUtil.BuildCallerID(cur_chan, ring_group.gpName);
@@ -790,7 +790,7 @@ namespace SIPPBXv3
                 }
             }
 
-            if (ring_group.ringType == 0) {  //simultaneous ring
+            if (ring_group.ringType == (int)RING_GROUP_TYPE.RING_GROUP_HUNT_ALL) {  //simultaneous ring
                 if (trans_chans.Count == 0) {
                     fireDone(ResultCode.OP_RESULT_ERROR, 0);
                 }
@@ -800,7 +800,7 @@ namespace SIPPBXv3
                 bool bNoChannel = false;
                 SIPPBXDest cur_dest = null;
                 while (ring_group.uiCurrentPos < ring_group.destList.Count) {
-                    cur_dest = (SIPPBXDest)ring_group.destList[ring_group.uiCurrentPos];
+                    cur_dest = ring_group.destList[ring_group.uiCurrentPos];
                     ring_group.uiCurrentPos++;
 
                     int chan_index = -1;
@@ -816,7 +816,7 @@ namespace SIPPBXv3
                         break;
                     }
 
-                    if (cur_dest.DestType == 0) {  //extension
+                    if (cur_dest.DestType == (int)SIPPBXDestType.SIPPBX_DEST_INTERNAL) {  //extension
                         SIPPBXExten pbx_dest = getEnv().pbx.getExtensionByName(cur_dest.DestAddr);
                         if (pbx_dest != null) {
                             //we use incoming's callID and call_dir here
@@ -877,7 +877,7 @@ namespace SIPPBXv3
                 if (trans_chans.Count == 0) {
                     fireDone(ResultCode.OP_RESULT_ERROR, 0);
                 }
-            }// end if (ring_group.ringType == 0)
+            }// end if (ring_group.ringType == (int)RING_GROUP_TYPE.RING_GROUP_HUNT_ALL)
         }
     }
 }

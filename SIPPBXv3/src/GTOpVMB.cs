@@ -54,15 +54,15 @@ namespace SIPPBXv3
             {
                 // If the prompt names an IVRMenu plugin, the call is handed to that plugin and no
                 // recording happens. The method returns even when Register fails.
-                ISIPPBXPluginClient _isip = this._pbx.GetPluginClientInterfaceByName(_vmb.vmbPrompt);
-                if (_isip != null && _isip.Type == "IVRMenu")
+                ISIPPBXPluginClient plugin_client = this._pbx.GetPluginClientInterfaceByName(_vmb.vmbPrompt);
+                if (plugin_client != null && plugin_client.Type == "IVRMenu")
                 {
                     SIPPBXPluginHost _host = new SIPPBXPluginHost();
                     _chan.plugin_host = _host;
                     _host.pbx_chan = this._chan;
                     _host.env = _env;
                     _host.vmb = _vmb;
-                    if (_host.Register(_isip))
+                    if (_host.Register(plugin_client))
                     {
                         // The plugin compound replaces this operation on the channel, so later
                         // events go to the plugin and not to this class.
@@ -75,7 +75,7 @@ namespace SIPPBXv3
 
             // The play list runs in this order: silence, then the mailbox prompt (or the default
             // "leave a message" prompt), then the beep. Recording only starts after the whole list
-            // finishes with RC_OK.
+            // finishes with OP_RESULT_SUCCESS.
             List<string> audio_list1 = new List<string>();
             audio_list1.Add(_pbx.pbx_dir + "\\audio\\blank1.wav");
             if (_vmb.vmbPrompt.Length > 0)
@@ -187,9 +187,8 @@ namespace SIPPBXv3
                 if (result == ResultCode.OP_RESULT_SUCCESS)
                 {
                     // The caller and callee numbers for the archive and the e-mail are read from
-                    // the API channel object, which this local name hides from the PBX channel
-                    // field.
-                    GTAPIASM.GTAPIChan _chan = this._env.GetChannel(this._chan.index);
+                    // the API channel object.
+                    GTAPIASM.GTAPIChan api_chan = this._env.GetChannel(this._chan.index);
 
                     // Once recording finishes the call is hung up if still connected. Filing,
                     // archiving and mailing go on after the caller is gone.
@@ -224,26 +223,26 @@ namespace SIPPBXv3
                     {
                         if( dbset1.ConnectDB() )
                         {
-                            SIPPBXExtenVoiceMail _sevm = new SIPPBXExtenVoiceMail();
+                            SIPPBXExtenVoiceMail voice_mail = new SIPPBXExtenVoiceMail();
                             // Messages left without an extension are stored with an empty user
                             // name.
-                            _sevm.UserName = this._vmb.vmbExten != null ? this._vmb.vmbExten.UserName : "";
-                            _sevm.ToEmail = email_addr;
-                            _sevm.Caller = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, _chan.caller_num);
-                            _sevm.Callee = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, _chan.callee_num);
-                            _sevm.tBegin = this._record_start_time;
+                            voice_mail.UserName = this._vmb.vmbExten != null ? this._vmb.vmbExten.UserName : "";
+                            voice_mail.ToEmail = email_addr;
+                            voice_mail.Caller = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, api_chan.caller_num);
+                            voice_mail.Callee = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, api_chan.callee_num);
+                            voice_mail.tBegin = this._record_start_time;
                             // The duration is measured from when the recording started to now, so
                             // it includes time spent copying the file and anything else done
                             // before this point. Convert.ToInt32 rounds to the nearest value, with
                             // ties to even. For example, 12.6 s gives 13 and 12.5 s gives 12.
                             TimeSpan ts = System.DateTime.Now - this._record_start_time;
-                            _sevm.nDurSec = Convert.ToInt32(ts.TotalSeconds);
-                            _sevm.VMFile = this._audio_fn1;
+                            voice_mail.nDurSec = Convert.ToInt32(ts.TotalSeconds);
+                            voice_mail.VMFile = this._audio_fn1;
                             // 1 marks a new message. GTOpPlayVMB sorts messages on this value and
                             // sets it to 0 once played.
-                            _sevm.VMStatus = 1; // new, not played.
-                            _sevm.CallID = this._chan.unique_call_id;
-                            if (SIPPBXDBUtil.SaveVoiceMailIntoDB(_pbx, _env, dbset1, _sevm, _env.pbxMain.GetPBXLog()))
+                            voice_mail.VMStatus = 1; // new, not played.
+                            voice_mail.CallID = this._chan.unique_call_id;
+                            if (SIPPBXDBUtil.SaveVoiceMailIntoDB(_pbx, _env, dbset1, voice_mail, _env.pbxMain.GetPBXLog()))
                             {
                                 if (this._vmb.vmbExten != null)
                                 {
@@ -265,8 +264,8 @@ namespace SIPPBXv3
                             try
                             {
                                 System.Net.Mail.MailMessage mailMessage = new System.Net.Mail.MailMessage(this._pbx.email_set.emailAddr, email_addr);
-                                mailMessage.Subject = "Voice Mail Received from " + GTAPIASM.GTAPIEnv.GetSIPAddressInfo(0, _chan.caller_num) + " " + GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, _chan.caller_num);
-                                mailMessage.Body = "You got a voice mail. Caller " + _chan.caller_num + " Callee " + _chan.callee_num + " Time " + System.DateTime.Now.ToString(); ;
+                                mailMessage.Subject = "Voice Mail Received from " + GTAPIASM.GTAPIEnv.GetSIPAddressInfo(0, api_chan.caller_num) + " " + GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, api_chan.caller_num);
+                                mailMessage.Body = "You got a voice mail. Caller " + api_chan.caller_num + " Callee " + api_chan.callee_num + " Time " + System.DateTime.Now.ToString(); ;
 
                                 // The attachment is the temporary file, not the mailbox copy.
                                 System.Net.Mail.Attachment a = new System.Net.Mail.Attachment(this._audio_fn, System.Net.Mime.MediaTypeNames.Application.Octet);
@@ -446,14 +445,14 @@ namespace SIPPBXv3
             {
                 if (result == ResultCode.OP_RESULT_SUCCESS)
                 {
-                    string _s = this._audio_extensions.getDTMFStr();
+                    string extn_name = this._audio_extensions.getDTMFStr();
                     // The terminator is stripped, so "101#" is looked up as "101". Empty input
                     // leaves _extn as it was.
-                    _s = _s.Trim();
-                    _s = _s.TrimEnd('#');
-                    if (_s.Length > 0)
+                    extn_name = extn_name.Trim();
+                    extn_name = extn_name.TrimEnd('#');
+                    if (extn_name.Length > 0)
                     {
-                        _extn = this._pbx.getExtensionByName(_s);
+                        _extn = this._pbx.getExtensionByName(extn_name);
                     }
                     if (this._extn != null)
                     {
@@ -612,20 +611,20 @@ namespace SIPPBXv3
             base.start();
             this._env.LOG_Trace(4, "GTOpPlayVMB::start()" + "########################====>>");
             // get all the voice mails for inbox.
-            List<SIPPBXExtenVoiceMail> _vm2 = SIPPBXDBUtil.GetExtensionVoiceMailFromDB(_pbx, this._env, this._extn, this._env.pbxMain.dbPBXSet, _env.pbxMain.GetPBXLog());
+            List<SIPPBXExtenVoiceMail> all_vms = SIPPBXDBUtil.GetExtensionVoiceMailFromDB(_pbx, this._env, this._extn, this._env.pbxMain.dbPBXSet, _env.pbxMain.GetPBXLog());
             
             // Walking the database list from the end adds messages to both lists in reverse of the
             // order the query returned them.
-            for (int i = _vm2.Count - 1; i >= 0; i--)
+            for (int i = all_vms.Count - 1; i >= 0; i--)
             {
                 // Status 1 means new. Any other value is treated as old.
-                if (_vm2[i].VMStatus == 1)
+                if (all_vms[i].VMStatus == 1)
                 {
-                    _vms_new.Add(_vm2[i]);
+                    _vms_new.Add(all_vms[i]);
                 }
                 else
                 {
-                    _vms_old.Add(_vm2[i]);
+                    _vms_old.Add(all_vms[i]);
                 }
             }
 

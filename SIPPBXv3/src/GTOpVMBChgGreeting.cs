@@ -63,14 +63,14 @@ namespace SIPPBXv3
 
         public void StartTopMenu()
         {
-            String fn_erro = _pbx.pbx_dir + "\\audio\\blank1.wav";
+            String fn0 = _pbx.pbx_dir + "\\audio\\blank1.wav";
             String fn1 = _pbx.pbx_dir + "\\audio\\press-1-to-play-your-current-mailbox-greeting.wav";
             String fn2 = _pbx.pbx_dir + "\\audio\\press-9-to-change-your-mailbox-greeting.wav";
 
             List<String> fns = new List<string>();
 
             // The blank clip plays first, ahead of the menu prompts, as in the play menu.
-            fns.Add(fn_erro);
+            fns.Add(fn0);
             fns.Add(fn1);
             fns.Add(fn2);
             List<String> dtmfs = new List<string>();
