@@ -35,7 +35,7 @@ namespace SIPPBXv3
         public bool isModelResponding; // Tracks whether the model is generating a response
         public bool isRecording; // Tracks whether recording is in progress
 
-        CancellationTokenSource playbackCancellationTokenSource;
+        CancellationTokenSource receiveCancellationTokenSource;
         CancellationTokenSource recordCancellationTokenSource;
         // Serializes sends, since the socket allows only one send at a time.
         private readonly object sendLock = new object();
@@ -47,7 +47,7 @@ namespace SIPPBXv3
         public GTSIPPBXEnv env;
 
         Thread recordThread;
-        Thread playbackThread;
+        Thread receiveThread;
 
         // buffer for receiving OpenAI's audio data to playback buffer
         byte[] playbackBuf;
@@ -66,7 +66,7 @@ namespace SIPPBXv3
             this.OpenAIKey = "";
             env = null;
             recordThread = null;
-            playbackThread = null;
+            receiveThread = null;
             // Initial 80 KB reassembly buffer. ProcessAudioDelta enlarges it when a delta would
             // overflow it.
             playbackBufLimit = 80 * 1024;
@@ -244,12 +244,12 @@ namespace SIPPBXv3
         /// </summary>
         public byte[] GetAudioFromOpenAI()
         {
-            byte [] bytes0=null;
+            byte [] frame=null;
             lock (OpenAIToRTPAudioQueue)
             {
-                if (OpenAIToRTPAudioQueue.TryDequeue(out bytes0))
+                if (OpenAIToRTPAudioQueue.TryDequeue(out frame))
                 {
-                    return bytes0;
+                    return frame;
                 }
                 return null;
             }
@@ -452,8 +452,7 @@ namespace SIPPBXv3
                             // unanswered.
                             if (args["city"]?.ToString() is string city && !string.IsNullOrEmpty(city))
                             {
-                                string result = GetWeather(city);
-                                SendFunctionCallResult(result, callId);
+                                SendFunctionCallResult(GetWeather(city), callId);
                             }
                             else
                             {
@@ -488,8 +487,8 @@ namespace SIPPBXv3
 
         private void WriteToTextFile(string text)
         {
-            string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            string filePath = Path.Combine(desktopPath, "Transcription.txt");
+            string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            string filePath = Path.Combine(documentsPath, "Transcription.txt");
 
             saveLog("Text written to " + filePath);
         }
@@ -588,7 +587,7 @@ namespace SIPPBXv3
             // receive that is waiting, not just the loop.
             try
             {
-                while (!rtc.playbackCancellationTokenSource.Token.IsCancellationRequested)
+                while (!rtc.receiveCancellationTokenSource.Token.IsCancellationRequested)
                 {
                     // While the socket is not open, the loop polls every 20 ms and exits only on
                     // cancellation.
@@ -596,7 +595,7 @@ namespace SIPPBXv3
                     {
                         try
                         {
-                            var result = rtc.client.ReceiveAsync(new ArraySegment<byte>(buffer), rtc.playbackCancellationTokenSource.Token);
+                            var result = rtc.client.ReceiveAsync(new ArraySegment<byte>(buffer), rtc.receiveCancellationTokenSource.Token);
                             result.Wait();
                             var receivedData = Encoding.UTF8.GetString(buffer, 0, result.Result.Count);
                             messageBuilder.Append(receivedData);
@@ -708,11 +707,11 @@ namespace SIPPBXv3
         {
             if (InitializeWebSocket(true) == false) return false;
             recordCancellationTokenSource = new CancellationTokenSource();
-            playbackCancellationTokenSource = new CancellationTokenSource();
+            receiveCancellationTokenSource = new CancellationTokenSource();
             recordThread = new Thread(new ParameterizedThreadStart(AudioRecordingProc));
             recordThread.Start(this);
-            playbackThread = new Thread(new ParameterizedThreadStart(ReceiveMessagesProc));
-            playbackThread.Start(this);
+            receiveThread = new Thread(new ParameterizedThreadStart(ReceiveMessagesProc));
+            receiveThread.Start(this);
             return true;
         }
 
@@ -723,13 +722,13 @@ namespace SIPPBXv3
         public void Free()
         {
             //Cancel the receive loop
-            playbackCancellationTokenSource.Cancel();
+            receiveCancellationTokenSource.Cancel();
             recordCancellationTokenSource.Cancel();
             try
             {
-                playbackThread.Join(100);
+                receiveThread.Join(100);
                 recordThread.Join(100);
-                playbackThread = null;
+                receiveThread = null;
                 recordThread = null;
 
             }

@@ -442,15 +442,15 @@ namespace SIPPBXv3
                 {
                     for (int chan = 0; chan < env.GetChannelCount(); chan++)
                     {
-                        GTAPIASM.GTAPIChan pbx_chan = env.GetChannel(chan);
+                        GTAPIASM.GTAPIChan api_chan = env.GetChannel(chan);
                         // Idle channels are left alone. Finishing channels are only freed, because
                         // their call is already ending. Every other state gets a disconnect.
-                        switch (pbx_chan.ch_status)
+                        switch (api_chan.ch_status)
                         {
                             case GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_IDLE:
                                 break;
                             case GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_DISCONNECTING:
-                                pbx_chan.Free();
+                                api_chan.Free();
                                 break;
                             default:
                                 env.DisconnectCall(chan, 0, "" ,"PBX: got command resetchan all, so disconnect the call");
@@ -461,13 +461,13 @@ namespace SIPPBXv3
                 else
                 {
                     int chan = Convert.ToInt32(cmd.CmdArgs);
-                    GTAPIASM.GTAPIChan pbx_chan = env.GetChannel(chan);
-                    switch (pbx_chan.ch_status)
+                    GTAPIASM.GTAPIChan api_chan = env.GetChannel(chan);
+                    switch (api_chan.ch_status)
                     {
                         case GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_IDLE:
                             break;
                         case GTAPIASM.GTAPI_CHANNEL_STATE.CH_S_DISCONNECTING:
-                            pbx_chan.Free();
+                            api_chan.Free();
                             break;
                         default:
                             env.DisconnectCall(chan, 0, "","PBX: got command reset chan, so disconnect the call");
@@ -518,12 +518,12 @@ namespace SIPPBXv3
                                 {
                                     String destAddr = calling_exten.VirtualExtenDestAddr;
                                     pbx.chan_list[chan].ResetAll("", 0, pbx, calling_exten);
-                                    pbx.chan_list[chan].call_dir = 1;
+                                    pbx.chan_list[chan].call_dir = (int)SIPCALLDIR.CALL_DIR_OUTBOUND;
                                     if( destAddr.Contains("sip:"))
                                         env.Send_Make(chan, calling_exten.VirtualExtenDestAddr, callee_num);
                                     else
                                         env.Send_Make(chan, "<sip:"+destAddr+">", callee_num);
-                                    pbx.SetExtenCallingState(calling_exten, env, 10);
+                                    pbx.SetExtenCallingState(calling_exten, env, SIPPBXState.OfferingCall);
 
                                     pbx.chan_list[chan].link_exten = calling_exten;
                                     bCallResult = true;
@@ -546,10 +546,10 @@ namespace SIPPBXv3
                                             calledNum = calledNum + "@" + sip_acc.DomainServer;
                                             calledNum = "<sip:" + calledNum + ">";
                                             pbx.chan_list[chan].ResetAll("", 0, pbx, calling_exten);
-                                            pbx.chan_list[chan].call_dir = 1;
+                                            pbx.chan_list[chan].call_dir = (int)SIPCALLDIR.CALL_DIR_OUTBOUND;
                                             pbx.chan_list[chan].sip_acct = sip_acc;
                                             env.Send_Make(chan, calledNum, callee_num, "", "", sip_acc.AuthName, sip_acc.Password);
-                                            pbx.SetExtenCallingState(calling_exten, env, 10);
+                                            pbx.SetExtenCallingState(calling_exten, env, SIPPBXState.OfferingCall);
                                             pbx.chan_list[chan].link_exten = calling_exten;
                                             bCallResult = true;
                                         }
@@ -561,10 +561,10 @@ namespace SIPPBXv3
                             {
                                 // A registered phone is called only when it is idle, unless it
                                 // allows several calls at once.
-                                if ((calling_exten.InCalling == 0) || calling_exten.bMultipleCalls)
+                                if ((calling_exten.InCalling == SIPPBXState.NotInCall) || calling_exten.bMultipleCalls)
                                 {
                                     pbx.chan_list[chan].ResetAll("", 0, pbx, calling_exten);
-                                    pbx.chan_list[chan].call_dir = 1;
+                                    pbx.chan_list[chan].call_dir = (int)SIPCALLDIR.CALL_DIR_OUTBOUND;
                                     if (calling_exten.MappedContactAddr.Length > 0)
                                     {
                                         String peer_addr = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(2, calling_exten.MappedContactAddr);
@@ -579,7 +579,7 @@ namespace SIPPBXv3
                                     {
                                         env.Send_Make(chan | calling_exten.getChanIndexMask(), calling_exten.ContactAddr, callee_num);
                                     }
-                                    pbx.SetExtenCallingState(calling_exten, env, 10);
+                                    pbx.SetExtenCallingState(calling_exten, env, SIPPBXState.OfferingCall);
                                     pbx.chan_list[chan].link_exten = calling_exten;
                                     bCallResult = true;
                                 }
@@ -635,12 +635,12 @@ namespace SIPPBXv3
                             {
                                 String destAddr = exten.VirtualExtenDestAddr;
                                 pbx.chan_list[chan].ResetAll("", 0, pbx, exten);
-                                pbx.chan_list[chan].call_dir = 1;
+                                pbx.chan_list[chan].call_dir = (int)SIPCALLDIR.CALL_DIR_OUTBOUND;
                                 if (destAddr.Contains("sip:"))
                                     env.Send_Make(chan, exten.VirtualExtenDestAddr, strArray[2]);
                                 else
                                     env.Send_Make(chan, "<sip:" + destAddr + ">", strArray[2]);
-                                pbx.SetExtenCallingState(exten, env, 10);
+                                pbx.SetExtenCallingState(exten, env, SIPPBXState.OfferingCall);
 
                                 pbx.chan_list[chan].link_exten = exten;
                                 bCallResult = true;
@@ -657,10 +657,10 @@ namespace SIPPBXv3
                                         calledNum = calledNum + "@" + sip_acc.DomainServer;
                                         calledNum = "<sip:" + calledNum + ">";
                                         pbx.chan_list[chan].ResetAll("", 0, pbx, exten);
-                                        pbx.chan_list[chan].call_dir = 1;
+                                        pbx.chan_list[chan].call_dir = (int)SIPCALLDIR.CALL_DIR_OUTBOUND;
                                         pbx.chan_list[chan].sip_acct = sip_acc;
                                         env.Send_Make(chan, calledNum, strArray[2], "", "", sip_acc.AuthName, sip_acc.Password);
-                                        pbx.SetExtenCallingState(exten, env, 10);
+                                        pbx.SetExtenCallingState(exten, env, SIPPBXState.OfferingCall);
                                         pbx.chan_list[chan].link_exten = exten;
                                         bCallResult = true;
                                     }
@@ -670,10 +670,10 @@ namespace SIPPBXv3
                         //A registered sip phone
                         else if (exten.IsRegistered())
                         {
-                            if ((exten.InCalling == 0) || exten.bMultipleCalls)
+                            if ((exten.InCalling == SIPPBXState.NotInCall) || exten.bMultipleCalls)
                             {
                                 pbx.chan_list[chan].ResetAll("", 0, pbx, exten);
-                                pbx.chan_list[chan].call_dir = 1;
+                                pbx.chan_list[chan].call_dir = (int)SIPCALLDIR.CALL_DIR_OUTBOUND;
                                 if (exten.MappedContactAddr.Length > 0)
                                 {
                                     String peer_addr = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(2, exten.MappedContactAddr);
@@ -685,7 +685,7 @@ namespace SIPPBXv3
                                 {
                                     env.Send_Make(chan | exten.getChanIndexMask(), exten.ContactAddr, strArray[2]);
                                 }
-                                pbx.SetExtenCallingState(exten, env, 10);
+                                pbx.SetExtenCallingState(exten, env, SIPPBXState.OfferingCall);
                                 pbx.chan_list[chan].link_exten = exten;
                                 bCallResult = true;
                             }
@@ -708,32 +708,32 @@ namespace SIPPBXv3
                         if (strArray.Length == 4)
                         {
                             pbx.chan_list[chan].ResetAll("", 0, pbx, exten);
-                            pbx.chan_list[chan].call_dir = 1;
+                            pbx.chan_list[chan].call_dir = (int)SIPCALLDIR.CALL_DIR_OUTBOUND;
                             env.Send_Make(chan, strArray[3], strArray[2]);
                             pbx.manager.SendEvent("CommandResult", result_tag + "|1");
                         }
                         else if (strArray.Length == 6)
                         {
                             pbx.chan_list[chan].ResetAll("", 0, pbx, exten);
-                            pbx.chan_list[chan].call_dir = 1;
+                            pbx.chan_list[chan].call_dir = (int)SIPCALLDIR.CALL_DIR_OUTBOUND;
                             env.Send_Make(chan, strArray[3], strArray[2], "", "", strArray[4], strArray[5]);
                             // exten is always null on this path, so this check never passes.
                             if (exten != null)
                             {
-                                pbx.SetExtenCallingState(exten, env, 10);
+                                pbx.SetExtenCallingState(exten, env, SIPPBXState.OfferingCall);
                             }
                             pbx.manager.SendEvent("CommandResult", result_tag + "|1");
                         }
                         else if (strArray.Length == 8)
                         {
                             pbx.chan_list[chan].ResetAll("", 0, pbx, exten);
-                            pbx.chan_list[chan].call_dir = 1;
+                            pbx.chan_list[chan].call_dir = (int)SIPCALLDIR.CALL_DIR_OUTBOUND;
                             env.Send_Make(chan, strArray[3], strArray[2],
                                 strArray[6], strArray[7], strArray[4],
                                 strArray[5]);
                             if (exten != null)
                             {
-                                pbx.SetExtenCallingState(exten, env, 10);
+                                pbx.SetExtenCallingState(exten, env, SIPPBXState.OfferingCall);
                             }
                             pbx.manager.SendEvent("CommandResult", result_tag + "|1");
                         }
@@ -804,14 +804,14 @@ namespace SIPPBXv3
                 {
                     int chan_1 = Convert.ToInt32(strArray[0]);
                     int chan_2 = Convert.ToInt32(strArray[1]);
-                    String chan_result = strArray[2];
+                    String result_tag = strArray[2];
                     if (chan_1 < 0 || chan_1 >= pbx.chan_list.Length)
                     {
-                        pbx.manager.SendEvent("CommandResult", chan_result + "|0");
+                        pbx.manager.SendEvent("CommandResult", result_tag + "|0");
                     }
                     else if (chan_2 < 0 || chan_2 >= pbx.chan_list.Length)
                     {
-                        pbx.manager.SendEvent("CommandResult", chan_result + "|0");
+                        pbx.manager.SendEvent("CommandResult", result_tag + "|0");
                     }
                     else
                     {
@@ -821,19 +821,19 @@ namespace SIPPBXv3
                         {
                             pbx_chan1.async_op_compound = new GTOpCallBridge(pbx, env, pbx_chan1, pbx_chan2);
                             pbx_chan1.async_op_compound.start();
-                            pbx.manager.SendEvent("CommandResult", chan_result + "|1");
+                            pbx.manager.SendEvent("CommandResult", result_tag + "|1");
                         }
                         else if (pbx_chan2.link_exten != null)
                         {
                             pbx_chan2.async_op_compound = new GTOpCallBridge(pbx, env , pbx_chan2, pbx_chan1);
                             pbx_chan2.async_op_compound.start();
-                            pbx.manager.SendEvent("CommandResult", chan_result + "|1");
+                            pbx.manager.SendEvent("CommandResult", result_tag + "|1");
                         }
                         else
                         {
                             pbx_chan1.async_op_compound = new GTOpCallBridge(pbx, env, pbx_chan1, pbx_chan2);
                             pbx_chan1.async_op_compound.start();
-                            pbx.manager.SendEvent("CommandResult", chan_result + "|1");
+                            pbx.manager.SendEvent("CommandResult", result_tag + "|1");
                         }
                     }
                 }
@@ -925,19 +925,19 @@ namespace SIPPBXv3
                                     if (trunk_uri.Length > 0)
                                     {
                                         GTAPIASM.GTAPIChan pbx_chan_obj = env.GetChannel(pbx_chan.index);
-                                        String sFromIP;
+                                        String farAddr;
                                         // The trunk host comes from the far side of the call,
                                         // taken from the callee on calls this side placed and from
                                         // the caller otherwise.
                                         if (pbx_chan_obj.originate)
-                                            sFromIP = pbx_chan_obj.callee_num;
+                                            farAddr = pbx_chan_obj.callee_num;
                                         else
-                                            sFromIP = pbx_chan_obj.caller_num;
-                                        String sFromPort = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(2, sFromIP);
-                                        String sPort = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(3, sFromIP);
-                                        if (!pbx_chan_obj.originate && !SIPPBXWinUtil.IsValidIPAddress(sFromPort))
+                                            farAddr = pbx_chan_obj.caller_num;
+                                        String sFromHost = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(2, farAddr);
+                                        String sPort = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(3, farAddr);
+                                        if (!pbx_chan_obj.originate && !SIPPBXWinUtil.IsValidIPAddress(sFromHost))
                                         {
-                                            sFromPort = pbx_chan.sFromIP;
+                                            sFromHost = pbx_chan.sFromIP;
                                             if (pbx_chan.nFromPort != 5060 && pbx_chan.nFromPort != 0)
                                                 sPort = pbx_chan.nFromPort.ToString();
                                             else
@@ -945,9 +945,9 @@ namespace SIPPBXv3
                                         }
 
                                         if (sPort.Length > 0)
-                                            trunk_uri = "<sip:" + trunk_uri + "@" + sFromPort + ":" + sPort + ">";
+                                            trunk_uri = "<sip:" + trunk_uri + "@" + sFromHost + ":" + sPort + ">";
                                         else
-                                            trunk_uri = "<sip:" + trunk_uri + "@" + sFromPort + ">";
+                                            trunk_uri = "<sip:" + trunk_uri + "@" + sFromHost + ">";
                                         env.Send_Transfer(pbx_chan.index, trunk_uri);
                                     }
                                     else
@@ -955,8 +955,7 @@ namespace SIPPBXv3
                                         trunk_uri = env.pbx.isTrunkConsultTransferCode(strArray[1]);
                                         if(trunk_uri.Length >0 && pbx_chan.link_chan != null)
                                         {
-                                            GTOpCallTransConsultTrunk async_op_compound = new GTOpCallTransConsultTrunk(pbx, env, pbx_chan, pbx_chan.link_chan, trunk_uri);
-                                            pbx_chan.async_op_compound = async_op_compound;
+                                            pbx_chan.async_op_compound = new GTOpCallTransConsultTrunk(pbx, env, pbx_chan, pbx_chan.link_chan, trunk_uri);
                                             pbx_chan.async_op_compound.start();
                                             // The peer's buffered digits and operation are cleared
                                             // so they cannot start a second transfer during the
@@ -1144,7 +1143,7 @@ namespace SIPPBXv3
                     if (mode == 1 ||
                         mode == 2)
                     {
-                        env.Send_StopAudioEx(chan, 1, "");
+                        env.Send_StopAudioEx(chan, (int)GTAPIASM.GTAPI_STATUS.GTAPI_AUDIO_STOP_CODE.GTAPI_AUDIO_STOP_CODE_USER_DEFINE, "");
                         env.pbx.SetChanIntoConferenceRoom(env, env.pbx.chan_list[chan], conf_name, mode);
                     }
                     else if (mode == 0)

@@ -135,8 +135,8 @@ namespace SIPPBXv3
 
 		/// <summary>
 		/// Plays several prompts and collects digits, blocking the client thread until the play
-		/// operation signals event_wait_handle. The result is "Disconnected" if the channel status
-		/// is 0 by then, otherwise the digit string, or "Error" when the channel has no compound
+		/// operation signals event_wait_handle. The result is "Disconnected" if the channel is idle
+		/// (CH_S_IDLE) by then, otherwise the digit string, or "Error" when the channel has no compound
 		/// operation.
 		/// </summary>
 		public string DisplayMenuEx(List<string> audio_files, int maxDigits, string termStr, int timeOut, bool stopPlayingForFirstKey)
@@ -174,9 +174,9 @@ namespace SIPPBXv3
 				env.LogoutText(ex.ToString());
 			}
 			event_wait_handle.WaitOne();
-			// Status 0 is checked before reading digits, so a hang-up during the prompt is
+			// The idle state is checked before reading digits, so a hang-up during the prompt is
 			// reported as "Disconnected" rather than as a partial digit string.
-			if (env.GetChannel(pbx_chan.index).ch_status == 0)
+			if (env.GetChannel(pbx_chan.index).ch_status == GTAPI_CHANNEL_STATE.CH_S_IDLE)
 			{
 				return RESULT_DISCONNECTED;
 			}
@@ -219,7 +219,7 @@ namespace SIPPBXv3
 				env.LogoutText(ex.ToString());
 			}
 			event_wait_handle.WaitOne();
-			if (env.GetChannel(pbx_chan.index).ch_status == 0)
+			if (env.GetChannel(pbx_chan.index).ch_status == GTAPI_CHANNEL_STATE.CH_S_IDLE)
 			{
 				return RESULT_DISCONNECTED;
 			}
@@ -260,7 +260,7 @@ namespace SIPPBXv3
 				env.LogoutText(ex.ToString());
 			}
 			event_wait_handle.WaitOne();
-			if (env.GetChannel(pbx_chan.index).ch_status == 0)
+			if (env.GetChannel(pbx_chan.index).ch_status == GTAPI_CHANNEL_STATE.CH_S_IDLE)
 			{
 				return RESULT_DISCONNECTED;
 			}
@@ -302,7 +302,7 @@ namespace SIPPBXv3
 				env.LogoutText(ex.ToString());
 			}
 			event_wait_handle.WaitOne();
-			if (env.GetChannel(pbx_chan.index).ch_status == 0)
+			if (env.GetChannel(pbx_chan.index).ch_status == GTAPI_CHANNEL_STATE.CH_S_IDLE)
 			{
 				return RESULT_DISCONNECTED;
 			}
@@ -341,7 +341,7 @@ namespace SIPPBXv3
 				env.LogoutText(ex.ToString());
 			}
 			event_wait_handle.WaitOne();
-			if (env.GetChannel(pbx_chan.index).ch_status == 0)
+			if (env.GetChannel(pbx_chan.index).ch_status == GTAPI_CHANNEL_STATE.CH_S_IDLE)
 			{
 				return RESULT_DISCONNECTED;
 			}
@@ -392,7 +392,7 @@ namespace SIPPBXv3
 				env.LogoutText(ex.ToString());
 			}
 			event_wait_handle.WaitOne();
-			if (env.GetChannel(pbx_chan.index).ch_status == 0)
+			if (env.GetChannel(pbx_chan.index).ch_status == GTAPI_CHANNEL_STATE.CH_S_IDLE)
 			{
 				return RESULT_DISCONNECTED;
 			}
@@ -451,8 +451,7 @@ namespace SIPPBXv3
 		/// </summary>
 		public void WriteLog(string logInfo)
 		{
-			string text = "Plugin(" + Client.Name + ") Trace: " + logInfo;
-			env.LogoutText(text);
+			env.LogoutText("Plugin(" + Client.Name + ") Trace: " + logInfo);
 		}
 
 		public void StartPBX()
@@ -488,8 +487,8 @@ namespace SIPPBXv3
 				gTSIPPBXEnv.LogoutText("SIPPBXPlugin:transferCall Call is rejected bbecause it is in blacklist!");
 				return false;
 			}
-			SIPPBXChan sIPPBXChan2 = env.pbx.SeizeChannelForOutbound((GTAPIEnv)env);
-			if (sIPPBXChan2 == null)
+			SIPPBXChan outChan = env.pbx.SeizeChannelForOutbound(env);
+			if (outChan == null)
 			{
 				gTSIPPBXEnv.LogoutText("SIPPBXPluginHost::transferCall SeizeChannelForOutbound return null. No enough outbound channel for calling!");
 				return false;
@@ -500,15 +499,15 @@ namespace SIPPBXv3
 			gTOpPluginCompound._op_audio_play_ex = null;
 			gTOpPluginCompound._op_audio_record = null;
 			gTOpPluginCompound._op_dtmf_detect = null;
-			sIPPBXChan2.ResetAll(sIPPBXChan.unique_call_id, sIPPBXChan.call_dir, sIPPBX, extn);
-			sIPPBXChan2.link_exten = extn;
+			outChan.ResetAll(sIPPBXChan.unique_call_id, sIPPBXChan.call_dir, sIPPBX, extn);
+			outChan.link_exten = extn;
 			// Only a non-negative ring timeout marks the extension as being called. A negative
 			// timeout is still passed to the transfer.
 			if (extn != null && extn.RingTimeoutSec >= 0)
 			{
-				sIPPBX.SetExtenCallingState(extn, gTSIPPBXEnv, 10);
+				sIPPBX.SetExtenCallingState(extn, gTSIPPBXEnv, SIPPBXState.OfferingCall);
 			}
-			gTOpPluginCompound._op_call_transfer = new GTOpCallTransfer(gTOpPluginCompound, gTSIPPBXEnv, sIPPBXChan, sIPPBXChan.DTMFBuf, sIPPBXChan2, callee, caller, (extn != null) ? extn.RingTimeoutSec : 0, acct);
+			gTOpPluginCompound._op_call_transfer = new GTOpCallTransfer(gTOpPluginCompound, gTSIPPBXEnv, sIPPBXChan, sIPPBXChan.DTMFBuf, outChan, callee, caller, (extn != null) ? extn.RingTimeoutSec : 0, acct);
 			gTOpPluginCompound._op_call_transfer._cl = callLimit;
 			gTOpPluginCompound._op_call_transfer.perform();
 			// Blocks until the transfer ends. Only OPSTAT_NORMAL counts as success; any other
@@ -545,8 +544,8 @@ namespace SIPPBXv3
 				gTSIPPBXEnv.LogoutText("SIPPBXPlugin:transferCall Call is rejected bbecause it is in blacklist!");
 				return false;
 			}
-			SIPPBXChan sIPPBXChan2 = env.pbx.SeizeChannelForOutbound((GTAPIEnv)env);
-			if (sIPPBXChan2 == null)
+			SIPPBXChan outChan = env.pbx.SeizeChannelForOutbound(env);
+			if (outChan == null)
 			{
 				gTSIPPBXEnv.LogoutText("SIPPBXPluginHost::ToSIPServer SeizeChannelForOutbound return null. No enough outbound channel for calling!");
 				gTSIPPBXEnv.LOG_Trace(1, "SIPPBXPluginHost::ToSIPServer SeizeChannelForOutbound return null. No enough outbound channel for calling!");
@@ -556,14 +555,14 @@ namespace SIPPBXv3
 			gTOpPluginCompound._op_audio_play_ex = null;
 			gTOpPluginCompound._op_audio_record = null;
 			gTOpPluginCompound._op_dtmf_detect = null;
-			sIPPBXChan2.ResetAll(sIPPBXChan.unique_call_id, sIPPBXChan.call_dir, sIPPBX, null);
-			sIPPBXChan2.link_exten = null;
-			string sIPAddressInfo = GTAPIEnv.GetSIPAddressInfo(0, callee);
-			string sIPAddressInfo2 = GTAPIEnv.GetSIPAddressInfo(1, callee);
+			outChan.ResetAll(sIPPBXChan.unique_call_id, sIPPBXChan.call_dir, sIPPBX, null);
+			outChan.link_exten = null;
+			string calleeName = GTAPIEnv.GetSIPAddressInfo(0, callee);
+			string calleeUser = GTAPIEnv.GetSIPAddressInfo(1, callee);
 			// The display part and the user part are taken from callee, and the host part is
 			// replaced by the given server.
-			string text = sIPAddressInfo + "<sip:" + sIPAddressInfo2 + "@" + destSIPIP + ":" + destSIPPort + ">";
-			gTOpPluginCompound._op_call_transfer = new GTOpCallTransfer(gTOpPluginCompound, gTSIPPBXEnv, sIPPBXChan, sIPPBXChan.DTMFBuf, sIPPBXChan2, text, caller, 0, null);
+			string destAddr = calleeName + "<sip:" + calleeUser + "@" + destSIPIP + ":" + destSIPPort + ">";
+			gTOpPluginCompound._op_call_transfer = new GTOpCallTransfer(gTOpPluginCompound, gTSIPPBXEnv, sIPPBXChan, sIPPBXChan.DTMFBuf, outChan, destAddr, caller, 0, null);
 			gTOpPluginCompound._op_call_transfer._cl = callLimit;
 			gTOpPluginCompound._op_call_transfer.audio_recording_fn = auFile;
 			// disc_main_chan is set only here among the transfer calls. auFile is handed to the
@@ -604,8 +603,8 @@ namespace SIPPBXv3
 				gTSIPPBXEnv.LogoutText("SIPPBXPlugin:transferCall Call is rejected bbecause it is in blacklist!");
 				return false;
 			}
-			SIPPBXChan sIPPBXChan2 = env.pbx.SeizeChannelForOutbound((GTAPIEnv)env);
-			if (sIPPBXChan2 == null)
+			SIPPBXChan outChan = env.pbx.SeizeChannelForOutbound(env);
+			if (outChan == null)
 			{
 				gTSIPPBXEnv.LogoutText("SIPPBXPluginHost::transferCall SeizeChannelForOutbound return null. No enough outbound channel for calling!");
 				return false;
@@ -614,13 +613,13 @@ namespace SIPPBXv3
 			gTOpPluginCompound._op_audio_play_ex = null;
 			gTOpPluginCompound._op_audio_record = null;
 			gTOpPluginCompound._op_dtmf_detect = null;
-			sIPPBXChan2.ResetAll(sIPPBXChan.unique_call_id, sIPPBXChan.call_dir, sIPPBX, extn);
-			sIPPBXChan2.link_exten = extn;
+			outChan.ResetAll(sIPPBXChan.unique_call_id, sIPPBXChan.call_dir, sIPPBX, extn);
+			outChan.link_exten = extn;
 			if (extn != null && extn.RingTimeoutSec >= 0)
 			{
-				sIPPBX.SetExtenCallingState(extn, gTSIPPBXEnv, 10);
+				sIPPBX.SetExtenCallingState(extn, gTSIPPBXEnv, SIPPBXState.OfferingCall);
 			}
-			gTOpPluginCompound._op_call_transfer = new GTOpCallTransfer(gTOpPluginCompound, gTSIPPBXEnv, sIPPBXChan, sIPPBXChan.DTMFBuf, sIPPBXChan2, callee, caller, (extn != null) ? extn.RingTimeoutSec : 0, acct);
+			gTOpPluginCompound._op_call_transfer = new GTOpCallTransfer(gTOpPluginCompound, gTSIPPBXEnv, sIPPBXChan, sIPPBXChan.DTMFBuf, outChan, callee, caller, (extn != null) ? extn.RingTimeoutSec : 0, acct);
 			gTOpPluginCompound._op_call_transfer._cl = callLimit;
 			gTOpPluginCompound._op_call_transfer.perform();
 			event_wait_handle.WaitOne();
@@ -638,12 +637,11 @@ namespace SIPPBXv3
 		public bool TryReachVoiceMailBox(string vmb_name)
 		{
 			SIPPBX sIPPBX = env.pbx;
-			GTSIPPBXEnv gTSIPPBXEnv = env;
 			SIPPBXChan sIPPBXChan = pbx_chan;
 			SIPPBXExten extensionByName = sIPPBX.getExtensionByName(vmb_name);
 			if (extensionByName != null && extensionByName.vmb != null)
 			{
-				sIPPBXChan.async_op_compound = new GTOpVMB(sIPPBX, gTSIPPBXEnv, sIPPBXChan, extensionByName.vmb);
+				sIPPBXChan.async_op_compound = new GTOpVMB(sIPPBX, env, sIPPBXChan, extensionByName.vmb);
 				sIPPBXChan.async_op_compound.start();
 				return true;
 			}
@@ -652,10 +650,8 @@ namespace SIPPBXv3
 
 		public void TryReachVoiceMailBox(VoiceMailBox vmb)
 		{
-			SIPPBX sIPPBX = env.pbx;
-			GTSIPPBXEnv gTSIPPBXEnv = env;
 			SIPPBXChan sIPPBXChan = pbx_chan;
-			sIPPBXChan.async_op_compound = new GTOpVMB(sIPPBX, gTSIPPBXEnv, sIPPBXChan, vmb);
+			sIPPBXChan.async_op_compound = new GTOpVMB(env.pbx, env, sIPPBXChan, vmb);
 			sIPPBXChan.async_op_compound.start();
 		}
 
@@ -690,7 +686,7 @@ namespace SIPPBXv3
 				caller = sip_acct.UserName;
 				// Trunks, and accounts that allow another ID, present their first DID as the
 				// caller ID instead of the user name. An empty result becomes "unknown".
-				if (sip_acct.OutboundAcceptOtherID || sip_acct.SIPTrunk == 1)
+				if (sip_acct.OutboundAcceptOtherID || sip_acct.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH)
 				{
 					if (sip_acct.DIDList.Count > 0)
 					{
@@ -748,7 +744,7 @@ namespace SIPPBXv3
 			else
 			{
 				caller = sip_acct.UserName;
-				if (sip_acct.OutboundAcceptOtherID || sip_acct.SIPTrunk == 1)
+				if (sip_acct.OutboundAcceptOtherID || sip_acct.SIPTrunk == (int)PBXConstants.SIPTRUNK_OPT.TRUNK_BOTH)
 				{
 					if (sip_acct.DIDList.Count > 0)
 					{
@@ -794,10 +790,10 @@ namespace SIPPBXv3
 				return false;
 			}
 			GTAPIChan channel = gTSIPPBXEnv.GetChannel(sIPPBXChan.index);
-			string caller_el = SIPPBXWinUtil.BuildCallerID(channel, "");
+			string callerId = SIPPBXWinUtil.BuildCallerID(channel, "");
 			// This call's result is discarded.
-			GTAPIEnv.GetSIPAddressInfo(1, caller_el);
-			string sIPAddressInfo = GTAPIEnv.GetSIPAddressInfo(1, channel.callee_num);
+			GTAPIEnv.GetSIPAddressInfo(1, callerId);
+			string calledNumber = GTAPIEnv.GetSIPAddressInfo(1, channel.callee_num);
 			if (extensionByName.IsVirtualExten())
 			{
 				// A destination address containing '.' or '@' is dialled directly, with each '*'
@@ -805,10 +801,10 @@ namespace SIPPBXv3
 				// virtual-extension transfer.
 				if (extensionByName.VirtualExtenDestAddr.Contains(".") || extensionByName.VirtualExtenDestAddr.Contains("@"))
 				{
-					string text = extensionByName.VirtualExtenDestAddr.Replace("*", sIPAddressInfo);
-					if (text.Contains("sip:"))
+					string destAddr = extensionByName.VirtualExtenDestAddr.Replace("*", calledNumber);
+					if (destAddr.Contains("sip:"))
 					{
-						if (!transferCall(text, caller_el, extensionByName, null))
+						if (!transferCall(destAddr, callerId, extensionByName, null))
 						{
 							if (extensionByName.vmb != null)
 							{
@@ -820,7 +816,7 @@ namespace SIPPBXv3
 							}
 						}
 					}
-					else if (!transferCall("<sip:" + text + ">", caller_el, extensionByName, null))
+					else if (!transferCall("<sip:" + destAddr + ">", callerId, extensionByName, null))
 					{
 						if (extensionByName.vmb != null)
 						{
@@ -834,7 +830,7 @@ namespace SIPPBXv3
 				}
 				else
 				{
-					SIPPBXVirExtenTransferWrap sIPPBXVirExtenTransferWrap = gTSIPPBXEnv.pbx.transferCallToVirtualExtension(gTSIPPBXEnv, extensionByName, sIPPBXChan, caller_el, sIPAddressInfo);
+					SIPPBXVirExtenTransferWrap sIPPBXVirExtenTransferWrap = gTSIPPBXEnv.pbx.transferCallToVirtualExtension(gTSIPPBXEnv, extensionByName, sIPPBXChan, callerId, calledNumber);
 					if (sIPPBXVirExtenTransferWrap != null)
 					{
 						if (!transferCall(sIPPBXVirExtenTransferWrap.callee, sIPPBXVirExtenTransferWrap.caller, sIPPBXVirExtenTransferWrap.extn, sIPPBXVirExtenTransferWrap.acct))
@@ -862,7 +858,7 @@ namespace SIPPBXv3
 			else if (extensionByName.IsRegistered())
 			{
 				string callee = SIPPBXWinUtil.BuildCalleeID(channel, extensionByName, sIPPBXChan);
-				if (!transferCall(callee, caller_el, extensionByName, null))
+				if (!transferCall(callee, callerId, extensionByName, null))
 				{
 					if (extensionByName.vmb != null)
 					{
@@ -888,12 +884,11 @@ namespace SIPPBXv3
 		public bool ToIVRMenu(string menu_name)
 		{
 			SIPPBX sIPPBX = env.pbx;
-			GTSIPPBXEnv gTSIPPBXEnv = env;
 			SIPPBXChan sIPPBXChan = pbx_chan;
 			SIPPBXIVR iVRMenuByName = sIPPBX.getIVRMenuByName(menu_name);
 			if (iVRMenuByName != null)
 			{
-				sIPPBXChan.async_op_compound = new GTOpIVRMenu(sIPPBX, gTSIPPBXEnv, sIPPBXChan, iVRMenuByName);
+				sIPPBXChan.async_op_compound = new GTOpIVRMenu(sIPPBX, env, sIPPBXChan, iVRMenuByName);
 				sIPPBXChan.async_op_compound.start();
 				return true;
 			}
@@ -914,19 +909,19 @@ namespace SIPPBXv3
 				// dial plan, and any other type fails.
 				if (aCDByName.calls.Count >= aCDByName.maxNumOfCalls && aCDByName.maxNumOfCalls > 0)
 				{
-					if (aCDByName.callForwardingType == 0)
+					if (aCDByName.callForwardingType == (int)ACDcallForwardingType.Forwarding2ACD)
 					{
-						SIPPBXACDHuntGroup aCDByName2 = sIPPBX.getACDByName(aCDByName.callForwardingPlan);
-						if (aCDByName2 != null)
+						SIPPBXACDHuntGroup forwardACD = sIPPBX.getACDByName(aCDByName.callForwardingPlan);
+						if (forwardACD != null)
 						{
-							sIPPBXChan.async_op_compound = new GTOpACD(sIPPBX, gTSIPPBXEnv, sIPPBXChan, aCDByName2, sIPPBX.moh_dir, set_front);
+							sIPPBXChan.async_op_compound = new GTOpACD(sIPPBX, gTSIPPBXEnv, sIPPBXChan, forwardACD, sIPPBX.moh_dir, set_front);
 							sIPPBXChan.async_op_compound.start();
 							return true;
 						}
 						WriteLog("Cannot find huntgroup(" + aCDByName.callForwardingPlan + ") for incoming calls.");
 						return false;
 					}
-					if (aCDByName.callForwardingType == 1)
+					if (aCDByName.callForwardingType == (int)ACDcallForwardingType.Forwarding2Dialplan)
 					{
 						SIPPBXDialPlan dialPlanByPlanName = sIPPBX.getDialPlanByPlanName(aCDByName.callForwardingPlan);
 						if (dialPlanByPlanName != null)
@@ -952,12 +947,11 @@ namespace SIPPBXv3
 		public bool ToMonitorGroup(string mg_name)
 		{
 			SIPPBX sIPPBX = env.pbx;
-			GTSIPPBXEnv gTSIPPBXEnv = env;
 			SIPPBXChan sIPPBXChan = pbx_chan;
 			SIPPBXMonitorGroup monitorGroupByNumber = sIPPBX.getMonitorGroupByNumber(mg_name);
 			if (monitorGroupByNumber != null)
 			{
-				sIPPBXChan.async_op_compound = new GTOpMonitorGroup(sIPPBX, gTSIPPBXEnv, sIPPBXChan, monitorGroupByNumber, sIPPBXChan.link_exten);
+				sIPPBXChan.async_op_compound = new GTOpMonitorGroup(sIPPBX, env, sIPPBXChan, monitorGroupByNumber, sIPPBXChan.link_exten);
 				sIPPBXChan.async_op_compound.start();
 				return true;
 			}
@@ -968,12 +962,11 @@ namespace SIPPBXv3
 		public bool ToRingGroup(string rg_name)
 		{
 			SIPPBX sIPPBX = env.pbx;
-			GTSIPPBXEnv gTSIPPBXEnv = env;
 			SIPPBXChan sIPPBXChan = pbx_chan;
 			SIPPBXRingGroup ringGroupByName = sIPPBX.getRingGroupByName(rg_name);
 			if (ringGroupByName != null)
 			{
-				sIPPBXChan.async_op_compound = new GTOpRingGroup(sIPPBX, gTSIPPBXEnv, sIPPBXChan, ringGroupByName, sIPPBX.moh_dir);
+				sIPPBXChan.async_op_compound = new GTOpRingGroup(sIPPBX, env, sIPPBXChan, ringGroupByName, sIPPBX.moh_dir);
 				sIPPBXChan.async_op_compound.start();
 				return true;
 			}

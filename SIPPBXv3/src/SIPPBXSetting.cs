@@ -452,7 +452,7 @@ namespace SIPPBXv3
                 if (chan == null) break;
                 // The channel is reset and marked outgoing before any job data is attached to it.
                 chan.ResetAll("", 0, env.pbx, null);
-                chan.call_dir = 1; //outgoing call
+                chan.call_dir = (int)SIPCALLDIR.CALL_DIR_OUTBOUND;
                 // The channel is already seized at this point, so even a null job must release it
                 // before leaving.
                 job = (CallJob)m_JobsQueue.Dequeue();
@@ -586,7 +586,7 @@ namespace SIPPBXv3
                     {
                         // A registered extension is called only when it is idle, or when it allows
                         // multiple calls.
-                        if (dest_exten.InCalling == 0 || dest_exten.bMultipleCalls)
+                        if (dest_exten.InCalling == SIPPBXState.NotInCall || dest_exten.bMultipleCalls)
                         {
                             string local_AOR = "<sip:" + job.Callee + "@" +
                                 GTAPIASM.GTAPIEnv.GetSIPAddressInfo(2, dest_exten.RegFromID) + ">";
@@ -744,7 +744,7 @@ namespace SIPPBXv3
                         }
                         else if (dest_ext.IsRegistered())
                         {
-                            if (dest_ext.InCalling == 0 || dest_ext.bMultipleCalls)
+                            if (dest_ext.InCalling == SIPPBXState.NotInCall || dest_ext.bMultipleCalls)
                             {
                                 string local_AOR = "<sip:" + job.Callee + "@" +
                                     GTAPIASM.GTAPIEnv.GetSIPAddressInfo(2, dest_ext.RegFromID) + ">";

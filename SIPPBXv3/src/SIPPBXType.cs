@@ -192,8 +192,7 @@ namespace SIPPBXv3
             sip_exten = new List<SIPPBXExten>();
             sip_proxy_sites = new List<SIPProxySite>();
             // Starts with one default proxy site, so the list is never empty.
-            SIPProxySite st = new SIPProxySite();
-            sip_proxy_sites.Add(st);
+            sip_proxy_sites.Add(new SIPProxySite());
             sip_set = new SIPServerSetting();
             email_set = new EmailServerSetting();
             // No database is set by default; code that reads db_set must handle null.
@@ -296,7 +295,7 @@ namespace SIPPBXv3
             pbx_sys_set = new SysOptionSet();
             no_audio_dur = 0;
             // 0 keeps plain WAV recordings, the same as AddJob type 0, and no encoding.
-            AudioFormat = 0;
+            AudioFormat = (int)RECORD_AUDIO_FORMAT.WAV_FORMAT;
             AudioEncode = 0;
             use_gpname_as_dispname = false;
             get_remote_contact_from_ring = false;

@@ -92,14 +92,14 @@ namespace SIPPBXv3
             // Temp name is the file name plus "~" plus the extension in the pbx temp folder. The
             // same path is reused for the 16 kHz resample, so it must not clash between jobs that
             // run at the same time.
-            string fn1 = temp_dir + wavename +"~" + ext;
+            string tempWavPath = temp_dir + wavename +"~" + ext;
             // Rewrites A/mu-law input as PCM first, because WaveFormatConversionStream below needs
             // a PCM source. A return of 1 means the converted file replaces the original in place.
-            int rc = GTAPIASM.GTAPIEnv.GTAPI_AMULAW2PCM(wavPath,fn1);
+            int rc = GTAPIASM.GTAPIEnv.GTAPI_AMULAW2PCM(wavPath,tempWavPath);
             if (rc == 1)
             {
                 File.Delete(wavPath);
-                File.Move(fn1, wavPath);
+                File.Move(tempWavPath, wavPath);
             }
             using (WaveFileReader record = new WaveFileReader(wavPath))
             {
@@ -107,7 +107,7 @@ namespace SIPPBXv3
                     // Resamples to 16000 Hz and keeps the bit depth and channel count, so the MP3
                     // encoder gets one fixed rate.
                     NAudio.Wave.WaveFormat pcm = new NAudio.Wave.WaveFormat(16000, record.WaveFormat.BitsPerSample, record.WaveFormat.Channels);
-                    using (WaveFileWriter resizedFile = new WaveFileWriter(fn1, pcm))
+                    using (WaveFileWriter resizedFile = new WaveFileWriter(tempWavPath, pcm))
                     {
                         using (WaveFormatConversionStream convertedFile = new WaveFormatConversionStream(pcm, record))
                         {
@@ -135,7 +135,7 @@ namespace SIPPBXv3
                 Mp3Writer mp3Writer;
 
                 // Create a stream from wav file
-                waveStream = new WaveLib.WaveStream(fn1);
+                waveStream = new WaveLib.WaveStream(tempWavPath);
 
                 // Setup mp3 output to match the stream above.
                 mp3WriterConfig = new Mp3WriterConfig(waveStream.Format);
@@ -176,7 +176,7 @@ namespace SIPPBXv3
 
             // The temp file is removed even when the MP3 encode failed, and errors from the encode
             // are discarded.
-            File.Delete(fn1);
+            File.Delete(tempWavPath);
         }
         /// <summary>
         /// Returns the byte length of the WAV data chunk; the whole file is read into memory. Files

@@ -221,7 +221,7 @@ namespace SIPPBXv3
 
             if (num >= 1000000)
             {
-                inMillions = (int)(num / 1000000);
+                inMillions = num / 1000000;
                 num -= inMillions * 1000000;
             }
 
@@ -229,13 +229,13 @@ namespace SIPPBXv3
             // left by the branch above. The voice order is then built from the parts below.
             if (num >= 1000 && num < 1000000)
             {
-                inThousands = (int)(num / 1000);
+                inThousands = num / 1000;
                 num -= inThousands * 1000;
             }
 
             if (num >= 100 && num < 1000)
             {
-                inHundreds = (int)(num / 100);
+                inHundreds = num / 100;
                 num -= inHundreds * 100;
             }
 
@@ -243,7 +243,7 @@ namespace SIPPBXv3
             // The prompt set therefore needs files 0 to 19 and the multiples of ten from 20 to 90.
             if (num >= 20 && num < 100)
             {
-                inTens = (int)(num / 10);
+                inTens = num / 10;
                 num -= inTens * 10;
             }
 
@@ -291,23 +291,23 @@ namespace SIPPBXv3
         public static string RemoveOddCharForSQLStr(string sOrg)
         {
             int inLen = sOrg.Length;
-            int inii;
+            int i;
             string sNew = "";
 
-            for (inii = 0; inii < inLen; inii++)
+            for (i = 0; i < inLen; i++)
             {
                 // This quote check is covered by the alphanumeric test below, so removing it would
                 // not change the result.
-                if (sOrg[inii] == '\'')
+                if (sOrg[i] == '\'')
                 {
                     continue;
                 }
 
-                if ((sOrg[inii] >= 'a' && sOrg[inii] <= 'z') ||
-                    (sOrg[inii] >= 'A' && sOrg[inii] <= 'Z') ||
-                    (sOrg[inii] >= '0' && sOrg[inii] <= '9'))
+                if ((sOrg[i] >= 'a' && sOrg[i] <= 'z') ||
+                    (sOrg[i] >= 'A' && sOrg[i] <= 'Z') ||
+                    (sOrg[i] >= '0' && sOrg[i] <= '9'))
                 {
-                    sNew += sOrg[inii];
+                    sNew += sOrg[i];
                 }                
             }
 
@@ -375,7 +375,7 @@ namespace SIPPBXv3
             )
         {
             string sFull = "";
-            string sCallerURI;
+            string sCalleeUser;
             string sIPAddr = GTAPIEnv.GetSIPAddressInfo(2, extn.ContactAddr);
             string sIPPort = GTAPIEnv.GetSIPAddressInfo(3, extn.ContactAddr);
 
@@ -387,15 +387,15 @@ namespace SIPPBXv3
                 }
                 else
                 {
-                    sCallerURI = GTAPIEnv.GetSIPAddressInfo(1, chan.callee_num);
+                    sCalleeUser = GTAPIEnv.GetSIPAddressInfo(1, chan.callee_num);
                     if (chan.originate == true)
                     {
-                        sCallerURI = GTAPIEnv.GetSIPAddressInfo(1, chan.caller_num);
+                        sCalleeUser = GTAPIEnv.GetSIPAddressInfo(1, chan.caller_num);
                     }
 
-                    if (sCallerURI.Length > 0)
+                    if (sCalleeUser.Length > 0)
                     {
-                        sFull = "<sip:" + sCallerURI;
+                        sFull = "<sip:" + sCalleeUser;
                     }
                     else
                     {
@@ -422,10 +422,10 @@ namespace SIPPBXv3
             }
             else
             {
-                sCallerURI = GTAPIEnv.GetSIPAddressInfo(1, extn.ContactAddr);
-                if (sCallerURI.Length > 0)
+                sCalleeUser = GTAPIEnv.GetSIPAddressInfo(1, extn.ContactAddr);
+                if (sCalleeUser.Length > 0)
                 {
-                    sFull = "<sip:" + sCallerURI;
+                    sFull = "<sip:" + sCalleeUser;
                 }
                 else
                 {
@@ -558,18 +558,18 @@ namespace SIPPBXv3
             {
                 cb.Enabled = true;
 
-                for (int inii = 0; inii < pbx.sip_exten.Count; inii++)
+                for (int i = 0; i < pbx.sip_exten.Count; i++)
                 {
-                    cb.Items.Add(pbx.sip_exten[inii].UserName);
+                    cb.Items.Add(pbx.sip_exten[i].UserName);
 
                     // When defValue is empty or not found, the first item is selected. The -1
                     // check below never fires because the index starts at 0 and is only set to
                     // loop indices.
                     if (defValue.Length > 0)
                     {
-                        if (defValue == pbx.sip_exten[inii].UserName)
+                        if (defValue == pbx.sip_exten[i].UserName)
                         {
-                            ndefValue = inii;
+                            ndefValue = i;
                         }
                     }
                 }
@@ -596,15 +596,15 @@ namespace SIPPBXv3
             {
                 cb.Enabled = true;
 
-                for (int inii = 0; inii < pbx.sip_huntgroups.Count; inii++)
+                for (int i = 0; i < pbx.sip_huntgroups.Count; i++)
                 {
-                    cb.Items.Add(pbx.sip_huntgroups[inii].hgName);
+                    cb.Items.Add(pbx.sip_huntgroups[i].hgName);
 
                     if (defValue.Length > 0)
                     {
-                        if (defValue == pbx.sip_huntgroups[inii].hgName)
+                        if (defValue == pbx.sip_huntgroups[i].hgName)
                         {
-                            ndefValue = inii;
+                            ndefValue = i;
                         }
                     }
                 }
@@ -628,15 +628,15 @@ namespace SIPPBXv3
             {
                 cb.Enabled = true;
 
-                for (int inii = 0; inii < pbx.sip_ringgroups.Count; inii++)
+                for (int i = 0; i < pbx.sip_ringgroups.Count; i++)
                 {
-                    cb.Items.Add(pbx.sip_ringgroups[inii].gpName);
+                    cb.Items.Add(pbx.sip_ringgroups[i].gpName);
 
                     if (defValue.Length > 0)
                     {
-                        if (defValue == pbx.sip_ringgroups[inii].gpName)
+                        if (defValue == pbx.sip_ringgroups[i].gpName)
                         {
-                            ndefValue = inii;
+                            ndefValue = i;
                         }
                     }
                 }
@@ -660,15 +660,15 @@ namespace SIPPBXv3
             {
                 cb.Enabled = true;
 
-                for (int inii = 0; inii < pbx.sip_monitorgroups.Count; inii++)
+                for (int i = 0; i < pbx.sip_monitorgroups.Count; i++)
                 {
-                    cb.Items.Add(pbx.sip_monitorgroups[inii].mgName);
+                    cb.Items.Add(pbx.sip_monitorgroups[i].mgName);
 
                     if (defValue.Length > 0)
                     {
-                        if (defValue == pbx.sip_monitorgroups[inii].mgName)
+                        if (defValue == pbx.sip_monitorgroups[i].mgName)
                         {
-                            ndefValue = inii;
+                            ndefValue = i;
                         }
                     }
                 }
@@ -694,15 +694,15 @@ namespace SIPPBXv3
             {
                 cb.Enabled = true;
 
-                for (int inii = 0; inii < pbx.sip_dialplan.Count; inii++)
+                for (int i = 0; i < pbx.sip_dialplan.Count; i++)
                 {
-                    if (pbx.sip_dialplan[inii].CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
+                    if (pbx.sip_dialplan[i].CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
                     {
-                        cb.Items.Add(pbx.sip_dialplan[inii].planName);
+                        cb.Items.Add(pbx.sip_dialplan[i].planName);
 
                         if (defValue.Length > 0)
                         {
-                            if (defValue == pbx.sip_dialplan[inii].planName)
+                            if (defValue == pbx.sip_dialplan[i].planName)
                             {
                                 // The index of the item in the box, which lists outbound
                                 // plans only.
@@ -747,15 +747,15 @@ namespace SIPPBXv3
             {
                 cb.Enabled = true;
 
-                for (int inii = 0; inii < pbx.sip_ivrs.Count; inii++)
+                for (int i = 0; i < pbx.sip_ivrs.Count; i++)
                 {
-                    cb.Items.Add(pbx.sip_ivrs[inii].name);
+                    cb.Items.Add(pbx.sip_ivrs[i].name);
 
                     if (defValue.Length > 0)
                     {
-                        if (defValue == pbx.sip_ivrs[inii].name)
+                        if (defValue == pbx.sip_ivrs[i].name)
                         {
-                            ndefValue = inii;
+                            ndefValue = i;
                         }
                     }
                 }
@@ -779,15 +779,15 @@ namespace SIPPBXv3
             {
                 cb.Enabled = true;
 
-                for (int inii = 0; inii < pbx.sip_conferooms.Count; inii++)
+                for (int i = 0; i < pbx.sip_conferooms.Count; i++)
                 {
-                    cb.Items.Add(pbx.sip_conferooms[inii].conf_name);
+                    cb.Items.Add(pbx.sip_conferooms[i].conf_name);
 
                     if (defValue.Length > 0)
                     {
-                        if (defValue == pbx.sip_conferooms[inii].conf_name)
+                        if (defValue == pbx.sip_conferooms[i].conf_name)
                         {
-                            ndefValue = inii;
+                            ndefValue = i;
                         }
                     }
                 }
@@ -811,15 +811,15 @@ namespace SIPPBXv3
             {
                 cb.Enabled = true;
 
-                for (int inii = 0; inii < pbx.plugins.Count; inii++)
+                for (int i = 0; i < pbx.plugins.Count; i++)
                 {
-                    cb.Items.Add(pbx.plugins[inii].Name);
+                    cb.Items.Add(pbx.plugins[i].Name);
 
                     if (defValue.Length > 0)
                     {
-                        if (defValue == pbx.plugins[inii].Name)
+                        if (defValue == pbx.plugins[i].Name)
                         {
-                            ndefValue = inii;
+                            ndefValue = i;
                         }
                     }
                 }
@@ -842,11 +842,11 @@ namespace SIPPBXv3
         {
             cb.Items.Clear();
 
-            for (int inii = 0; inii < pbx.sip_dialplan.Count; inii++)
+            for (int i = 0; i < pbx.sip_dialplan.Count; i++)
             {
-                if (pbx.sip_dialplan[inii].CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
+                if (pbx.sip_dialplan[i].CallDirection == SIPPBXDialPlan.DIALPLAN_CALL_DIRECTION.CALL_DIR_OUTBOUND)
                 {
-                    cb.Items.Add(pbx.sip_dialplan[inii].planName);
+                    cb.Items.Add(pbx.sip_dialplan[i].planName);
                 }
             }
 
@@ -874,42 +874,26 @@ namespace SIPPBXv3
 
         public static string GetSQLiteDateTime(DateTime dt)
         {
-            string s;
-
-            s = dt.ToString("yyyy-MM-dd HH:mm:ss");
-
-            return s;
+            return dt.ToString("yyyy-MM-dd HH:mm:ss");
         }
 
         public static string GetSQLDateTime(DateTime dt)
         {
-            string s;
-
             // The literal T separates the date and time, giving the ISO 8601 form
             // "2020-01-31T13:05:09".
-            s = dt.ToString("yyyy-MM-ddTHH:mm:ss");
-
-            return s;
+            return dt.ToString("yyyy-MM-ddTHH:mm:ss");
         }
 
         public static string GetFNDateTime(DateTime dt)
         {
-            string s;
-
             // Has no separators that are invalid in file names. For example, "20200131-130509"
             // sorts in chronological order.
-            s = dt.ToString("yyyyMMdd-HHmmss");
-
-            return s;
+            return dt.ToString("yyyyMMdd-HHmmss");
         }
 
         public static string GetDirDateTime(DateTime dt)
         {
-            string s;
-
-            s = dt.ToString("yyyyMMdd");
-
-            return s;
+            return dt.ToString("yyyyMMdd");
         }
 
         public static string AddFolderDashForDir(string sDir)

@@ -87,7 +87,7 @@ namespace SIPPBXv3
 			RegToID = "";
 			RegSrcIP = "";
 			RegSrcPort = 0;
-			InCalling = 0;
+			InCalling = SIPPBXState.NotInCall;
 			IdleStartTime = DateTime.Now;
 			RestSeconds = 0;
 			MsgNewCount = 0;
@@ -525,7 +525,7 @@ namespace SIPPBXv3
 			waitTimeoutTo = "";
 			bUseGroupName = false;
 			maxNumOfCalls = 0;
-			callForwardingType = 0;
+			callForwardingType = (short)ACDcallForwardingType.Forwarding2ACD;
 			callForwardingPlan = "";
 			promptQueuePosition = false;
 		}
@@ -587,7 +587,7 @@ namespace SIPPBXv3
 			name = "";
 			sound_file = "";
 			transfer_to = "";
-			action = 0;
+			action = (int)ACTION_FOR_IVR_MENU.IVR_INVALID;
 			dtmfs = new List<SIPPBXDTMF>();
 			dtmf_accept_exten = false;
 			dtmf_accept_exten_wait_ms = 1600;
@@ -1047,7 +1047,7 @@ namespace SIPPBXv3
 		/// </summary>
 		public void SetDiscReason(GTSIPPBXEnv env, string s)
 		{
-			GTAPIASM.GTAPIChan ch1;
+			GTAPIASM.GTAPIChan apiChan;
 
 			if (this.discReason.Length == 0)
 			{
@@ -1057,14 +1057,14 @@ namespace SIPPBXv3
 				}
 				else
 				{
-					ch1 = env.GetChannel(this.index);
-					if (ch1.originate == true)
+					apiChan = env.GetChannel(this.index);
+					if (apiChan.originate == true)
 					{
-						this.discReason = GTAPIASM.GTAPIEnv.GetSIPAddressInfo((int)SIPInfoReqType.SIP_INFO_REQ_FROM_NAME_URL, ch1.callee_num);
+						this.discReason = GTAPIASM.GTAPIEnv.GetSIPAddressInfo((int)SIPInfoReqType.SIP_INFO_REQ_FROM_NAME_URL, apiChan.callee_num);
 					}
 					else
 					{
-						this.discReason = GTAPIASM.GTAPIEnv.GetSIPAddressInfo((int)SIPInfoReqType.SIP_INFO_REQ_FROM_NAME_URL, ch1.caller_num);
+						this.discReason = GTAPIASM.GTAPIEnv.GetSIPAddressInfo((int)SIPInfoReqType.SIP_INFO_REQ_FROM_NAME_URL, apiChan.caller_num);
 					}
 				}
 			}
@@ -1275,10 +1275,10 @@ namespace SIPPBXv3
 	{
 		public string fn;
 		/// <summary>
-		/// Input sample coding of the file fn.
+		/// Output format for the file fn, as used by SIPPBXWavWorkProcess.
 		/// </summary>
-		public int type;        // 0 - linear; 1 alaw; 2 ulaw;
-		public int encode;      // 0 - to mp3;  1 - to wav
+		public int type;        // 0 - keep WAV; 1 - MP3; 2 - GSM WAV; 3 - .wzp
+		public int encode;      // 1 - also run GTEncode; other values - no encoding
 	};
 
 }
