@@ -83,8 +83,12 @@ namespace SIPPBX.Tests
         [Fact]
         public void RecordingBecomesTheFileTheSettingsAsk()
         {
-            string a = Recording("a.wav", 8000), b = Recording("b.wav", 8000);
+            string a = Recording("a.wav", 8000), b = Recording("b.wav", 8000), c = Recording("c.wav", 800);
             byte[] recorded = File.ReadAllBytes(a);
+            _pbx.wav_work.AddJob(c, 0, 0);
+            // sox runs under an account once one is set
+            _pbx.wav_work.UserName = Environment.UserName;
+            _pbx.wav_work.Password = new NetworkCredential("", "pw").SecurePassword;
             _pbx.AudioFormat = (int)RECORD_AUDIO_FORMAT.WAV_FORMAT; _pbx.AudioEncode = 1;
             string wzp = _pbx.processAudioFormatAndEncode(a, true);
             _pbx.AudioFormat = 2; _pbx.AudioEncode = 0;
@@ -96,6 +100,7 @@ namespace SIPPBX.Tests
             Assert.Equal(recorded, File.ReadAllBytes(P("a2.wav")));
             Assert.Equal(P("b_gsm.wav"), gsm);
             Assert.Equal(0x31, Int16At(gsm, 20)); // WAVE_FORMAT_GSM610, written by sox
+            Assert.True(File.Exists(c)); // a plain WAV job keeps its recording
         }
 
         [Fact]
@@ -119,12 +124,21 @@ namespace SIPPBX.Tests
         }
 
         [Fact]
-        public void MissingOrEmptyRecordingIsSkipped()
+        public void MissingEmptyOrBrokenRecordingIsSkipped()
         {
             string missing = P("missing.wav");
             string empty = Recording("empty.wav", 0), good = Recording("good.wav", 800);
+            // too short for a header, and a chunk size past the end or before the start
+            File.WriteAllBytes(P("short.wav"), Encoding.ASCII.GetBytes("RIFF"));
+            byte[] broken = Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEJUNK\0\0\0\0" + new string(' ', 24));
+            BitConverter.GetBytes(1000).CopyTo(broken, 16);
+            File.WriteAllBytes(P("past.wav"), broken);
+            BitConverter.GetBytes(-1000).CopyTo(broken, 16);
+            File.WriteAllBytes(P("before.wav"), broken);
             _pbx.wav_work.AddJob(missing, 2, 0);
             _pbx.wav_work.AddJob(empty, 2, 0);
+            foreach (string name in new[] { "short.wav", "past.wav", "before.wav" })
+                _pbx.wav_work.AddJob(P(name), 2, 0);
             _pbx.wav_work.AddJob(good, 2, 0);
             WaitUntil(() => !File.Exists(good));
 

@@ -275,6 +275,9 @@ namespace SIPPBXv3
                                 SmtpServer.UseDefaultCredentials = false;
                                 SmtpServer.Credentials = new System.Net.NetworkCredential(this._pbx.email_set.emailAddr, this._pbx.email_set.emailPassword);
                                 SmtpServer.EnableSsl = this._pbx.email_set.emailSSL;
+                                // Disposing the message closes the attachment's file before the
+                                // callback below deletes it.
+                                SmtpServer.SendCompleted += delegate { mailMessage.Dispose(); SmtpServer.Dispose(); };
                                 SmtpServer.SendCompleted += new SendCompletedEventHandler(SendCompletedCallback);
                                 // SendAsync returns at once. The result, and the deletion of the
                                 // temporary file, come in SendCompletedCallback. Errors thrown

@@ -172,28 +172,32 @@ namespace SIPPBXv3
             }
             catch (Exception e)
             {
+                // A partial MP3 is removed and the error goes to the caller, which logs it and
+                // keeps the WAV.
+                File.Delete(tempWavPath);
+                File.Delete(mp3Path);
+                throw;
             }
 
-            // The temp file is removed even when the MP3 encode failed, and errors from the encode
-            // are discarded.
             File.Delete(tempWavPath);
         }
         /// <summary>
         /// Returns the byte length of the WAV data chunk; the whole file is read into memory. Files
-        /// shorter than 23 bytes throw on the fixed index.
+        /// shorter than 23 bytes give 0.
         /// </summary>
         public static int openWav(String filename)
         {
             int len = 0;
             int pos;
             Byte[] fileBytes = File.ReadAllBytes(filename);
+            if (fileBytes.Length < 23) return 0;
             Byte byte16 = fileBytes[22];
             pos = 12;
             // Walks RIFF chunks from offset 12, stepping 4 bytes of ID plus 4 of little-endian
             // size plus the body, until it finds the bytes of "data" or gets within 8 bytes of the
-            // end.
-            while (!(fileBytes[pos] == 100 && fileBytes[pos + 1] == 97 && fileBytes[pos + 2] == 116 && fileBytes[pos + 3] == 97)
-                  && pos < fileBytes.Length - 8)
+            // end, or a chunk size takes it past the end or before the start.
+            while (pos >= 0 && pos < fileBytes.Length - 8
+                  && !(fileBytes[pos] == 100 && fileBytes[pos + 1] == 97 && fileBytes[pos + 2] == 116 && fileBytes[pos + 3] == 97))
             {
                 pos += 4;
                 // Little-endian 32-bit read: bytes 10 01 00 00 give 16 + 1*256 = 272. A size with
@@ -204,7 +208,7 @@ namespace SIPPBXv3
             len = 0;
             // Returns 0 when no data chunk is found, the same value as an empty one, and the
             // caller treats both as invalid.
-            if (pos < fileBytes.Length - 8)
+            if (pos >= 0 && pos < fileBytes.Length - 8)
             {
                 pos += 4;
                 len = fileBytes[pos] + fileBytes[pos + 1] * 256 + fileBytes[pos + 2] * 65536 + fileBytes[pos + 3] * 65536 * 256;
@@ -347,6 +351,7 @@ namespace SIPPBXv3
                                                     psi.UserName = thisClass.UserName;
                                                     psi.Password = thisClass.Password;
                                                     psi.Domain = thisClass.Domain;
+                                                    psi.UseShellExecute = false;
 
                                                 }
                                                 try
@@ -378,9 +383,7 @@ namespace SIPPBXv3
                             }
 
                             // Encoding reads fn1: the converted output, or the .mp3 recording
-                            // itself when it skipped conversion. If the MP3 step swallowed an
-                            // error, FileEncode gets a missing file and the exception ends the
-                            // worker thread.
+                            // itself when it skipped conversion.
                             if (wrap.encode == 1 && !isLocked)
                             {
                                 if (wrap.type == 0)
@@ -410,9 +413,9 @@ namespace SIPPBXv3
                                 }
 
                             }
-                            // The source is removed only when the output exists. For type 0
-                            // without encoding fn1 equals wrap.fn, so the original is deleted.
-                            if (File.Exists(fn1) && !isLocked)
+                            // The source is removed only when a new output exists. For type 0
+                            // without encoding fn1 equals wrap.fn, so the original is kept.
+                            if (File.Exists(fn1) && fn1 != wrap.fn && !isLocked)
                             {
                                 File.Delete(wrap.fn);
                             }

@@ -45,10 +45,8 @@ namespace SIPPBXv3
             
             for (i = 0; i < digits.Length; i++)
             {
-                // Unlike the other voice helpers, these names have no pbx_dir\audio prefix, and
-                // the pbx argument is never used. Every character, digit or not, becomes a
-                // "<char>.wav" entry.
-                a_list.Add(digits[i].ToString() + ".wav");
+                // Every character, digit or not, becomes a "<char>.wav" entry in pbx_dir\audio.
+                a_list.Add(pbx.pbx_dir + @"\audio\" + digits[i].ToString() + ".wav");
             }
         }
 
